@@ -1,0 +1,8 @@
+namespace RalroNex.Models.UserInteraction
+{
+    public class AxisScale
+    {
+        public double XPosChange { get; set; }
+        public double YPosChange { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace RalroNex.Models.UserInteraction
+{
+    public class LongPressAction : UserInteraction
+    {
+    }
+}

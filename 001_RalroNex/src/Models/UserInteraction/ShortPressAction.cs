@@ -1,0 +1,6 @@
+namespace RalroNex.Models.UserInteraction
+{
+    public class ShortPressAction : UserInteraction
+    {
+    }
+}

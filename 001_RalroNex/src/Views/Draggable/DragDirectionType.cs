@@ -1,0 +1,12 @@
+namespace RalroNex.Views.Draggable
+{
+    /// <summary>
+    /// Limits dragging to both axes or to a single one.
+    /// </summary>
+    public enum DragDirectionType
+    {
+        All,
+        Vertical,
+        Horizontal
+    }
+}

@@ -1,0 +1,41 @@
+using System;
+using NLog;
+using Xamarin.Forms.Platform.Android.AppCompat;
+
+namespace RalroNex.Droid.Renderers
+{
+
+	public class LoggingButtonRenderer : ButtonRenderer
+	{
+		private string _automationId;
+		private readonly global::NLog.Logger _logger = LogManager.GetCurrentClassLogger();
+
+		protected override void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Xamarin.Forms.Button> e)
+		{
+			base.OnElementChanged(e);
+
+			if (Control == null) { return; }
+			if (e?.OldElement == null && e?.NewElement == null) { return; }
+
+			// The old element's AutomationId is preferred when there is one.
+			_automationId = e.OldElement == null ? e.NewElement?.AutomationId : e.OldElement?.AutomationId;
+
+			// A new handler is attached on each element change, each bound to the NewElement of
+			// its own call. Exceptions, including a null element, are swallowed.
+			Control.Click += (sender, args) =>
+			{
+				try
+				{
+					//sends a click message to the subscribed button handler (useful to remind buttons of state)
+					e.NewElement.SendClicked();
+
+					_logger.Log(LogLevel.Info, "{AutomationId}", _automationId);
+				}
+				catch (Exception)
+				{
+					//this is just a button click, don't crash the app because of logging failure
+				}
+			};
+		}
+	}
+}
