@@ -3,7 +3,7 @@
 using System;
 using RalroNex.Models;
 using RalroNex.Models.Enums;
-using RalroNex.Services.Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Services.Messages;
 
 namespace RalroNex.Interfaces

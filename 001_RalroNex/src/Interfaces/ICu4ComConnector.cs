@@ -1,7 +1,7 @@
 #nullable enable
 
 using System;
-using RalroNex.Services.Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 
 namespace RalroNex.Interfaces
 {

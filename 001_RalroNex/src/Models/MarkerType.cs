@@ -1,6 +1,4 @@
 using RalroNex.Models.Enums;
-using RalroNex.Services.Markers;
-using RalroNex.ViewModels.Popups;
 
 namespace RalroNex.Models
 {

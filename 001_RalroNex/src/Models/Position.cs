@@ -3,7 +3,6 @@ using RalroNex.Interfaces;
 using RalroNex.Services.Utils;
 using RalroNex.Utils;
 using RalroNex.Models.Enums;
-using RalroNex.Services.GISMap;
 
 namespace RalroNex.Models
 {

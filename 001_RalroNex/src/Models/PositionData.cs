@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 using RalroNex.Utils;
-using static RalroNex.Models.Constants;
+using static RalroNex.Constants;
 using Xamarin.Essentials;
 using RalroNex.Models.Enums;
 

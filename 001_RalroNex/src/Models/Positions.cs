@@ -3,7 +3,6 @@ using RalroNex.Services.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalroNex.Services.GISMap;
 
 /// <summary>
 /// A class that posesses position data with coordinates and time. It should be able to:

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using RalroNex.Models.Entities;
 using RalroNex.Models.Enums;
 using RalroNex.Utils;
 using Newtonsoft.Json;

@@ -7,7 +7,6 @@ using SkiaSharp;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using RalroNex.ExtensionMethods;
 using RalroNex.Models.Enums;
 using RalroNex.Services;
 using RalroNex.Services.Messages;

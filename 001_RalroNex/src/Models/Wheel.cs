@@ -2,7 +2,6 @@ using System;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-using RalroNex.ExtensionMethods;
 
 namespace RalroNex.Models
 {

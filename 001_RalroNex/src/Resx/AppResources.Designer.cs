@@ -200,6 +200,12 @@ namespace RalroNex.Resx {
             }
         }
         
+        internal static string AppName {
+            get {
+                return ResourceManager.GetString("AppName", resourceCulture);
+            }
+        }
+        
         internal static string Areyousure {
             get {
                 return ResourceManager.GetString("Areyousure", resourceCulture);
@@ -683,6 +689,12 @@ namespace RalroNex.Resx {
         internal static string Connectivitytroubleshooting {
             get {
                 return ResourceManager.GetString("Connectivitytroubleshooting", resourceCulture);
+            }
+        }
+        
+        internal static string ConnectivityTroubleshootingHelpUrl {
+            get {
+                return ResourceManager.GetString("ConnectivityTroubleshootingHelpUrl", resourceCulture);
             }
         }
         
@@ -2060,6 +2072,12 @@ namespace RalroNex.Resx {
             }
         }
         
+        internal static string ProductPageHelpUrl {
+            get {
+                return ResourceManager.GetString("ProductPageHelpUrl", resourceCulture);
+            }
+        }
+        
         internal static string PRODUCTSUPPORT {
             get {
                 return ResourceManager.GetString("PRODUCTSUPPORT", resourceCulture);
@@ -2189,6 +2207,12 @@ namespace RalroNex.Resx {
         internal static string Quickguide {
             get {
                 return ResourceManager.GetString("Quickguide", resourceCulture);
+            }
+        }
+        
+        internal static string QuickGuideHelpUrl {
+            get {
+                return ResourceManager.GetString("QuickGuideHelpUrl", resourceCulture);
             }
         }
         
@@ -2339,6 +2363,12 @@ namespace RalroNex.Resx {
         internal static string SearchDepthSamples {
             get {
                 return ResourceManager.GetString("SearchDepthSamples", resourceCulture);
+            }
+        }
+        
+        internal static string Select {
+            get {
+                return ResourceManager.GetString("Select", resourceCulture);
             }
         }
         
@@ -2957,6 +2987,12 @@ namespace RalroNex.Resx {
         internal static string Version {
             get {
                 return ResourceManager.GetString("Version", resourceCulture);
+            }
+        }
+        
+        internal static string VersionCopiedToClipboard {
+            get {
+                return ResourceManager.GetString("VersionCopiedToClipboard", resourceCulture);
             }
         }
         

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Collections.Concurrent;
 using Xamarin.Forms;
 
-using RalroNex.Model;
 using RalroNex.Services.Actors;
 using RalroNex.Services.Messages;
 using RalroNex.Interfaces;

@@ -1,4 +1,4 @@
-using Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Interfaces;
 using RalroNex.Messages;
 using RalroNex.Models;
@@ -659,12 +659,7 @@ namespace RalroNex.Services
                     _setFileSamplesReceiver = router.CreateActor<BoundaryReceiverActor>(_actorSystem.Instance);
                     _setFileSamplesReceiver.OnMessage<MsgSetFileSamples>((Message msg) =>
                     {
-                        // Delivered only when the message, viewed as MsgTrigType, carries
-                        // TRIGTYPE.Time; file-sample replies under any other trigger type reach no
-                        // listener. The cast assumes MsgSetFileSamples derives from MsgTrigType;
-                        // otherwise the handler throws.
-                        if (msg.GetType() == typeof(MsgSetFileSamples) && 
-                         ((MsgTrigType)msg).TrigType == TRIGTYPE.Time)
+                        if (msg.GetType() == typeof(MsgSetFileSamples))
                         {
                             lock (_onFileSamples)
                             {

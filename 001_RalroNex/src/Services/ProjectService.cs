@@ -136,8 +136,8 @@ namespace RalroNex.Services
                     // when PPS is used and one second when it is not.
                     var gpsTimeShift = Globals.PositioningSetting == PositioningSettingType.AntennaGnss ? 
                         GpsTimeShift.None : ppsUsed ? 
-                        GpsTimeShift.TwoSecondsOffset : 
-                        GpsTimeShift.OneSecondOffset;
+                        GpsTimeShift.OneSecondFix : 
+                        GpsTimeShift.BufferStart;
 
                     // When positioning is off the profile carries no TracePositions, and
                     // AddPositionData and AddTraceTimeData both depend on that null.

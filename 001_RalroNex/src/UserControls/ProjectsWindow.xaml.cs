@@ -8,11 +8,7 @@ using Xamarin.Essentials;
 using RalroNex.Resx;
 using RalroNex.Views;
 using RalroNex.Models;
-using RalroNex.Data;
-using RalroNex.Logging;
-using RalroNex.Helpers;
 
-using static RalroNex.Models.GXProject;
 
 namespace RalroNex.UserControls
 {

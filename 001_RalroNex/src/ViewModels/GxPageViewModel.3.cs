@@ -1,15 +1,12 @@
 using Acr.UserDialogs;
-using RalroNex.BIN.Parameters;
 using RalroNex.Interfaces;
 using RalroNex.Models;
 using RalroNex.Models.Enums;
 using RalroNex.Resx;
 using RalroNex.Services;
-using RalroNex.Services.Exceptions;
 using RalroNex.Services.Filters;
 using RalroNex.Services.Messages;
 using RalroNex.ViewModels.Interfaces;
-using RalroNex.Views.Popup;
 using RalroNex.Views.Profile;
 using MoreLinq;
 using Newtonsoft.Json.Linq;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Reflection;
 using System.IO;
-using Xamarin.CommunityToolkit.UI.Views.Options;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using System.IO.Compression;
@@ -18,10 +17,6 @@ using Rg.Plugins.Popup.Services;
 using RalroNex.Services;
 using RalroNex.Services.Messages;
 using RalroNex.Utils;
-using RestSharp;
-using RalroNex.ViewModels.Popups;
-using RalroNex.Pages.Popups;
-using RalroNex.Forms;
 using RalroNex.ViewModels.Interfaces;
 using RalroNex.Resx;
 using RalroNex.Models;
@@ -582,7 +577,7 @@ namespace RalroNex.ViewModels
                 // The ADC frequency is multiplied by the run count and divided by 1000.
                 SamplingFrequency = (uint)(props.adc_freq * props.runs / 1000);
                 WheelDirection = props.trig_dir;
-                TrigButtonEnabled = props.trigType == (uint)TRIGTYPE.Button;
+                TrigButtonEnabled = props.trigType == (uint)TRIGTYPE.Key;
                 LineAdjustmentValue = (int)props.delayAdjValue;
             }
             catch(Exception exc)

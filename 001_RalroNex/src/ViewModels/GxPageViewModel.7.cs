@@ -5,29 +5,21 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Timers;
-using RalroNex.Constants;
-using RalroNex.Database;
 using RalroNex.Interfaces;
 using RalroNex.Map;
-using RalroNex.Maths;
 using RalroNex.Models;
 using RalroNex.Models.Enums;
 using RalroNex.Resx;
 using RalroNex.Services;
-using RalroNex.Services.GpsModule;
 using RalroNex.Services.Messages;
-using RalroNex.SideActions;
-using RalroNex.ViewModels.Forms;
 using RalroNex.ViewModels.Interfaces;
-using RalroNex.Views.DataAcquisition;
-using RalroNex.Views.Forms;
-using RalroNex.Views.PopUps;
 using Newtonsoft.Json;
 using SkiaSharp;
 using SkiaSharp.Extended;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using RectangleGraphics = Xamarin.Forms.Rectangle;
+using Marker = RalroNex.Models.Marker;
 
 namespace RalroNex.ViewModels
 {

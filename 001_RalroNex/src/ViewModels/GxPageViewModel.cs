@@ -12,7 +12,7 @@ using RalroNex.Models.Enums;
 using RalroNex.Models.UserInteraction;
 using RalroNex.ViewModels.Interfaces;
 using RalroNex.Services;
-using RalroNex.Services.Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Services.Messages;
 using RalroNex.Services.Utils;
 using RalroNex.Interfaces;

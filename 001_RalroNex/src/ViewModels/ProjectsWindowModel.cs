@@ -483,7 +483,7 @@ namespace RalroNex.ViewModels
 				}
 				catch (Exception e)
 				{
-					_actorSystemService.Log(Messages.SEVERITY.Error, "GetProjectInfoThumbnail: Unexpected exception " + e.ToString());
+					_actorSystemService.Log(Services.Messages.SEVERITY.Error, "GetProjectInfoThumbnail: Unexpected exception " + e.ToString());
 					return null;
 				}
 			}
@@ -626,7 +626,7 @@ namespace RalroNex.ViewModels
 				}
 				catch (Exception e)
 				{
-					_actorSystemService.Log(Messages.SEVERITY.Error, "RefreshProjectInfoThumbnails: Unexpected exception " + e.ToString());
+					_actorSystemService.Log(Services.Messages.SEVERITY.Error, "RefreshProjectInfoThumbnails: Unexpected exception " + e.ToString());
 				}
 			}
 
@@ -856,7 +856,7 @@ namespace RalroNex.ViewModels
 				}
 				catch (Exception e)
 				{
-					_actorSystemService.Log(Messages.SEVERITY.Warn, $"Failed to open project, {e.Message}");
+					_actorSystemService.Log(Services.Messages.SEVERITY.Warn, $"Failed to open project, {e.Message}");
 					Services.Utils.Helpers.HideGenericDialog();
 				}
 			}
@@ -870,7 +870,7 @@ namespace RalroNex.ViewModels
 			{
 				if (_selectedProjectInfoThumbnail.ProjectFolderPath == null)
 				{
-					_actorSystemService.Log(Messages.SEVERITY.Warn, "UpdateSelectedProject: _selectedProjectInfoThumbnail.ProjectFolderPath is null");
+					_actorSystemService.Log(Services.Messages.SEVERITY.Warn, "UpdateSelectedProject: _selectedProjectInfoThumbnail.ProjectFolderPath is null");
 					return;
 				}
 

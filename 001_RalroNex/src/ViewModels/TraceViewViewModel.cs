@@ -6,7 +6,6 @@ using RalroNex.ViewModels.Utils;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Forms;
-using RalroNex.Services.Interfaces;
 using RalroNex.ViewModels.Interfaces;
 
 namespace RalroNex.ViewModels

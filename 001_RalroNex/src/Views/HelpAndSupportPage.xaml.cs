@@ -1,5 +1,4 @@
 using System;
-using RalroNex.Helpers;
 using RalroNex.Resx;
 using RalroNex.UserControls;
 using RalroNex.ViewModels;

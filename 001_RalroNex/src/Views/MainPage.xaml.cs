@@ -76,14 +76,14 @@ namespace RalroNex.Views
                             });
                             break;
 
-                        case (int)MenuItemType.Home:
+                        case (int)MenuItemType.HomeView:
                             MenuPages.Add(id, new NavigationPage(new HomePage())
                             {
                                 BarTextColor = Color.White
                             });
                             break;
 
-                        case (int)MenuItemType.Measurement:
+                        case (int)MenuItemType.Settings:
                             MenuPages.Add(id, new NavigationPage(new MeasurementSettingsPage())
                             {
                                 BarTextColor = Color.White
@@ -97,21 +97,21 @@ namespace RalroNex.Views
                             });
                             break;
 
-                        case (int)MenuItemType.ExpertSettings:
+                        case (int)MenuItemType.Logs:
                             MenuPages.Add(id, new NavigationPage(new ServicePage())
                             {
                                 BarTextColor = Color.White
                             });
                             break;
 
-                        case (int)MenuItemType.GXSettings:
+                        case (int)MenuItemType.Measurement:
                             MenuPages.Add(id, new NavigationPage(new GXPage())
                             {
                                 BarTextColor = Color.White
                             });
                             break;
 
-                        case (int)MenuItemType.GridProjectSettings:
+                        case (int)MenuItemType.GridMeasurement:
                             MenuPages.Add(id, new NavigationPage(new GridProjectPage())
                             {
                                 BarTextColor = Color.White

@@ -98,10 +98,10 @@ namespace RalroNex.Views
             // measurement id is never used for it.
             if (id == (int)MenuItemType.Measurement && _projectService.GetProjectType() == ProjectType.Project3D)
             {
-                id = (int)MenuItemType.MeasurementInSpace;
+                id = (int)MenuItemType.GridMeasurement;
             }
 
-            if (id == (int)MenuItemType.Measurement || id == (int)MenuItemType.MeasurementInSpace)
+            if (id == (int)MenuItemType.Measurement || id == (int)MenuItemType.GridMeasurement)
             {
 
                 Device.BeginInvokeOnMainThread(() =>
@@ -110,7 +110,7 @@ namespace RalroNex.Views
                     ListViewMenu.SelectedItem = menuItems[1];
                 });
 
-                if (_projectService.GetProjectType() == ProjectType.None)
+                if (_projectService.GetProjectType() == ProjectType.Undefined)
                 {
 
                     Device.BeginInvokeOnMainThread(() =>

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
-using RalroNex.Annotations;
+using JetBrains.Annotations;
 using RalroNex.Utils;
 
 namespace RalroNex.Models.UserInteraction

@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using static Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using Xamarin.Forms;
 using RalroNex.Interfaces;
 using RalroNex.Services.Messages;
@@ -620,11 +620,11 @@ namespace RalroNex.Services.Actors
             {
                 case PositioningSettingType.None:
                     {
-                        // With no positioning, NoFix is set only after a refresh request. Any
+                        // With no positioning, NotInUse is set only after a refresh request. Any
                         // other value is left as is.
-                        if (_positionData.Fix != (int)NmeaFixLevelType.NoFix && Globals.GnssStatus == NmeaFixLevelType.RefreshRequired)
+                        if (_positionData.Fix != (int)NmeaFixLevelType.NotInUse && Globals.GnssStatus == NmeaFixLevelType.RefreshRequired)
                         {
-                            _positionData.Fix = (int)NmeaFixLevelType.NoFix;
+                            _positionData.Fix = (int)NmeaFixLevelType.NotInUse;
                         }
                         break;
                     }
@@ -633,7 +633,7 @@ namespace RalroNex.Services.Actors
                     {
                         // The Bluetooth timeout is 2 s without a GGA. States that already say no
                         // data or no device are not overwritten here.
-                        if (_positionData.Fix != (int)NmeaFixLevelType.NoBluetoothData && _positionData.Fix != (int)NmeaFixLevelType.NoDevice)
+                        if (_positionData.Fix != (int)NmeaFixLevelType.NoData && _positionData.Fix != (int)NmeaFixLevelType.NotConnected)
                         {
                             if (Globals.LastGnssTimeStamp == new DateTime(0))
                             {
@@ -642,27 +642,27 @@ namespace RalroNex.Services.Actors
 
                             if (Globals.LastGnssTimeStamp.AddMilliseconds(2000) < DateTime.UtcNow)
                             {
-                                _positionData.Fix = (int)NmeaFixLevelType.NoBluetoothData;
+                                _positionData.Fix = (int)NmeaFixLevelType.NoData;
                             }
                         }
 
                         // A dropped Bluetooth link overrides everything above.
                         if (!_blueToothService.IsConnected())
                         {
-                            _positionData.Fix = (int)NmeaFixLevelType.NoDevice;
+                            _positionData.Fix = (int)NmeaFixLevelType.NotConnected;
                         }
                         break;
                     }
                 case PositioningSettingType.AntennaGnss:
                     {
-                        // A refresh request clears the antenna fix to Unknown until new data
+                        // A refresh request clears the antenna fix to Undefined until new data
                         // arrives.
                         if (Globals.GnssStatus == NmeaFixLevelType.RefreshRequired)
                         {
-                            _positionData.Fix = (int)NmeaFixLevelType.Unknown;
+                            _positionData.Fix = (int)NmeaFixLevelType.Undefined;
                         }
 
-                        if (_positionData.Fix != (int)NmeaFixLevelType.NoBluetoothData)
+                        if (_positionData.Fix != (int)NmeaFixLevelType.NoData)
                         {
                             if (Globals.LastGnssTimeStamp == new DateTime(0))
                             {
@@ -672,7 +672,7 @@ namespace RalroNex.Services.Actors
                             // The antenna timeout is 6 s, longer than the 2 s for Bluetooth.
                             if (Globals.LastGnssTimeStamp.AddMilliseconds(6000) < DateTime.UtcNow)
                             {
-                                _positionData.Fix = (int)NmeaFixLevelType.NoBluetoothData;
+                                _positionData.Fix = (int)NmeaFixLevelType.NoData;
                             }
 
                             Globals.CurrentLocation = new Xamarin.Essentials.Location(_positionData.Latitude, _positionData.Longitude, _positionData.Altitude);
@@ -682,16 +682,16 @@ namespace RalroNex.Services.Actors
                     }
                 default:
                     {
-                        _positionData.Fix = (int)NmeaFixLevelType.Unknown;
+                        _positionData.Fix = (int)NmeaFixLevelType.Undefined;
                         break;
                     }
             }
 
             // Only a change is logged and broadcast. Fix values outside the enum are reported as
-            // Unknown.
+            // Undefined.
             if (Globals.GnssStatus != (NmeaFixLevelType)_positionData.Fix)
             {
-                Globals.GnssStatus = Enum.IsDefined(typeof(NmeaFixLevelType), _positionData.Fix) ? (NmeaFixLevelType)_positionData.Fix : NmeaFixLevelType.Unknown;
+                Globals.GnssStatus = Enum.IsDefined(typeof(NmeaFixLevelType), _positionData.Fix) ? (NmeaFixLevelType)_positionData.Fix : NmeaFixLevelType.Undefined;
                 System.Log(SEVERITY.Info, "CheckGnssStatus: GnssStatus updated from " + _antennaStatus.GnssStatus.ToString() + " to " +
                  Globals.GnssStatus.ToString(), this);
                 System.Tell(new MsgGnssStatus(this, (int)Globals.GnssStatus));
@@ -781,9 +781,10 @@ namespace RalroNex.Services.Actors
                         System.Log(SEVERITY.Info, m, $"New Ip addresses found. lastUsedIpAddress: {_lastUsedIpAddress}, try ReInitComLib({newIpAddress}) with init delay {_initComlibDelay}", this);
                         Task.Delay(_initComlibDelay).Wait();
                         _initComlibDelay = _initComlibDelay >= 25000 ? 25000 : _initComlibDelay + 1000;
-                        // On Android 10 and lower, the antenna is always reached at the fixed
-                        // hotspot address. Init runs only when no address has worked yet.
-                        newIpAddress = "192.168.43.1";
+                        // On Android 10 and lower, the antenna is reached at the fixed hotspot
+                        // address unless ANTENNA_IP_ADDRESS names another. Init runs only when
+                        // no address has worked yet.
+                        newIpAddress = Preferences.Get("ANTENNA_IP_ADDRESS", "192.168.43.1");
                         result = _cu4ComConnector.InitComLib(newIpAddress);
                         if (result != 0)
                             System.Log(SEVERITY.Warn, m, $"ReInitComLib({newIpAddress}) failed, returned {result}", this);
@@ -1142,9 +1143,9 @@ namespace RalroNex.Services.Actors
                             {
                                 System.Log(SEVERITY.Info, msg, $"Some or all traces in SyncTraces({msg.StartPos},{msg.StopPos}) was not found, probably overspeed", this);
                                 Globals.SyncMissingTracesFound = true;
-                                syncState = (int)SyncStates.ERROR;
-                                // Continue skips the state query, so the explicit ERROR (or the
-                                // initial 0) becomes the final state.
+                                syncState = (int)SyncStates.FINISHED_ERROR;
+                                // Continue skips the state query, so the explicit FINISHED_ERROR
+                                // (or the initial 0) becomes the final state.
                                 continue;
                             }
                         case (int)CU4ComStatus.DATACOLLECT_ERROR_SD_CARD:
@@ -1159,7 +1160,7 @@ namespace RalroNex.Services.Actors
                                 }
                                 System.Log(SEVERITY.Info, msg, $"SyncTraces({msg.StartPos},{msg.StopPos}) failed due to SD card read failure", this);
                                 Globals.SyncSDCardReadFailure = true;
-                                syncState = (int)SyncStates.ERROR;
+                                syncState = (int)SyncStates.FINISHED_ERROR;
                                 continue;
                             }
                         case (int)CU4ComStatus.DATACOLLECT_ERROR_NOTCONNECTED:
@@ -1242,8 +1243,8 @@ namespace RalroNex.Services.Actors
 
         private int HandleGnssStatus(MsgGetGnssStatus msg)
         {
-            // This always reports Unknown, without asking the antenna.
-            int gnssStatus = (int)NmeaFixLevelType.Unknown;
+            // This always reports Undefined, without asking the antenna.
+            int gnssStatus = (int)NmeaFixLevelType.Undefined;
             System.Tell(new MsgGnssStatus(this, gnssStatus));
 
             return Done;
@@ -1731,6 +1732,7 @@ namespace RalroNex.Services.Actors
         private int HandleMsgMeasuringStopped(MsgMeasuringStopped msg)
         {
             _measuring = false;
+            Globals.Measuring = false;
             return Done;
         }
 
@@ -1955,6 +1957,7 @@ namespace RalroNex.Services.Actors
         private int HandleMsgMeasuringStarted(MsgMeasuringStarted m)
         {
             _measuring = true;
+            Globals.Measuring = true;
             return Done;
         }
 
@@ -2317,17 +2320,17 @@ namespace RalroNex.Services.Actors
                                 System.Log(SEVERITY.Info, "GetExternalNmeas: Bluetooth reconnect failed, retry", this);
                                 // The flag is set back so the next tick tries the reconnect again.
                                 _blueToothConnected = true;
-                                _positionData.Fix = (int)NmeaFixLevelType.NoDevice;
+                                _positionData.Fix = (int)NmeaFixLevelType.NotConnected;
                             }
                             return;
                         }
                     }
                     else
                     {
-                        if (_positionData.Fix != (int)NmeaFixLevelType.NoDevice)
+                        if (_positionData.Fix != (int)NmeaFixLevelType.NotConnected)
                         {
                             System.Log(SEVERITY.Warn, "GetExternalNmeas: Bluetooth not connected during measurement, indicate lost device", this);
-                            _positionData.Fix = (int)NmeaFixLevelType.NoDevice;
+                            _positionData.Fix = (int)NmeaFixLevelType.NotConnected;
                         }
                     }
                 }
@@ -2340,7 +2343,7 @@ namespace RalroNex.Services.Actors
                     _blueToothConnected = true;
                     // A new link starts as connected but without data, until the first GGA
                     // arrives.
-                    _positionData.Fix = (int)NmeaFixLevelType.NoBluetoothData;
+                    _positionData.Fix = (int)NmeaFixLevelType.NoData;
                 }
             }
         }
@@ -2512,6 +2515,7 @@ namespace RalroNex.Services.Actors
                     System.Log(SEVERITY.Info, (msg), $"Trace {_traceDataRecord.traceNr}", this);
                     _dataStore.AddOrUpdateItem(trace, false);
                     System.Tell(new MsgTraceReceived(this, _traceDataRecord, _traceData));
+                    HandleMsgTracesReceived(new MsgTracesReceived(this, new List<TraceReceived> { new TraceReceived(_traceDataRecord, _traceData.ToArray()) }));
 
                     if (_lastTraceNrInCorFile < _traceDataRecord.traceNr || Globals.SyncProcess)
                     {
@@ -2578,6 +2582,7 @@ namespace RalroNex.Services.Actors
             {
                 _dataStore.AddOrUpdateItem(trace, false);
                 System.Tell(new MsgTraceReceived(this, _traceDataRecord, _traceData));
+                HandleMsgTracesReceived(new MsgTracesReceived(this, new List<TraceReceived> { new TraceReceived(_traceDataRecord, _traceData.ToArray()) }));
 
                 if (_lastTraceNrInCorFile < _traceDataRecord.traceNr || Globals.SyncProcess)
                 {
@@ -3062,6 +3067,19 @@ namespace RalroNex.Services.Actors
 
         private bool IsHotspotActive()
         {
+            // The ANTENNA_IP_ADDRESS preference, when set, is the antenna's address (e.g. the
+            // stand-in on this machine) in place of the hotspot addresses looked up below.
+            string antennaIp = Preferences.Get("ANTENNA_IP_ADDRESS", "");
+            if (antennaIp != "")
+            {
+                lock (_ipAddressListLock)
+                {
+                    _ipAddressList.Clear();
+                    _ipAddressList.Add(antennaIp);
+                }
+                return true;
+            }
+
             if (Globals.AndroidVersion == 0)
             {
                 // Unknown version

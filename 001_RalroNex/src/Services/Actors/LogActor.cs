@@ -9,8 +9,8 @@ using Xamarin.Forms;
 namespace RalroNex.Services.Actors
 {
 	/// <summary>
-	/// Writes log messages to the log file while logging is on, and traces every other message it
-	/// receives as one line.
+	/// Writes log messages and errors to the log file while logging is on, and traces every other
+	/// message it receives as one line.
 	/// </summary>
 	public class LogActor : Actor
 	{
@@ -78,6 +78,11 @@ namespace RalroNex.Services.Actors
 							break;
 					}
 				}
+			}
+			else if (m is MsgError)
+			{
+				if (_logging && _logger != null)
+					_logger.Error((m.Sender ?? this).GetType(), " " + (m as MsgError).ErrorMessage);
 			}
 			else 
 			{

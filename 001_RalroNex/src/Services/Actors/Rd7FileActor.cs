@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using Xamarin.Forms;
-using Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Services.Messages;
 using RalroNex.Interfaces;
 using RalroNex.Models;
@@ -76,6 +76,8 @@ namespace RalroNex.Services.Actors
                 if (m is MsgAntennaSettings)
                 {
                     _props = (m as MsgAntennaSettings).Properties;
+                    // The antenna numbers its trigger 0 time, 1 wheel, 2 key.
+                    _trigType = _props.trigType == 0 ? TRIGTYPE.Time : _props.trigType == 1 ? TRIGTYPE.Wheel : TRIGTYPE.Key;
                 }
                 else if (m is MsgStartMeasuring)
                 {
@@ -405,7 +407,7 @@ namespace RalroNex.Services.Actors
                     rad.TIME_INTERVAL = (float)props.timeInterval;
                     rad.STOP_POSITION = (float)lastTrace * (float)props.timeInterval;
                 }
-                else if (trigType == TRIGTYPE.Distance)
+                else if (trigType == TRIGTYPE.Wheel)
                 {
                     rad.DISTANCE_FLAG = true;
                     rad.DISTANCE_INTERVAL = props.distInterval;
@@ -424,7 +426,7 @@ namespace RalroNex.Services.Actors
                 // samples at 8 gives 64000.
                 rad.TIMEWINDOW = 1000 * ((props.filesamples / rad.FREQUENCY));
                 rad.STACKS = props.nstacks;
-                rad.LAST_TRACE = _lastTrace;
+                rad.LAST_TRACE = lastTrace;
                 rad.SYSTEM_CALIBRATION = 1 / rad.FREQUENCY;
                 rad.POSITION_TYPE = (int)Globals.PositioningSetting;
 

@@ -1,4 +1,4 @@
-using Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Models;
 using RalroNex.Services.Actors;
 using RalroNex.Services.Utils;
@@ -370,6 +370,28 @@ namespace RalroNex.Services.Messages
         {
             // The documented range 0 to 4095 is not enforced here. Any int is stored.
             ZeroLevel = zeroLevel;
+        }
+    }
+
+    /// <summary>
+    /// Set delay adjust value (line adjustment).
+    /// </summary>
+    public class MsgSetDelayAdjustValue : Message
+    {
+        /// <summary>
+        /// Delay adjust value.
+        /// </summary>
+        public readonly uint Value;
+
+        /// <summary>
+        /// Ctor.
+        /// </summary>
+        /// <param name="sender">The sender actor.</param>
+        /// <param name="value">The delay adjust value.</param>
+        public MsgSetDelayAdjustValue(Actor sender, uint value)
+            : base(sender)
+        {
+            Value = value;
         }
     }
 

@@ -1,4 +1,4 @@
-using Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Models;
 using RalroNex.Models.Enums;
 using RalroNex.Services.Actors;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Cu4ComLib;
+using static RalroNex.Services.Cu4ComLib;
 using RalroNex.Models.Enums;
 using RalroNex.Services.Actors;
 using RalroNex.Services.Utils;

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using RalroNex.ViewModels;
 using RalroNex.ViewModels.Interfaces;
-using RalroNex.Services.Interfaces;
 using NLog;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using RalroNex.Resx;
 using NLog;
 using Rg.Plugins.Popup.Services;
-using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Application = Xamarin.Forms.Application;
