@@ -670,10 +670,7 @@ namespace RalroNex.Models
                             }
                             else if (GetName(Names.FREQUENCY).Equals(directives[0]))
                             {
-                                // Doubles are parsed with the invariant culture, but WriteRadLines
-                                // formats them with the current culture. On a device whose locale
-                                // uses a decimal comma, "0,5" fails to parse here and the whole
-                                // read returns null.
+                                // Doubles are parsed with the invariant culture they are written in.
                                 rad.FREQUENCY = Convert.ToDouble(directives[1].Trim(), CultureInfo.InvariantCulture);
                             }
                             else if (GetName(Names.FREQUENCY_STEPS).Equals(directives[0]))
@@ -881,44 +878,43 @@ namespace RalroNex.Models
             // "\r\n". ReadLine treats "\r\n" as a single break, so the reader sees no trailing
             // '\r'.
             streamWriter.WriteLine($"SAMPLES: {rad.SAMPLES}" + "\r");
-            // Doubles are written with the current culture's ToString. The reader parses them with
-            // the invariant culture, so only a '.' decimal separator round-trips.
-            streamWriter.WriteLine($"FREQUENCY: {rad.FREQUENCY}" + "\r");
+            // Doubles are written with the invariant culture, as the reader parses them.
+            streamWriter.WriteLine($"FREQUENCY: {rad.FREQUENCY.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"FREQUENCY STEPS: {rad.FREQUENCY_STEPS}" + "\r");
-            streamWriter.WriteLine($"SIGNAL POSITION: {rad.SIGNAL_POSITION}" + "\r");
-            streamWriter.WriteLine($"RAW SIGNAL POSITION: {rad.RAW_SIGNAL_POSITION}" + "\r");
+            streamWriter.WriteLine($"SIGNAL POSITION: {rad.SIGNAL_POSITION.ToString(CultureInfo.InvariantCulture)}" + "\r");
+            streamWriter.WriteLine($"RAW SIGNAL POSITION: {rad.RAW_SIGNAL_POSITION.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"DISTANCE FLAG: {(rad.DISTANCE_FLAG ? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"TIME FLAG: {(rad.TIME_FLAG? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"PROGRAM FLAG: {(rad.PROGRAM_FLAG ? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"EXTERNAL FLAG: {(rad.EXTERNAL_FLAG ? 1 : 0)}" + "\r");
-            streamWriter.WriteLine($"TIME INTERVAL: {rad.TIME_INTERVAL}" + "\r");
-            streamWriter.WriteLine($"DISTANCE INTERVAL: {rad.DISTANCE_INTERVAL}" + "\r");
+            streamWriter.WriteLine($"TIME INTERVAL: {rad.TIME_INTERVAL.ToString(CultureInfo.InvariantCulture)}" + "\r");
+            streamWriter.WriteLine($"DISTANCE INTERVAL: {rad.DISTANCE_INTERVAL.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"OPERATOR: {rad.OPERATOR}" + "\r");
             streamWriter.WriteLine($"CUSTOMER: {rad.CUSTOMER}" + "\r");
             streamWriter.WriteLine($"SITE: {rad.SITE}" + "\r");
             streamWriter.WriteLine($"ANTENNAS: {rad.ANTENNAS}" + "\r");
             streamWriter.WriteLine($"ANTENNA ORIENTATION: {rad.ANTENNA_ORIENTATION}" + "\r");
-            streamWriter.WriteLine($"ANTENNA SEPARATION: {rad.ANTENNA_SEPARATION}" + "\r");
+            streamWriter.WriteLine($"ANTENNA SEPARATION: {rad.ANTENNA_SEPARATION.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"COMMENT: {rad.COMMENT}" + "\r");
-            streamWriter.WriteLine($"TIMEWINDOW: {rad.TIMEWINDOW}" + "\r");
+            streamWriter.WriteLine($"TIMEWINDOW: {rad.TIMEWINDOW.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"STACKS: {rad.STACKS}" + "\r");
             streamWriter.WriteLine($"STACK EXPONENT: {rad.STACK_EXPONENT}" + "\r");
-            streamWriter.WriteLine($"STACKING TIME: {rad.STACKING_TIME}" + "\r");
+            streamWriter.WriteLine($"STACKING TIME: {rad.STACKING_TIME.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"LAST TRACE: {rad.LAST_TRACE}" + "\r");
-            streamWriter.WriteLine($"STOP POSITION: {rad.STOP_POSITION}" + "\r");
-            streamWriter.WriteLine($"SYSTEM CALIBRATION: {rad.SYSTEM_CALIBRATION}" + "\r");
-            streamWriter.WriteLine($"START POSITION: {rad.START_POSITION}" + "\r");
+            streamWriter.WriteLine($"STOP POSITION: {rad.STOP_POSITION.ToString(CultureInfo.InvariantCulture)}" + "\r");
+            streamWriter.WriteLine($"SYSTEM CALIBRATION: {rad.SYSTEM_CALIBRATION.ToString(CultureInfo.InvariantCulture)}" + "\r");
+            streamWriter.WriteLine($"START POSITION: {rad.START_POSITION.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"SHORT FLAG: {(rad.SHORT_FLAG ? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"INTERMEDIATE FLAG: {(rad.INTERMEDIATE_FLAG ? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"LONG FLAG: {(rad.LONG_FLAG ? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"PREPROCESSING: {rad.PREPROCESSING}" + "\r");
             streamWriter.WriteLine($"HIGH: {rad.HIGH}" + "\r");
             streamWriter.WriteLine($"LOW: {rad.LOW}" + "\r");
-            streamWriter.WriteLine($"FIXED INCREMENT: {rad.FIXED_INCREMENT}" + "\r");
+            streamWriter.WriteLine($"FIXED INCREMENT: {rad.FIXED_INCREMENT.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"FIXED MOVES UP: {rad.FIXED_MOVES_UP}" + "\r");
             streamWriter.WriteLine($"FIXED MOVES DOWN: {rad.FIXED_MOVES_DOWN}" + "\r");
-            streamWriter.WriteLine($"FIXED POSITION: {rad.FIXED_POSITION}" + "\r");
-            streamWriter.WriteLine($"WHEEL CALIBRATION: {rad.WHEEL_CALIBRATION}" + "\r");
+            streamWriter.WriteLine($"FIXED POSITION: {rad.FIXED_POSITION.ToString(CultureInfo.InvariantCulture)}" + "\r");
+            streamWriter.WriteLine($"WHEEL CALIBRATION: {rad.WHEEL_CALIBRATION.ToString(CultureInfo.InvariantCulture)}" + "\r");
             streamWriter.WriteLine($"POSITIVE DIRECTION: {(rad.POSITIVE_DIRECTION ? 1 : 0)}" + "\r");
             streamWriter.WriteLine($"POSITION TYPE: {rad.POSITION_TYPE}" + "\r");
             streamWriter.WriteLine($"GPS OFFSET: {rad.GPS_OFFSET}" + "\r");
