@@ -9,7 +9,9 @@ using RalroNex.Map;
 using System;
 using Debug = System.Diagnostics.Debug;
 using Path = System.IO.Path;
+using RalroNex.Droid.Renderers.Map;
 
+[assembly: ExportRenderer(typeof(HybridWebView), typeof(HybridWebViewRenderer))]
 namespace RalroNex.Droid.Renderers.Map
 {
     public class HybridWebViewRenderer : WebViewRenderer

@@ -21,7 +21,8 @@ namespace RalroNex.Droid.Renderers.Map
 
         /// <summary>
         /// Export gives JavaScript the name invokeAction, and JavascriptInterface is required for
-        /// the call to be allowed. Calls arrive on the WebView's bridge thread, not the UI thread.
+        /// the call to be allowed. Calls arrive on the WebView's bridge thread; the action shows
+        /// dialogs and switches profiles, so it runs on the UI thread.
         /// </summary>
         [JavascriptInterface]
         [Export("invokeAction")]
@@ -31,7 +32,8 @@ namespace RalroNex.Droid.Renderers.Map
 
             if (_hybridWebViewRenderer != null && _hybridWebViewRenderer.TryGetTarget(out hybridRenderer))
             {
-                ((HybridWebView)hybridRenderer.Element).InvokeAction(data);
+                var hybridWebView = (HybridWebView)hybridRenderer.Element;
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => hybridWebView.InvokeAction(data));
             }
         }
     }
