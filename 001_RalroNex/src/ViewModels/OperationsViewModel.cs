@@ -491,7 +491,7 @@ namespace RalroNex.ViewModels
                 // D8 pads the ID to eight digits. For example, 42 becomes 00000042.
                 text.Append("Update mobile hotspot name to OBNEVAN" + AntennaID.ToString("D8"));
  
-                text.Append("and wait in this dialog for reconnection (approx 120 s).\n\n");
+                text.Append(" and wait in this dialog for reconnection (approx 120 s).\n\n");
                 text.Append("Pressing cancel will just close this dialog.\n\n\n");
 
                 var loadingDialog = UserDialogs.Instance.Loading(text.ToString(), CancelDialog,AppResources.Cancel);
@@ -909,6 +909,11 @@ namespace RalroNex.ViewModels
             double maxVal = vals.Max();
             double minVal = vals.Min();
             double absMax = Math.Max(Math.Abs(minVal + 1),Math.Abs(maxVal));
+            // A flat trace has no peak to find.
+            if (absMax == 0)
+            {
+                return;
+            }
             peaks = IntPeakDet(tracetmp.Select(val => (int)(val * ((double)(0x7fffffff) / absMax))).ToList(), ZERO_LEVEL_THRESHOLD);
             if (peaks.Count > 0)
             {
