@@ -227,12 +227,12 @@ namespace RalroNex.ViewModels
                 float max = metric ? MAX_DISTANCE_INTERVAL_CM : MAX_DISTANCE_INTERVAL_IN;
                 if (value < min)
                 {
-                    Refuse(nameof(DistanceInterval), metric ? AppResources.MinDistanceInterval1cm : $"{AppResources.MinDistanceIntervalIn}: {min}");
+                    Refuse(nameof(DistanceInterval), metric ? AppResources.MinDistanceInterval1cm : $"{AppResources.MinDistanceIntervalIn}: {Format(min)}");
                     return;
                 }
                 if (value > max)
                 {
-                    Refuse(nameof(DistanceInterval), $"{(metric ? AppResources.MaxDistanceIntervalcm : AppResources.MaxDistanceIntervalIn)}: {max}");
+                    Refuse(nameof(DistanceInterval), $"{(metric ? AppResources.MaxDistanceIntervalcm : AppResources.MaxDistanceIntervalIn)}: {Format(max)}");
                     return;
                 }
                 if (RefusedWhileMeasuring(nameof(DistanceInterval)))
@@ -878,16 +878,18 @@ namespace RalroNex.ViewModels
             string prefix = label == null ? "" : label + ": ";
             if (value < min)
             {
-                Refuse(property, minText != null ? $"{minText}: {min}" : $"{prefix}{AppResources.minValueIs} {min}");
+                Refuse(property, minText != null ? $"{minText}: {Format(min)}" : $"{prefix}{AppResources.minValueIs} {Format(min)}");
                 return false;
             }
             if (value > max)
             {
-                Refuse(property, maxText != null ? $"{maxText}: {max}" : $"{prefix}{AppResources.maxValueIs} {max}");
+                Refuse(property, maxText != null ? $"{maxText}: {Format(max)}" : $"{prefix}{AppResources.maxValueIs} {Format(max)}");
                 return false;
             }
             return true;
         }
+
+        private static string Format(double limit) => ((float)limit).ToString(CultureInfo.InvariantCulture);
 
         private bool TryParse(string property, string text, out int value)
         {

@@ -46,7 +46,7 @@ namespace RalroNex.Views
             else if (int.TryParse(entry.Text, out int number))
                 property.SetValue(BindingContext, number);
             else
-                entry.Text = current?.ToString();
+                property.SetValue(BindingContext, current); // the view model shows the kept value again
         }
 
         private void CalibrateWheel_Clicked(object sender, System.EventArgs e)

@@ -1,0 +1,477 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using System.Threading;
+using System.Threading.Tasks;
+using RalroNex.Interfaces;
+using RalroNex.Messages;
+using RalroNex.Models;
+using RalroNex.Services;
+using RalroNex.UserControls.PopupPages;
+using RalroNex.ViewModels;
+using RalroNex.ViewModels.Interfaces;
+using RalroNex.Views;
+using Rg.Plugins.Popup.Services;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace RalroNex.Tests
+{
+    /// <summary>
+    /// The settings page, wheel calibration, the developers passcode and the operations page,
+    /// against the stand-in antenna (stubs/cu4com) reached through IoActorV2.
+    /// </summary>
+    public class SettingsAndOperationsTests
+    {
+        private static readonly object Gate = new object();
+        private static bool _started;
+
+        private static readonly ResourceManager Resources = new ResourceManager("RalroNex.Resx.AppResources", typeof(Constants).Assembly);
+
+        private static string R(string key) => Resources.GetString(key, CultureInfo.InvariantCulture);
+
+        private static MeasurementSettingsViewModel Settings => (MeasurementSettingsViewModel)DependencyService.Get<IMeasurementSettingsViewModel>();
+        private static IAntennaService Antenna => DependencyService.Get<IAntennaService>();
+
+        /// <summary>
+        /// Registers the services as App does and connects to the stand-in antenna once.
+        /// </summary>
+        private static void StartApp()
+        {
+            lock (Gate)
+            {
+                if (_started) return;
+                TestPlatform.Start();
+                Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
+                DependencyService.RegisterSingleton<IToaster>(Toaster);
+                DependencyService.RegisterSingleton<IFsHandler>(new StorageFolder());
+                DependencyService.RegisterSingleton<IAppVersion>(new FixedVersion());
+                DependencyService.RegisterSingleton<IAntennaStatusViewModel>(new AntennaStatusDouble());
+                DependencyService.Register<DataStoreService>();
+                DependencyService.Register<Cu4ComConnector>();
+                DependencyService.Register<AntennaService>();
+                DependencyService.Register<PositionService>();
+                DependencyService.Register<ProjectService>();
+                DependencyService.Register<ActorSystemService>();
+                DependencyService.Register<Services.Filesystem.LogService>();
+                DependencyService.Register<MeasurementSettingsViewModel>();
+                DependencyService.Register<LogWindowService>();
+                DependencyService.Register<OperationsViewModel>();
+                DependencyService.Register<TraceViewViewModel>();
+
+                Application.Current = new Application();
+                var actorSystem = DependencyService.Get<IActorSystemService>();
+                Assert.NotNull(Antenna);
+                Assert.NotNull(Settings);
+                Assert.NotNull(DependencyService.Get<IOperationsViewModel>());
+                actorSystem.Schedule(actorSystem.Instance, new Services.Messages.MsgSystemStarted(actorSystem.Instance), 100);
+                actorSystem.Schedule(actorSystem.Instance, new Services.Messages.MsgConnect(actorSystem.Instance), 110);
+                WaitFor(() => Antenna.IsConnected(), 30000, "antenna connected");
+                _started = true;
+            }
+        }
+
+        private static void WaitFor(Func<bool> condition, int ms, string what)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.ElapsedMilliseconds < ms, "timed out waiting for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        private static Cu4ComLib.AntennaProp ReadAntenna()
+        {
+            var props = new Cu4ComLib.AntennaProp();
+            WaitFor(() => Cu4ComLib.ReadSettings(ref props) == 0, 5000, "antenna settings");
+            return props;
+        }
+
+        private static T OnMain<T>(Func<T> func) => MainLoop.Invoke(func);
+
+        private static void OnMain(Action action) => MainLoop.Invoke(action);
+
+        private static void Commit(Page page, string entryName, string text) => OnMain(() =>
+        {
+            // As typed: the platform sets the text without lifting the entry's binding.
+            var entry = page.FindByName<Entry>(entryName);
+            ((IElementController)entry).SetValueFromRenderer(Entry.TextProperty, text);
+            ((IEntryController)entry).SendCompleted();
+        });
+
+        private static T WaitForPopup<T>() where T : Page
+        {
+            WaitFor(() => PopupNavigation.Instance.PopupStack.OfType<T>().Any(), 5000, typeof(T).Name);
+            return PopupNavigation.Instance.PopupStack.OfType<T>().Last();
+        }
+
+        // Job 1: settings chosen on the page are kept, read back on a new page, and reach the
+        // antenna and the measurement page.
+        [Fact]
+        public void SettingsChosenOnThePageAreKeptAndReachTheAntennaAndTheMeasurementPage()
+        {
+            StartApp();
+            float? velocitySent = null;
+            var subscriber = new object();
+            MessagingCenter.Subscribe<MsgMeasurementSettings>(subscriber, MsgMeasurementSettings.MsgMeasurementSettingChanged, m => velocitySent = m.Velocity);
+            try
+            {
+                var page = OnMain(() => new MeasurementSettingsPage());
+                OnMain(() => page.FindByName<Picker>("UnitsPicker").SelectedIndex = 0);
+                OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = 0);
+                Commit(page, "TraceIntervalEntry", "0.2");
+                Commit(page, "VelocityEntry", "120");
+                OnMain(() => page.FindByName<Picker>("VerticalScalePicker").SelectedIndex = 0);
+
+                Assert.Equal(0.2f, Preferences.Get("TIMEINTERVAL", 0f));
+                Assert.Equal(120f, velocitySent);
+                Assert.Equal(120e6, Globals.Vg, 1);
+                WaitFor(() => Math.Abs(ReadAntenna().timeInterval - 0.2f) < 1e-6 && ReadAntenna().trigType == 0, 5000, "time trigger 0.2 s on the antenna");
+
+                var reopened = OnMain(() => new MeasurementSettingsPage());
+                Assert.Equal("0.2", OnMain(() => reopened.FindByName<Entry>("TraceIntervalEntry").Text));
+                Assert.Equal(0, OnMain(() => reopened.FindByName<Picker>("TriggerPicker").SelectedIndex));
+                Assert.Equal("120.0", OnMain(() => reopened.FindByName<Entry>("VelocityEntry").Text));
+                Assert.Equal(0, OnMain(() => reopened.FindByName<Picker>("VerticalScalePicker").SelectedIndex));
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<MsgMeasurementSettings>(subscriber, MsgMeasurementSettings.MsgMeasurementSettingChanged);
+            }
+        }
+
+        // Job 1: an out-of-range sample count is refused with the app's message.
+        [Fact]
+        public void SampleCountOutOfRangeIsRefusedWithTheAppsMessage()
+        {
+            StartApp();
+            var page = OnMain(() => new MeasurementSettingsPage());
+            WaitFor(() => Settings.Samples > 0, 5000, "samples read from the antenna");
+            int kept = Settings.Samples;
+
+            Commit(page, "SamplesEntry", "50");
+
+            Assert.Equal(R("MinNrOfSamples") + ": 100", Toaster.Last);
+            Assert.Equal(kept, Settings.Samples);
+            Assert.Equal(kept.ToString(), OnMain(() => page.FindByName<Entry>("SamplesEntry").Text));
+        }
+
+        // Job 2: a wheel calibrated by walking against the stand-in's wheel ticks is stored.
+        [Fact]
+        public async Task WheelCalibratedAgainstTheAntennasTicksIsStoredAndSelected()
+        {
+            StartApp();
+            string name = "Test wheel " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Wheel walkWheel = Settings.SelectedWheel;
+            Task<Wheel> calibration = Task.Run(() => Settings.CalibrateWheel());
+            var popup = WaitForPopup<CalibrateWheelPopupPage>();
+            OnMain(() => { popup.WheelName = name; popup.Meters = 1; });
+
+            var watch = Stopwatch.StartNew();
+            OnMain(() => popup.FindByName<Button>("StartButton").SendClicked());
+            Thread.Sleep(2000);
+            OnMain(() => popup.FindByName<Button>("StopButton").SendClicked());
+            double walked = 0.5 * watch.Elapsed.TotalSeconds; // CU4COM_SPEED, 0.5 m/s
+            Wheel wheel = await calibration;
+
+            // The stand-in turns the wheel at its calibration, so the walk gives it back.
+            Assert.NotNull(wheel);
+            Assert.InRange(wheel.Calibration, walkWheel.Calibration * walked * 0.85, walkWheel.Calibration * walked * 1.05);
+            Assert.Contains(name, Settings.WheelChoices);
+            Assert.Contains(name, File.ReadAllText(Path.Combine(TestPlatform.StorageRoot, "OBNEVANController", "settings", "customwheels.cwf")));
+            Assert.Equal(name, Settings.SelectedWheel.Name);
+            Assert.Equal(0u, ReadAntenna().trigType); // the chosen trigger again, not the walk's
+        }
+
+        // Job 3: the operations passcode sets level 1, which the menu and the pages read.
+        [Fact]
+        public async Task OperationsPasscodeUnlocksLevelOne()
+        {
+            StartApp();
+            Preferences.Set("USERSECURITYLEVEL", 0);
+            Task entering = Task.Run(() => Settings.EnterPasscode());
+            var popup = WaitForPopup<DevelopersPopupPage>();
+            OnMain(() =>
+            {
+                var entry = popup.FindByName<Entry>("pwdEntry");
+                entry.Text = Constants.OPERATIONS_PASSCODE;
+                ((IEntryController)entry).SendCompleted();
+            });
+            await entering;
+
+            Assert.Equal(1, Preferences.Get("USERSECURITYLEVEL", 0));
+            Assert.False(Globals.DevelopersMode);
+        }
+
+        // Job 4: the operations page shows the stand-in's A-scan, configures an antenna model
+        // and reads the settings back.
+        [Fact]
+        public void OperationsPageShowsTheAScanAndConfiguresAnAntennaModel()
+        {
+            StartApp();
+            var page = OnMain(() =>
+            {
+                var p = new OperationsPage();
+                Application.Current.MainPage = p;
+                HeadlessScreen.Render(p);
+                p.Layout(new Rectangle(0, 0, 1280, 800));
+                return p;
+            });
+            var vm = (OperationsViewModel)page.BindingContext;
+            OnMain(() => ((IPageController)page).SendAppearing());
+            try
+            {
+                WaitFor(() => vm.Connected && vm.AntennaModel != "--", 5000, "antenna settings on the page");
+                Thread.Sleep(1200);
+                var view = OnMain(() => page.FindByName<UserControls.TraceView>("TraceView").FindByName<SKGLView>("TraceViewview"));
+                OnMain(() => view.InvalidateSurface());
+                using (var bitmap = SKBitmap.FromImage(view.LastSnapshot))
+                {
+                    int red = bitmap.Pixels.Count(p => p.Red > 200 && p.Green < 80 && p.Blue < 80);
+                    var xs = Enumerable.Range(0, bitmap.Width).Where(x => Enumerable.Range(0, bitmap.Height).Any(y => bitmap.GetPixel(x, y).Red > 200 && bitmap.GetPixel(x, y).Green < 80)).ToList();
+                    Assert.True(red > 500, $"trace drawn ({red} red pixels)");
+                    Assert.True(xs.Max() - xs.Min() > 5, "the trace swings, not a flat line");
+                }
+
+                DialogAnswers.Enqueue("GX 160");
+                OnMain(() => page.FindByName<Button>("ConfigureButton").SendClicked());
+                WaitFor(() => vm.AntennaModel == "GX160" && vm.NumberOfRuns == 14, 5000, "GX 160 read back");
+                var props = ReadAntenna();
+                Assert.Equal(new uint[] { 15, 42, 1400, 14, 1, 1399, 330 },
+                    new[] { props.model, props.type, props.usa_nsamples, props.runs, props.clippedsamples, props.filesamples, props.antennaSeparation });
+                Assert.Equal(1400, vm.NumberOfSamples);
+                Assert.Equal(33, vm.AntennaSeparation);
+            }
+            finally
+            {
+                OnMain(() => ((IPageController)page).SendDisappearing());
+            }
+        }
+
+        // Limits: each numeric field refuses values outside its range with its message and
+        // keeps its value.
+        [Theory]
+        [InlineData("ZeroLevel", "101", "Max zero level: 100")]
+        [InlineData("ZeroLevel", "-1", "Min zero level: 0")]
+        [InlineData("UIVelocity", "32", "Min velocity: 33")]
+        [InlineData("UIVelocity", "301", "Max velocity: 300")]
+        [InlineData("NoOfStacks", "0", "Min value is 1")]
+        [InlineData("NoOfRuns", "65", "Run: Max value is 64")]
+        [InlineData("TraceInterval", "0.001", "Trigger interval: Min value is 0.01")]
+        public void ValuesOutsideTheirLimitsAreRefused(string property, string text, string message)
+        {
+            StartApp();
+            var vm = Settings;
+            vm.MeasurementUnitsSelectionIndex = 0;
+            vm.TriggerSelectionIndex = 0;
+            var info = vm.GetType().GetProperty(property);
+            object kept = info.GetValue(vm);
+
+            info.SetValue(vm, text);
+
+            Assert.Equal(message, Toaster.Last);
+            Assert.Equal(kept, info.GetValue(vm));
+        }
+
+        [Fact]
+        public void DistanceIntervalLimitsFollowTheUnits()
+        {
+            StartApp();
+            var vm = Settings;
+            vm.PositioningSelectionIndex = 1;
+            vm.MeasurementUnitsSelectionIndex = 0;
+            vm.TriggerSelectionIndex = 1;
+            vm.DistanceInterval = 0.5f;
+            Assert.Equal(R("MinDistanceInterval1cm"), Toaster.Last);
+
+            vm.DistanceInterval = 5f;
+            vm.MeasurementUnitsSelectionIndex = 1;
+            Assert.Equal(5f / 2.54f, vm.DistanceInterval, 3);
+            vm.DistanceInterval = 40f;
+            Assert.Equal(R("MaxDistanceIntervalIn") + ": 39.4", Toaster.Last);
+            Assert.Equal(0.05f, vm.DistanceIntervalInMeters(), 4);
+
+            vm.MeasurementUnitsSelectionIndex = 0;
+            vm.TriggerSelectionIndex = 0;
+        }
+
+        // External GPS and the total station tie positions to the wheel, in either order of
+        // choosing.
+        [Fact]
+        public void BluetoothPositioningNeedsTheWheelTrigger()
+        {
+            StartApp();
+            var vm = Settings;
+            vm.PositioningSelectionIndex = 1;
+            vm.TriggerSelectionIndex = 0;
+
+            vm.PositioningSelectionIndex = 2;
+            Assert.Equal(R("ExternalGPSOnlyWheelTrigger"), Toaster.Last);
+            Assert.Equal(1, vm.PositioningSelectionIndex);
+
+            vm.TriggerSelectionIndex = 1;
+            vm.PositioningSelectionIndex = 3;
+            Assert.Equal(3, Preferences.Get("POSITIONING", -1));
+            vm.TriggerSelectionIndex = 2;
+            Assert.Equal(R("ExternalTotalStationWheelTrigger"), Toaster.Last);
+            Assert.Equal(1, vm.TriggerSelectionIndex);
+
+            vm.PositioningSelectionIndex = 1;
+            vm.TriggerSelectionIndex = 0;
+        }
+
+        [Fact]
+        public void NothingChangesWhileMeasuring()
+        {
+            StartApp();
+            var vm = Settings;
+            vm.VerticalScaleIndex = 0;
+            int trigger = vm.TriggerSelectionIndex;
+            Globals.Measuring = true;
+            try
+            {
+                vm.TriggerSelectionIndex = (trigger + 2) % 3;
+                Assert.Equal(R("SettingsChangedWhileMeasuring"), Toaster.Last);
+                Assert.Equal(trigger, vm.TriggerSelectionIndex);
+                // The display stays free to change.
+                vm.VerticalScaleIndex = 1;
+                Assert.Equal(1, vm.VerticalScaleIndex);
+            }
+            finally
+            {
+                Globals.Measuring = false;
+                vm.VerticalScaleIndex = 0;
+            }
+        }
+
+        // Preference round trips: each choice is stored under the key the rest of the code reads
+        // and read back from it.
+        [Theory]
+        [InlineData("RepairModeSelectionIndex", "REPAIRMODE", 2)]
+        [InlineData("VerticalScaleIndex", "VERTICALSCALESELECTION", 1)]
+        [InlineData("LanguageSelectionIndex", "LANGUAGE", 1)]
+        [InlineData("ZeroLevel", "ZEROLEVEL", 42)]
+        public void ChoicesRoundTripThroughThePreferences(string property, string key, int value)
+        {
+            StartApp();
+            var vm = Settings;
+            var info = vm.GetType().GetProperty(property);
+            object old = info.GetValue(vm);
+            info.SetValue(vm, info.PropertyType == typeof(string) ? (object)value.ToString() : value);
+            try
+            {
+                object stored = key == "LANGUAGE" ? (object)Preferences.Get(key, "") : Preferences.Get(key, -1);
+                Assert.Equal(key == "LANGUAGE" ? (object)Constants.LANGUAGE_SWEDISH : value, stored);
+                Assert.Equal(info.PropertyType == typeof(string) ? (object)value.ToString() : value, info.GetValue(vm));
+            }
+            finally
+            {
+                info.SetValue(vm, old);
+            }
+        }
+
+        [Fact]
+        public void VelocityIsKeptInMetresPerMicrosecondAndShownInTheChosenUnits()
+        {
+            StartApp();
+            var vm = Settings;
+            vm.MeasurementUnitsSelectionIndex = 0;
+            vm.UIVelocity = "100";
+            vm.MeasurementUnitsSelectionIndex = 1;
+            try
+            {
+                Assert.Equal("328.1", vm.UIVelocity);
+                Assert.Equal("328.1  ft/\u00b5s", vm.VelocityWithLabel);
+                vm.UIVelocity = "984";
+                Assert.Equal(984 / Constants.METRICTOIMPERIAL_FACTOR, Preferences.Get("GROUNDVELOCITY_FLOAT", 0f), 3);
+                // The measurement page's slider sends the velocity in the units shown.
+                MessagingCenter.Send(new MsgMeasurementSettings(500f), MsgMeasurementSettings.MsgMeasurementSettingChanged);
+                Assert.Equal("500.0", vm.UIVelocity);
+            }
+            finally
+            {
+                vm.MeasurementUnitsSelectionIndex = 0;
+                vm.UIVelocity = "100";
+            }
+        }
+
+        // A level is reachable only with its own code; other text, cancel included, changes
+        // nothing.
+        [Theory]
+        [InlineData("123456")]
+        [InlineData("")]
+        [InlineData("Cancel")]
+        public void WrongPasscodeChangesNothing(string code)
+        {
+            StartApp();
+            Preferences.Set("USERSECURITYLEVEL", 1);
+            Assert.False(Settings.ApplyPasscode(code));
+            Assert.Equal(1, Preferences.Get("USERSECURITYLEVEL", 0));
+
+            Assert.True(Settings.ApplyPasscode(Constants.DEVELOPERS_PASSCODE));
+            Assert.Equal(2, Preferences.Get("USERSECURITYLEVEL", 0));
+            Assert.True(Globals.DevelopersMode);
+            Settings.ApplyPasscode(Constants.OPERATIONS_PASSCODE);
+            Assert.False(Globals.DevelopersMode);
+        }
+
+        [Fact]
+        public void CalibrationNeedsAWalkOfAMetre()
+        {
+            StartApp();
+            Assert.Null(Settings.SaveCalibratedWheel("Short walk", 0.5));
+            Assert.Equal(R("MustWalk1meter"), Toaster.Last);
+        }
+
+        #region Test doubles for the platform
+
+        private static readonly RecordingToaster Toaster = new RecordingToaster();
+
+        private class RecordingToaster : IToaster
+        {
+            public readonly ConcurrentQueue<string> Messages = new ConcurrentQueue<string>();
+            public string Last => Messages.LastOrDefault();
+            public void LongAlert(string message) => Messages.Enqueue(message);
+            public void ShortAlert(string message) => Messages.Enqueue(message);
+        }
+
+        private class StorageFolder : IFsHandler
+        {
+            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
+        }
+
+        private class FixedVersion : IAppVersion
+        {
+            public string GetVersion() => "1.0.0";
+        }
+
+        private class AntennaStatusDouble : IAntennaStatusViewModel
+        {
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+            public bool Connected => true;
+            public string ConnectedImage => "";
+            public string AntennaModel { get; set; }
+            public string AntennaVoltage => "";
+            public string Battery0Status => "";
+            public string Battery1Status => "";
+            public bool IsAntennaVoltageLow => false;
+            public string GnssStatusImage => "";
+            public int GnssFixLevel => 0;
+            public string HotspotStatus => "";
+            public void TryConnect() { }
+            public BatteryStatus GetBatteryStatus(int slot) => null;
+            public string GetGnssStatus() => "";
+        }
+
+        #endregion
+    }
+}
