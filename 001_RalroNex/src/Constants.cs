@@ -379,6 +379,14 @@ namespace RalroNex
         public const string PREF_MOVABLE_NOTESMENU_POSITION = "MOVABLENOTESMENUPOSITION";
         public const string PREF_HELP_AND_SUPPORT_NAME = "HELPANDSUPPORTNAME";
         public const string PREF_HELP_AND_SUPPORT_EMAIL = "HELPANDSUPPORTEMAIL";
+        public const string PREF_HELP_AND_SUPPORT_DATAFILES = "HELPANDSUPPORTDATAFILES";
+        public const string PREF_HELP_AND_SUPPORT_COORDINATESFILES = "HELPANDSUPPORTCOORDINATESFILES";
+        public const string PREF_HELP_AND_SUPPORT_LOGFILES = "HELPANDSUPPORTLOGFILES";
+        public const string PREF_HELP_AND_SUPPORT_ANNOTATIONFILES = "HELPANDSUPPORTANNOTATIONFILES";
+        /// <summary>
+        /// The helpdesk ticket address; FRESHDESK_URL unless set (e.g. to the helpdesk stand-in).
+        /// </summary>
+        public const string PREF_HELPDESK_URL = "HELPDESKURL";
 
         public const string PREF_CURRENTPROJECTTYPE = "CURRENTPROJECTTYPE"; // app setting that persists if a project is created in 2D or in 3D
         public const string PREF_CURRENTPROJECTNAME = "CURRENTPROJECTNAME";

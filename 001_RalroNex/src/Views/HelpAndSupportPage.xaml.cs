@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using RalroNex.Resx;
 using RalroNex.UserControls;
+using RalroNex.Utils;
 using RalroNex.ViewModels;
 using Xamarin.CommunityToolkit.Effects;
 using Xamarin.Essentials;
@@ -12,14 +14,33 @@ namespace RalroNex.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class HelpAndSupportPage : ContentPage
     {
+        private HelpAndSupportPage HelpAndSupport;
+        private BorderlessPicker SubjectSelection;
+        private Entry NameEntry;
+        private Entry EmailLabel;
+        private Editor SupportTextEditor;
+        private Switch DataFilesSwitch;
+        private Switch CoordinatesFilesSwitch;
+        private Switch LogFilesSwitch;
+        private Switch AnnotationsFilesSwitch;
+        private Label AttachedFilesLabel;
+        private StackLayout HelpForm;
+        private Button ProductPageLabel;
+        private Button QuickGuideLabel;
+
         public HelpAndSupportPage()
         {
             InitializeComponent();
+            BindingContext = new HelpAndSupportViewModel();
             SubjectSelection.ItemsSource = HelpAndSupportViewModel.Subjects;
             AttachedFilesLabel.IsVisible = HelpAndSupportViewModel.userManager.CurrentUser.SettingDataFiles
                 || HelpAndSupportViewModel.userManager.CurrentUser.SettingCoordinatesFiles
                 || HelpAndSupportViewModel.userManager.CurrentUser.SettingLogFiles
                 || HelpAndSupportViewModel.userManager.CurrentUser.SettingAnnotationFiles;
+            DataFilesSwitch.Toggled += DataFilesToggleOnToggled;
+            CoordinatesFilesSwitch.Toggled += DataFilesToggleOnToggled;
+            LogFilesSwitch.Toggled += DataFilesToggleOnToggled;
+            AnnotationsFilesSwitch.Toggled += DataFilesToggleOnToggled;
         }
 
         private void InitializeComponent()
@@ -561,6 +582,13 @@ namespace RalroNex.Views
             Content = grid;
         }
 
+        private void SubjectSelection_OnSelectedIndexChanged(object sender, EventArgs e)
+        {
+            // The view model follows the choice through the SelectedIndex binding; the picker only
+            // gives up the focus.
+            SubjectSelection.Unfocus();
+        }
+
         private void Entry_OnCompleted(object sender, EventArgs e)
         {
             if (SupportTextEditor.IsFocused)
@@ -599,7 +627,7 @@ namespace RalroNex.Views
             string quickGuideUrl = AppResources.QuickGuideHelpUrl;
             //if the quick guide is available for the current lang, append the lang code to the url
             const string quickGuideLangs = "de|es|fr";
-            string langCode = AppResources.Culture.TwoLetterISOLanguageName.ToLower();
+            string langCode = (AppResources.Culture ?? CultureInfo.CurrentUICulture).TwoLetterISOLanguageName.ToLower();
             quickGuideUrl = string.IsNullOrEmpty(langCode) || !quickGuideLangs.Contains(langCode)
                 ? quickGuideUrl
                 : $"{quickGuideUrl}_{langCode}.html";
