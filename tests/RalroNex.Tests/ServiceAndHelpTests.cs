@@ -202,7 +202,7 @@ namespace RalroNex.Tests
         public void Validation_ShowsTheLabelOfEachBrokenRuleAndSendsNothing(string name, string email, string text,
             bool nameLabel, bool emailEmptyLabel, bool emailInvalidLabel, bool textLabel)
         {
-            StartApp();
+            TestPlatform.Start();
             var vm = new HelpAndSupportViewModel { Name = name, Email = email, SupportText = text };
             vm.SendMailCmd.Execute(null);
 
@@ -216,6 +216,7 @@ namespace RalroNex.Tests
         [Fact]
         public void Validation_EditingAFieldClearsItsLabel()
         {
+            TestPlatform.Start();
             var vm = new HelpAndSupportViewModel { Name = "", Email = "bad", SupportText = "" };
             Assert.False(vm.Validate());
 
