@@ -1,0 +1,329 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using System.Threading;
+using RalroNex.Interfaces;
+using RalroNex.Models;
+using RalroNex.Services;
+using RalroNex.Services.Messages;
+using RalroNex.ViewModels.Interfaces;
+using RalroNex.Views;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace RalroNex.Tests
+{
+    /// <summary>
+    /// The 3D grid page on an open 3D project with the antenna stand-in connected.
+    /// </summary>
+    public class GridProjectTests
+    {
+        private static readonly SKColor HorizontalLineColor = new SKColor(0xF4, 0x7C, 0x1B);
+        private static readonly ResourceManager Resources =
+            new ResourceManager("RalroNex.Resx.AppResources", typeof(GridProjectPage).Assembly);
+
+        private readonly IGridProjectViewModel _vm;
+        private readonly IGridProjectPageService _service;
+        private readonly IAntennaService _antenna;
+        private readonly IProjectService _projects;
+        private readonly GridProjectPage _page;
+        private readonly string _folder;
+
+        public GridProjectTests()
+        {
+            GridApp.Start();
+            _vm = DependencyService.Get<IGridProjectViewModel>();
+            _service = DependencyService.Get<IGridProjectPageService>();
+            _antenna = DependencyService.Get<IAntennaService>();
+            _projects = DependencyService.Get<IProjectService>();
+
+            // A new 3D project, opened as the menu opens it, with the wheel trigger set.
+            var name = "grid-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.True(_projects.CreateNewProject(new ProjectInfo
+            {
+                ProjectName = name,
+                ProjectType = "Project3D",
+                HorizontalLinespacing = 0.5f,
+                VerticalLinespacing = 1.0f,
+                TemplateMarkerSetId = "C5F46DD1-5DAA-4EDC-95DB-6218D9C2E7B2"
+            }));
+            Assert.True(_projects.OpenProject(name));
+            _folder = _projects.GetCurrentProject().ProjectFolderPath;
+            SetTrigger(() => _antenna.SetTrigTypeWheel(360, 508.0, 0.025f, 1), TRIGTYPE.Wheel);
+            if (_vm.OrientationProperty != "Horizontal")
+                _vm.OrientationCmd.Execute(null);
+
+            _page = new GridProjectPage();
+            var app = new Application { MainPage = new NavigationPage(_page) };
+            MainLoop.Invoke(() => HeadlessScreen.Attach(app));
+            WaitUntil(() => HeadlessScreen.CurrentPage == _page);
+            GridApp.Toasts.Clear();
+        }
+
+        [Fact]
+        public void OpeningThePageShowsTheGridInTheProjectsUnits()
+        {
+            Assert.True(_vm.IsPageViewed);
+            Assert.Equal(0, _vm.HorizontalLineCountProperty);
+            Assert.Equal(0, _vm.VerticalLineCountProperty);
+            Assert.Equal("[m]", _vm.HorizontalAxisUnits);
+            Assert.Equal(Text("HorizontalLineSpacingm"), _vm.HlsLabel);
+            Assert.Equal(0.5f, _vm.UIHorizontalLineSpacing);
+            Assert.Equal(1.0f, _vm.UIVerticalLineSpacing);
+            Assert.True(_vm.HorizontalAxisEnd > _vm.HorizontalAxisStart);
+            Assert.NotNull(Snapshot());
+        }
+
+        [Fact]
+        public void StartAndStopALineWritesTheNextHorizontalProfileAndDrawsIt()
+        {
+            MeasureLine();
+
+            Assert.Equal(1, _vm.HorizontalLineCountProperty);
+            Assert.True(File.Exists(Path.Combine(_folder, "p_h_0001.rd7")));
+            Assert.True(File.Exists(Path.Combine(_folder, "p_h_0001.rad")));
+            Assert.True(new FileInfo(Path.Combine(_folder, "p_h_0001.rd7")).Length > 0);
+            Assert.Equal(1, LinesDrawn());
+        }
+
+        [Fact]
+        public void ChangingDirectionWhileMeasuringIsRefused()
+        {
+            _vm.MeasuringGridCmd.Execute(null);
+            WaitUntil(() => _service.IsMeasuring);
+            _vm.OrientationCmd.Execute(null);
+            Assert.Equal("Horizontal", _vm.OrientationProperty);
+            Assert.Contains(Text("Pleasestopmeasurementtochangedirection"), GridApp.Toasts);
+            StopLine(1);
+
+            _vm.OrientationCmd.Execute(null);
+            Assert.Equal("Vertical", _vm.OrientationProperty);
+        }
+
+        [Fact]
+        public void UndoDeletesTheLastLineOfTheDirection()
+        {
+            MeasureLine();
+
+            _vm.LineUndoCmd.Execute(null);
+
+            Assert.Equal(0, _vm.HorizontalLineCountProperty);
+            Assert.Empty(Directory.GetFiles(_folder, "p_h_0001*"));
+            Assert.Equal(0, LinesDrawn());
+        }
+
+        [Fact]
+        public void ATimeTriggerIsRefusedWithTheAppsMessage()
+        {
+            SetTrigger(() => _antenna.SetTrigTypeTime(0.05f), TRIGTYPE.Time);
+
+            _vm.MeasuringGridCmd.Execute(null);
+            Thread.Sleep(500);
+
+            Assert.False(_service.IsMeasuring);
+            Assert.Contains(Text("OnlyDistanceIn3d"), GridApp.Toasts);
+            Assert.Equal(0, _projects.GetLastProfileNumber(Models.Enums.ProfileDirection.Horizontal));
+        }
+
+        [Fact]
+        public void ALineSpacingIsSavedInTheProjectAndNoneAboveZeroIsRefused()
+        {
+            _vm.UIHorizontalLineSpacing = 2.0f;
+            _vm.UIHorizontalLineSpacing = 0f;
+
+            Assert.Equal(2.0f, _vm.HorizontalLineSpacing);
+            Assert.True(_projects.ParseProjectInfo(_folder, false, out var saved));
+            Assert.Equal(2.0f, saved.HorizontalLinespacing);
+            Assert.Equal(1.0f, saved.VerticalLinespacing);
+        }
+
+        [Fact]
+        public void LinesAreNumberedPerDirectionAndReadBackOnOpening()
+        {
+            MeasureLine();
+            MeasureLine();
+            _vm.OrientationCmd.Execute(null);
+            MeasureLine();
+
+            var names = Directory.GetFiles(_folder, "*.rd7").Select(Path.GetFileNameWithoutExtension).OrderBy(n => n);
+            Assert.Equal(new[] { "p_h_0001", "p_h_0002", "p_v_0001" }, names);
+
+            // Reopened from its files, as the menu opens it.
+            Assert.True(_projects.OpenProject(Path.GetFileName(_folder)));
+            _vm.IsPageViewed = true;
+            Assert.Equal(2, _vm.HorizontalLineCountProperty);
+            Assert.Equal(1, _vm.VerticalLineCountProperty);
+
+            // The undone vertical line leaves the two horizontal ones on the canvas.
+            _vm.LineUndoCmd.Execute(null);
+            Assert.Empty(Directory.GetFiles(_folder, "p_v_*"));
+            Assert.Equal(2, LinesDrawn());
+        }
+
+        [Fact]
+        public void UndoIsRefusedWhileMeasuringAndWithoutALineAndTheNumberIsReused()
+        {
+            _vm.LineUndoCmd.Execute(null);
+            Assert.Contains(Text("NoLinestoundointhisdirection"), GridApp.Toasts);
+
+            MeasureLine();
+            _vm.MeasuringGridCmd.Execute(null);
+            WaitUntil(() => _service.IsMeasuring);
+            _vm.LineUndoCmd.Execute(null);
+            Assert.Contains(Text("Pleasestopmeasurementtoundoline"), GridApp.Toasts);
+            StopLine(2);
+            Assert.NotEmpty(Directory.GetFiles(_folder, "p_h_0002*"));
+
+            _vm.LineUndoCmd.Execute(null);
+            Assert.Empty(Directory.GetFiles(_folder, "p_h_0002*"));
+            MeasureLine();
+            Assert.True(File.Exists(Path.Combine(_folder, "p_h_0002.rd7")));
+            Assert.True(File.Exists(Path.Combine(_folder, "p_h_0001.rd7")));
+        }
+
+        /// <summary>
+        /// Measures about a quarter metre in the current direction.
+        /// </summary>
+        private void MeasureLine()
+        {
+            int before = CurrentCount();
+            _vm.MeasuringGridCmd.Execute(null);
+            WaitUntil(() => _service.IsMeasuring);
+            Thread.Sleep(500);
+            StopLine(before + 1);
+        }
+
+        private void StopLine(int expectedCount)
+        {
+            _vm.MeasuringGridCmd.Execute(null);
+            WaitUntil(() => !_service.IsMeasuring && CurrentCount() == expectedCount);
+        }
+
+        private int CurrentCount() => _vm.OrientationProperty == "Horizontal"
+            ? _vm.HorizontalLineCountProperty
+            : _vm.VerticalLineCountProperty;
+
+        private void SetTrigger(Action set, TRIGTYPE expected)
+        {
+            set();
+            _antenna.GetAntennaSettings();
+            WaitUntil(() => _service.TrigType == expected);
+        }
+
+        private SKBitmap Snapshot()
+        {
+            // The redraw is posted to the main loop; this runs after it.
+            var image = MainLoop.Invoke(() => _page.FindByName<SKGLView>("GridCanvas").LastSnapshot);
+            return image == null ? null : SKBitmap.FromImage(image);
+        }
+
+        /// <summary>
+        /// Horizontal lines on the canvas: bands of rows holding the horizontal line colour.
+        /// </summary>
+        private int LinesDrawn()
+        {
+            using (var bitmap = Snapshot())
+            {
+                int bands = 0;
+                bool inBand = false;
+                for (int y = 0; y < bitmap.Height; y++)
+                {
+                    bool hit = false;
+                    for (int x = 0; x < bitmap.Width && !hit; x++)
+                        hit = bitmap.GetPixel(x, y) == HorizontalLineColor;
+                    if (hit && !inBand)
+                        bands++;
+                    inBand = hit;
+                }
+                return bands;
+            }
+        }
+
+        private static string Text(string key) => Resources.GetString(key);
+
+        private static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
+                Thread.Sleep(50);
+            }
+        }
+
+        /// <summary>
+        /// The app's services registered as App.xaml.cs does, with the platform's services as
+        /// test doubles, and the antenna stand-in connected, once per run.
+        /// </summary>
+        private static class GridApp
+        {
+            private static readonly object Gate = new object();
+            private static bool _started;
+
+            public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
+
+            public static void Start()
+            {
+                TestPlatform.Start();
+                lock (Gate)
+                {
+                    if (_started) return;
+                    Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
+                    DependencyService.RegisterSingleton<IFsHandler>(new FsHandler());
+                    DependencyService.RegisterSingleton<IAppVersion>(new AppVersion());
+                    DependencyService.RegisterSingleton<IToaster>(new Toaster());
+
+                    DependencyService.Register<DataStoreService>();
+                    DependencyService.Register<Cu4ComConnector>();
+                    DependencyService.Register<AntennaService>();
+                    DependencyService.Register<PositionService>();
+                    DependencyService.Register<GridProjectPageService>();
+                    DependencyService.Register<ProjectService>();
+                    DependencyService.Register<ActorSystemService>();
+                    DependencyService.Register<Services.Filesystem.LogService>();
+                    DependencyService.Register<ViewModels.GridProjectViewModel>();
+
+                    DependencyService.Get<ILogFileService>();
+                    DependencyService.Get<ICu4ComConnector>();
+                    var antenna = DependencyService.Get<IAntennaService>();
+                    DependencyService.Get<IPositionService>();
+                    var actorSystem = DependencyService.Get<IActorSystemService>();
+                    DependencyService.Get<IDataStoreService>();
+                    DependencyService.Get<IGridProjectPageService>();
+                    DependencyService.Get<IProjectService>();
+                    DependencyService.Get<IGridProjectViewModel>();
+
+                    actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
+                    actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
+                    WaitUntil(antenna.IsConnected, 60);
+                    _started = true;
+                }
+            }
+        }
+
+        private class FsHandler : IFsHandler
+        {
+            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
+        }
+
+        private class AppVersion : IAppVersion
+        {
+            public string GetVersion() => "test";
+        }
+
+        private class Toaster : IToaster
+        {
+            public void LongAlert(string message) => GridApp.Toasts.Enqueue(message);
+
+            public void ShortAlert(string message) => GridApp.Toasts.Enqueue(message);
+        }
+    }
+}
