@@ -40,6 +40,7 @@ namespace RalroNex.Tests
         public GridProjectTests()
         {
             GridApp.Start();
+            DependencyService.RegisterSingleton<IToaster>(GridApp.Toaster);
             _vm = DependencyService.Get<IGridProjectViewModel>();
             _service = DependencyService.Get<IGridProjectPageService>();
             _antenna = DependencyService.Get<IAntennaService>();
@@ -269,6 +270,7 @@ namespace RalroNex.Tests
             private static bool _started;
 
             public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
+            public static readonly IToaster Toaster = new Toaster();
 
             public static void Start()
             {
@@ -279,7 +281,6 @@ namespace RalroNex.Tests
                     Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
                     DependencyService.RegisterSingleton<IFsHandler>(new FsHandler());
                     DependencyService.RegisterSingleton<IAppVersion>(new AppVersion());
-                    DependencyService.RegisterSingleton<IToaster>(new Toaster());
 
                     DependencyService.Register<DataStoreService>();
                     DependencyService.Register<Cu4ComConnector>();
@@ -301,8 +302,11 @@ namespace RalroNex.Tests
                     DependencyService.Get<IProjectService>();
                     DependencyService.Get<IGridProjectViewModel>();
 
-                    actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
-                    actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
+                    if (!antenna.IsConnected())
+                    {
+                        actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
+                        actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
+                    }
                     WaitUntil(antenna.IsConnected, 60);
                     _started = true;
                 }

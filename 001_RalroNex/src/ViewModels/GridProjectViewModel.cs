@@ -42,7 +42,6 @@ namespace RalroNex.ViewModels
         private readonly IAntennaService _antenna;
         private readonly IProjectService _projectService;
         private readonly IMeasurementSettingsViewModel _measurementSettings;
-        private readonly IToaster _toaster;
 
         private readonly object _linesLock = new object();
         private List<GridLine> _lines = new List<GridLine>();
@@ -89,7 +88,6 @@ namespace RalroNex.ViewModels
             _antenna = DependencyService.Get<IAntennaService>();
             _projectService = DependencyService.Get<IProjectService>();
             _measurementSettings = DependencyService.Get<IMeasurementSettingsViewModel>();
-            _toaster = DependencyService.Get<IToaster>();
 
             _contrast = Preferences.Get("CONTRAST", 0.31f);
             UpdateUnits();
@@ -151,7 +149,7 @@ namespace RalroNex.ViewModels
             // 3D lines are placed by distance, so only the wheel trigger can measure them.
             if (Service.TrigType != TRIGTYPE.Wheel)
             {
-                _toaster.LongAlert(AppResources.OnlyDistanceIn3d);
+                Toast(AppResources.OnlyDistanceIn3d);
                 return;
             }
 
@@ -179,7 +177,7 @@ namespace RalroNex.ViewModels
                     _currentLine = null;
                 }
                 _lineInProgress = false;
-                _toaster.LongAlert(AppResources.FailedToStartMeasurement);
+                Toast(AppResources.FailedToStartMeasurement);
             }
             RerenderGridCanvas = true;
         }
@@ -204,7 +202,7 @@ namespace RalroNex.ViewModels
         {
             if (_lineInProgress)
             {
-                _toaster.LongAlert(AppResources.Pleasestopmeasurementtochangedirection);
+                Toast(AppResources.Pleasestopmeasurementtochangedirection);
                 return;
             }
             _direction = _direction == ProfileDirection.Horizontal ? ProfileDirection.Vertical : ProfileDirection.Horizontal;
@@ -219,13 +217,13 @@ namespace RalroNex.ViewModels
         {
             if (_lineInProgress)
             {
-                _toaster.LongAlert(AppResources.Pleasestopmeasurementtoundoline);
+                Toast(AppResources.Pleasestopmeasurementtoundoline);
                 return;
             }
             int lastLine = _projectService.GetLastProfileNumber(_direction);
             if (lastLine == 0)
             {
-                _toaster.LongAlert(AppResources.NoLinestoundointhisdirection);
+                Toast(AppResources.NoLinestoundointhisdirection);
                 return;
             }
             _projectService.DeleteProfile(_direction, lastLine);
@@ -233,6 +231,14 @@ namespace RalroNex.ViewModels
         }
 
         #endregion
+
+        /// <summary>
+        /// The platform's toaster is looked up when needed, so the one registered last shows it.
+        /// </summary>
+        private static void Toast(string message)
+        {
+            DependencyService.Get<IToaster>()?.LongAlert(message);
+        }
 
         private void OnTrace()
         {
@@ -447,11 +453,12 @@ namespace RalroNex.ViewModels
                 }
                 canvas.DrawRect(left, top, plotWidth, plotHeight, axisPaint);
                 canvas.DrawText(HorizontalAxisUnits, left + plotWidth - 30, top + plotHeight + 34, textPaint);
-                canvas.DrawText(VerticalAxisUnits, 5, top + 12, textPaint);
+                canvas.DrawText(VerticalAxisUnits, 5, top + 30, textPaint);
             }
 
             canvas.Save();
-            canvas.ClipRect(new SKRect(left, top, left + plotWidth, top + plotHeight));
+            // A line on an axis is drawn whole.
+            canvas.ClipRect(new SKRect(left - 3, top - 3, left + plotWidth + 3, top + plotHeight + 3));
             List<GridLine> measured;
             GridLine current;
             lock (_linesLock)
