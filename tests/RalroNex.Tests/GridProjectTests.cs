@@ -40,7 +40,6 @@ namespace RalroNex.Tests
         public GridProjectTests()
         {
             GridApp.Start();
-            DependencyService.RegisterSingleton<IToaster>(GridApp.Toaster);
             _vm = DependencyService.Get<IGridProjectViewModel>();
             _service = DependencyService.Get<IGridProjectPageService>();
             _antenna = DependencyService.Get<IAntennaService>();
@@ -269,65 +268,12 @@ namespace RalroNex.Tests
             private static readonly object Gate = new object();
             private static bool _started;
 
-            public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
-            public static readonly IToaster Toaster = new Toaster();
+            public static ConcurrentQueue<string> Toasts => TestPlatform.Toasts;
 
             public static void Start()
             {
-                TestPlatform.Start();
-                lock (Gate)
-                {
-                    if (_started) return;
-                    Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                    DependencyService.RegisterSingleton<IFsHandler>(new FsHandler());
-                    DependencyService.RegisterSingleton<IAppVersion>(new AppVersion());
-
-                    DependencyService.Register<DataStoreService>();
-                    DependencyService.Register<Cu4ComConnector>();
-                    DependencyService.Register<AntennaService>();
-                    DependencyService.Register<PositionService>();
-                    DependencyService.Register<GridProjectPageService>();
-                    DependencyService.Register<ProjectService>();
-                    DependencyService.Register<ActorSystemService>();
-                    DependencyService.Register<Services.Filesystem.LogService>();
-                    DependencyService.Register<ViewModels.GridProjectViewModel>();
-
-                    DependencyService.Get<ILogFileService>();
-                    DependencyService.Get<ICu4ComConnector>();
-                    var antenna = DependencyService.Get<IAntennaService>();
-                    DependencyService.Get<IPositionService>();
-                    var actorSystem = DependencyService.Get<IActorSystemService>();
-                    DependencyService.Get<IDataStoreService>();
-                    DependencyService.Get<IGridProjectPageService>();
-                    DependencyService.Get<IProjectService>();
-                    DependencyService.Get<IGridProjectViewModel>();
-
-                    if (!antenna.IsConnected())
-                    {
-                        actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
-                        actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
-                    }
-                    WaitUntil(antenna.IsConnected, 60);
-                    _started = true;
-                }
+                TestPlatform.StartApp();
             }
-        }
-
-        private class FsHandler : IFsHandler
-        {
-            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
-        }
-
-        private class AppVersion : IAppVersion
-        {
-            public string GetVersion() => "test";
-        }
-
-        private class Toaster : IToaster
-        {
-            public void LongAlert(string message) => GridApp.Toasts.Enqueue(message);
-
-            public void ShortAlert(string message) => GridApp.Toasts.Enqueue(message);
         }
     }
 }

@@ -140,16 +140,8 @@ namespace RalroNex.Tests
 
         private static ProjectService StartProjectService()
         {
-            TestPlatform.Start();
-            if (DependencyService.Get<IFsHandler>(DependencyFetchTarget.GlobalInstance) == null)
-                DependencyService.Register<IFsHandler, StorageFolder>();
+            TestPlatform.StartApp();
             return new ProjectService();
-        }
-
-        /// <summary>The Android head's file-system handler: the external storage root.</summary>
-        private class StorageFolder : IFsHandler
-        {
-            public string GetPublicExternalFolder() => Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;
         }
     }
 }

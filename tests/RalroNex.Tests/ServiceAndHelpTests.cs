@@ -337,38 +337,7 @@ namespace RalroNex.Tests
         /// </summary>
         private static IActorSystemService StartApp()
         {
-            TestPlatform.Start();
-            lock (Gate)
-            {
-                if (!_started)
-                {
-                    Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                    DependencyService.RegisterSingleton<IFsHandler>(new StorageFolder());
-                    DependencyService.RegisterSingleton<IAppVersion>(new AppVersion());
-                    DependencyService.RegisterSingleton<IBluetoothService>(new NoBluetooth());
-                    DependencyService.RegisterSingleton<IToaster>(Toaster);
-
-                    DependencyService.Register<LogWindowViewModel>();
-                    DependencyService.Register<DataStoreService>();
-                    DependencyService.Register<Cu4ComConnector>();
-                    DependencyService.Register<AntennaService>();
-                    DependencyService.Register<PositionService>();
-                    DependencyService.Register<ProjectService>();
-                    DependencyService.Register<ActorSystemService>();
-                    DependencyService.Register<Services.Filesystem.LogService>();
-                    DependencyService.Register<LogWindowService>();
-                    DependencyService.Register<TrafficDataViewModel>();
-
-                    DependencyService.Get<ILogFileService>();
-                    var actorSystem = DependencyService.Get<IActorSystemService>();
-                    DependencyService.Get<IAntennaService>();
-                    DependencyService.Get<IProjectService>();
-                    DependencyService.Get<ILogWindowService>();
-                    actorSystem.Tell(new MsgSystemStarted(actorSystem.Instance));
-                    actorSystem.Tell(new MsgConnect(actorSystem.Instance));
-                    _started = true;
-                }
-            }
+            TestPlatform.StartApp();
             Assert.True(WaitUntil(() => DependencyService.Get<IAntennaService>().IsConnected()), "the antenna stand-in connects");
             return DependencyService.Get<IActorSystemService>();
         }
@@ -489,35 +458,9 @@ namespace RalroNex.Tests
             return capture.ToString();
         }
 
-        private sealed class StorageFolder : IFsHandler
+        private sealed class Toasts
         {
-            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
-        }
-
-        private sealed class AppVersion : IAppVersion
-        {
-            public string GetVersion() => "1.0.0-test";
-        }
-
-        private sealed class NoBluetooth : IBluetoothService
-        {
-            public long GetSystemTime() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            public string GetWifiIp() => "";
-            public bool Reconnect() => false;
-            public bool GetPairedDevices(ref List<string> blueToothDevices) => false;
-            public bool Connect(string deviceName) => false;
-            public bool Disconnect() => true;
-            public bool IsConnecting() => false;
-            public bool IsConnected() => false;
-            public string GetDeviceName() => "";
-            public List<TimeGgaData> GetNmeaStrings() => new List<TimeGgaData>();
-        }
-
-        private sealed class Toasts : IToaster
-        {
-            public readonly ConcurrentQueue<string> Messages = new ConcurrentQueue<string>();
-            public void LongAlert(string message) => Messages.Enqueue(message);
-            public void ShortAlert(string message) => Messages.Enqueue(message);
+            public ConcurrentQueue<string> Messages => TestPlatform.Toasts;
         }
 
         #endregion

@@ -46,37 +46,9 @@ namespace RalroNex.Tests
         /// </summary>
         private static void StartApp()
         {
-            lock (Gate)
-            {
-                if (_started) return;
-                TestPlatform.Start();
-                Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                DependencyService.RegisterSingleton<IToaster>(Toaster);
-                DependencyService.RegisterSingleton<IFsHandler>(new StorageFolder());
-                DependencyService.RegisterSingleton<IAppVersion>(new FixedVersion());
-                DependencyService.RegisterSingleton<IAntennaStatusViewModel>(new AntennaStatusDouble());
-                DependencyService.Register<DataStoreService>();
-                DependencyService.Register<Cu4ComConnector>();
-                DependencyService.Register<AntennaService>();
-                DependencyService.Register<PositionService>();
-                DependencyService.Register<ProjectService>();
-                DependencyService.Register<ActorSystemService>();
-                DependencyService.Register<Services.Filesystem.LogService>();
-                DependencyService.Register<MeasurementSettingsViewModel>();
-                DependencyService.Register<LogWindowService>();
-                DependencyService.Register<OperationsViewModel>();
-                DependencyService.Register<TraceViewViewModel>();
-
-                Application.Current = new Application();
-                var actorSystem = DependencyService.Get<IActorSystemService>();
-                Assert.NotNull(Antenna);
-                Assert.NotNull(Settings);
-                Assert.NotNull(DependencyService.Get<IOperationsViewModel>());
-                actorSystem.Schedule(actorSystem.Instance, new Services.Messages.MsgSystemStarted(actorSystem.Instance), 100);
-                actorSystem.Schedule(actorSystem.Instance, new Services.Messages.MsgConnect(actorSystem.Instance), 110);
-                WaitFor(() => Antenna.IsConnected(), 30000, "antenna connected");
-                _started = true;
-            }
+            TestPlatform.StartApp();
+            Assert.NotNull(Settings);
+            Assert.NotNull(DependencyService.Get<IOperationsViewModel>());
         }
 
         private static void WaitFor(Func<bool> condition, int ms, string what)
@@ -436,40 +408,10 @@ namespace RalroNex.Tests
 
         private static readonly RecordingToaster Toaster = new RecordingToaster();
 
-        private class RecordingToaster : IToaster
+        private class RecordingToaster
         {
-            public readonly ConcurrentQueue<string> Messages = new ConcurrentQueue<string>();
+            public ConcurrentQueue<string> Messages => TestPlatform.Toasts;
             public string Last => Messages.LastOrDefault();
-            public void LongAlert(string message) => Messages.Enqueue(message);
-            public void ShortAlert(string message) => Messages.Enqueue(message);
-        }
-
-        private class StorageFolder : IFsHandler
-        {
-            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
-        }
-
-        private class FixedVersion : IAppVersion
-        {
-            public string GetVersion() => "1.0.0";
-        }
-
-        private class AntennaStatusDouble : IAntennaStatusViewModel
-        {
-            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
-            public bool Connected => true;
-            public string ConnectedImage => "";
-            public string AntennaModel { get; set; }
-            public string AntennaVoltage => "";
-            public string Battery0Status => "";
-            public string Battery1Status => "";
-            public bool IsAntennaVoltageLow => false;
-            public string GnssStatusImage => "";
-            public int GnssFixLevel => 0;
-            public string HotspotStatus => "";
-            public void TryConnect() { }
-            public BatteryStatus GetBatteryStatus(int slot) => null;
-            public string GetGnssStatus() => "";
         }
 
         #endregion

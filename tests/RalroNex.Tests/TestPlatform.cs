@@ -1,18 +1,34 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using RalroNex.Interfaces;
+using RalroNex.Services;
+using RalroNex.Services.Messages;
+using RalroNex.Services.Utils;
+using Xamarin.Essentials;
+using Xamarin.Forms;
 
 namespace RalroNex.Tests
 {
     /// <summary>
     /// The platform start-up the Android stand-in uses, once per test run: a fresh storage folder
     /// (RALRONEX_STORAGE) and Forms.Init, which installs the headless platform and its main loop.
+    /// StartApp then registers the services as MainActivity and App.xaml.cs do, and sends the
+    /// system start and connect that App schedules, with the antenna stand-in on this machine.
     /// </summary>
     public static class TestPlatform
     {
         private static readonly object Gate = new object();
         private static bool _started;
+        private static bool _appStarted;
 
         public static string StorageRoot { get; private set; }
+
+        /// <summary>Every toast the app shows, in order.</summary>
+        public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
 
         public static void Start()
         {
@@ -25,6 +41,112 @@ namespace RalroNex.Tests
                 Xamarin.Forms.Forms.Init(null, null);
                 _started = true;
             }
+        }
+
+        public static IActorSystemService StartApp()
+        {
+            Start();
+            lock (Gate)
+            {
+                if (!_appStarted)
+                {
+                    Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
+                    DependencyService.RegisterSingleton<IToaster>(new RecordingToaster());
+                    DependencyService.RegisterSingleton<IFsHandler>(new StorageFolder());
+                    DependencyService.RegisterSingleton<IAppVersion>(new FixedVersion());
+                    DependencyService.RegisterSingleton<IBluetoothService>(new NoBluetooth());
+
+                    DependencyService.Register<ViewModels.LogWindowViewModel>();
+                    DependencyService.Register<DataStoreService>();
+                    DependencyService.Register<Cu4ComConnector>();
+                    DependencyService.Register<AntennaService>();
+                    DependencyService.Register<PositionService>();
+                    DependencyService.Register<GridProjectPageService>();
+                    DependencyService.Register<ProjectService>();
+                    DependencyService.Register<ActorSystemService>();
+                    DependencyService.Register<Services.Filesystem.LogService>();
+                    DependencyService.Register<ViewModels.MeasurementSettingsViewModel>();
+                    DependencyService.Register<LogWindowService>();
+                    DependencyService.Register<ViewModels.TrafficDataViewModel>();
+                    DependencyService.Register<ViewModels.GridProjectViewModel>();
+                    DependencyService.Register<ViewModels.OperationsViewModel>();
+                    DependencyService.Register<ViewModels.TraceViewViewModel>();
+                    DependencyService.RegisterSingleton<ViewModels.Interfaces.IAntennaStatusViewModel>(new AntennaStatusDouble());
+
+                    if (Application.Current == null) Application.Current = new Application();
+                    DependencyService.Get<ILogFileService>();
+                    var actorSystem = DependencyService.Get<IActorSystemService>();
+                    DependencyService.Get<IAntennaService>();
+                    DependencyService.Get<IProjectService>();
+                    DependencyService.Get<ILogWindowService>();
+                    // As App does: every service made before the connect, so each hears it.
+                    DependencyService.Get<IDataStoreService>();
+                    DependencyService.Get<IPositionService>();
+                    DependencyService.Get<IGridProjectPageService>();
+                    DependencyService.Get<ViewModels.Interfaces.IMeasurementSettingsViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.ITrafficDataViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.ILogWindowViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.IGridProjectViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.IOperationsViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.ITraceViewViewModel>();
+                    actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
+                    actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
+                    _appStarted = true;
+                }
+            }
+            var antenna = DependencyService.Get<IAntennaService>();
+            var watch = Stopwatch.StartNew();
+            while (!antenna.IsConnected() && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(50);
+            if (!antenna.IsConnected()) throw new TimeoutException("the antenna stand-in did not connect");
+            return DependencyService.Get<IActorSystemService>();
+        }
+
+        private sealed class RecordingToaster : IToaster
+        {
+            public void LongAlert(string message) => Toasts.Enqueue(message);
+            public void ShortAlert(string message) => Toasts.Enqueue(message);
+        }
+
+        private sealed class StorageFolder : IFsHandler
+        {
+            public string GetPublicExternalFolder() => StorageRoot;
+        }
+
+        private sealed class FixedVersion : IAppVersion
+        {
+            public string GetVersion() => "1.0.0";
+        }
+
+        private sealed class NoBluetooth : IBluetoothService
+        {
+            public long GetSystemTime() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            public string GetWifiIp() => "";
+            public bool Reconnect() => false;
+            public bool GetPairedDevices(ref List<string> blueToothDevices) => false;
+            public bool Connect(string deviceName) => false;
+            public bool Disconnect() => true;
+            public bool IsConnecting() => false;
+            public bool IsConnected() => false;
+            public string GetDeviceName() => "";
+            public List<TimeGgaData> GetNmeaStrings() => new List<TimeGgaData>();
+        }
+
+        private sealed class AntennaStatusDouble : ViewModels.Interfaces.IAntennaStatusViewModel
+        {
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+            public bool Connected => true;
+            public string ConnectedImage => "";
+            public string AntennaModel { get; set; }
+            public string AntennaVoltage => "";
+            public string Battery0Status => "";
+            public string Battery1Status => "";
+            public bool IsAntennaVoltageLow => false;
+            public string GnssStatusImage => "";
+            public int GnssFixLevel => 0;
+            public string HotspotStatus => "";
+            public void TryConnect() { }
+            public Models.BatteryStatus GetBatteryStatus(int slot) => null;
+            public string GetGnssStatus() => "";
         }
     }
 }
