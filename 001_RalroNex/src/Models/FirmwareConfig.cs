@@ -16,6 +16,7 @@ namespace RalroNex.Models
         [JsonPropertyName("createDate")]
         public string CreateDate { get; set; }
         [JsonPropertyName("firmware")]
+        [Newtonsoft.Json.JsonProperty("firmware")]
         public Firmware[] Firmwares { get; set; }
     }
 }

@@ -1028,6 +1028,12 @@ namespace RalroNex.Resx {
             }
         }
         
+        internal static string FailedToDeleteProject {
+            get {
+                return ResourceManager.GetString("FailedToDeleteProject", resourceCulture);
+            }
+        }
+        
         internal static string FailedToGetBTDevices {
             get {
                 return ResourceManager.GetString("FailedToGetBTDevices", resourceCulture);

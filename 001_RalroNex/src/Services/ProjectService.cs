@@ -637,8 +637,8 @@ namespace RalroNex.Services
             }
 
             /// <summary>
-            /// Falls back to the file system creation time. The text header fields are used only
-            /// when CREATE_DATE is empty and the comment holds an APPINFO entry.
+            /// The CREATE DATE header (UTC) in display format; without one, the second field of an
+            /// APPINFO comment; otherwise the file system creation time.
             /// </summary>
             private string GetDateFromRadFile(string filename)
             {
@@ -647,19 +647,20 @@ namespace RalroNex.Services
                 string creationDate = DateTimeUtilities.ToDisplayFormat(fileInfo.CreationTime);
 
                 RadFile radFile = RadFile.ReadRadFile(filename);
-                if (string.IsNullOrEmpty(radFile.CREATE_DATE))
+                if (radFile == null)
+                {
+                    return creationDate;
+                }
+                if (!string.IsNullOrEmpty(radFile.CREATE_DATE))
+                {
+                    creationDate = DateTimeUtilities.ToDisplayFormat(DateTimeUtilities.FromUtcString(radFile.CREATE_DATE));
+                }
+                else if (radFile.COMMENT.StartsWith("APPINFO#") && radFile.COMMENT.Contains(";"))
                 {
                     // An "APPINFO#" comment is split on ';' and its second field is taken as the
-                    // date. A comment without a ';' makes value[1] throw.
-                    if (radFile.COMMENT.StartsWith("APPINFO#"))
-                    {
-                        string[] value = radFile.COMMENT.Split(';');
-                        creationDate = value[1];
-                    }
-                    else
-                    {
-                        creationDate = radFile.CREATE_DATE;
-                    }
+                    // date.
+                    string[] value = radFile.COMMENT.Split(';');
+                    creationDate = value[1];
                 }
                 return creationDate;
             }
@@ -730,9 +731,8 @@ namespace RalroNex.Services
                         projectInfo.HorizontalLinespacing = currentProject.HorizontalLinespacing;
 
                         projectInfo.TemplateMarkerSetId = currentProject.TemplateMarkerSetId;
-                        // The fallback depends on the project currently open, not on the file
-                        // being read.
-                        if (_currentProjectInfo == null || _currentProjectInfo.TemplateMarkerSetId == null)
+                        // A file without a template set gets the default one.
+                        if (currentProject.TemplateMarkerSetId == null)
                             projectInfo.TemplateMarkerSetId = "C5F46DD1-5DAA-4EDC-95DB-6218D9C2E7B2";
 
                         projectInfo.LastSurfaceMarkerId = 0;
@@ -792,9 +792,10 @@ namespace RalroNex.Services
                 List<string> radFiles = allFiles.Where(f => f.ToLower().EndsWith(".rad")).OrderBy(s => s).ToList();
                 List<string> rd7Files = allFiles.Where(f => f.ToLower().EndsWith(".rd7")).ToList();
 
-                // Parsing a folder makes it current for later marker reads and writes, so opening
-                // a listing with profiles changes where marker files go.
-                _currentProjectFolderName = projectFolderName;
+                // Opening or reloading a project (createPositions) makes its folder current, as the
+                // marker reads below need; a folder parsed only for its details stays a listing.
+                if (createPositions)
+                    _currentProjectFolderName = projectFolderName;
                 ActorSystem.Log(SEVERITY.Info, $"ProjectService.CreateProfiles Number of radFiles is {radFiles.Count}");
                 foreach (var radFile in radFiles)
                 {

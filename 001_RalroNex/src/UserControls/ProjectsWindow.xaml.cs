@@ -6,7 +6,7 @@ using Xamarin.CommunityToolkit.Converters;
 using Xamarin.CommunityToolkit.UI.Views;
 using Xamarin.Essentials;
 using RalroNex.Resx;
-using RalroNex.Views;
+using RalroNex.Interfaces;
 using RalroNex.Models;
 
 
@@ -15,10 +15,24 @@ namespace RalroNex.UserControls
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class ProjectsWindow : ContentView
     {
+        private Frame SortLabel;
+        private Image sortIcon;
+        private Image sortDirectionUp;
+        private Image sortDirectionDown;
+        private CollectionView myCollection;
+        private Frame ShowProjectInfoName;
+        private Frame SelectedProjectInfo;
+        private Frame ShowProjectInfo1;
+        private Button ProjectDeleteButton;
+        private Button ProjectOpenButton;
+
         public ProjectsWindow()
         {
             try
             {
+                // The window binds the shared project manager model; a page's IsVisible binding
+                // on this view reads its ShowProjects.
+                BindingContext = DependencyService.Get<IProjectsWindowModel>();
                 InitializeComponent();               
             }
             catch (Xamarin.Forms.Xaml.XamlParseException xex)
@@ -34,8 +48,8 @@ namespace RalroNex.UserControls
                myCollection.ScrollTo(0);
             // Only resets the sort caption when no sort is chosen, so an active sort keeps its
             // label.
-            if(RalroNex.ViewModels.AppViewModel.Instance.SortProjectWay == RalroNex.ViewModels.AppViewModel.SortProjectByEnum.None)
-                ProjectInfoSortLabel = AppResources.Select;
+            if (BindingContext is IProjectsWindowModel viewModel && string.IsNullOrEmpty(viewModel.ProjectInfoSortLabel))
+                viewModel.ProjectInfoSortLabel = AppResources.Select;
         }
 
         /// <summary>
@@ -50,21 +64,22 @@ namespace RalroNex.UserControls
         
         public void OnCollectionViewSelectionChanged(Object sender, SelectionChangedEventArgs args)
         {
-            var viewModel = BindingContext as RalroNex.ViewModels.AppViewModel;
+            var viewModel = BindingContext as IProjectsWindowModel;
             if (viewModel == null)
                 return;
         }
 
         /// <summary>
         /// Used for both the dimmed background and the close glyph. It casts without a null check,
-        /// so it throws when the BindingContext is not an AppViewModel.
+        /// so it throws when the BindingContext is not an IProjectsWindowModel.
         /// </summary>
         private void OnClickedOutside(object sender, EventArgs e)
         {
-            var viewModel = BindingContext as RalroNex.ViewModels.AppViewModel;
+            var viewModel = BindingContext as IProjectsWindowModel;
             viewModel.ShowListView = false;
             viewModel.ShowProjectInfo = false;
             viewModel.ShowMap = false;            
+            viewModel.ShowProjects = false;
         }        
 
         /// <summary>
@@ -74,6 +89,96 @@ namespace RalroNex.UserControls
         private static T OnIdiom<T>(T phone, T tablet)
         {
             return Device.Idiom == TargetIdiom.Tablet ? tablet : phone;
+        }
+
+        private View CreateProjectItemView()
+        {
+            // The layout has three rows of 20 each: the image spans all three, the name sits in
+            // the top row across columns 1 and 2, and each following row has a caption in column 1
+            // and its value in column 2.
+            Grid itemGrid = new Grid
+            {
+                Padding = new Thickness(10, 5, 0, 5),
+                Margin = new Thickness(0, 0, 0, 0),
+                ColumnSpacing = 10,
+                RowSpacing = 0,
+                VerticalOptions = LayoutOptions.CenterAndExpand,
+                HorizontalOptions = LayoutOptions.CenterAndExpand
+            };
+
+            itemGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(20) });
+            itemGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(20) });
+            itemGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(20) });
+
+            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(45) });
+            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(70) });
+            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+
+            Image projectImage = new Image
+            {
+                Aspect = Aspect.AspectFit,
+                HeightRequest = 60,
+                WidthRequest = 60
+            };
+            projectImage.SetBinding(Image.SourceProperty, "ImageUrl");
+            Grid.SetColumn(projectImage, 0);
+            Grid.SetRowSpan(projectImage, 3);
+            itemGrid.Children.Add(projectImage);
+
+            Label projectNameLabel = new Label
+            {
+                FontAttributes = FontAttributes.Bold,
+                HorizontalOptions = LayoutOptions.Start,
+                VerticalOptions = LayoutOptions.Start
+            };
+            projectNameLabel.SetBinding(Label.TextProperty, "ProjectName");
+            Grid.SetColumn(projectNameLabel, 1);
+            Grid.SetColumnSpan(projectNameLabel, 2);
+            itemGrid.Children.Add(projectNameLabel);
+
+            Label option1CaptionLabel = new Label
+            {
+                HorizontalOptions = LayoutOptions.Start,
+                VerticalOptions = LayoutOptions.Start,
+                WidthRequest = new OnIdiom<double> { Phone = 70, Tablet = 90 }
+            };
+            option1CaptionLabel.SetBinding(Label.TextProperty, "Option1Label");
+            Grid.SetRow(option1CaptionLabel, 1);
+            Grid.SetColumn(option1CaptionLabel, 1);
+            itemGrid.Children.Add(option1CaptionLabel);
+
+            Label option1ValueLabel = new Label
+            {
+                HorizontalOptions = LayoutOptions.Start,
+                VerticalOptions = LayoutOptions.Start
+            };
+            option1ValueLabel.SetBinding(Label.TextProperty, "Option1");
+            Grid.SetRow(option1ValueLabel, 1);
+            Grid.SetColumn(option1ValueLabel, 2);
+            itemGrid.Children.Add(option1ValueLabel);
+
+            Label option2CaptionLabel = new Label
+            {
+                HorizontalOptions = LayoutOptions.Start,
+                VerticalOptions = LayoutOptions.Start,
+                WidthRequest = new OnIdiom<double> { Phone = 70, Tablet = 90 }
+            };
+            option2CaptionLabel.SetBinding(Label.TextProperty, "Option2Label");
+            Grid.SetRow(option2CaptionLabel, 2);
+            Grid.SetColumn(option2CaptionLabel, 1);
+            itemGrid.Children.Add(option2CaptionLabel);
+
+            Label option2ValueLabel = new Label
+            {
+                HorizontalOptions = LayoutOptions.Start,
+                VerticalOptions = LayoutOptions.Start
+            };
+            option2ValueLabel.SetBinding(Label.TextProperty, "Option2");
+            Grid.SetRow(option2ValueLabel, 2);
+            Grid.SetColumn(option2ValueLabel, 2);
+            itemGrid.Children.Add(option2ValueLabel);
+
+            return itemGrid;
         }
 
         private static void AddInfoRow(Grid grid, int row, string title, string valuePath)
@@ -219,7 +324,7 @@ namespace RalroNex.UserControls
             myCollection.SetBinding(SelectableItemsView.SelectedItemProperty, "SelectedProjectInfoThumbnail", BindingMode.TwoWay);
             myCollection.SelectionChanged += OnCollectionViewSelectionChanged;
             myCollection.SelectionMode = SelectionMode.Single;
-            myCollection.ItemTemplate = new DataTemplate(new ThumbnailTemplate { root = this }.LoadDataTemplate);
+            myCollection.ItemTemplate = new DataTemplate(CreateProjectItemView);
             listFrame.Content = myCollection;
             mainGrid.Children.Add(listFrame);
 

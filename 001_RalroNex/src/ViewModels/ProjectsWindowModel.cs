@@ -760,11 +760,11 @@ namespace RalroNex.ViewModels
 
 					if (delete)
 					{
-						_projectService.DeleteProject(projectName);
+						bool deleted = _projectService.DeleteProject(projectName);
 						// Not awaited, so the toast below can appear while the list is still
 						// reloading.
 						ShowAllProjects();
-						_toaster.LongAlert($"{projectName} {AppResources.deleted}");
+						_toaster.LongAlert(deleted ? $"{projectName} {AppResources.deleted}" : $"{AppResources.FailedToDeleteProject} {projectName}");
 					}
 					else
 					{
