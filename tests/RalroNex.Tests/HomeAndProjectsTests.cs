@@ -83,7 +83,7 @@ namespace RalroNex.Tests
             var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             while (!condition())
             {
-                Assert.True(DateTime.UtcNow < end, "timed out");
+                Assert.True(DateTime.UtcNow < end, "timed out; toasts: " + string.Join(" | ", Toasts) + "; alerts: " + string.Join(" | ", Alerts));
                 Thread.Sleep(20);
             }
         }
