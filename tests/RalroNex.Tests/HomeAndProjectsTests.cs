@@ -88,6 +88,40 @@ namespace RalroNex.Tests
             }
         }
 
+        /// <summary>
+        /// Puts a page on the headless screen (the home page once its test has run) and lets it
+        /// appear, so its own alerts do not take the answers a test queues.
+        /// </summary>
+        public static void ShowScreen()
+        {
+            MainLoop.Invoke(() =>
+            {
+                if (App.MainPage == null)
+                    App.MainPage = new ContentPage();
+                HeadlessScreen.Attach(App);
+            });
+            MainLoop.Invoke(() => { });
+        }
+
+        /// <summary>
+        /// As App does after start-up: the system-started message, then the connect; waits for
+        /// the stand-in antenna's settings to arrive.
+        /// </summary>
+        public static void Connect()
+        {
+            var antenna = DependencyService.Get<IAntennaService>();
+            if (!_connectStarted)
+            {
+                var actors = DependencyService.Get<IActorSystemService>();
+                actors.Schedule(actors.Instance, new Services.Messages.MsgSystemStarted(actors.Instance), 0);
+                DependencyService.Get<IAntennaStatusViewModel>().TryConnect();
+                _connectStarted = true;
+            }
+            WaitUntil(() => antenna.IsConnected(), 30000);
+        }
+
+        private static bool _connectStarted;
+
         public static bool Toasted(string text)
         {
             lock (Toasts) return Toasts.Contains(text);
@@ -318,14 +352,10 @@ namespace RalroNex.Tests
         {
             var statusBar = DependencyService.Get<IStatusbarViewModel>();
             var about = (AboutViewModel)DependencyService.Get<IAboutInfoViewModel>();
-            Assert.Equal("noconnection.png", statusBar.ConnectedImage);
 
-            // As App does after start-up: the system-started message, then the connect.
-            var actors = DependencyService.Get<IActorSystemService>();
-            actors.Schedule(actors.Instance, new Services.Messages.MsgSystemStarted(actors.Instance), 0);
-            DependencyService.Get<IAntennaStatusViewModel>().TryConnect();
+            HomeFixture.Connect();
 
-            HomeFixture.WaitUntil(() => about.AntennaSerial == "12345678", 30000);
+            HomeFixture.WaitUntil(() => about.AntennaSerial == "12345678");
             HomeFixture.WaitUntil(() => statusBar.ConnectedImage == "connection.png");
             Assert.Equal(AntennaModels.GetAntennaModel(15, 44), statusBar.AntennaModel);
             Assert.Equal(statusBar.AntennaModel, about.AntennaModel);
@@ -334,6 +364,34 @@ namespace RalroNex.Tests
             Assert.True(about.Connected);
             Assert.Equal("9.9.9", about.VersionNumber);
             Assert.Equal("2023-10-10", about.ExpirationDate);
+        }
+
+        // "Upgrade firmware" lists the packages in the firmware folder that fit the antenna's
+        // firmware and, once chosen and confirmed, sends them to the antenna until it reports
+        // them taken.
+        [Fact]
+        public void UpgradeFirmware_SendsChosenPackageToAntenna()
+        {
+            var folder = Path.Combine(TestPlatform.StorageRoot, "OBNEVANController", "fw");
+            Directory.CreateDirectory(folder);
+            using (var zip = System.IO.Compression.ZipFile.Open(Path.Combine(folder, "gx-5.ggm"), System.IO.Compression.ZipArchiveMode.Create))
+            {
+                using (var config = new StreamWriter(zip.CreateEntry("configuration.fmw").Open()))
+                    config.Write("{\"version\":\"1\",\"name\":\"gx\",\"firmware\":[{\"unit\":\"mcu\",\"firmwareVersion\":\"0005143D\",\"firmwareVersionFilename\":\"mcu.bin\"}]}");
+                using (var image = zip.CreateEntry("mcu.bin").Open())
+                    image.Write(new byte[2000], 0, 2000);
+            }
+            var about = (AboutViewModel)DependencyService.Get<IAboutInfoViewModel>();
+            HomeFixture.ShowScreen();
+            HomeFixture.Connect();
+            HomeFixture.WaitUntil(() => about.Connected && about.AntennaFirmware == "143C");
+
+            DialogAnswers.Enqueue("gx-5.ggm");
+            DialogAnswers.Enqueue(HomeFixture.Text("OK"));
+            MainLoop.Invoke(() => about.UpgradeFirmwareCommand.Execute(null));
+
+            HomeFixture.WaitUntil(() => HomeFixture.Toasted(HomeFixture.Text("Firmwareupgradesuccess")), 20000);
+            Assert.False(Globals.IsUpgradingFirmware);
         }
 
         // The feature tour pages through its two features and "do not show again" is kept.

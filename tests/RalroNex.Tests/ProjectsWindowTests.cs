@@ -28,15 +28,7 @@ namespace RalroNex.Tests
                 DependencyService.RegisterSingleton<IProjectsWindowModel>(new ProjectsWindowModel());
                 _registered = true;
             }
-            MainLoop.Invoke(() =>
-            {
-                if (HomeFixture.App.MainPage == null)
-                    HomeFixture.App.MainPage = new ContentPage();
-                HeadlessScreen.Attach(HomeFixture.App);
-            });
-            // Lets the screen show the page first, so its own alerts do not take the answers
-            // queued below.
-            MainLoop.Invoke(() => { });
+            HomeFixture.ShowScreen();
             _projects = DependencyService.Get<IProjectService>();
             _manager = (ProjectsWindowModel)DependencyService.Get<IProjectsWindowModel>();
         }

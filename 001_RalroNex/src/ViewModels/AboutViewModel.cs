@@ -64,6 +64,9 @@ namespace RalroNex.ViewModels
             _antennaService.OnConnected(model => Connected = true);
             _antennaService.OnDisconnected(() => Connected = false);
             _connected = _antennaService.IsConnected();
+            // Made after the connect, it asks for the settings report it missed.
+            if (_connected)
+                _antennaService.GetAntennaSettings();
 
             ShowNewFeaturesCommand = new Command(async () => await ShowNewFeatures());
             UpgradeFirmwareCommand = new Command(async () => await UpgradeFirmware());
