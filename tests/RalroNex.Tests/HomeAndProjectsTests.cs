@@ -32,7 +32,7 @@ namespace RalroNex.Tests
         private static readonly object Gate = new object();
         private static bool _started;
 
-        public static readonly List<string> Toasts = new List<string>();
+        public static System.Collections.Concurrent.ConcurrentQueue<string> Toasts => TestPlatform.Toasts;
         public static readonly List<string> Alerts = new List<string>();
         public static Application App { get; private set; }
 
@@ -48,23 +48,7 @@ namespace RalroNex.Tests
             lock (Gate)
             {
                 if (_started) return;
-                TestPlatform.Start();
-                // The stand-in antenna answers here in place of the hotspot's addresses.
-                Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                DependencyService.RegisterSingleton<IToaster>(new RecordingToaster());
-                DependencyService.RegisterSingleton<IFsHandler>(new StorageFolder());
-                DependencyService.RegisterSingleton<IAppVersion>(new TestAppVersion());
-                DependencyService.RegisterSingleton<IBluetoothService>(new NoBluetooth());
-                DependencyService.Register<DataStoreService>();
-                DependencyService.Register<Cu4ComConnector>();
-                DependencyService.Register<AntennaService>();
-                DependencyService.Register<PositionService>();
-                DependencyService.Register<ProjectService>();
-                DependencyService.Register<ActorSystemService>();
-                DependencyService.Register<Services.Filesystem.LogService>();
-                DependencyService.Register<AboutViewModel>();
-                DependencyService.Register<AntennaStatusViewModel>();
-                DependencyService.RegisterSingleton<IStatusbarViewModel>(new StatusbarViewModel());
+                TestPlatform.StartApp();
                 MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(Gate, Page.AlertSignalName,
                     (page, args) => { lock (Alerts) Alerts.Add(args.Message); });
                 MainLoop.Invoke(() =>
@@ -148,35 +132,6 @@ namespace RalroNex.Tests
             return folder;
         }
 
-        private class RecordingToaster : IToaster
-        {
-            public void LongAlert(string message) { lock (Toasts) Toasts.Add(message); }
-            public void ShortAlert(string message) { lock (Toasts) Toasts.Add(message); }
-        }
-
-        private class StorageFolder : IFsHandler
-        {
-            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
-        }
-
-        private class TestAppVersion : IAppVersion
-        {
-            public string GetVersion() => "9.9.9";
-        }
-
-        private class NoBluetooth : IBluetoothService
-        {
-            public long GetSystemTime() => 0;
-            public string GetWifiIp() => "";
-            public bool Reconnect() => false;
-            public bool GetPairedDevices(ref List<string> blueToothDevices) => false;
-            public bool Connect(string deviceName) => false;
-            public bool Disconnect() => true;
-            public bool IsConnecting() => false;
-            public bool IsConnected() => false;
-            public string GetDeviceName() => "";
-            public List<TimeGgaData> GetNmeaStrings() => new List<TimeGgaData>();
-        }
     }
 
     public class HomeAndProjectsTests
@@ -357,12 +312,15 @@ namespace RalroNex.Tests
 
             HomeFixture.WaitUntil(() => about.AntennaSerial == "12345678");
             HomeFixture.WaitUntil(() => statusBar.ConnectedImage == "connection.png");
-            Assert.Equal(AntennaModels.GetAntennaModel(15, 44), statusBar.AntennaModel);
+            // The antenna as it is now (another test may have configured another model).
+            var props = new Cu4ComLib.AntennaProp();
+            Assert.Equal(0, Cu4ComLib.ReadSettings(ref props));
+            Assert.Equal(AntennaModels.GetAntennaModel(props.model, props.type), statusBar.AntennaModel);
             Assert.Equal(statusBar.AntennaModel, about.AntennaModel);
             Assert.Equal("143C", about.AntennaFirmware);
-            Assert.Equal("1536", about.USASamples);
+            Assert.Equal(props.usa_nsamples.ToString(), about.USASamples);
             Assert.True(about.Connected);
-            Assert.Equal("9.9.9", about.VersionNumber);
+            Assert.Equal(DependencyService.Get<IAppVersion>().GetVersion(), about.VersionNumber);
             Assert.Equal("2023-10-10", about.ExpirationDate);
         }
 

@@ -71,7 +71,9 @@ namespace RalroNex.Tests
                     DependencyService.Register<ViewModels.GridProjectViewModel>();
                     DependencyService.Register<ViewModels.OperationsViewModel>();
                     DependencyService.Register<ViewModels.TraceViewViewModel>();
-                    DependencyService.RegisterSingleton<ViewModels.Interfaces.IAntennaStatusViewModel>(new AntennaStatusDouble());
+                    DependencyService.Register<ViewModels.AboutViewModel>();
+                    DependencyService.Register<ViewModels.AntennaStatusViewModel>();
+                    DependencyService.RegisterSingleton<ViewModels.Interfaces.IStatusbarViewModel>(new ViewModels.StatusbarViewModel());
 
                     if (Application.Current == null) Application.Current = new Application();
                     DependencyService.Get<ILogFileService>();
@@ -89,6 +91,8 @@ namespace RalroNex.Tests
                     DependencyService.Get<ViewModels.Interfaces.IGridProjectViewModel>();
                     DependencyService.Get<ViewModels.Interfaces.IOperationsViewModel>();
                     DependencyService.Get<ViewModels.Interfaces.ITraceViewViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.IAboutInfoViewModel>();
+                    DependencyService.Get<ViewModels.Interfaces.IAntennaStatusViewModel>();
                     actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
                     actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
                     _appStarted = true;
@@ -129,24 +133,6 @@ namespace RalroNex.Tests
             public bool IsConnected() => false;
             public string GetDeviceName() => "";
             public List<TimeGgaData> GetNmeaStrings() => new List<TimeGgaData>();
-        }
-
-        private sealed class AntennaStatusDouble : ViewModels.Interfaces.IAntennaStatusViewModel
-        {
-            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged { add { } remove { } }
-            public bool Connected => true;
-            public string ConnectedImage => "";
-            public string AntennaModel { get; set; }
-            public string AntennaVoltage => "";
-            public string Battery0Status => "";
-            public string Battery1Status => "";
-            public bool IsAntennaVoltageLow => false;
-            public string GnssStatusImage => "";
-            public int GnssFixLevel => 0;
-            public string HotspotStatus => "";
-            public void TryConnect() { }
-            public Models.BatteryStatus GetBatteryStatus(int slot) => null;
-            public string GetGnssStatus() => "";
         }
     }
 }
