@@ -8,6 +8,10 @@ namespace RalroNex.Droid
 {
     public class Auth0Service : IAuth0
     {
+        // The login redirect MainActivity's intent filter takes: <package>://<domain>/android/<package>/callback.
+        public const string CALLBACK_SCHEME = "ralronex.android";
+        public const string DOMAIN = "login.identity.example";
+        public const string LOGIN_CALLBACK_PATH = "/android/ralronex.android/callback";
         private Auth0Client _auth0Client;
         private string _bToken = "";
 

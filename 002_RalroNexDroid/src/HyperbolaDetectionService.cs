@@ -19,6 +19,7 @@ using Handler = Android.OS.Handler;
 using Math = System.Math;
 using Trace = RalroNex.Models.Trace;
 
+[assembly: Xamarin.Forms.Dependency(typeof(RalroNex.Droid.HyperbolaDetectionService))]
 namespace RalroNex.Droid
 {
     [Service]

@@ -4,6 +4,7 @@ using Android.Views.InputMethods;
 using RalroNex.Interfaces;
 using Xamarin.Forms;
 
+[assembly: Dependency(typeof(RalroNex.Droid.KeyboardHelper))]
 namespace RalroNex.Droid
 {
     /// <summary>

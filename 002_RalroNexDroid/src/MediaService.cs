@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.IO;
 using Debug = System.Diagnostics.Debug;
 
+[assembly: Xamarin.Forms.Dependency(typeof(RalroNex.Droid.MediaService))]
 namespace RalroNex.Droid
 {
     public class MediaService : IMediaService
@@ -35,7 +36,7 @@ namespace RalroNex.Droid
         /// </summary>
         public void PlayShutterSound()
         {
-            var audio = (AudioManager)MainActivity.Instance.GetSystemService(global::Android.Content.Context.AudioService);
+            var audio = (AudioManager)Platform.CurrentActivity.GetSystemService(global::Android.Content.Context.AudioService);
             if (audio != null && audio.RingerMode == RingerMode.Normal)
             {
                 var sound = new MediaActionSound();

@@ -15,6 +15,39 @@ namespace RalroNex.Droid {
 			}
 		}
 		
+		public partial class Drawable {
+			
+			// aapt resource value: 0x7f080000
+			public const int abc_ab_share_pack_mtrl_alpha = 2131230720;
+			
+			private Drawable() {
+			}
+		}
+		
+		public partial class Layout {
+			
+			// aapt resource value: 0x7f0c0000
+			public const int Tabbar = 2131492864;
+			
+			// aapt resource value: 0x7f0c0001
+			public const int Toolbar = 2131492865;
+			
+			private Layout() {
+			}
+		}
+		
+		public partial class String {
+			
+			// aapt resource value: 0x7f100000
+			public const int NotificationChannelForegroundServicesUDP = 2131755008;
+			
+			// aapt resource value: 0x7f100001
+			public const int ServiceRunning = 2131755009;
+			
+			private String() {
+			}
+		}
+		
 		public partial class Xml {
 			
 			// aapt resource value: 0x7f110000

@@ -64,8 +64,8 @@ namespace RalroNex.Droid
             // same subsystem changes nothing.
             MessagingCenter.Subscribe<MsgStopRalroNex>(this, MsgStopRalroNex.RESPONSE, (msg) =>
             {
-                if (msg.SubSystem == Subsystem.EmulatorFileScanner) FileSystemShutdown = true;
-                if (msg.SubSystem == Subsystem.EmulatorAntennaCommunication) AntennaCommunicationShutdown = true;
+                if (msg.SubSystem == Subsystem.FILESYSTEM) FileSystemShutdown = true;
+                if (msg.SubSystem == Subsystem.ANTENNA) AntennaCommunicationShutdown = true;
 
                 if (FileSystemShutdown && AntennaCommunicationShutdown)
                 {

@@ -1,7 +1,7 @@
-// Stand-in for the Auth0.OidcClient Android package and the IdentityModel.OidcClient types it
-// returns (not served here): no browser and no network are on these machines, so the system
-// browser prints the sign-in address it would open and reports an error, and every sign-in comes
-// back with that error.
+// Stand-in for the Auth0.OidcClient Android package (not served here), over the served
+// IdentityModel.OidcClient package's types: no browser and no network are on these machines, so
+// the system browser prints the sign-in address it would open and reports an error, and every
+// sign-in comes back with that error.
 using System;
 using System.Linq;
 using System.Net;
@@ -85,72 +85,5 @@ namespace Auth0.OidcClient
         {
             ActivityMessageReceived?.Invoke(response);
         }
-    }
-}
-
-namespace IdentityModel.OidcClient
-{
-    public class LoginResult
-    {
-        public LoginResult()
-        {
-        }
-
-        public LoginResult(string error, string errorDescription = null)
-        {
-            Error = error;
-            ErrorDescription = errorDescription;
-        }
-
-        public bool IsError => !string.IsNullOrEmpty(Error);
-
-        public string Error { get; }
-
-        public string ErrorDescription { get; }
-
-        public string AccessToken { get; set; }
-
-        public string IdentityToken { get; set; }
-
-        public string RefreshToken { get; set; }
-    }
-}
-
-namespace IdentityModel.OidcClient.Browser
-{
-    public enum BrowserResultType
-    {
-        Success,
-        HttpError,
-        UnknownError,
-        Timeout,
-        UserCancel,
-    }
-
-    public class BrowserOptions
-    {
-        public BrowserOptions(string startUrl, string endUrl)
-        {
-            StartUrl = startUrl;
-            EndUrl = endUrl;
-        }
-
-        public string StartUrl { get; }
-
-        public string EndUrl { get; }
-    }
-
-    public class BrowserResult
-    {
-        public BrowserResultType ResultType { get; set; }
-
-        public string Response { get; set; }
-
-        public string Error { get; set; }
-    }
-
-    public interface IBrowser
-    {
-        Task<BrowserResult> InvokeAsync(BrowserOptions options, CancellationToken cancellationToken = default);
     }
 }

@@ -11,7 +11,7 @@ using Debug = System.Diagnostics.Debug;
 using Exception = System.Exception;
 using Math = System.Math;
 
-
+[assembly: ExportRenderer(typeof(AxisControl), typeof(RalroNex.Droid.Renderers.AxisControlRenderer))]
 namespace RalroNex.Droid.Renderers
 {
     /// <summary>
