@@ -941,6 +941,7 @@ namespace RalroNex.Services.Actors
                     }
                     if (result == 0)
                     {
+                        antennaProp.timeInterval = defaultTI;
                         System.Log(SEVERITY.Debug, $"Setting TimeInterval to default:{0.05f}");
                     }
                 }
