@@ -163,6 +163,7 @@ namespace RalroNex.Tests
         public void ProductLinks_OpenThePagesAndTheTroubleshootingPanelComesAndGoes()
         {
             StartApp();
+            TestPlatform.Toasts.Clear();
             var vm = MainLoop.Invoke(() => new HelpAndSupportViewModel());
             string opened = CaptureConsole(() =>
             {
@@ -442,11 +443,20 @@ namespace RalroNex.Tests
             return true;
         }
 
+        private sealed class Tee : TextWriter
+        {
+            private readonly TextWriter _first, _second;
+            public Tee(TextWriter first, TextWriter second) { _first = first; _second = second; }
+            public override System.Text.Encoding Encoding => _first.Encoding;
+            public override void Write(char value) { _first.Write(value); _second.Write(value); }
+            public override void WriteLine(string value) { _first.WriteLine(value); _second.WriteLine(value); }
+        }
+
         private static string CaptureConsole(Action action)
         {
             TextWriter console = Console.Out;
             var capture = new StringWriter();
-            Console.SetOut(TextWriter.Synchronized(capture));
+            Console.SetOut(TextWriter.Synchronized(new Tee(capture, console)));
             try
             {
                 action();

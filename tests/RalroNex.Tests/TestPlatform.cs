@@ -38,6 +38,7 @@ namespace RalroNex.Tests
                 StorageRoot = Path.Combine(Path.GetTempPath(), "ralronex-tests-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(StorageRoot);
                 Environment.SetEnvironmentVariable("RALRONEX_STORAGE", StorageRoot);
+                Console.SetOut(new ToastWatch(Console.Out));
                 Xamarin.Forms.Forms.Init(null, null);
                 _started = true;
             }
@@ -51,10 +52,12 @@ namespace RalroNex.Tests
                 if (!_appStarted)
                 {
                     Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                    DependencyService.RegisterSingleton<IToaster>(new RecordingToaster());
-                    DependencyService.RegisterSingleton<IFsHandler>(new StorageFolder());
-                    DependencyService.RegisterSingleton<IAppVersion>(new FixedVersion());
-                    DependencyService.RegisterSingleton<IBluetoothService>(new NoBluetooth());
+                    // As MainActivity.OnCreate; the Droid services marked [Dependency] are
+                    // registered by Forms.Init.
+                    DependencyService.Register<Droid.Auth0Service>();
+                    DependencyService.Register<Droid.Toaster>();
+                    DependencyService.Register<Droid.FsHandler>();
+                    DependencyService.Register<Droid.AppVersion>();
 
                     DependencyService.Register<ViewModels.LogWindowViewModel>();
                     DependencyService.Register<DataStoreService>();
@@ -105,34 +108,18 @@ namespace RalroNex.Tests
             return DependencyService.Get<IActorSystemService>();
         }
 
-        private sealed class RecordingToaster : IToaster
+        /// <summary>Passes stdout on and keeps the text of each toast the Android stand-in prints.</summary>
+        private sealed class ToastWatch : TextWriter
         {
-            public void LongAlert(string message) => Toasts.Enqueue(message);
-            public void ShortAlert(string message) => Toasts.Enqueue(message);
-        }
-
-        private sealed class StorageFolder : IFsHandler
-        {
-            public string GetPublicExternalFolder() => StorageRoot;
-        }
-
-        private sealed class FixedVersion : IAppVersion
-        {
-            public string GetVersion() => "1.0.0";
-        }
-
-        private sealed class NoBluetooth : IBluetoothService
-        {
-            public long GetSystemTime() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            public string GetWifiIp() => "";
-            public bool Reconnect() => false;
-            public bool GetPairedDevices(ref List<string> blueToothDevices) => false;
-            public bool Connect(string deviceName) => false;
-            public bool Disconnect() => true;
-            public bool IsConnecting() => false;
-            public bool IsConnected() => false;
-            public string GetDeviceName() => "";
-            public List<TimeGgaData> GetNmeaStrings() => new List<TimeGgaData>();
+            private readonly TextWriter _out;
+            public ToastWatch(TextWriter output) { _out = output; }
+            public override System.Text.Encoding Encoding => _out.Encoding;
+            public override void Write(char value) => _out.Write(value);
+            public override void WriteLine(string value)
+            {
+                if (value != null && value.StartsWith("[toast] ")) Toasts.Enqueue(value.Substring(8));
+                _out.WriteLine(value);
+            }
         }
     }
 }
