@@ -2319,7 +2319,7 @@ namespace RalroNex.Services
             // An empty MarkerId means the annotation is not tied to any marker.
             information.AppendLine((annotationFile.MarkerId == "") ? "Not connected to any marker" : "MarkerId : " + annotationFile.MarkerId);
             information.AppendLine("Trace : " + annotationFile.TraceNumber.ToString());
-            information.AppendLine("Modified : " + annotationFile.ModifiedDate.ToLocalTimeString());
+            information.AppendLine("Modified : " + DateTimeUtilities.ToLocalTimeString(annotationFile.ModifiedDate));
             AnnotationsInformation = information.ToString();
         }
 

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Effects;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -11,7 +12,79 @@ namespace RalroNex.UserControls
         /// <summary>
         /// Two-way so the host page can both open the menu and learn when it closes.
         /// </summary>
-        public static readonly BindableProperty MarkerMenuSlideOutVisibleProperty = BindableProperty.Create(nameof(MarkerMenuSlideOutVisible), typeof(bool), typeof(GXPageMarkerMenu), null, BindingMode.TwoWay, null, UpdateMarkerMenuSlideOutVisible);
+        public static readonly BindableProperty MarkerMenuSlideOutVisibleProperty = BindableProperty.Create(nameof(MarkerMenuSlideOutVisible), typeof(bool), typeof(GXPageMarkerMenu), false, BindingMode.TwoWay, null, UpdateMarkerMenuSlideOutVisible);
+
+        private GXPageMarkerMenu SlideMarkerMenu;
+        private Image toggleSlideImage;
+        private Frame MapButtonFrame;
+        private Frame MarkerButtonFrame;
+        private Button MarkerButton;
+        private Label MenuMarkerIDLabel;
+        private Label MenuMarkerID;
+        private Label MarkerMoveLabel;
+        private Image MarkerMoveButton;
+        private Label MarkerDeleteLabel;
+        private Image MarkerDeleteButton;
+        private Label ScreenShotMenuLabel;
+        private Image ScreenShotMenuButton;
+        private Label PhotoLabel;
+        private Image PhotoMenuButton;
+        private Label AudioAnnotationMenuLabel;
+        private Image AudioAnnotationMenuButton;
+        private Label NotesMenuLabel;
+        private Image NotesMenuButton;
+        private Label MarkerHyperbolaFittingLabel;
+        private Image MarkerHyperbolaFittingButton;
+        private Label SetDepthMenuLabel;
+        private Image SetDepthMenuButton;
+        private Label MarkerTypeLabel;
+        private CollectionView MenuMarkerColorCollection;
+        private Frame menuContent;
+        private bool _isShown;
+
+        /// <summary>
+        /// Two-way with the page view model: the view model opens the menu on a selected marker,
+        /// and the toggle tab tells it when the user opens or closes it.
+        /// </summary>
+        public bool MarkerMenuSlideOutVisible
+        {
+            get => (bool)GetValue(MarkerMenuSlideOutVisibleProperty);
+            set => SetValue(MarkerMenuSlideOutVisibleProperty, value);
+        }
+
+        /// <summary>
+        /// Whether the menu content is slid out (the toggle arrow turns with it).
+        /// </summary>
+        public bool IsShown
+        {
+            get => _isShown;
+            private set
+            {
+                _isShown = value;
+                OnPropertyChanged();
+            }
+        }
+
+        private static void UpdateMarkerMenuSlideOutVisible(BindableObject bindable, object oldValue, object newValue)
+        {
+            var menu = (GXPageMarkerMenu)bindable;
+            if ((bool)newValue != menu.IsShown)
+                menu.ToggleMenu();
+        }
+
+        /// <summary>
+        /// Slides the menu content out or back and tells the binding.
+        /// </summary>
+        public Task ToggleMenu()
+        {
+            IsShown = !IsShown;
+            menuContent.Opacity = IsShown ? 1 : 0;
+            TranslationX = IsShown ? 0 : 95;
+            MarkerMenuSlideOutVisible = IsShown;
+            return Task.CompletedTask;
+        }
+
+        private object LoadMarkerColorTemplate() => CreateMarkerColorItemTemplate().CreateContent();
 
         private static DataTemplate CreateMarkerColorItemTemplate()
         {

@@ -116,7 +116,7 @@ namespace RalroNex.UserControls
 
 			SlideMarkerMenu = this;
 			Margin = new Thickness(0, 0, 0, 0);
-			SetBinding(AbsoluteLayout.LayoutBoundsProperty, "MarkerMenuLayoutBounds");
+			this.SetBinding(AbsoluteLayout.LayoutBoundsProperty, "MarkerMenuLayoutBounds");
 			AbsoluteLayout.SetLayoutFlags(this, AbsoluteLayoutFlags.XProportional | AbsoluteLayoutFlags.HeightProportional);
 			CascadeInputTransparent = false;
 			InputTransparent = true;

@@ -385,7 +385,7 @@ namespace RalroNex.ViewModels
             string trigInt = "Trig Interval: ";
             string length = "";
             string traces = "Samples: " + copProfile.Samples.ToString() + Environment.NewLine;
-            string measured = "Measured: " + (copProfile.MeasuredDate != new DateTime(0) ? copProfile.MeasuredDate.ToLocalTimeString() : "---") + Environment.NewLine;
+            string measured = "Measured: " + (copProfile.MeasuredDate != new DateTime(0) ? DateTimeUtilities.ToLocalTimeString(copProfile.MeasuredDate) : "---") + Environment.NewLine;
 
             double interval = copProfile.GetTriggerInterval();
             switch (copProfile.GetTriggerSetting())
@@ -452,7 +452,7 @@ namespace RalroNex.ViewModels
                 return;
             }
 
-            string profileId = data.ToObject<Profile>().ProfileId;
+            string profileId = data.ToObject<Map.Profile>().ProfileId;
             SelectAndPanToProfile(profileId);
         }
 
@@ -470,7 +470,7 @@ namespace RalroNex.ViewModels
                 // Marker ids starting with "S" are looked up among surface markers, all others
                 // among object markers.
                 Marker fileMarker = (marker.MarkerId.StartsWith("S")) ? SurfaceMarkerBufferList.FirstOrDefault(m => m.MrkFileId == marker.MarkerId) : ObjectMarkerBufferList.FirstOrDefault(m => m.MrkFileId == marker.MarkerId);
-                SelectMarker(fileMarker);
+                SelectMarker(fileMarker, null);
             }
             else
             {

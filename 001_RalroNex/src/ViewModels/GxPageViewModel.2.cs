@@ -55,7 +55,7 @@ namespace RalroNex.ViewModels
                         if (_loadingDialog?.IsShowing == true) _loadingDialog.Hide();
                         _loadingDialog?.Dispose();
                         _antenna.SetSyncStop();
-                        _antenna.StopMeasuring();
+                        _antenna.StopMeasuring(0);
                         _clickedStop = 0;
                     }
                     return;
@@ -162,7 +162,7 @@ namespace RalroNex.ViewModels
                     int trigger = _measurementSettings.TriggerSelectionIndex;
                     // For this model code, trigger index 1 is refused and only positioning indexes
                     // 0 and 1 are accepted.
-                    if (!cancelStart && AntennaModelCode == (uint) AntennaModels.ModelCode.GD600)
+                    if (!cancelStart && AntennaModelCode == (uint) AntennaModels.AntennaModelType.GD)
                     {
                         if (trigger == 1)
                         {
@@ -426,7 +426,7 @@ namespace RalroNex.ViewModels
                             {
                                 //Remove 5 samples that are added internally in HW side since dont want to process remove them.
                                 bool discardSingleTrace = Samples > _antennaProp.filesamples;
-                                var lastProfileNumber = _projectService.GetLastProfileNumber();
+                                var lastProfileNumber = _projectService.GetLastProfileNumber(ProfileDirection.Random);
                                 if (lastProfileNumber == 0)
                                 {
                                     //First measurement in project zero level check if good
@@ -766,7 +766,7 @@ namespace RalroNex.ViewModels
                     ActorSystem.Log(SEVERITY.Info, "MeasuringCmd: Now send stop measurement sent");
                     // The plain stop is sent in every path, including a forced stop or a failed
                     // sync.
-                    _antenna.StopMeasuring();
+                    _antenna.StopMeasuring(0);
                     _clickedStop = 0;
                     _wheelPos = 0;
                     ActorSystem.Log(SEVERITY.Info, "MeasuringCmd: Stop measurement sent");
@@ -782,13 +782,13 @@ namespace RalroNex.ViewModels
 
                     // Background filtering runs only after the traces have been downloaded. The
                     // first value passed differs per model: 200 for one, 50 for the others.
-                    if (AntennaModels.IsAntennaModel(AntennaModel, (uint) AntennaModels.ModelCode.GD600, (uint) AntennaModels.Model.GD600_USA))
+                    if (AntennaModels.IsAntennaModel(AntennaModel, (uint) AntennaModels.AntennaModelType.GD, (uint) AntennaModels.GdType.GD600))
                     {
                         await ProgressiveBackgroundRemoval(200, Constants.GD600_RAMPFILTER);
                         RefreshCanvasAfterUserInteraction(true);
                     }
 
-                    if (AntennaModels.IsAntennaModel(AntennaModel, (uint) AntennaModels.ModelCode.GD600, (uint) AntennaModels.Model.GD80usa))
+                    if (AntennaModels.IsAntennaModel(AntennaModel, (uint) AntennaModels.AntennaModelType.GD, (uint) AntennaModels.GdType.GD80))
                     {
                         await ProgressiveBackgroundRemoval(50, Constants.GD80_RAMPFILTER);
                         RefreshCanvasAfterUserInteraction(true);
@@ -796,7 +796,7 @@ namespace RalroNex.ViewModels
 
                     if (Globals.DevelopersMode && Globals.ProgressiveBackgroundRemoval)
                     {
-                        if (AntennaModels.IsAntennaModel(AntennaModel, (uint)AntennaModels.ModelCode.Elcore, (uint)AntennaModels.Model.StreetMapper))
+                        if (AntennaModels.IsAntennaModel(AntennaModel, (uint)AntennaModels.AntennaModelType.EasyLocatorCore, (uint)AntennaModels.ElCoreType.ElCore450))
                         {
                             await ProgressiveBackgroundRemoval(50, Constants.ELCORE450_RAMPFILTER);
                         }
@@ -876,7 +876,7 @@ namespace RalroNex.ViewModels
             UpdateSliderVelocity();
 
             // Send fitting command when the velocity is changed
-            HyperbolaFittingCommand(update: false);
+            HyperbolaFittingCommand(_hyperbolaFittingStatus, updateLocation: false);
         }
         private void HandleMarkerSize(int change)
         {

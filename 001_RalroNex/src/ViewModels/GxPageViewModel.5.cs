@@ -19,6 +19,7 @@ using RalroNex.ViewModels.Interfaces;
 using RalroNex.Services;
 using System.Text.Json;
 using RalroNex.Views.Profile;
+using MarkerMoverAction = RalroNex.Views.Profile.MarkerMoverAction;
 
 namespace RalroNex.ViewModels
 {
@@ -379,7 +380,7 @@ namespace RalroNex.ViewModels
                 // When the mover or the hyperbola fitter reports that it handled the drag,
                 // doPanCorrection is true and the canvas is not panned. If both are active, the
                 // fitter's result overwrites the mover's.
-                _markerMover.EvaluateMoveAction(moveAction, out doPanCorrection, surfaceMarkerCorrection: !_selectedMarker.IsSurfaceMarker());
+                _markerMover.EvaluateMoveAction(moveAction, out doPanCorrection, allowVerticalMovement: !_selectedMarker.IsSurfaceMarker());
             }
             if (_hyperbolaFittingStatus)
             {
@@ -571,7 +572,7 @@ namespace RalroNex.ViewModels
                 MarkerMoverAction markerMoverAction = MarkerMoverAction.None;
                 if (_selectedMarker != null)
                 {
-                    markerMoverAction = _markerMover.EvaluateShortPressAction(spa, surfaceMarkerCorrection: !_selectedMarker.IsSurfaceMarker());
+                    markerMoverAction = _markerMover.EvaluateShortPressAction(spa, allowVerticalMovement: !_selectedMarker.IsSurfaceMarker());
                     switch (markerMoverAction)   // Process the user's IP Marker interaction when triggered through the user's press on the marker
                     {
                         case MarkerMoverAction.Ok:

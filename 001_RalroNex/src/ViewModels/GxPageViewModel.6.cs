@@ -24,6 +24,7 @@ using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using RalroNex.Models.Enums;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
+using Application = Xamarin.Forms.Application;
 using static Xamarin.Essentials.Permissions;
 using Trace = RalroNex.Models.Trace;
 
@@ -473,13 +474,14 @@ namespace RalroNex.ViewModels
                 if (_moveMarkerStatus)
                 {
                     var sampleVar = GetTimeOrDepthInCurrentUnit(_moveMarker.Sample);
-                    // Despite its name, this is true for markers that are not surface markers. A
+                    // Despite its name, this is true for markers that are not surface markers (the
+                    // mover's allowVerticalMovement); the indicator lines take its negation. A
                     // selected id missing from the list throws here, and the outer catch then
                     // drops the rest of the frame.
                     var moveMarkerIsSurfaceMarker = !_combinedMarkerBufferList.FirstOrDefault(x => x.Id == SelectedMarkerId).IsSurfaceMarker();
                     SKPoint imageXY = _bitmapService.ConvertToSampleNTraceNo(_markerMover.Location.X, _markerMover.Location.Y);
                     _markerLocationIndicator.Draw(canvas, _markerMover.Location, string.Format("{0:N2} {1}", imageXY.X * HorizontalTickInterval * _axisScaleFactor, HorizontalAxisUnits),
-                        String.Format("{0:N2} {1}", sampleVar, VerticalAxisUnits), moveMarkerIsSurfaceMarker, 25, 75);
+                        String.Format("{0:N2} {1}", sampleVar, VerticalAxisUnits), !moveMarkerIsSurfaceMarker, 25, 75);
                     _markerMover.Draw(canvas, LinearGain, moveMarkerIsSurfaceMarker);
                 }
 
@@ -662,7 +664,7 @@ namespace RalroNex.ViewModels
                 if (_measurementSettings.VerticalScaleIndex == 0) // time
                 {
                     VerticalAxisUnits = "[ns]";
-                    timeOrDepth = DepthVelocityConverter.GetTime(samples - 1, ZeroLevel, samplingFrequency) * 1e9;
+                    timeOrDepth = DepthVelocityConverter.GetTime(samples - 1, ZeroLevel, samplingFrequency, 0) * 1e9;
 
                 }
                 else // depth

@@ -234,7 +234,7 @@ namespace RalroNex.ViewModels
             {
                 var currentProfile = _projectService.CurrentProfile;
                 var interval = currentProfile.GetTriggerInterval();
-                return (float)((currentProfile.GetTriggerSetting() == TriggerInterval.DIST)
+                return (float)((currentProfile.GetTriggerSetting() == TriggerSetting.Distance)
                     ? (interval == 0 ? 0.05 : interval)
                     : (interval == 0 ? 0.11 : interval)); // Time is the default
             }

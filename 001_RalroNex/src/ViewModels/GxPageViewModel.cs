@@ -295,7 +295,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
         // The marker size changes in steps of 10 from the default of 20 set below.
         DecreaseMarkerSizeCmd = new Command(() => HandleMarkerSize(-10));
 
-        DeleteMarkerCmd = new Command(DeleteMarkerCommand);
+        DeleteMarkerCmd = new Command(async () => await DeleteMarkerCommand());
 
         DoTrigCmd = new Command(DoTrigCommand);
 
@@ -303,7 +303,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
 
         IncreaseMarkerSizeCmd = new Command(() => HandleMarkerSize(10));
 
-        InitLinearGainThumbColorCmd = new Command(InitLinearGainThumbColorCommand);
+        InitLinearGainThumbColorCmd = new Command(async () => await InitLinearGainThumbColorCommand());
 
         // The large steps move the line adjustment by 5 and the small steps by 1, through
         // ChangeLineAdjValue.
@@ -317,7 +317,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
 
         MarkerMoveCmd = new Command(MarkerMoveCommand);
 
-        MeasuringCmd = new Command(StartMeasurment);
+        MeasuringCmd = new Command(async () => await StartMeasurment());
         
         OnAxisCompleteResetCmd = new Command(OnAxisCompleteReset);
 
@@ -330,7 +330,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
 
         ProfileSwitchCmd = new Command(OnProfileSwitch);
 
-        RecordAudioCmd = new Command(RecordAudio);
+        RecordAudioCmd = new Command(async () => await RecordAudio());
         
         SaveZoomSettingsCmd = new Command(SaveZoomSettings);
 
@@ -338,7 +338,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
 
         SetAnnotationCmd = new Command<string>(markerId => SetAnnotationCommand(markerId));
 
-        SetKnownDepthCmd = new Command(SetKnownDepthCommand);
+        SetKnownDepthCmd = new Command(async () => await SetKnownDepthCommand());
 
         SmallStepDecreaseLineAdjCmd = new Command(() => ChangeLineAdjValue(-1));
 

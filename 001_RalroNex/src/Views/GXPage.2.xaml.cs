@@ -37,6 +37,10 @@ namespace RalroNex.Views
             defaultBindingMode: BindingMode.OneWay,
             propertyChanged: UpdateStatus);
 
-        public Status Status { get; set; }
+        public Status Status
+        {
+            get => (Status)GetValue(StatusProperty);
+            set => SetValue(StatusProperty, value);
+        }
     }
 }

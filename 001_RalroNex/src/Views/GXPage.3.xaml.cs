@@ -114,6 +114,12 @@ namespace RalroNex.Views
             }
         }
 
+        private sealed partial class u
+        {
+            internal object[] parentValues;
+            internal GXPage root;
+        }
+
         private sealed partial class z
         {
             internal object[] parentValues;

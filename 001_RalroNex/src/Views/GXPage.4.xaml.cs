@@ -86,9 +86,9 @@ namespace RalroNex.Views {
             private object FindStaticResource(string key) {
                 if (parentValues != null) {
                     foreach (var parent in parentValues) {
-                        // Providers whose resources were never created are skipped.
-                        if (parent is IResourcesProvider provider && provider.IsResourcesCreated
-                            && provider.Resources.TryGetValue(key, out var value)) {
+                        // Elements whose resources were never created hold none of the key.
+                        if (parent is VisualElement element
+                            && element.Resources.TryGetValue(key, out var value)) {
                             return value;
                         }
                     }

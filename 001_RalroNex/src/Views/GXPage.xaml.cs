@@ -1,14 +1,80 @@
 using System;
+using System.ComponentModel;
+using RalroNex.Models;
 using RalroNex.Models.Enums;
 using RalroNex.ViewModels;
+using RalroNex.ViewModels.Interfaces;
 using Newtonsoft.Json;
 using NLog;
+using SkiaSharp.Views.Forms;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
 namespace RalroNex.Views;
 
 public partial class GXPage : ContentPage {
+    private readonly Logger _logger = LogManager.GetCurrentClassLogger();
+    private readonly GxPageViewModel _viewModel;
+    private readonly TouchHandler _touchHandler;
+    private ScreenSplit _currentSplit = ScreenSplit.Mixed;
+    private string _shownProjectName;
+
+    public GXPage() {
+        InitializeComponent();
+        _viewModel = (GxPageViewModel)DependencyService.Get<IGxPageViewModel>();
+        BindingContext = _viewModel;
+        this.SetBinding(StatusProperty, nameof(GxPageViewModel.Status));
+
+        MarkerTypeCollection.ItemTemplate = new DataTemplate(() => new u { parentValues = new object[] { this }, root = this }.LoadDataTemplate());
+        MarkerColorCollection.ItemTemplate = new DataTemplate(() => new z { parentValues = new object[] { this }, root = this }.LoadDataTemplate());
+
+        _touchHandler = new TouchHandler(ui => _viewModel.UpdatedUserInteractionCmd.Execute(ui));
+        Canvas.Touch += _touchHandler.OnTouchEffectAction;
+        Canvas.PaintSurface += (sender, e) => _viewModel.PaintCanvasCmd.Execute(e);
+        _viewModel.PropertyChanged += ViewModel_PropertyChanged;
+
+        // The split is stored as the enum's JSON form (see MapButton_OnClicked).
+        try {
+            ChangeScreenMode(JsonConvert.DeserializeObject<ScreenSplit>(Preferences.Get(Constants.PREF_MEASUREMENT_SCREEN_MODE, JsonConvert.SerializeObject(ScreenSplit.Mixed))));
+        } catch (JsonException) {
+            ChangeScreenMode(ScreenSplit.Mixed);
+        }
+    }
+
+    protected override void OnAppearing() {
+        base.OnAppearing();
+        _viewModel.IsPageViewed = true;
+        _viewModel.OnAppearing();
+        // A project opened since the page was last shown is loaded at its last profile.
+        if (!_viewModel.Measuring && _viewModel.ProjectName != _shownProjectName) {
+            _shownProjectName = _viewModel.ProjectName;
+            _viewModel.ClearProjectCmd.Execute(null);
+        }
+        _viewModel.RefreshCanvasAfterUserInteraction(true);
+    }
+
+    protected override void OnDisappearing() {
+        _viewModel.IsPageViewed = false;
+        base.OnDisappearing();
+    }
+
+    private static void UpdateStatus(BindableObject bindable, object oldValue, object newValue) {
+        ((GXPage)bindable).ControlsSlideOut.Status = (Status)newValue;
+    }
+
+    // The view model asks for a redraw from any thread by setting RerenderCanvas; requests made
+    // before the redraw runs share it.
+    private void ViewModel_PropertyChanged(object sender, PropertyChangedEventArgs e) {
+        if (e.PropertyName != nameof(GxPageViewModel.RerenderCanvas) || !_viewModel.RerenderCanvas)
+            return;
+        Device.BeginInvokeOnMainThread(() => {
+            if (!_viewModel.RerenderCanvas)
+                return;
+            _viewModel.RerenderCanvas = false;
+            Canvas.InvalidateSurface();
+        });
+    }
+
     private void ControlsSlideOut_HyperbolaFittingMenuButtonClicked(object sender, EventArgs e) {
         // The panel's new visibility is what the command receives, so the flip must come before
         // Execute.
