@@ -83,6 +83,7 @@ namespace RalroNex.Droid
             CrossMediaManager.Current.Init(this);
 
             StartForegroundServiceCompat<BluetoothServiceDevice>();
+            StartForegroundServiceCompat<UdpService>();
 
 
         }
@@ -144,7 +145,7 @@ namespace RalroNex.Droid
         void StartForegroundServiceCompat<T>() where T : Service
         {
             Intent intent = new Intent(this, typeof(T));
-            if (typeof(T) == typeof(BluetoothService))
+            if (typeof(T) == typeof(UdpService))
                 intent.SetAction("RalroNex.action.START_UDP_SERVICE");
 
                 if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.O)

@@ -7,5 +7,18 @@ namespace Rg.Plugins.Popup
         public static void Init(object activity, object bundle)
         {
         }
+
+        // The back key closes the top popup when one is open; with none open the activity's own
+        // handling runs.
+        public static bool SendBackPressed(System.Action backPressedHandler = null)
+        {
+            if (Services.PopupNavigation.Instance.PopupStack.Count > 0)
+            {
+                Services.PopupNavigation.Instance.PopAsync();
+                return true;
+            }
+            backPressedHandler?.Invoke();
+            return false;
+        }
     }
 }

@@ -62,8 +62,8 @@ namespace RalroNex.Tests
                 _vm.OrientationCmd.Execute(null);
 
             _page = new GridProjectPage();
-            var app = new Application { MainPage = new NavigationPage(_page) };
-            MainLoop.Invoke(() => HeadlessScreen.Attach(app));
+            var app = Application.Current;
+            MainLoop.Invoke(() => { app.MainPage = new NavigationPage(_page); HeadlessScreen.Attach(app); });
             WaitUntil(() => HeadlessScreen.CurrentPage == _page);
             GridApp.Toasts.Clear();
         }

@@ -51,13 +51,7 @@ namespace RalroNex.Tests
                 TestPlatform.StartApp();
                 MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(Gate, Page.AlertSignalName,
                     (page, args) => { lock (Alerts) Alerts.Add(args.Message); });
-                MainLoop.Invoke(() =>
-                {
-                    App = new Application();
-                    App.Resources.Add("TransparentDark25", Color.FromRgba(0, 0, 0, 0.25));
-                    App.Resources.Add("FontFamilyName", "FontAwesome");
-                    Application.Current = App;
-                });
+                App = Application.Current;
                 _started = true;
             }
         }

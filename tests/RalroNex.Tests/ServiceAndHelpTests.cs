@@ -403,8 +403,8 @@ namespace RalroNex.Tests
         {
             return MainLoop.Invoke(() =>
             {
-                var app = new Application { MainPage = new NavigationPage(page) };
-                Application.Current = app;
+                var app = Application.Current;
+                app.MainPage = new NavigationPage(page);
                 HeadlessScreen.Attach(app);
                 return app;
             });

@@ -190,6 +190,9 @@ namespace RalroNex.Tests
         public void OperationsPageShowsTheAScanAndConfiguresAnAntennaModel()
         {
             StartApp();
+            // The A-scan follows the trigger: time, so traces come without a wheel.
+            Antenna.SetTrigTypeTime(0.05f);
+            WaitFor(() => ReadAntenna().trigType == 0 && !Globals.Measuring, 5000, "the time trigger");
             var page = OnMain(() =>
             {
                 var p = new OperationsPage();

@@ -9,15 +9,18 @@ using RalroNex.Services;
 using RalroNex.Services.Messages;
 using RalroNex.Services.Utils;
 using Xamarin.Essentials;
+using Android.App;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Application = Xamarin.Forms.Application;
 
 namespace RalroNex.Tests
 {
     /// <summary>
     /// The platform start-up the Android stand-in uses, once per test run: a fresh storage folder
     /// (RALRONEX_STORAGE) and Forms.Init, which installs the headless platform and its main loop.
-    /// StartApp then registers the services as MainActivity and App.xaml.cs do, and sends the
-    /// system start and connect that App schedules, with the antenna stand-in on this machine.
+    /// StartApp then starts the app as Android does (SplashScreenActivity, MainActivity, App) and
+    /// waits for App's scheduled connect to the antenna stand-in on this machine.
     /// </summary>
     public static class TestPlatform
     {
@@ -26,6 +29,9 @@ namespace RalroNex.Tests
         private static bool _appStarted;
 
         public static string StorageRoot { get; private set; }
+
+        /// <summary>The page App put on screen at start-up (tests later put their own pages up).</summary>
+        public static Page StartPage { get; private set; }
 
         /// <summary>Every toast the app shows, in order.</summary>
         public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
@@ -51,53 +57,16 @@ namespace RalroNex.Tests
             {
                 if (!_appStarted)
                 {
+                    // The antenna stand-in answers on this machine.
                     Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                    // As MainActivity.OnCreate; the Droid services marked [Dependency] are
-                    // registered by Forms.Init.
-                    DependencyService.Register<Droid.Auth0Service>();
-                    DependencyService.Register<Droid.Toaster>();
-                    DependencyService.Register<Droid.FsHandler>();
-                    DependencyService.Register<Droid.AppVersion>();
-
-                    DependencyService.Register<ViewModels.LogWindowViewModel>();
-                    DependencyService.Register<DataStoreService>();
-                    DependencyService.Register<Cu4ComConnector>();
-                    DependencyService.Register<AntennaService>();
-                    DependencyService.Register<PositionService>();
-                    DependencyService.Register<GridProjectPageService>();
-                    DependencyService.Register<ProjectService>();
-                    DependencyService.Register<ActorSystemService>();
-                    DependencyService.Register<Services.Filesystem.LogService>();
-                    DependencyService.Register<ViewModels.MeasurementSettingsViewModel>();
-                    DependencyService.Register<LogWindowService>();
-                    DependencyService.Register<ViewModels.TrafficDataViewModel>();
-                    DependencyService.Register<ViewModels.GridProjectViewModel>();
-                    DependencyService.Register<ViewModels.OperationsViewModel>();
-                    DependencyService.Register<ViewModels.TraceViewViewModel>();
-                    DependencyService.Register<ViewModels.AboutViewModel>();
-                    DependencyService.Register<ViewModels.AntennaStatusViewModel>();
-                    DependencyService.RegisterSingleton<ViewModels.Interfaces.IStatusbarViewModel>(new ViewModels.StatusbarViewModel());
-
-                    if (Application.Current == null) Application.Current = new Application();
-                    DependencyService.Get<ILogFileService>();
-                    var actorSystem = DependencyService.Get<IActorSystemService>();
-                    DependencyService.Get<IAntennaService>();
-                    DependencyService.Get<IProjectService>();
-                    DependencyService.Get<ILogWindowService>();
-                    // As App does: every service made before the connect, so each hears it.
-                    DependencyService.Get<IDataStoreService>();
-                    DependencyService.Get<IPositionService>();
-                    DependencyService.Get<IGridProjectPageService>();
-                    DependencyService.Get<ViewModels.Interfaces.IMeasurementSettingsViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.ITrafficDataViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.ILogWindowViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.IGridProjectViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.IOperationsViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.ITraceViewViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.IAboutInfoViewModel>();
-                    DependencyService.Get<ViewModels.Interfaces.IAntennaStatusViewModel>();
-                    actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
-                    actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
+                    // As Android starts the app: the launcher activity, which starts MainActivity,
+                    // which registers the platform services and loads App (App registers its own).
+                    MainLoop.Invoke(() => ActivityThread.Launch(ActivityThread.FindMainLauncher(new[] { typeof(Droid.MainActivity).Assembly })));
+                    var started = Stopwatch.StartNew();
+                    // App sets MainPage once it has registered its services.
+                    while (!(Application.Current is App app && app.MainPage != null) && started.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(50);
+                    if (Application.Current?.MainPage == null) throw new TimeoutException("the app did not start");
+                    StartPage = Application.Current.MainPage;
                     _appStarted = true;
                 }
             }

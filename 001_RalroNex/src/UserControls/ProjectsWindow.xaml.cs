@@ -387,7 +387,7 @@ namespace RalroNex.UserControls
                 BackgroundColor = Color.White,
                 Source = new FontImageSource
                 {
-                    FontFamily = (string)Application.Current.Resources["FontFamilyName"],
+                    FontFamily = (OnPlatform<string>)Application.Current.Resources["FontFamilyName"],
                     Glyph = "\uF00D",
                     Color = Color.FromHex("#454545")
                 }

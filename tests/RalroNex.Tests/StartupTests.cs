@@ -1,0 +1,37 @@
+using System.IO;
+using System.Linq;
+using RalroNex.Droid;
+using RalroNex.ViewModels.Interfaces;
+using RalroNex.Views;
+using Android.App;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using Application = Xamarin.Forms.Application;
+
+namespace RalroNex.Tests
+{
+    public class StartupTests
+    {
+        // The chain Android runs: the launcher SplashScreenActivity starts MainActivity, which
+        // loads App and starts its services; App shows the menu and the home page and connects.
+        [Fact]
+        public void TheAppStartsFromTheLauncherAndConnects()
+        {
+            TestPlatform.StartApp();
+
+            Assert.Contains(ActivityThread.Activities, a => a is SplashScreenActivity);
+            Assert.Contains(ActivityThread.Activities, a => a is MainActivity);
+            Assert.Contains(ActivityThread.Services, s => s is UdpService);
+            var main = (MainPage)TestPlatform.StartPage;
+            Assert.IsType<MenuPage>(main.Master);
+            Assert.IsType<HomePage>(((NavigationPage)main.Detail).CurrentPage);
+
+            var statusBar = DependencyService.Get<IStatusbarViewModel>();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (statusBar.ConnectedImage != "connection.png" && watch.ElapsedMilliseconds < 10000) System.Threading.Thread.Sleep(50);
+            Assert.Equal("connection.png", statusBar.ConnectedImage);
+            Assert.Contains("Antenna connected", File.ReadAllText(Path.Combine(TestPlatform.StorageRoot, "OBNEVANController", "log", "log.txt")));
+        }
+    }
+}
