@@ -1,0 +1,726 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Resources;
+using System.Threading;
+using Rg.Plugins.Popup.Services;
+using RalroNex.Interfaces;
+using RalroNex.Messages;
+using RalroNex.Models;
+using RalroNex.Models.Enums;
+using RalroNex.Services;
+using RalroNex.Services.Messages;
+using RalroNex.UserControls;
+using RalroNex.UserControls.PopupPages;
+using RalroNex.ViewModels;
+using RalroNex.Utils;
+using RalroNex.ViewModels.Interfaces;
+using RalroNex.Views;
+using RalroNex.Views.Profile;
+using SkiaSharp;
+using SkiaSharp.Views.Forms;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using Trace = RalroNex.Models.Trace;
+
+namespace RalroNex.Tests
+{
+    /// <summary>
+    /// The 2D measurement page on a new 2D project with the antenna stand-in connected, worked
+    /// as a user works it: commands on the main loop, taps and drags through the canvas touch.
+    /// </summary>
+    public class MeasurementPageTests
+    {
+        private static readonly ResourceManager Resources =
+            new ResourceManager("RalroNex.Resx.AppResources", typeof(GXPage).Assembly);
+
+        private readonly GxPageViewModel _vm;
+        private readonly IAntennaService _antenna;
+        private readonly IProjectService _projects;
+        private readonly IDataStoreService _store;
+        private readonly IDataStoreService _bitmapStore = new DataStoreService();
+        private readonly string _folder;
+
+        public MeasurementPageTests()
+        {
+            Page2D.Start();
+            _vm = (GxPageViewModel)DependencyService.Get<IGxPageViewModel>();
+            _antenna = DependencyService.Get<IAntennaService>();
+            _projects = DependencyService.Get<IProjectService>();
+            _store = DependencyService.Get<IDataStoreService>();
+            Page2D.Settings.TriggerSelectionIndex = 0;
+            Page2D.Detector.Finds = false;
+            Preferences.Set("USERSECURITYLEVEL", 0);
+            Preferences.Set(Constants.PREF_ZOOMSCALEX, 1f);
+            Preferences.Set(Constants.PREF_ZOOMSCALEY, 1f);
+            SetTrigger(() => _antenna.SetTrigTypeTime(0.05f), TRIGTYPE.Time);
+
+            var name = "gx-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Assert.True(_projects.CreateNewProject(new ProjectInfo
+            {
+                ProjectName = name,
+                ProjectType = ProjectType.Project2D.ToString(),
+                TemplateMarkerSetId = "C5F46DD1-5DAA-4EDC-95DB-6218D9C2E7B2"
+            }));
+            Assert.True(_projects.OpenProject(name));
+            _folder = _projects.GetCurrentProject().ProjectFolderPath;
+            // The page comes on screen again, as the menu shows it, on the project just opened.
+            Ui(() =>
+            {
+                Page2D.Page.SendDisappearing();
+                Page2D.Page.SendAppearing();
+            });
+            Ui(() => _vm.OnAxisResetCmd.Execute(null));
+            Page2D.Toasts.Clear();
+        }
+
+        [Fact]
+        public void OpeningThePageShowsCanvasAxesAndStatus()
+        {
+            Assert.True(_vm.IsPageViewed);
+            Assert.Equal(Status.Idle, _vm.Status);
+            Assert.Equal(Text("Start"), Page2D.Page.FindByName<GXPageControlsMenu>("ControlsSlideOut").FindByName<Button>("MeasureButton").Text);
+            Assert.Equal("[s]", _vm.HorizontalAxisUnits);
+            Assert.Equal(30, _vm.ZeroLevel);
+            using (var canvas = Paint())
+                Assert.Equal(SKColors.Black, canvas.GetPixel(canvas.Width / 2, canvas.Height / 2));
+        }
+
+        [Fact]
+        public void StartAndStopWriteTheProfileAndItsFiles()
+        {
+            Measure(2000);
+
+            var rd7 = new FileInfo(Path.Combine(_folder, "p_r_0001.rd7"));
+            Assert.True(rd7.Exists);
+            Assert.True(File.Exists(Path.Combine(_folder, "p_r_0001.rad")));
+            Assert.Equal(0, rd7.Length % (_vm.Samples * 4));
+            Assert.Equal(_store.HighestCurrentTraceNumber, (uint)(rd7.Length / (_vm.Samples * 4)));
+            Assert.Equal(Status.Idle, _vm.Status);
+            Assert.Equal(1, _projects.GetLastProfileNumber(ProfileDirection.Random));
+        }
+
+        [Fact]
+        public void TracesAreDrawnAndTheDisplaySettingsChangeWhatIsDrawn()
+        {
+            Measure(3000);
+            double plain = Spread(Paint());
+
+            Ui(() => _vm.Contrast = 0.9f);
+            double contrasted = Spread(Paint());
+            Ui(() => _vm.AgcEnabled = false);
+            WaitUntil(() => Spread(Paint()) != contrasted);
+
+            Assert.True(plain > 5, "the radargram has structure");
+            Assert.True(contrasted > plain);
+
+            Page2D.Settings.ZeroLevel = "60";
+            MessagingCenter.Send(new MsgDisplaySettings(), MsgDisplaySettings.DisplaySettingChanged);
+            Assert.Equal(60, _vm.ZeroLevel);
+            Assert.True(_vm.VerticalAxisStart < 0 && _vm.VerticalAxisEnd > 0);
+            Page2D.Settings.ZeroLevel = "30";
+            Ui(() => _vm.AgcEnabled = true);
+        }
+
+        [Fact]
+        public void PinchZoomPanAndAxisResetMoveTheView()
+        {
+            Measure(3000);
+            float before = XOf(10) - XOf(0);
+
+            // Two fingers spread horizontally to seven times their distance.
+            Touch(0, SKTouchAction.Pressed, 100, 300);
+            Touch(1, SKTouchAction.Pressed, 150, 300);
+            Touch(1, SKTouchAction.Moved, 450, 300);
+            Touch(1, SKTouchAction.Released, 450, 300);
+            Touch(0, SKTouchAction.Released, 100, 300);
+            Assert.Equal(7 * before, XOf(10) - XOf(0), 1);
+
+            float zoomed = XOf(10);
+            Touch(0, SKTouchAction.Pressed, 300, 300);
+            Touch(0, SKTouchAction.Moved, 350, 300);
+            Touch(0, SKTouchAction.Released, 350, 300);
+            Assert.Equal(zoomed + 50, XOf(10), 1);
+
+            Ui(() => _vm.SaveZoomSettingsCmd.Execute(null));
+            Assert.Equal(7f, Preferences.Get(Constants.PREF_ZOOMSCALEX, 0f), 2);
+            Ui(() => _vm.OnAxisResetCmd.Execute(null));
+            Assert.Equal(before, XOf(10) - XOf(0), 1);
+        }
+
+        [Fact]
+        public void MarkersAreAddedSelectedMovedAndSavedToTheProfile()
+        {
+            StartMeasuring();
+            Thread.Sleep(1500);
+            Ui(() => _vm.MarkerCmd.Execute(null));
+            Thread.Sleep(500);
+            StopMeasuring();
+            Assert.Contains("\"S1\"", MarkerFile());
+
+            // A tap on the data places an object marker there.
+            Tap(At(20, 600));
+            var marker = Assert.Single(_vm.ObjectMarkerBufferList.Where(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()));
+            Assert.Equal("O1", marker.MrkFileId);
+            Assert.InRange(marker.Trace, 19, 21);
+            Assert.Contains("\"O1\"", MarkerFile());
+
+            // Tapping it selects it; Move, a drag, then OK puts it 20 traces further on.
+            Tap(At(marker.Trace, marker.Sample));
+            Assert.True(_vm.MarkerMenuSlideOutVisible);
+            Assert.Equal("O1", _vm.MarkerID);
+            Ui(() => _vm.MarkerMoveCmd.Execute(null));
+            Paint().Dispose();
+            var from = At(marker.Trace, marker.Sample);
+            var to = At(marker.Trace + 20, marker.Sample);
+            Drag(from, to);
+            Paint().Dispose();
+            float radius = 80 * 1.5f;
+            Tap(new SKPoint(to.X + radius, to.Y + radius));
+
+            var moved = Assert.Single(_vm.ObjectMarkerBufferList.Where(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()));
+            Assert.Equal(marker.Trace + 20, moved.Trace);
+            Assert.Equal(marker.Sample, moved.Sample);
+            Assert.Contains($"\"trace\":{moved.Trace},\"sample\":{moved.Sample},\"mrkFileId\":\"O1\"", MarkerFile());
+            using (var png = Paint())
+            using (var file = File.Create("/tmp/i5-gxpage.png"))
+                png.Encode(file, SKEncodedImageFormat.Png, 100);
+        }
+
+        [Fact]
+        public void AKnownDepthSetsTheVelocityAndAMarkerIsRecolouredAndDeleted()
+        {
+            Measure(2000);
+            Tap(At(20, 600));
+            var marker = Assert.Single(_vm.ObjectMarkerBufferList.Where(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()));
+            Tap(At(marker.Trace, marker.Sample));
+
+            double vg = Globals.Vg;
+            Ui(() => _vm.SetKnownDepthCmd.Execute(null));
+            var popup = (SetKnownDepthPopupPage)WaitForPopup<SetKnownDepthPopupPage>();
+            popup.Depth = "0,50";
+            Click(popup, "TaskOkButton");
+            WaitUntil(() => Globals.Vg != vg);
+            double expected = DepthVelocityConverter.GetVelocity(marker.Sample, 30, 10240, 0, 0.5);
+            Assert.Equal(Math.Clamp(expected, 33e6, 300e6), Globals.Vg, 0);
+
+            var other = _vm.MarkerColors.First(c => c.Color != marker.Color);
+            Ui(() => _vm.MenuMarkerColor = other);
+            Assert.Contains(other.Color, MarkerFile());
+
+            Ui(() => _vm.DeleteMarkerCmd.Execute(null));
+            WaitUntil(() => _vm.ObjectMarkerBufferList.Count(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()) == 0);
+            Assert.DoesNotContain("\"O1\"", MarkerFile());
+        }
+
+        [Fact]
+        public void AiDetectionAddsTheDetectorsHyperbolasAsMarkers()
+        {
+            Measure(3000);
+            Page2D.Detector.Reset();
+
+            Ui(() => _vm.AiDetectionCmd.Execute(true));
+            WaitUntil(() => _vm.ObjectMarkerBufferList.Any(m => m.MarkerOrigin == MarkerOriginType.AI.ToString()));
+
+            Assert.True(Page2D.Detector.Windows > 0);
+            var ai = _vm.ObjectMarkerBufferList.First(m => m.MarkerOrigin == MarkerOriginType.AI.ToString());
+            Assert.True(ai.Sample >= _vm.ZeroLevel);
+        }
+
+        [Fact]
+        public void ProfilesAreSwitchedDeletedAfterTwoConfirmsAndTheProjectCleared()
+        {
+            Measure(2000);
+            uint first = _store.HighestCurrentTraceNumber;
+            Measure(3000);
+
+            DialogAnswers.Enqueue("Profile 1");
+            Ui(() => _vm.ProfileSwitchCmd.Execute(null));
+            WaitUntil(() => _projects.CurrentProfile.Name == "p_r_0001" && _store.HighestCurrentTraceNumber == first);
+
+            DialogAnswers.Enqueue(Text("Delete"));
+            DialogAnswers.Enqueue(Text("OK"));
+            Ui(() => _vm.ProfileNameCmd.Execute(null));
+            WaitUntil(() => !File.Exists(Path.Combine(_folder, "p_r_0001.rd7")));
+            WaitUntil(() => _projects.CurrentProfile?.Name == "p_r_0002");
+
+            Ui(() => _vm.ClearProjectCmd.Execute(null));
+            Assert.Equal("p_r_0002", _projects.CurrentProfile.Name);
+            Assert.Equal(_projects.GetProjectId(), Preferences.Get("CURRENTPROJECID", ""));
+        }
+
+        [Fact]
+        public void TheTriggerKeyMakesOneTraceAPressAndLineAdjustmentIsOfferedAtLevelOne()
+        {
+            Page2D.Settings.TriggerSelectionIndex = 2;
+            SetTrigger(() => _antenna.SetTrigTypeKey(), TRIGTYPE.Key);
+            Ui(() => _vm.DoTrigCmd.Execute(null));
+            Assert.Contains(Text("MeasTrigKey"), Page2D.Toasts);
+
+            Preferences.Set("USERSECURITYLEVEL", 1);
+            Ui(() => _vm.MeasuringCmd.Execute(null));
+            Click(WaitForPopup<LineAdjustmentPopupPage>(), "ManualButton");
+            WaitUntil(() => _vm.Measuring);
+            Assert.True(_vm.ShowLineAdjustment);
+            int lineAdjustment = _vm.LineAdjustmentValue;
+            Ui(() => _vm.LargeStepIncreaseLineAdjCmd.Execute(null));
+            Assert.Equal(lineAdjustment + 5, _vm.LineAdjustmentValue);
+
+            for (int i = 0; i < 3; i++)
+            {
+                Ui(() => _vm.DoTrigCmd.Execute(null));
+                Thread.Sleep(300);
+            }
+            WaitUntil(() => _store.HighestCurrentTraceNumber == 3);
+            StopMeasuring();
+        }
+
+        [Fact]
+        public void TheTraceViewDrawsTheTraceItIsGiven()
+        {
+            var traceView = new TraceViewViewModel();
+            // Four pixels a sample down, the value across: half the full scale right of centre.
+            traceView.SetTraceData(Enumerable.Range(0, 25).Select(i => i < 12 ? int.MaxValue / 2 : 0).ToArray());
+            using (var surface = SKSurface.Create(new SKImageInfo(100, 100)))
+            {
+                surface.Canvas.Clear(SKColors.White);
+                traceView.PaintCanvasCommand.Execute(new SKPaintGLSurfaceEventArgs(surface));
+                using (var image = SKBitmap.FromImage(surface.Snapshot()))
+                {
+                    Assert.Equal(SKColors.Red, image.GetPixel(75, 20));
+                    Assert.Equal(SKColors.Red, image.GetPixel(50, 80));
+                    Assert.Equal(SKColors.White, image.GetPixel(25, 50));
+                }
+            }
+        }
+
+        #region BitmapUpdateService: conversions and filters
+
+        [Fact]
+        public void CanvasAndTraceSamplePositionsConvertBothWaysThroughPanAndZoom()
+        {
+            var bitmap = Radargram(100, 200, (t, i) => 1000);
+            bitmap.SetCanvasSize(80, 100);
+
+            Assert.Equal(new SKPoint(20, 25), bitmap.ConvertToCanvasSurfaceXY(10, 50));
+            bitmap.Pan(new Models.UserInteraction.MoveAction(50, 50, 30, 40));
+            Assert.Equal(new SKPoint(10, 0), bitmap.ConvertToSampleNTraceNo(0, 0));
+            var back = bitmap.ConvertToSampleNTraceNo(bitmap.ConvertToCanvasSurfaceXY(33, 77).X, bitmap.ConvertToCanvasSurfaceXY(33, 77).Y);
+            Assert.Equal(33, back.X, 3);
+            Assert.Equal(77, back.Y, 3);
+
+            var centre = bitmap.ConvertToSampleNTraceNo(40, 50);
+            bitmap.Zoom(new Models.UserInteraction.PinchAction { StartXPosOfUserAction = 40, StartYPosOfUserAction = 50, XScale = 2, YScale = 2 });
+            Assert.Equal(new SKPoint(40, 50), bitmap.ConvertToCanvasSurfaceXY(centre.X, centre.Y));
+        }
+
+        [Fact]
+        public void PanStopsAtTheProfileEdges()
+        {
+            var bitmap = Radargram(100, 200, (t, i) => 1000);
+            bitmap.SetCanvasSize(80, 100);
+
+            bitmap.Pan(new Models.UserInteraction.MoveAction(0, 0, 500, 500));
+            Assert.Equal(SKPoint.Empty, bitmap.ConvertToSampleNTraceNo(0, 0));
+            bitmap.Pan(new Models.UserInteraction.MoveAction(500, 500, 0, 0));
+            Assert.Equal(new SKPoint(100, 200), bitmap.ConvertToSampleNTraceNo(80, 100));
+
+            bitmap.ResetPan();
+            bitmap.PanToRightEdge();
+            Assert.Equal(100, bitmap.ConvertToSampleNTraceNo(80, 0).X);
+            Assert.Equal(200, bitmap.ProfileHeight);
+            Assert.Equal(100, bitmap.ProfileWidth);
+        }
+
+        [Fact]
+        public void BackgroundRemovalLeavesOnlyWhatDiffersFromTheOtherTraces()
+        {
+            Radargram(60, 100, (t, i) => t == 40 ? 5000 : 1000 + 10 * i, background: true);
+            var traces = _bitmapStore.GetSyncedItems();
+
+            Assert.All(traces.Where(t => t.TraceNumber != 40), t => Assert.All(t.FilteredSamples, s => Assert.InRange(s, -100, 100)));
+            Assert.True(traces.Single(t => t.TraceNumber == 40).FilteredSamples.Min() > 2500);
+        }
+
+        [Fact]
+        public void LinearGainRampsWithDepthAndAgcZeroesAboveTheZeroLevel()
+        {
+            Radargram(10, 101, (t, i) => 100, gain: 1f);
+            var trace = _bitmapStore.GetSyncedItem(1);
+            Assert.Equal(100, trace.FilteredSamples[0]);
+            Assert.Equal(150, trace.FilteredSamples[50]);
+            Assert.Equal(200, trace.FilteredSamples[100]);
+
+            Radargram(60, 100, (t, i) => (i % 7 + t % 3) * 100 - 300, agc: true, zeroLevel: 30);
+            trace = _bitmapStore.GetSyncedItem(1);
+            Assert.All(trace.FilteredSamples.Take(20), s => Assert.Equal(0, s));
+            Assert.Contains(trace.FilteredSamples.Skip(30), s => s != 0);
+            Assert.Equal(127, trace.FilteredMonochromeSamples[0]);
+        }
+
+        /// <summary>
+        /// A radargram of traces with sample(trace number, sample index), from a trace store of
+        /// its own (the page's store is the app's).
+        /// </summary>
+        private BitmapUpdateService Radargram(int traces, int samples, Func<int, int, int> sample, bool agc = false,
+            bool background = false, float gain = 0f, int zeroLevel = 0)
+        {
+            _bitmapStore.Clear();
+            for (uint n = 1; n <= traces; n++)
+            {
+                int number = (int)n;
+                _bitmapStore.AddItem(new Trace(n, Enumerable.Range(0, samples).Select(i => sample(number, i)).ToArray(), (uint)samples));
+            }
+            var bitmap = new BitmapUpdateService(_bitmapStore) { AgcEnabled = agc, BackgroundRemovalEnabled = background, LinearGain = gain };
+            bitmap.ResetBitmap(traces, samples, true);
+            bitmap.ZeroLevel = zeroLevel;
+            bitmap.UpdateBitmap();
+            return bitmap;
+        }
+
+        #endregion
+
+        #region Working the page
+
+        private void StartMeasuring()
+        {
+            Ui(() => _vm.MeasuringCmd.Execute(null));
+            WaitUntil(() => _vm.Measuring && _store.HighestCurrentTraceNumber > 5);
+        }
+
+        private void StopMeasuring()
+        {
+            int number = _projects.GetLastProfileNumber(ProfileDirection.Random);
+            Ui(() => _vm.MeasuringCmd.Execute(null));
+            WaitUntil(() => !_vm.Measuring && _projects.CurrentProfile?.Traces > 0 && _vm.ViewProfileNumber == number, 60);
+            Thread.Sleep(300);
+        }
+
+        private void Measure(int milliseconds)
+        {
+            StartMeasuring();
+            Thread.Sleep(milliseconds);
+            StopMeasuring();
+        }
+
+        private void SetTrigger(Action set, TRIGTYPE expected)
+        {
+            set();
+            _antenna.GetAntennaSettings();
+            WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == expected);
+        }
+
+        private static SKPoint At(float trace, float sample) => MarkerMover.ConvertTraceSampleToXYFunc(trace, sample);
+
+        private static float XOf(float trace) => At(trace, 0).X;
+
+        private static SKGLView Canvas => Page2D.Page.FindByName<SKGLView>("Canvas");
+
+        private static void Touch(long id, SKTouchAction action, float x, float y) =>
+            Ui(() => Canvas.SendTouch(new SKTouchEventArgs(id, action, new SKPoint(x, y))));
+
+        private static void Tap(SKPoint point)
+        {
+            Touch(0, SKTouchAction.Pressed, point.X, point.Y);
+            Touch(0, SKTouchAction.Released, point.X, point.Y);
+        }
+
+        private static void Drag(SKPoint from, SKPoint to)
+        {
+            Touch(0, SKTouchAction.Pressed, from.X, from.Y);
+            Touch(0, SKTouchAction.Moved, to.X, to.Y);
+            Touch(0, SKTouchAction.Released, to.X, to.Y);
+        }
+
+        private static SKBitmap Paint() => MainLoop.Invoke(() =>
+        {
+            Canvas.InvalidateSurface();
+            return SKBitmap.FromImage(Canvas.LastSnapshot);
+        });
+
+        /// <summary>
+        /// Standard deviation of the grey levels over the drawn part of the canvas (left 100 px).
+        /// </summary>
+        private static double Spread(SKBitmap canvas)
+        {
+            using (canvas)
+            {
+                var levels = new List<double>();
+                for (int y = 0; y < canvas.Height; y += 3)
+                    for (int x = 0; x < 100; x += 3)
+                        levels.Add(canvas.GetPixel(x, y).Red);
+                double mean = levels.Average();
+                return Math.Sqrt(levels.Average(l => (l - mean) * (l - mean)));
+            }
+        }
+
+        private string MarkerFile()
+        {
+            string path = Path.Combine(_folder, "p_r_0001.mrkj");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        private static Page WaitForPopup<T>()
+        {
+            WaitUntil(() => PopupNavigation.Instance.PopupStack.OfType<T>().Any());
+            return (Page)(object)PopupNavigation.Instance.PopupStack.OfType<T>().First();
+        }
+
+        private static void Click(Page page, string button) =>
+            Ui(() => ((IButtonController)page.FindByName<Button>(button)).SendClicked());
+
+        private static void Ui(Action action) => MainLoop.Invoke(action);
+
+        private static string Text(string key) => Resources.GetString(key);
+
+        private static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
+                Thread.Sleep(50);
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// App's start for this page, once per run: App.xaml's resources the page uses, the app's
+        /// services registered as App.xaml.cs does, test doubles for the platform's services and
+        /// for the view models other screens bring, the antenna stand-in connected, and the page
+        /// on the headless screen.
+        /// </summary>
+        private static class Page2D
+        {
+            private static readonly object Gate = new object();
+            private static bool _started;
+
+            public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
+            public static readonly Settings Settings = new Settings();
+            public static readonly Detector Detector = new Detector();
+            public static GXPage Page { get; private set; }
+
+            public static void Start()
+            {
+                TestPlatform.Start();
+                lock (Gate)
+                {
+                    if (_started) return;
+                    Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
+                    DependencyService.RegisterSingleton<IFsHandler>(new FsHandler());
+                    DependencyService.RegisterSingleton<IAppVersion>(new AppVersion());
+                    DependencyService.RegisterSingleton<IToaster>(new Toaster());
+                    DependencyService.RegisterSingleton<IMediaService>(new Media());
+                    DependencyService.RegisterSingleton<IHyperbolaDetectionService>(Detector);
+                    DependencyService.RegisterSingleton<IMeasurementSettingsViewModel>(Settings);
+                    DependencyService.RegisterSingleton<IStatusbarViewModel>(new Statusbar());
+
+                    DependencyService.Register<DataStoreService>();
+                    DependencyService.Register<Cu4ComConnector>();
+                    DependencyService.Register<AntennaService>();
+                    DependencyService.Register<PositionService>();
+                    DependencyService.Register<GXPageService>();
+                    DependencyService.Register<ProjectService>();
+                    DependencyService.Register<ActorSystemService>();
+                    DependencyService.Register<Services.Filesystem.LogService>();
+                    DependencyService.Register<GxPageViewModel>();
+                    DependencyService.Register<AnnotationService>();
+
+                    // App.xaml's resources come first: the view model and the page read them.
+                    var app = new Application();
+                    foreach (var (key, value) in new (string, object)[]
+                    {
+                        ("TrueValue", true), ("FalseValue", false),
+                        ("SliderThumbColorEnabled", Color.White), ("SliderThumbColorDisabled", Color.Gray),
+                        ("TransparentDark50", Color.FromHex("#80000000")),
+                        ("CustomFontFamily", "Draggable.ttf#Draggable"),
+                        ("FontFamilyName", "Font Awesome 5 Free-Solid-900.otf#Font Awesome 5 Free Solid"),
+                        ("FontAwsomeButton", new Style(typeof(Button)))
+                    })
+                        app.Resources.Add(key, value);
+
+                    // The services are resolved before the antenna system starts, as App does.
+                    DependencyService.Get<ILogFileService>();
+                    var antenna = DependencyService.Get<IAntennaService>();
+                    DependencyService.RegisterSingleton<IAntennaStatusViewModel>(new AntennaStatus(antenna));
+                    var actorSystem = DependencyService.Get<IActorSystemService>();
+                    DependencyService.Get<IGXPageService>();
+                    DependencyService.Get<IGxPageViewModel>();
+                    actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
+                    actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
+                    WaitUntil(antenna.IsConnected, 60);
+                    MainLoop.Invoke(() =>
+                    {
+                        Page = new GXPage();
+                        app.MainPage = new NavigationPage(Page);
+                        HeadlessScreen.Attach(app);
+                    });
+                    WaitUntil(() => HeadlessScreen.CurrentPage == Page && Canvas.Width > 0);
+                    _started = true;
+                }
+            }
+        }
+
+        private class FsHandler : IFsHandler
+        {
+            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
+        }
+
+        private class AppVersion : IAppVersion
+        {
+            public string GetVersion() => "test";
+        }
+
+        private class Toaster : IToaster
+        {
+            public void LongAlert(string message) => Page2D.Toasts.Enqueue(message);
+
+            public void ShortAlert(string message) => Page2D.Toasts.Enqueue(message);
+        }
+
+        private class Media : IMediaService
+        {
+            public void FlashView() { }
+
+            public void FadeView() { }
+
+            public System.Threading.Tasks.Task<byte[]> CaptureScreenshotAsync() => System.Threading.Tasks.Task.FromResult(new byte[0]);
+        }
+
+        /// <summary>
+        /// A detector that finds one hyperbola 50 samples into each window it is given.
+        /// </summary>
+        private class Detector : IHyperbolaDetectionService
+        {
+            private readonly ConcurrentDictionary<string, List<DetectedHyperbola>> _found = new ConcurrentDictionary<string, List<DetectedHyperbola>>();
+
+            public int Windows;
+            public bool Finds;
+
+            public void Reset()
+            {
+                Windows = 0;
+                Finds = true;
+                _found.Clear();
+            }
+
+            public void InitModel() { }
+
+            public int GetModelWidth() => 64;
+
+            public void Detect(IList<Trace> traces, int leftOffset, int topOffset, string profileId, int maxTrace, int maxSample)
+            {
+                Interlocked.Increment(ref Windows);
+                if (!Finds) return;
+                var list = _found.GetOrAdd(profileId, _ => new List<DetectedHyperbola>());
+                lock (list)
+                    list.Add(new DetectedHyperbola(leftOffset + traces.Count / 2, topOffset + 50, 0.9f));
+            }
+
+            public List<DetectedHyperbola> GetDetectionsByProfileId(string profileId)
+            {
+                if (!_found.TryGetValue(profileId, out var list)) return null;
+                lock (list) return list.ToList();
+            }
+
+            public void ResetDetectionsByProfileId(string profileId) => _found.TryRemove(profileId, out _);
+        }
+
+        /// <summary>
+        /// The measurement settings the page reads (the settings screen is another issue's).
+        /// </summary>
+        private class Settings : IMeasurementSettingsViewModel
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+            public string PridaVexBEUrl { get; set; }
+            public string PridaVexFEUrl { get; set; }
+            public string USASamples { get; set; }
+            public int Samples { get; set; }
+            public int TriggerSelectionIndex { get; set; }
+            public string LabelTraceInterval { get; set; }
+            public string LabelVelocity => "m/µs";
+            public string VelocityWithLabel => VelocityInCurrentUnit + " m/µs";
+            public float VelocityInCurrentUnit => (float)(Globals.Vg / 1e6);
+            public float TimeInterval { get; set; } = 0.05f;
+            public float DistanceInterval { get; set; } = 2.5f;
+            public string NoOfRuns { get; set; }
+            public string AutoStack { get; set; }
+            public string NoOfStacks { get; set; }
+            public bool NoOfStacksVisibility { get; set; }
+            public string ZeroLevel { get; set; } = "30";
+            public string UIVelocity { get; set; }
+            public string SignalPosition { get; set; }
+            public string ClippedSamples { get; set; }
+            public string AntennaVoltage => "12.0";
+            public int WheelSelectionIndex { get; set; }
+            public int RepairModeSelectionIndex { get; set; }
+            public int VerticalScaleIndex { get; set; }
+            public int PositioningSelectionIndex { get; set; } = 1;
+            public int MeasurementUnitsSelectionIndex { get; set; }
+            public bool DevelopersMode { get; set; }
+            public int PridaVexModeSelectionIndex { get; set; }
+            public uint AntennaID { get; set; }
+            public uint MonitorID => 1;
+            public List<string> RepairModeChoices => new List<string>();
+            public List<string> WheelChoices => new List<string>();
+            public List<string> PositioningChoices => new List<string>();
+            public List<string> TriggerChoices => new List<string>();
+            public List<string> VerticalScaleChoices => new List<string>();
+            public List<string> MeasurementUnitsChoices => new List<string>();
+            public bool AutomaticZeroLevelDetectionEnabled => false;
+        }
+
+        /// <summary>
+        /// The antenna status the page reads: connection and model from the antenna service.
+        /// </summary>
+        private class AntennaStatus : IAntennaStatusViewModel
+        {
+            private readonly IAntennaService _antenna;
+
+            public AntennaStatus(IAntennaService antenna)
+            {
+                _antenna = antenna;
+                antenna.OnAntennaSettings(p => AntennaModel = Services.Utils.AntennaModels.GetAntennaModel(p.model, p.type));
+                antenna.GetAntennaSettings();
+            }
+
+            public event PropertyChangedEventHandler PropertyChanged;
+            public bool Connected => _antenna.IsConnected();
+            public string ConnectedImage => "";
+            public string AntennaModel { get; set; } = "GX450";
+            public string AntennaVoltage => "12.0";
+            public string Battery0Status => "";
+            public string Battery1Status => "";
+            public bool IsAntennaVoltageLow => false;
+            public string GnssStatusImage => "";
+            public int GnssFixLevel => 0;
+            public string HotspotStatus => "";
+            public void TryConnect() { }
+            public BatteryStatus GetBatteryStatus(int slot) => null;
+            public string GetGnssStatus() => "";
+        }
+
+        private class Statusbar : IStatusbarViewModel
+        {
+            public event PropertyChangedEventHandler PropertyChanged;
+            public string ConnectedImage => "";
+            public string AntennaModel => "";
+            public string GnssStatusImage => "";
+            public string HotspotStatus => "";
+            public string GnssFixLevel => "";
+            public string VelocityValue => "";
+            public string ProjectName { get; set; }
+            public string ProfileName { get; set; }
+            public bool ShowProjectName { get; set; }
+            public bool ShowProfileName { get; set; }
+            public void UpdateVelocityUI() { }
+        }
+    }
+}
