@@ -309,7 +309,8 @@ namespace Xamarin.Forms.Platform.Android
         {
             MessagingCenter.Subscribe<Page, AlertArguments>(Subscriber, Page.AlertSignalName, (page, args) =>
             {
-                var answer = DialogAnswers.Next(args.Cancel);
+                // A one-button alert asks nothing, so it takes no queued answer.
+                var answer = args.Accept == null ? args.Cancel : DialogAnswers.Next(args.Cancel);
                 var buttons = args.Accept == null ? args.Cancel : args.Accept + "|" + args.Cancel;
                 Console.WriteLine($"[alert] {args.Title}: {args.Message} [{buttons}] -> {answer}");
                 MainLoop.Post(() => args.SetResult(args.Accept != null && answer == args.Accept));

@@ -1,6 +1,17 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using RalroNex.Interfaces;
 using RalroNex.Map;
+using ProjectInfo = RalroNex.Models.ProjectInfo;
+using RalroNex.Models.Enums;
+using RalroNex.Services;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace RalroNex.Tests
@@ -55,6 +66,41 @@ namespace RalroNex.Tests
             webView.InvokeAction("{\"Method\":\"ZoomToMars\",\"Data\":{}}");
 
             Assert.Empty(context.Calls);
+        }
+
+        // MeasurementMap drives the page through scripts the web view evaluates: each names a
+        // function that the map page (Assets/Map/map.js) defines, with its data as JSON.
+        [Fact]
+        public void MeasurementMapCallsTheMapPagesFunctions()
+        {
+            TestPlatform.StartApp();
+            var projects = DependencyService.Get<IProjectService>();
+            var name = "map-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            Assert.True(projects.CreateNewProject(new ProjectInfo { ProjectName = name, ProjectType = ProjectType.Project2D.ToString() }));
+            var scripts = new ConcurrentQueue<string>();
+            var webView = new HybridWebView { Uri = "index.html" };
+            ((IWebViewController)webView).EvalRequested += (s, e) => scripts.Enqueue(e.Script);
+            var map = new MeasurementMap(webView, DependencyService.Get<IActorSystemService>());
+
+            map.SetupMap();
+            map.RedrawProject();
+            map.SetSelectedProfile(ProfileId);
+            map.SelectMarker(ProfileId, "O2");
+            map.SetZoom(20);
+            MainLoop.Invoke(() => { });
+
+            var calls = scripts.ToList();
+            Assert.Contains("drawProfiles([]);", calls);
+            Assert.Contains("drawMarkers([]);", calls);
+            Assert.Contains("setSelectedProfile(\"" + ProfileId + "\");", calls);
+            Assert.Contains("setSelectedMarker({\"profileId\":\"" + ProfileId + "\",\"markerName\":\"O2\"});", calls);
+            Assert.Contains("setZoomLevel(20);", calls);
+            var page = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "Map", "map.js"));
+            foreach (var call in calls)
+            {
+                var function = Regex.Match(call, @"^(\w+)\(").Groups[1].Value;
+                Assert.Matches(@"(function\s+" + function + @"\b|\b" + function + @"\s*=\s*function)", page);
+            }
         }
     }
 }

@@ -190,7 +190,9 @@ namespace RalroNex.Tests
         public void OperationsPageShowsTheAScanAndConfiguresAnAntennaModel()
         {
             StartApp();
-            // The A-scan follows the trigger: time, so traces come without a wheel.
+            // The A-scan follows the trigger: time, so traces come without a wheel; and the antenna
+            // hands out its current trace only when no measurement is running.
+            Cu4ComLib.StopMeasurement();
             Antenna.SetTrigTypeTime(0.05f);
             WaitFor(() => ReadAntenna().trigType == 0 && !Globals.Measuring, 5000, "the time trigger");
             var page = OnMain(() =>
@@ -206,16 +208,23 @@ namespace RalroNex.Tests
             try
             {
                 WaitFor(() => vm.Connected && vm.AntennaModel != "--", 5000, "antenna settings on the page");
-                Thread.Sleep(1200);
                 var view = OnMain(() => page.FindByName<UserControls.TraceView>("TraceView").FindByName<SKGLView>("TraceViewview"));
-                OnMain(() => view.InvalidateSurface());
-                using (var bitmap = SKBitmap.FromImage(view.LastSnapshot))
+                // The page reads a trace every 500 ms; a few reads bring the antenna's current one.
+                int red = 0, swing = 0;
+                var watch = Stopwatch.StartNew();
+                while ((red <= 500 || swing <= 5) && watch.ElapsedMilliseconds < 8000)
                 {
-                    int red = bitmap.Pixels.Count(p => p.Red > 200 && p.Green < 80 && p.Blue < 80);
-                    var xs = Enumerable.Range(0, bitmap.Width).Where(x => Enumerable.Range(0, bitmap.Height).Any(y => bitmap.GetPixel(x, y).Red > 200 && bitmap.GetPixel(x, y).Green < 80)).ToList();
-                    Assert.True(red > 500, $"trace drawn ({red} red pixels)");
-                    Assert.True(xs.Max() - xs.Min() > 5, "the trace swings, not a flat line");
+                    Thread.Sleep(600);
+                    OnMain(() => view.InvalidateSurface());
+                    using (var bitmap = SKBitmap.FromImage(view.LastSnapshot))
+                    {
+                        red = bitmap.Pixels.Count(p => p.Red > 200 && p.Green < 80 && p.Blue < 80);
+                        var xs = Enumerable.Range(0, bitmap.Width).Where(x => Enumerable.Range(0, bitmap.Height).Any(y => bitmap.GetPixel(x, y).Red > 200 && bitmap.GetPixel(x, y).Green < 80)).ToList();
+                        swing = xs.Count == 0 ? 0 : xs.Max() - xs.Min();
+                    }
                 }
+                Assert.True(red > 500, $"trace drawn ({red} red pixels)");
+                Assert.True(swing > 5, "the trace swings, not a flat line");
 
                 DialogAnswers.Enqueue("GX 160");
                 OnMain(() => page.FindByName<Button>("ConfigureButton").SendClicked());

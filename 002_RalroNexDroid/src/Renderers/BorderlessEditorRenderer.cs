@@ -7,6 +7,7 @@ using Android.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(RalroNex.UserControls.BorderlessEditor), typeof(RalroNex.Droid.Renderers.BorderlessEditorRenderer))]
 namespace RalroNex.Droid.Renderers
 {
     public class BorderlessEditorRenderer : EditorRenderer

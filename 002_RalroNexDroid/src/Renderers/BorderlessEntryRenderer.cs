@@ -7,6 +7,7 @@ using Android.Widget;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(RalroNex.UserControls.BorderlessEntry), typeof(RalroNex.Droid.Renderers.BorderlessEntryRenderer))]
 namespace RalroNex.Droid.Renderers
 {
     public class BorderlessEntryRenderer : EntryRenderer

@@ -5,6 +5,7 @@ using Xamarin.Forms.Platform.Android;
 using Android.Content;
 using Android.Widget;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(RalroNex.UserControls.BorderlessPicker), typeof(RalroNex.Droid.Renderers.BorderlessPickerRenderer))]
 namespace RalroNex.Droid.Renderers
 {
     public class BorderlessPickerRenderer : Xamarin.Forms.Platform.Android.AppCompat.PickerRenderer

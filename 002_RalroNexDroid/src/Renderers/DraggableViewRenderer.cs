@@ -5,6 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Point = Xamarin.Forms.Point;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(RalroNex.Views.Draggable.DraggableView), typeof(RalroNex.Droid.Renderers.DraggableViewRenderer))]
 namespace RalroNex.Droid.Renderers
 {
     // change Xamarin.Forms.View to another type of view if desired

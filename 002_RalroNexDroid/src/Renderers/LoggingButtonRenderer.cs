@@ -2,6 +2,7 @@ using System;
 using NLog;
 using Xamarin.Forms.Platform.Android.AppCompat;
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Button), typeof(RalroNex.Droid.Renderers.LoggingButtonRenderer))]
 namespace RalroNex.Droid.Renderers
 {
 

@@ -4,6 +4,7 @@ using Xamarin.Forms.Platform.Android;
 using AndroidImage = Android.Widget.ImageView;
 
 
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.Image), typeof(RalroNex.Droid.Renderers.LoggingImageRenderer))]
 namespace RalroNex.Droid.Renderers
 {
 	public class LoggingImageRenderer : ImageRenderer

@@ -6,6 +6,7 @@ using AndroidX.AppCompat.View.Menu;
 using Google.Android.Material.BottomNavigation;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android.AppCompat;
+[assembly: Xamarin.Forms.ExportRenderer(typeof(Xamarin.Forms.MasterDetailPage), typeof(RalroNex.Droid.RalroNex.Droid.MyMasterDetailPageRenderer))]
 namespace RalroNex.Droid.RalroNex.Droid
 {
 	/// <summary>
