@@ -192,7 +192,10 @@ namespace RalroNex.Tests
             StartApp();
             // The A-scan follows the trigger: time, so traces come without a wheel; and the antenna
             // hands out its current trace only when no measurement is running.
+            // The measurement page leaves the antenna's own background removal on, which flattens
+            // a trace that does not change.
             Cu4ComLib.StopMeasurement();
+            Cu4ComLib.EnableAcqFilter(false);
             Antenna.SetTrigTypeTime(0.05f);
             WaitFor(() => ReadAntenna().trigType == 0 && !Globals.Measuring, 5000, "the time trigger");
             var page = OnMain(() =>
