@@ -64,9 +64,7 @@ namespace RalroNex.Droid
                             using (MemoryStream ms = new MemoryStream())
                             {
                                 bm.Compress(global::Android.Graphics.Bitmap.CompressFormat.Jpeg, 75, ms);
-                                // GetBuffer returns the stream's internal array, whose length can
-                                // exceed the bytes actually written.
-                                buffer = ms.GetBuffer();
+                                buffer = ms.ToArray();
                             }
                         }
                     }

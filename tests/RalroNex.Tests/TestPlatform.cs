@@ -64,6 +64,7 @@ namespace RalroNex.Tests
                     DependencyService.Register<Cu4ComConnector>();
                     DependencyService.Register<AntennaService>();
                     DependencyService.Register<PositionService>();
+                    DependencyService.Register<GXPageService>();
                     DependencyService.Register<GridProjectPageService>();
                     DependencyService.Register<ProjectService>();
                     DependencyService.Register<ActorSystemService>();
@@ -71,14 +72,19 @@ namespace RalroNex.Tests
                     DependencyService.Register<ViewModels.MeasurementSettingsViewModel>();
                     DependencyService.Register<LogWindowService>();
                     DependencyService.Register<ViewModels.TrafficDataViewModel>();
+                    DependencyService.Register<ViewModels.GxPageViewModel>();
                     DependencyService.Register<ViewModels.GridProjectViewModel>();
                     DependencyService.Register<ViewModels.OperationsViewModel>();
                     DependencyService.Register<ViewModels.TraceViewViewModel>();
+                    DependencyService.Register<AnnotationService>();
                     DependencyService.Register<ViewModels.AboutViewModel>();
                     DependencyService.Register<ViewModels.AntennaStatusViewModel>();
                     DependencyService.RegisterSingleton<ViewModels.Interfaces.IStatusbarViewModel>(new ViewModels.StatusbarViewModel());
 
                     if (Application.Current == null) Application.Current = new Application();
+                    // App.xaml's slider colours, which GxPageViewModel reads when it is made.
+                    Application.Current.Resources["SliderThumbColorEnabled"] = Color.White;
+                    Application.Current.Resources["SliderThumbColorDisabled"] = Color.Gray;
                     DependencyService.Get<ILogFileService>();
                     var actorSystem = DependencyService.Get<IActorSystemService>();
                     DependencyService.Get<IAntennaService>();
@@ -86,6 +92,7 @@ namespace RalroNex.Tests
                     DependencyService.Get<ILogWindowService>();
                     // As App does: every service made before the connect, so each hears it.
                     DependencyService.Get<IDataStoreService>();
+                    DependencyService.Get<IGXPageService>();
                     DependencyService.Get<IPositionService>();
                     DependencyService.Get<IGridProjectPageService>();
                     DependencyService.Get<ViewModels.Interfaces.IMeasurementSettingsViewModel>();
@@ -94,6 +101,7 @@ namespace RalroNex.Tests
                     DependencyService.Get<ViewModels.Interfaces.IGridProjectViewModel>();
                     DependencyService.Get<ViewModels.Interfaces.IOperationsViewModel>();
                     DependencyService.Get<ViewModels.Interfaces.ITraceViewViewModel>();
+                    DependencyService.Get<IAnnotationService>();
                     DependencyService.Get<ViewModels.Interfaces.IAboutInfoViewModel>();
                     DependencyService.Get<ViewModels.Interfaces.IAntennaStatusViewModel>();
                     actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);

@@ -1266,8 +1266,8 @@ namespace RalroNex.Services
                         projectService.RemoveProjectAnnotationFile(annotationFile);
                         Enum.TryParse(annotationFile.Filetype, out AnnotationFileType annotationFileType);
                         // Counters stay in step with the removal; RefreshAnnotationThumbnails then
-                        // recounts them from zero.
-                        annotationTypeCounter[(int)annotationFileType]--;
+                        // recounts them from zero. An unknown type was counted as OTHER.
+                        annotationTypeCounter[(int)(annotationFileType == AnnotationFileType.UNDEFINED ? AnnotationFileType.OTHER : annotationFileType)]--;
                         ProjectAnnotationFiles.RemoveAt(index);
                         RefreshAnnotationThumbnails();
                     }
@@ -1325,6 +1325,8 @@ namespace RalroNex.Services
             foreach (var annotationFile in annotationFiles)
             {
                 AnnotationFileType annotationFileType = annotationFile.GetAnnotationFileType();
+                // An unknown type (UNDEFINED, -1) has no slot of its own and counts as OTHER.
+                if (annotationFileType == AnnotationFileType.UNDEFINED) annotationFileType = AnnotationFileType.OTHER;
                 // Counted before the filter check, so the type counters include annotations the
                 // filter hides.
                 annotationTypeCounter[(int)annotationFileType]++;
@@ -1533,6 +1535,7 @@ namespace RalroNex.Services
 
         bool UpdateAnnotationTypeFilter(AnnotationFileType annotationFileType)
         {
+            if (annotationFileType == AnnotationFileType.UNDEFINED) annotationFileType = AnnotationFileType.OTHER;
             // Only widens an active filter to include this type; with no filter on everything is
             // already visible and nothing changes.
             if (annotationTypeFilter.Any(f => f == true) && (annotationTypeFilter[(int)annotationFileType] == false))
@@ -1973,9 +1976,10 @@ namespace RalroNex.Services
             }
             else
             {
-                // Outside full view the note is found by marker id, type NOTE and the viewed
-                // profile; an empty id matches project notes.
-                string selectedMarkerId = (SelectedMarker == null) ? "" : SelectedMarker.Id;
+                // Outside full view the note is found by marker id (the one the editor was opened
+                // for, else the selected marker's), type NOTE and the viewed profile; an empty id
+                // matches project notes.
+                string selectedMarkerId = (textAnnotationOrigin == TextAnnotationOrigin.Marker ? textObjectID : null) ?? SelectedMarker?.Id ?? "";
                 selectedAnnotationFile = ProjectAnnotationFiles.FirstOrDefault(m => (m.MarkerId == selectedMarkerId)
                                                                     && (m.Filetype == AnnotationFileType.NOTE.ToString())
                                                                     && (m.ProfileName == GetCurrentViewedProfileName(false)));

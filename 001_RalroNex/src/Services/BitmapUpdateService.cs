@@ -106,6 +106,14 @@ namespace RalroNex.Services
 
         private IDataStoreService TraceStore => _traceStore ??= DependencyService.Get<IDataStoreService>();
 
+        /// <summary>
+        /// The traces come from traceStore, by default the app's registered trace store.
+        /// </summary>
+        public BitmapUpdateService(IDataStoreService traceStore = null)
+        {
+            _traceStore = traceStore;
+        }
+
         private float PixelsPerTrace => TraceWidth * _zoomX;
 
         private float PixelsPerSample => (_canvasHeight > 0 && ProfileHeight > 0 ? _canvasHeight / ProfileHeight : 1f) * _zoomY;

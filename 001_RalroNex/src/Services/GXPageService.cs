@@ -22,7 +22,8 @@ namespace RalroNex.Services
         {
             _antenna = DependencyService.Get<IAntennaService>();
             _actorSystem = DependencyService.Get<IActorSystemService>();
-            _antenna.OnAntennaSettings(props => TrigType = (TRIGTYPE)props.trigType);
+            // The antenna numbers its trigger types time 0, wheel 1, key 2, as RadFile reads them.
+            _antenna.OnAntennaSettings(props => TrigType = props.trigType == 1 ? TRIGTYPE.Wheel : props.trigType == 2 ? TRIGTYPE.Key : TRIGTYPE.Time);
             _antenna.OnWheelPosition(pos => WheelPos = pos);
         }
 

@@ -1341,9 +1341,10 @@ namespace RalroNex.Services
                         Marker cMarker = currentMarkerList[i];
                         // Every marker with this id is removed; success means at least one
                         // matched.
-                        if (cMarker.MrkFileId == markerId)
+                        if (cMarker.Id == markerId)
                         {
                             success = true;
+                            CurrentProfile.DeleteMarker(cMarker.MrkFileId);
                         }
                         else
                         {
@@ -1354,7 +1355,6 @@ namespace RalroNex.Services
                     {
                         updatedMarkerList = updatedMarkerList.OrderBy(o => o.Trace).ToList();
                         success = WriteMarkersToFile(updatedMarkerList, profileIndex);
-                        CurrentProfile.DeleteMarker(markerId);
                     }
                 }
                 catch (Exception ex)

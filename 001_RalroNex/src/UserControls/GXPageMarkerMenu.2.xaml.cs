@@ -43,8 +43,7 @@ namespace RalroNex.UserControls
         private bool _isShown;
 
         /// <summary>
-        /// Two-way with the page view model: the view model opens the menu on a selected marker,
-        /// and the toggle tab tells it when the user opens or closes it.
+        /// Set by the page view model: it opens the menu on a selected marker and closes it.
         /// </summary>
         public bool MarkerMenuSlideOutVisible
         {
@@ -73,14 +72,13 @@ namespace RalroNex.UserControls
         }
 
         /// <summary>
-        /// Slides the menu content out or back and tells the binding.
+        /// Slides the menu content out or back.
         /// </summary>
         public Task ToggleMenu()
         {
             IsShown = !IsShown;
             menuContent.Opacity = IsShown ? 1 : 0;
             TranslationX = IsShown ? 0 : 95;
-            MarkerMenuSlideOutVisible = IsShown;
             return Task.CompletedTask;
         }
 

@@ -162,28 +162,28 @@ namespace RalroNex.ViewModels
             // If the resource name does not match an embedded resource, the stream is null and
             // that icon is left unset.
             using (Stream stream = assembly.GetManifestResourceStream(resourceID))
-                _notesbitmap = SKBitmap.Decode(stream);
+                _notesbitmap = stream == null ? null : SKBitmap.Decode(stream);
 
             resourceID = "RalroNex.Media.photo.png";
             using (Stream stream = assembly.GetManifestResourceStream(resourceID))
-                _photosbitmap = SKBitmap.Decode(stream);
+                _photosbitmap = stream == null ? null : SKBitmap.Decode(stream);
 
             resourceID = "RalroNex.Media.screenshot.png";
             using (Stream stream = assembly.GetManifestResourceStream(resourceID))
-                _screenshotbitmap = SKBitmap.Decode(stream);
+                _screenshotbitmap = stream == null ? null : SKBitmap.Decode(stream);
 
             resourceID = "RalroNex.Media.audio.png";
             using (Stream stream = assembly.GetManifestResourceStream(resourceID))
-                _audiobitmap = SKBitmap.Decode(stream);
+                _audiobitmap = stream == null ? null : SKBitmap.Decode(stream);
 
             resourceID = "RalroNex.Media.video.png";
             using (Stream stream = assembly.GetManifestResourceStream(resourceID))
-                _videobitmap = SKBitmap.Decode(stream);
+                _videobitmap = stream == null ? null : SKBitmap.Decode(stream);
 
 
             resourceID = "RalroNex.Media.other.png";
             using (Stream stream = assembly.GetManifestResourceStream(resourceID))
-                _otherbitmap = SKBitmap.Decode(stream);
+                _otherbitmap = stream == null ? null : SKBitmap.Decode(stream);
         }
         private void DrawMarkers(SKCanvas gpuCanvas)
         {
