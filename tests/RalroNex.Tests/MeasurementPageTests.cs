@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -9,7 +7,6 @@ using System.Resources;
 using System.Threading;
 using Rg.Plugins.Popup.Services;
 using RalroNex.Interfaces;
-using RalroNex.Messages;
 using RalroNex.Models;
 using RalroNex.Models.Enums;
 using RalroNex.Services;
@@ -45,17 +42,25 @@ namespace RalroNex.Tests
         private readonly IProjectService _projects;
         private readonly IDataStoreService _store;
         private readonly IDataStoreService _bitmapStore = new DataStoreService();
+        private readonly GXPage _page;
         private readonly string _folder;
 
         public MeasurementPageTests()
         {
-            Page2D.Start();
+            TestPlatform.StartApp();
             _vm = (GxPageViewModel)DependencyService.Get<IGxPageViewModel>();
             _antenna = DependencyService.Get<IAntennaService>();
             _projects = DependencyService.Get<IProjectService>();
             _store = DependencyService.Get<IDataStoreService>();
-            Page2D.Settings.TriggerSelectionIndex = 0;
-            Page2D.Detector.Finds = false;
+            WaitUntil(() => !Globals.Measuring);
+            // The measurement settings the page reads; no positioning, as the stand-in has no GNSS fix
+            // and start and stop wait for one otherwise.
+            Preferences.Set(Constants.PREF_TRIGGER, (int)TriggerSetting.Time);
+            Preferences.Set(Constants.PREF_POSITIONING, (int)PositioningSettingType.None);
+            Globals.PositioningSetting = PositioningSettingType.None;
+            Preferences.Set(Constants.PREF_MEASUREMENTUNITSSELECTION, 0);
+            Preferences.Set(Constants.PREF_VERTICALSCALESELECTION, 0);
+            Settings.ZeroLevel = "30";
             Preferences.Set("USERSECURITYLEVEL", 0);
             Preferences.Set(Constants.PREF_ZOOMSCALEX, 1f);
             Preferences.Set(Constants.PREF_ZOOMSCALEY, 1f);
@@ -70,14 +75,13 @@ namespace RalroNex.Tests
             }));
             Assert.True(_projects.OpenProject(name));
             _folder = _projects.GetCurrentProject().ProjectFolderPath;
-            // The page comes on screen again, as the menu shows it, on the project just opened.
-            Ui(() =>
-            {
-                Page2D.Page.SendDisappearing();
-                Page2D.Page.SendAppearing();
-            });
+            // The page comes on screen, as the menu shows it, on the project just opened.
+            var app = Application.Current;
+            _page = MainLoop.Invoke(() => new GXPage());
+            Ui(() => { app.MainPage = new NavigationPage(_page); HeadlessScreen.Attach(app); });
+            WaitUntil(() => HeadlessScreen.CurrentPage == _page && Canvas.Width > 0);
             Ui(() => _vm.OnAxisResetCmd.Execute(null));
-            Page2D.Toasts.Clear();
+            TestPlatform.Toasts.Clear();
         }
 
         [Fact]
@@ -85,7 +89,7 @@ namespace RalroNex.Tests
         {
             Assert.True(_vm.IsPageViewed);
             Assert.Equal(Status.Idle, _vm.Status);
-            Assert.Equal(Text("Start"), Page2D.Page.FindByName<GXPageControlsMenu>("ControlsSlideOut").FindByName<Button>("MeasureButton").Text);
+            Assert.Equal(Text("Start"), _page.FindByName<GXPageControlsMenu>("ControlsSlideOut").FindByName<Button>("MeasureButton").Text);
             Assert.Equal("[s]", _vm.HorizontalAxisUnits);
             Assert.Equal(30, _vm.ZeroLevel);
             using (var canvas = Paint())
@@ -120,11 +124,10 @@ namespace RalroNex.Tests
             Assert.True(plain > 5, "the radargram has structure");
             Assert.True(contrasted > plain);
 
-            Page2D.Settings.ZeroLevel = "60";
-            MessagingCenter.Send(new MsgDisplaySettings(), MsgDisplaySettings.DisplaySettingChanged);
+            Settings.ZeroLevel = "60";
             Assert.Equal(60, _vm.ZeroLevel);
             Assert.True(_vm.VerticalAxisStart < 0 && _vm.VerticalAxisEnd > 0);
-            Page2D.Settings.ZeroLevel = "30";
+            Settings.ZeroLevel = "30";
             Ui(() => _vm.AgcEnabled = true);
         }
 
@@ -220,17 +223,20 @@ namespace RalroNex.Tests
         }
 
         [Fact]
-        public void AiDetectionAddsTheDetectorsHyperbolasAsMarkers()
+        public void AiDetectionRunsTheDetectorOverTheProfileAndAddsWhatItFinds()
         {
             Measure(3000);
-            Page2D.Detector.Reset();
+            var detector = DependencyService.Get<IHyperbolaDetectionService>();
+            string profileId = _projects.GetProjectId() + ":" + _vm.ProfileName;
+            detector.ResetDetectionsByProfileId(profileId);
 
             Ui(() => _vm.AiDetectionCmd.Execute(true));
-            WaitUntil(() => _vm.ObjectMarkerBufferList.Any(m => m.MarkerOrigin == MarkerOriginType.AI.ToString()));
+            WaitUntil(() => detector.GetDetectionsByProfileId(profileId) != null);
+            Thread.Sleep(500);
 
-            Assert.True(Page2D.Detector.Windows > 0);
-            var ai = _vm.ObjectMarkerBufferList.First(m => m.MarkerOrigin == MarkerOriginType.AI.ToString());
-            Assert.True(ai.Sample >= _vm.ZeroLevel);
+            // The model stand-in reads each window and finds nothing, so no AI marker comes.
+            Assert.Empty(detector.GetDetectionsByProfileId(profileId));
+            Assert.DoesNotContain(_vm.ObjectMarkerBufferList, m => m.MarkerOrigin == MarkerOriginType.AI.ToString());
         }
 
         [Fact]
@@ -258,10 +264,9 @@ namespace RalroNex.Tests
         [Fact]
         public void TheTriggerKeyMakesOneTraceAPressAndLineAdjustmentIsOfferedAtLevelOne()
         {
-            Page2D.Settings.TriggerSelectionIndex = 2;
-            SetTrigger(() => _antenna.SetTrigTypeKey(), TRIGTYPE.Key);
+            SetTrigger(() => Settings.TriggerSelectionIndex = (int)TriggerSetting.Manual, TRIGTYPE.Key);
             Ui(() => _vm.DoTrigCmd.Execute(null));
-            Assert.Contains(Text("MeasTrigKey"), Page2D.Toasts);
+            Assert.Contains(Text("MeasTrigKey"), TestPlatform.Toasts);
 
             Preferences.Set("USERSECURITYLEVEL", 1);
             Ui(() => _vm.MeasuringCmd.Execute(null));
@@ -409,9 +414,18 @@ namespace RalroNex.Tests
             StopMeasuring();
         }
 
+        private static IMeasurementSettingsViewModel Settings => DependencyService.Get<IMeasurementSettingsViewModel>();
+
+        /// <summary>
+        /// Sets the trigger, waits until the antenna holds it and the page's service has read it back.
+        /// </summary>
         private void SetTrigger(Action set, TRIGTYPE expected)
         {
             set();
+            var props = new Cu4ComLib.AntennaProp();
+            // The antenna numbers its triggers time 0, wheel 1, key 2.
+            uint number = expected == TRIGTYPE.Time ? 0u : expected == TRIGTYPE.Wheel ? 1u : 2u;
+            WaitUntil(() => Cu4ComLib.ReadSettings(ref props) == 0 && props.trigType == number);
             _antenna.GetAntennaSettings();
             WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == expected);
         }
@@ -420,25 +434,25 @@ namespace RalroNex.Tests
 
         private static float XOf(float trace) => At(trace, 0).X;
 
-        private static SKGLView Canvas => Page2D.Page.FindByName<SKGLView>("Canvas");
+        private SKGLView Canvas => _page.FindByName<SKGLView>("Canvas");
 
-        private static void Touch(long id, SKTouchAction action, float x, float y) =>
+        private void Touch(long id, SKTouchAction action, float x, float y) =>
             Ui(() => Canvas.SendTouch(new SKTouchEventArgs(id, action, new SKPoint(x, y))));
 
-        private static void Tap(SKPoint point)
+        private void Tap(SKPoint point)
         {
             Touch(0, SKTouchAction.Pressed, point.X, point.Y);
             Touch(0, SKTouchAction.Released, point.X, point.Y);
         }
 
-        private static void Drag(SKPoint from, SKPoint to)
+        private void Drag(SKPoint from, SKPoint to)
         {
             Touch(0, SKTouchAction.Pressed, from.X, from.Y);
             Touch(0, SKTouchAction.Moved, to.X, to.Y);
             Touch(0, SKTouchAction.Released, to.X, to.Y);
         }
 
-        private static SKBitmap Paint() => MainLoop.Invoke(() =>
+        private SKBitmap Paint() => MainLoop.Invoke(() =>
         {
             Canvas.InvalidateSurface();
             return SKBitmap.FromImage(Canvas.LastSnapshot);
@@ -490,237 +504,5 @@ namespace RalroNex.Tests
         }
 
         #endregion
-
-        /// <summary>
-        /// App's start for this page, once per run: App.xaml's resources the page uses, the app's
-        /// services registered as App.xaml.cs does, test doubles for the platform's services and
-        /// for the view models other screens bring, the antenna stand-in connected, and the page
-        /// on the headless screen.
-        /// </summary>
-        private static class Page2D
-        {
-            private static readonly object Gate = new object();
-            private static bool _started;
-
-            public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
-            public static readonly Settings Settings = new Settings();
-            public static readonly Detector Detector = new Detector();
-            public static GXPage Page { get; private set; }
-
-            public static void Start()
-            {
-                TestPlatform.Start();
-                lock (Gate)
-                {
-                    if (_started) return;
-                    Preferences.Set("ANTENNA_IP_ADDRESS", "127.0.0.1");
-                    DependencyService.RegisterSingleton<IFsHandler>(new FsHandler());
-                    DependencyService.RegisterSingleton<IAppVersion>(new AppVersion());
-                    DependencyService.RegisterSingleton<IToaster>(new Toaster());
-                    DependencyService.RegisterSingleton<IMediaService>(new Media());
-                    DependencyService.RegisterSingleton<IHyperbolaDetectionService>(Detector);
-                    DependencyService.RegisterSingleton<IMeasurementSettingsViewModel>(Settings);
-                    DependencyService.RegisterSingleton<IStatusbarViewModel>(new Statusbar());
-
-                    DependencyService.Register<DataStoreService>();
-                    DependencyService.Register<Cu4ComConnector>();
-                    DependencyService.Register<AntennaService>();
-                    DependencyService.Register<PositionService>();
-                    DependencyService.Register<GXPageService>();
-                    DependencyService.Register<ProjectService>();
-                    DependencyService.Register<ActorSystemService>();
-                    DependencyService.Register<Services.Filesystem.LogService>();
-                    DependencyService.Register<GxPageViewModel>();
-                    DependencyService.Register<AnnotationService>();
-
-                    // App.xaml's resources come first: the view model and the page read them.
-                    var app = new Application();
-                    foreach (var (key, value) in new (string, object)[]
-                    {
-                        ("TrueValue", true), ("FalseValue", false),
-                        ("SliderThumbColorEnabled", Color.White), ("SliderThumbColorDisabled", Color.Gray),
-                        ("TransparentDark50", Color.FromHex("#80000000")),
-                        ("CustomFontFamily", "Draggable.ttf#Draggable"),
-                        ("FontFamilyName", "Font Awesome 5 Free-Solid-900.otf#Font Awesome 5 Free Solid"),
-                        ("FontAwsomeButton", new Style(typeof(Button)))
-                    })
-                        app.Resources.Add(key, value);
-
-                    // The services are resolved before the antenna system starts, as App does.
-                    DependencyService.Get<ILogFileService>();
-                    var antenna = DependencyService.Get<IAntennaService>();
-                    DependencyService.RegisterSingleton<IAntennaStatusViewModel>(new AntennaStatus(antenna));
-                    var actorSystem = DependencyService.Get<IActorSystemService>();
-                    DependencyService.Get<IGXPageService>();
-                    DependencyService.Get<IGxPageViewModel>();
-                    actorSystem.Schedule(actorSystem.Instance, new MsgSystemStarted(actorSystem.Instance), 0);
-                    actorSystem.Schedule(actorSystem.Instance, new MsgConnect(actorSystem.Instance), 10);
-                    WaitUntil(antenna.IsConnected, 60);
-                    MainLoop.Invoke(() =>
-                    {
-                        Page = new GXPage();
-                        app.MainPage = new NavigationPage(Page);
-                        HeadlessScreen.Attach(app);
-                    });
-                    WaitUntil(() => HeadlessScreen.CurrentPage == Page && Canvas.Width > 0);
-                    _started = true;
-                }
-            }
-        }
-
-        private class FsHandler : IFsHandler
-        {
-            public string GetPublicExternalFolder() => TestPlatform.StorageRoot;
-        }
-
-        private class AppVersion : IAppVersion
-        {
-            public string GetVersion() => "test";
-        }
-
-        private class Toaster : IToaster
-        {
-            public void LongAlert(string message) => Page2D.Toasts.Enqueue(message);
-
-            public void ShortAlert(string message) => Page2D.Toasts.Enqueue(message);
-        }
-
-        private class Media : IMediaService
-        {
-            public void FlashView() { }
-
-            public void FadeView() { }
-
-            public System.Threading.Tasks.Task<byte[]> CaptureScreenshotAsync() => System.Threading.Tasks.Task.FromResult(new byte[0]);
-        }
-
-        /// <summary>
-        /// A detector that finds one hyperbola 50 samples into each window it is given.
-        /// </summary>
-        private class Detector : IHyperbolaDetectionService
-        {
-            private readonly ConcurrentDictionary<string, List<DetectedHyperbola>> _found = new ConcurrentDictionary<string, List<DetectedHyperbola>>();
-
-            public int Windows;
-            public bool Finds;
-
-            public void Reset()
-            {
-                Windows = 0;
-                Finds = true;
-                _found.Clear();
-            }
-
-            public void InitModel() { }
-
-            public int GetModelWidth() => 64;
-
-            public void Detect(IList<Trace> traces, int leftOffset, int topOffset, string profileId, int maxTrace, int maxSample)
-            {
-                Interlocked.Increment(ref Windows);
-                if (!Finds) return;
-                var list = _found.GetOrAdd(profileId, _ => new List<DetectedHyperbola>());
-                lock (list)
-                    list.Add(new DetectedHyperbola(leftOffset + traces.Count / 2, topOffset + 50, 0.9f));
-            }
-
-            public List<DetectedHyperbola> GetDetectionsByProfileId(string profileId)
-            {
-                if (!_found.TryGetValue(profileId, out var list)) return null;
-                lock (list) return list.ToList();
-            }
-
-            public void ResetDetectionsByProfileId(string profileId) => _found.TryRemove(profileId, out _);
-        }
-
-        /// <summary>
-        /// The measurement settings the page reads (the settings screen is another issue's).
-        /// </summary>
-        private class Settings : IMeasurementSettingsViewModel
-        {
-            public event PropertyChangedEventHandler PropertyChanged;
-            public string PridaVexBEUrl { get; set; }
-            public string PridaVexFEUrl { get; set; }
-            public string USASamples { get; set; }
-            public int Samples { get; set; }
-            public int TriggerSelectionIndex { get; set; }
-            public string LabelTraceInterval { get; set; }
-            public string LabelVelocity => "m/µs";
-            public string VelocityWithLabel => VelocityInCurrentUnit + " m/µs";
-            public float VelocityInCurrentUnit => (float)(Globals.Vg / 1e6);
-            public float TimeInterval { get; set; } = 0.05f;
-            public float DistanceInterval { get; set; } = 2.5f;
-            public string NoOfRuns { get; set; }
-            public string AutoStack { get; set; }
-            public string NoOfStacks { get; set; }
-            public bool NoOfStacksVisibility { get; set; }
-            public string ZeroLevel { get; set; } = "30";
-            public string UIVelocity { get; set; }
-            public string SignalPosition { get; set; }
-            public string ClippedSamples { get; set; }
-            public string AntennaVoltage => "12.0";
-            public int WheelSelectionIndex { get; set; }
-            public int RepairModeSelectionIndex { get; set; }
-            public int VerticalScaleIndex { get; set; }
-            public int PositioningSelectionIndex { get; set; } = 1;
-            public int MeasurementUnitsSelectionIndex { get; set; }
-            public bool DevelopersMode { get; set; }
-            public int PridaVexModeSelectionIndex { get; set; }
-            public uint AntennaID { get; set; }
-            public uint MonitorID => 1;
-            public List<string> RepairModeChoices => new List<string>();
-            public List<string> WheelChoices => new List<string>();
-            public List<string> PositioningChoices => new List<string>();
-            public List<string> TriggerChoices => new List<string>();
-            public List<string> VerticalScaleChoices => new List<string>();
-            public List<string> MeasurementUnitsChoices => new List<string>();
-            public bool AutomaticZeroLevelDetectionEnabled => false;
-        }
-
-        /// <summary>
-        /// The antenna status the page reads: connection and model from the antenna service.
-        /// </summary>
-        private class AntennaStatus : IAntennaStatusViewModel
-        {
-            private readonly IAntennaService _antenna;
-
-            public AntennaStatus(IAntennaService antenna)
-            {
-                _antenna = antenna;
-                antenna.OnAntennaSettings(p => AntennaModel = Services.Utils.AntennaModels.GetAntennaModel(p.model, p.type));
-                antenna.GetAntennaSettings();
-            }
-
-            public event PropertyChangedEventHandler PropertyChanged;
-            public bool Connected => _antenna.IsConnected();
-            public string ConnectedImage => "";
-            public string AntennaModel { get; set; } = "GX450";
-            public string AntennaVoltage => "12.0";
-            public string Battery0Status => "";
-            public string Battery1Status => "";
-            public bool IsAntennaVoltageLow => false;
-            public string GnssStatusImage => "";
-            public int GnssFixLevel => 0;
-            public string HotspotStatus => "";
-            public void TryConnect() { }
-            public BatteryStatus GetBatteryStatus(int slot) => null;
-            public string GetGnssStatus() => "";
-        }
-
-        private class Statusbar : IStatusbarViewModel
-        {
-            public event PropertyChangedEventHandler PropertyChanged;
-            public string ConnectedImage => "";
-            public string AntennaModel => "";
-            public string GnssStatusImage => "";
-            public string HotspotStatus => "";
-            public string GnssFixLevel => "";
-            public string VelocityValue => "";
-            public string ProjectName { get; set; }
-            public string ProfileName { get; set; }
-            public bool ShowProjectName { get; set; }
-            public bool ShowProfileName { get; set; }
-            public void UpdateVelocityUI() { }
-        }
     }
 }

@@ -193,6 +193,8 @@ namespace RalroNex.Tests
             // The A-scan follows the trigger: time, so traces come without a wheel.
             Antenna.SetTrigTypeTime(0.05f);
             WaitFor(() => ReadAntenna().trigType == 0 && !Globals.Measuring, 5000, "the time trigger");
+            // The 2D page turns the antenna's background removal on at each measurement start.
+            Cu4ComLib.EnableAcqFilter(false);
             var page = OnMain(() =>
             {
                 var p = new OperationsPage();

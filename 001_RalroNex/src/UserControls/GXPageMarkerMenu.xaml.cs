@@ -83,7 +83,7 @@ namespace RalroNex.UserControls
 
 			FontImageSource TrashIcon() => new FontImageSource
 			{
-				FontFamily = (string)resources["FontFamilyName"],
+				FontFamily = (OnPlatform<string>)resources["FontFamilyName"],
 				Glyph = "\uF1F8",
 				Color = Color.Black
 			};
