@@ -177,6 +177,8 @@ namespace RalroNex.Tests
                 });
                 MainLoop.Invoke(() => vm.ProductPageCmd.Execute(null));
                 WaitUntil(() => Toaster.Messages.Contains("Version copied to clipboard"));
+                // The page opens after the toast, on the main loop.
+                MainLoop.Invoke(() => { });
             });
             Assert.Contains("[open] https://support.example/quickguide_de.html", opened);
             Assert.Contains("[open] https://support.example/product.html", opened);
