@@ -32,6 +32,7 @@ namespace RalroNex.Tests
     {
         private static readonly object Gate = new object();
         private static Application _app;
+        private static NavigationPage _screen;
         private static GXPage _page;
 
         private readonly GxPageViewModel _vm;
@@ -346,7 +347,7 @@ namespace RalroNex.Tests
 
         /// <summary>
         /// The 2D page on the headless screen as the menu shows it, made once per run; other
-        /// areas' tests put their own application on the screen, so each test puts this back.
+        /// areas' tests put their own pages on the screen, so each test puts this back.
         /// </summary>
         private static void ShowPage()
         {
@@ -358,27 +359,17 @@ namespace RalroNex.Tests
                     Platform.Init(new Android.App.Activity(), null);
                     Ui(() =>
                     {
-                        _app = new Application();
-                        foreach (var (key, value) in new (string, object)[]
-                        {
-                            ("TrueValue", true), ("FalseValue", false),
-                            ("SliderThumbColorEnabled", Color.White), ("SliderThumbColorDisabled", Color.Gray),
-                            ("TransparentDark10", Color.FromHex("#20000000")), ("TransparentDark25", Color.FromHex("#40000000")),
-                            ("TransparentDark50", Color.FromHex("#80000000")), ("TransparentDark75", Color.FromHex("#BB000000")),
-                            ("CustomFontFamily", "Draggable.ttf#Draggable"),
-                            ("FontFamilyName", "FontAwesome"), ("FontAwsomeButton", new Style(typeof(Button)))
-                        })
-                            _app.Resources.Add(key, value);
-                        Application.Current = _app;
+                        _app = Application.Current;
                         _page = new GXPage();
-                        _app.MainPage = new NavigationPage(_page);
+                        _screen = new NavigationPage(_page);
+                        _app.MainPage = _screen;
                     });
                 }
-                if (HeadlessScreen.CurrentPage != _page || Application.Current != _app)
+                if (HeadlessScreen.CurrentPage != _page)
                 {
                     Ui(() =>
                     {
-                        Application.Current = _app;
+                        _app.MainPage = _screen;
                         HeadlessScreen.Attach(_app);
                     });
                     WaitUntil(() => HeadlessScreen.CurrentPage == _page);
