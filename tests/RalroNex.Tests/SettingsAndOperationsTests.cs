@@ -170,6 +170,7 @@ namespace RalroNex.Tests
         {
             StartApp();
             Preferences.Set("USERSECURITYLEVEL", 0);
+            OnMain(() => Application.Current.MainPage = TestPlatform.StartPage);
             Task entering = Task.Run(() => Settings.EnterPasscode());
             var popup = WaitForPopup<DevelopersPopupPage>();
             OnMain(() =>
@@ -182,6 +183,9 @@ namespace RalroNex.Tests
 
             Assert.Equal(1, Preferences.Get("USERSECURITYLEVEL", 0));
             Assert.False(Globals.DevelopersMode);
+            // The app's menu now offers Operations.
+            var menu = (Views.MenuPage)((Views.MainPage)TestPlatform.StartPage).Master;
+            Assert.Contains(OnMain(() => menu.menuItems), item => item.Id == Models.Enums.MenuItemType.Operations);
         }
 
         // Job 4: the operations page shows the stand-in's A-scan, configures an antenna model

@@ -846,6 +846,8 @@ namespace RalroNex.ViewModels
             Preferences.Set(Constants.PREF_USERSECURITYLEVEL, level);
             DevelopersMode = level == (int)SecurityLevels.Developer;
             OnPropertyChanged(nameof(SecurityLevel));
+            // The menu shows the entries of the new level.
+            (Application.Current?.MainPage as Views.MainPage)?.UpdateMenu();
             return true;
         }
 
