@@ -223,6 +223,47 @@ namespace RalroNex.Tests
         }
 
         [Fact]
+        public void HyperbolaFittingOnAMarkerSetsTheVelocityOnOkAndCancelLeavesIt()
+        {
+            // Fitting needs a distance-triggered profile.
+            SetTrigger(() => Settings.TriggerSelectionIndex = (int)TriggerSetting.Distance, TRIGTYPE.Wheel);
+            Measure(3000);
+            Tap(At(20, 600));
+            var marker = Assert.Single(_vm.ObjectMarkerBufferList.Where(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()));
+            Tap(At(marker.Trace, marker.Sample));
+            var panel = _page.FindByName<StackLayout>("hyperbolaFittingPanel");
+            var slider = panel.Children.OfType<Slider>().Single();
+            var fitting = _page.FindByName<GXPageControlsMenu>("ControlsSlideOut").FindByName<Button>("FittingButton");
+            double vg = Globals.Vg;
+            float radius = 80 * 1.5f, buttonGap = 20 * 1.5f * 2.5f;
+
+            // The fitter opens on the marker; a drag moves it 10 traces on, the slider sets the velocity, OK applies it.
+            Ui(() => ((IButtonController)fitting).SendClicked());
+            Assert.True(panel.IsVisible);
+            Assert.False(_vm.MarkerMenuSlideOutVisible);
+            Paint().Dispose();
+            var to = At(marker.Trace + 10, marker.Sample);
+            Drag(At(marker.Trace, marker.Sample), to);
+            Ui(() => slider.Value = 150);
+            Paint().Dispose();
+            Tap(new SKPoint(to.X + radius, to.Y + radius));
+            WaitUntil(() => Globals.Vg != vg);
+            Assert.Equal(150e6, Globals.Vg, 0);
+            Assert.False(panel.IsVisible);
+
+            // Opened again with no marker selected it sits in the centre; Cancel leaves the velocity and the slider.
+            Ui(() => ((IButtonController)fitting).SendClicked());
+            Ui(() => slider.Value = 250);
+            SKPoint centre;
+            using (var canvas = Paint())
+                centre = new SKPoint(canvas.Width / 2f, canvas.Height / 2f);
+            Tap(new SKPoint(centre.X + radius + buttonGap, centre.Y + radius));
+            Assert.False(panel.IsVisible);
+            Assert.Equal(150e6, Globals.Vg, 0);
+            Assert.Equal(150, _vm.SliderVelocity, 1);
+        }
+
+        [Fact]
         public void AiDetectionRunsTheDetectorOverTheProfileAndAddsWhatItFinds()
         {
             Measure(3000);

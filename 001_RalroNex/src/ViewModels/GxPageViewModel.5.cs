@@ -596,6 +596,7 @@ namespace RalroNex.ViewModels
                         HyperbolaFittingCommand(false, true);
                         return;     // No action required as the hyperbola fitter deals with the professional user's hyperbola fitting interaction
                     case MarkerMoverAction.Cancel:
+                        UpdateSliderVelocity(); // the slider goes back to the velocity in force
                         HyperbolaFittingCommand(false, true);
                         return;     // No action required as the hyperbola fitter deals with the professional user's hyperbola fitting interaction
                 }
