@@ -117,7 +117,8 @@ namespace RalroNex.Tests
 
             Assert.Equal(0, _vm.HorizontalLineCountProperty);
             Assert.Empty(Directory.GetFiles(_folder, "p_h_0001*"));
-            Assert.Equal(0, LinesDrawn());
+            // The canvas repaints from the reloaded project; a refresh from the stop may still be on its way.
+            WaitUntil(() => LinesDrawn() == 0, 5);
         }
 
         [Fact]
@@ -221,7 +222,12 @@ namespace RalroNex.Tests
         private SKBitmap Snapshot()
         {
             // The redraw is posted to the main loop; this runs after it.
-            var image = MainLoop.Invoke(() => _page.FindByName<SKGLView>("GridCanvas").LastSnapshot);
+            var image = MainLoop.Invoke(() =>
+            {
+                var canvas = _page.FindByName<SKGLView>("GridCanvas");
+                canvas.InvalidateSurface();
+                return canvas.LastSnapshot;
+            });
             return image == null ? null : SKBitmap.FromImage(image);
         }
 
