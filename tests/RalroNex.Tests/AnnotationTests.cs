@@ -47,11 +47,7 @@ namespace RalroNex.Tests
             _vm = (GxPageViewModel)DependencyService.Get<IGxPageViewModel>();
             _annotations = (AnnotationService)DependencyService.Get<IAnnotationService>();
             _projects = DependencyService.Get<IProjectService>();
-            // The time trigger, chosen on the settings page.
-            var settings = (MeasurementSettingsViewModel)DependencyService.Get<IMeasurementSettingsViewModel>();
-            Ui(() => settings.TriggerSelectionIndex = (int)TriggerSetting.Time);
-            DependencyService.Get<IAntennaService>().GetAntennaSettings();
-            WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == TRIGTYPE.Time);
+            TestPlatform.MeasurementDefaults();
 
             var name = "ann-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.True(_projects.CreateNewProject(new ProjectInfo
@@ -269,6 +265,8 @@ namespace RalroNex.Tests
             WaitUntil(() => !File.Exists(Path.Combine(_folder, screenshot)));
             WaitUntil(() => !MarkerFile().Contains(screenshot));
             Assert.True(File.Exists(Path.Combine(_folder, note)));
+            // The note, added after the screenshot, is still listed after the profile switch.
+            WaitUntil(() => _annotations.ShowAnnotationsFullView && (_annotations.ScreenshotCount, _annotations.NoteCount) == ("0 ", "1 "));
         }
 
         [Theory]
@@ -377,27 +375,11 @@ namespace RalroNex.Tests
             }
         }
 
-        private void StartMeasuring()
-        {
-            Ui(() => _vm.MeasuringCmd.Execute(null));
-            WaitUntil(() => _vm.Measuring && DependencyService.Get<IDataStoreService>().HighestCurrentTraceNumber > 5, 20,
-                () => $"{_vm.Status} {_vm.Measuring} {DependencyService.Get<IDataStoreService>().HighestCurrentTraceNumber} {Globals.PositioningSetting}");
-        }
+        private void StartMeasuring() => TestPlatform.StartMeasuring(_vm);
 
-        private void StopMeasuring()
-        {
-            int number = _projects.GetLastProfileNumber(ProfileDirection.Random);
-            Ui(() => _vm.MeasuringCmd.Execute(null));
-            WaitUntil(() => !_vm.Measuring && _projects.CurrentProfile?.Traces > 0 && _vm.ViewProfileNumber == number, 60);
-            Thread.Sleep(300);
-        }
+        private void StopMeasuring() => TestPlatform.StopMeasuring(_vm);
 
-        private void Measure(int milliseconds)
-        {
-            StartMeasuring();
-            Thread.Sleep(milliseconds);
-            StopMeasuring();
-        }
+        private void Measure(int milliseconds) => TestPlatform.Measure(_vm, milliseconds);
 
         /// <summary>A tap on the data 20 traces in places an object marker; a second tap selects it.</summary>
         private Marker AddObjectMarker()
@@ -459,12 +441,12 @@ namespace RalroNex.Tests
 
         private static string Text(string key) => HomeFixture.Text(key);
 
-        private static void WaitUntil(Func<bool> condition, int seconds = 20, Func<string> state = null)
+        private static void WaitUntil(Func<bool> condition, int seconds = 20)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out (" + state?.Invoke() + "); toasts: " + string.Join(" | ", TestPlatform.Toasts.Reverse().Take(4)));
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out; toasts: " + string.Join(" | ", TestPlatform.Toasts.Reverse().Take(4)));
                 Thread.Sleep(50);
             }
         }

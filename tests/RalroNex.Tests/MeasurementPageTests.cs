@@ -52,19 +52,7 @@ namespace RalroNex.Tests
             _antenna = DependencyService.Get<IAntennaService>();
             _projects = DependencyService.Get<IProjectService>();
             _store = DependencyService.Get<IDataStoreService>();
-            WaitUntil(() => !Globals.Measuring);
-            // The measurement settings the page reads; no positioning, as the stand-in has no GNSS fix
-            // and start and stop wait for one otherwise.
-            Preferences.Set(Constants.PREF_TRIGGER, (int)TriggerSetting.Time);
-            Preferences.Set(Constants.PREF_POSITIONING, (int)PositioningSettingType.None);
-            Globals.PositioningSetting = PositioningSettingType.None;
-            Preferences.Set(Constants.PREF_MEASUREMENTUNITSSELECTION, 0);
-            Preferences.Set(Constants.PREF_VERTICALSCALESELECTION, 0);
-            Settings.ZeroLevel = "30";
-            Preferences.Set("USERSECURITYLEVEL", 0);
-            Preferences.Set(Constants.PREF_ZOOMSCALEX, 1f);
-            Preferences.Set(Constants.PREF_ZOOMSCALEY, 1f);
-            SetTrigger(() => _antenna.SetTrigTypeTime(0.05f), TRIGTYPE.Time);
+            TestPlatform.MeasurementDefaults();
 
             var name = "gx-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             Assert.True(_projects.CreateNewProject(new ProjectInfo
@@ -226,7 +214,7 @@ namespace RalroNex.Tests
         public void HyperbolaFittingOnAMarkerSetsTheVelocityOnOkAndCancelLeavesIt()
         {
             // Fitting needs a distance-triggered profile.
-            SetTrigger(() => Settings.TriggerSelectionIndex = (int)TriggerSetting.Distance, TRIGTYPE.Wheel);
+            TestPlatform.SetTrigger(() => Settings.TriggerSelectionIndex = (int)TriggerSetting.Distance, TRIGTYPE.Wheel);
             Measure(3000);
             Tap(At(20, 600));
             var marker = Assert.Single(_vm.ObjectMarkerBufferList.Where(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()));
@@ -305,7 +293,7 @@ namespace RalroNex.Tests
         [Fact]
         public void TheTriggerKeyMakesOneTraceAPressAndLineAdjustmentIsOfferedAtLevelOne()
         {
-            SetTrigger(() => Settings.TriggerSelectionIndex = (int)TriggerSetting.Manual, TRIGTYPE.Key);
+            TestPlatform.SetTrigger(() => Settings.TriggerSelectionIndex = (int)TriggerSetting.Manual, TRIGTYPE.Key);
             Ui(() => _vm.DoTrigCmd.Execute(null));
             Assert.Contains(Text("MeasTrigKey"), TestPlatform.Toasts);
 
@@ -434,42 +422,13 @@ namespace RalroNex.Tests
 
         #region Working the page
 
-        private void StartMeasuring()
-        {
-            Ui(() => _vm.MeasuringCmd.Execute(null));
-            WaitUntil(() => _vm.Measuring && _store.HighestCurrentTraceNumber > 5);
-        }
+        private void StartMeasuring() => TestPlatform.StartMeasuring(_vm);
 
-        private void StopMeasuring()
-        {
-            int number = _projects.GetLastProfileNumber(ProfileDirection.Random);
-            Ui(() => _vm.MeasuringCmd.Execute(null));
-            WaitUntil(() => !_vm.Measuring && _projects.CurrentProfile?.Traces > 0 && _vm.ViewProfileNumber == number, 60);
-            Thread.Sleep(300);
-        }
+        private void StopMeasuring() => TestPlatform.StopMeasuring(_vm);
 
-        private void Measure(int milliseconds)
-        {
-            StartMeasuring();
-            Thread.Sleep(milliseconds);
-            StopMeasuring();
-        }
+        private void Measure(int milliseconds) => TestPlatform.Measure(_vm, milliseconds);
 
         private static IMeasurementSettingsViewModel Settings => DependencyService.Get<IMeasurementSettingsViewModel>();
-
-        /// <summary>
-        /// Sets the trigger, waits until the antenna holds it and the page's service has read it back.
-        /// </summary>
-        private void SetTrigger(Action set, TRIGTYPE expected)
-        {
-            set();
-            var props = new Cu4ComLib.AntennaProp();
-            // The antenna numbers its triggers time 0, wheel 1, key 2.
-            uint number = expected == TRIGTYPE.Time ? 0u : expected == TRIGTYPE.Wheel ? 1u : 2u;
-            WaitUntil(() => Cu4ComLib.ReadSettings(ref props) == 0 && props.trigType == number);
-            _antenna.GetAntennaSettings();
-            WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == expected);
-        }
 
         private static SKPoint At(float trace, float sample) => MarkerMover.ConvertTraceSampleToXYFunc(trace, sample);
 

@@ -25,7 +25,7 @@ namespace RalroNex.Tests
             Assert.Contains(ActivityThread.Services, s => s is UdpService);
             var main = (MainPage)TestPlatform.StartPage;
             Assert.IsType<MenuPage>(main.Master);
-            Assert.IsType<HomePage>(((NavigationPage)main.Detail).CurrentPage);
+            Assert.IsType<HomePage>(TestPlatform.StartDetailPage);
 
             var statusBar = DependencyService.Get<IStatusbarViewModel>();
             var watch = System.Diagnostics.Stopwatch.StartNew();

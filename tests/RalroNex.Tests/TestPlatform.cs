@@ -3,11 +3,15 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using RalroNex.Interfaces;
+using RalroNex.Models.Enums;
 using RalroNex.Services;
 using RalroNex.Services.Messages;
 using RalroNex.Services.Utils;
+using RalroNex.ViewModels;
+using RalroNex.ViewModels.Interfaces;
 using Xamarin.Essentials;
 using Android.App;
 using Xamarin.Forms;
@@ -32,6 +36,9 @@ namespace RalroNex.Tests
 
         /// <summary>The page App put on screen at start-up (tests later put their own pages up).</summary>
         public static Page StartPage { get; private set; }
+
+        /// <summary>The page the start page's detail showed at start-up (the menu later changes it).</summary>
+        public static Page StartDetailPage { get; private set; }
 
         /// <summary>Every toast the app shows, in order.</summary>
         public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
@@ -67,6 +74,7 @@ namespace RalroNex.Tests
                     while (!(Application.Current is App app && app.MainPage != null) && started.Elapsed < TimeSpan.FromSeconds(30)) Thread.Sleep(50);
                     if (Application.Current?.MainPage == null) throw new TimeoutException("the app did not start");
                     StartPage = Application.Current.MainPage;
+                    StartDetailPage = (((MasterDetailPage)StartPage).Detail as NavigationPage)?.CurrentPage;
                     _appStarted = true;
                 }
             }
@@ -75,6 +83,77 @@ namespace RalroNex.Tests
             while (!antenna.IsConnected() && watch.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(50);
             if (!antenna.IsConnected()) throw new TimeoutException("the antenna stand-in did not connect");
             return DependencyService.Get<IActorSystemService>();
+        }
+
+        /// <summary>
+        /// The settings the measurement page reads, whatever an earlier test chose: no measurement
+        /// running, the time trigger held by the antenna and read back by the page's service, no
+        /// positioning (the stand-in has no GNSS fix, and start and stop wait for one), security
+        /// level 0 (level 1 opens the line adjustment popup at each start), metres, the first
+        /// vertical scale, zero level 30 and no zoom.
+        /// </summary>
+        public static void MeasurementDefaults()
+        {
+            WaitUntil(() => !Globals.Measuring);
+            Preferences.Set(Constants.PREF_TRIGGER, (int)TriggerSetting.Time);
+            Preferences.Set(Constants.PREF_POSITIONING, (int)PositioningSettingType.None);
+            Globals.PositioningSetting = PositioningSettingType.None;
+            Preferences.Set(Constants.PREF_MEASUREMENTUNITSSELECTION, 0);
+            Preferences.Set(Constants.PREF_VERTICALSCALESELECTION, 0);
+            DependencyService.Get<IMeasurementSettingsViewModel>().ZeroLevel = "30";
+            Preferences.Set("USERSECURITYLEVEL", 0);
+            Preferences.Set(Constants.PREF_ZOOMSCALEX, 1f);
+            Preferences.Set(Constants.PREF_ZOOMSCALEY, 1f);
+            SetTrigger(() => DependencyService.Get<IAntennaService>().SetTrigTypeTime(0.05f), TRIGTYPE.Time);
+        }
+
+        /// <summary>
+        /// Sets the trigger, waits until the antenna holds it and the page's service has read it back.
+        /// </summary>
+        public static void SetTrigger(Action set, TRIGTYPE expected)
+        {
+            set();
+            var props = new Cu4ComLib.AntennaProp();
+            // The antenna numbers its triggers time 0, wheel 1, key 2.
+            uint number = expected == TRIGTYPE.Time ? 0u : expected == TRIGTYPE.Wheel ? 1u : 2u;
+            WaitUntil(() => Cu4ComLib.ReadSettings(ref props) == 0 && props.trigType == number);
+            DependencyService.Get<IAntennaService>().GetAntennaSettings();
+            WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == expected);
+        }
+
+        /// <summary>The page's Start, until traces come in.</summary>
+        public static void StartMeasuring(GxPageViewModel page)
+        {
+            MainLoop.Invoke(() => page.MeasuringCmd.Execute(null));
+            WaitUntil(() => page.Measuring && DependencyService.Get<IDataStoreService>().HighestCurrentTraceNumber > 5);
+        }
+
+        /// <summary>The page's Stop, until the profile is saved and shown.</summary>
+        public static void StopMeasuring(GxPageViewModel page)
+        {
+            var projects = DependencyService.Get<IProjectService>();
+            int number = projects.GetLastProfileNumber(ProfileDirection.Random);
+            MainLoop.Invoke(() => page.MeasuringCmd.Execute(null));
+            WaitUntil(() => !page.Measuring && projects.CurrentProfile?.Traces > 0 && page.ViewProfileNumber == number, 60);
+            Thread.Sleep(300);
+        }
+
+        public static void Measure(GxPageViewModel page, int milliseconds)
+        {
+            StartMeasuring(page);
+            Thread.Sleep(milliseconds);
+            StopMeasuring(page);
+        }
+
+        private static void WaitUntil(Func<bool> condition, int seconds = 20)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.Elapsed.TotalSeconds > seconds)
+                    throw new TimeoutException("timed out; toasts: " + string.Join(" | ", Toasts.Reverse().Take(4)));
+                Thread.Sleep(50);
+            }
         }
 
         /// <summary>Passes stdout on and keeps the text of each toast the Android stand-in prints.</summary>

@@ -1070,9 +1070,8 @@ namespace RalroNex.Services
             //All annotations are stored in an earlier location and then filtered to what is required
             AnnotationFile annotationFile = AnnotationFile.GetAnnotationFileFromPath(path);
             ProjectAnnotationFiles.Add(annotationFile);
-            // The list is kept sorted by filename and replaced by a new list, so anything holding
-            // the old list no longer sees changes.
-            ProjectAnnotationFiles = ProjectAnnotationFiles.OrderBy(p => p.Filename).ToList();
+            // The list is kept sorted by filename, in place: it is the project service's own list.
+            ProjectAnnotationFiles.Sort((a, b) => string.Compare(a.Filename, b.Filename));
 
             // An empty markerId means a project annotation stored with the project rather than on
             // a marker.
