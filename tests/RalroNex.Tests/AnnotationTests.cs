@@ -30,11 +30,7 @@ namespace RalroNex.Tests
     /// </summary>
     public class AnnotationTests : IDisposable
     {
-        private static readonly object Gate = new object();
-        private static Application _app;
-        private static NavigationPage _screen;
-        private static GXPage _page;
-
+        private readonly GXPage _page;
         private readonly GxPageViewModel _vm;
         private readonly AnnotationService _annotations;
         private readonly IProjectService _projects;
@@ -43,7 +39,6 @@ namespace RalroNex.Tests
         public AnnotationTests()
         {
             TestPlatform.StartApp();
-            ShowPage();
             _vm = (GxPageViewModel)DependencyService.Get<IGxPageViewModel>();
             _annotations = (AnnotationService)DependencyService.Get<IAnnotationService>();
             _projects = DependencyService.Get<IProjectService>();
@@ -59,11 +54,7 @@ namespace RalroNex.Tests
             Assert.True(_projects.OpenProject(name));
             _folder = _projects.GetCurrentProject().ProjectFolderPath;
             // The page comes on screen again on the project just opened, as the menu shows it.
-            Ui(() =>
-            {
-                _page.SendDisappearing();
-                _page.SendAppearing();
-            });
+            _page = TestPlatform.ShowMenuPage<GXPage>(MenuItemType.Measurement);
             // Nothing left open or selected by an earlier test, and the half second the page
             // waits between two annotations gone by.
             Ui(() => _annotations.StopShowAllAnnotations());
@@ -343,38 +334,6 @@ namespace RalroNex.Tests
 
         #region Working the page
 
-        /// <summary>
-        /// The 2D page on the headless screen as the menu shows it, made once per run; other
-        /// areas' tests put their own pages on the screen, so each test puts this back.
-        /// </summary>
-        private static void ShowPage()
-        {
-            lock (Gate)
-            {
-                if (_page == null)
-                {
-                    // As MainActivity: the activity whose window the screenshot captures.
-                    Platform.Init(new Android.App.Activity(), null);
-                    Ui(() =>
-                    {
-                        _app = Application.Current;
-                        _page = new GXPage();
-                        _screen = new NavigationPage(_page);
-                        _app.MainPage = _screen;
-                    });
-                }
-                if (HeadlessScreen.CurrentPage != _page)
-                {
-                    Ui(() =>
-                    {
-                        _app.MainPage = _screen;
-                        HeadlessScreen.Attach(_app);
-                    });
-                    WaitUntil(() => HeadlessScreen.CurrentPage == _page);
-                }
-            }
-        }
-
         private void StartMeasuring() => TestPlatform.StartMeasuring(_vm);
 
         private void StopMeasuring() => TestPlatform.StopMeasuring(_vm);
@@ -395,8 +354,12 @@ namespace RalroNex.Tests
         private void Tap(SKPoint point)
         {
             var canvas = _page.FindByName<SKGLView>("Canvas");
-            Ui(() => canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Pressed, point)));
-            Ui(() => canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Released, point)));
+            // Press and release in one pass of the main loop: a busy loop must not make it a long press.
+            Ui(() =>
+            {
+                canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Pressed, point));
+                canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Released, point));
+            });
         }
 
         /// <summary>The note button, text typed in the editor, then Save.</summary>

@@ -8,6 +8,7 @@ using System.Resources;
 using System.Threading;
 using RalroNex.Interfaces;
 using RalroNex.Models;
+using RalroNex.Models.Enums;
 using RalroNex.Services;
 using RalroNex.Services.Messages;
 using RalroNex.ViewModels.Interfaces;
@@ -61,10 +62,7 @@ namespace RalroNex.Tests
             if (_vm.OrientationProperty != "Horizontal")
                 _vm.OrientationCmd.Execute(null);
 
-            _page = new GridProjectPage();
-            var app = Application.Current;
-            MainLoop.Invoke(() => { app.MainPage = new NavigationPage(_page); HeadlessScreen.Attach(app); });
-            WaitUntil(() => HeadlessScreen.CurrentPage == _page);
+            _page = TestPlatform.ShowMenuPage<GridProjectPage>(MenuItemType.GridMeasurement);
             GridApp.Toasts.Clear();
         }
 

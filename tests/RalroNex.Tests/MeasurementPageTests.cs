@@ -64,10 +64,7 @@ namespace RalroNex.Tests
             Assert.True(_projects.OpenProject(name));
             _folder = _projects.GetCurrentProject().ProjectFolderPath;
             // The page comes on screen, as the menu shows it, on the project just opened.
-            var app = Application.Current;
-            _page = MainLoop.Invoke(() => new GXPage());
-            Ui(() => { app.MainPage = new NavigationPage(_page); HeadlessScreen.Attach(app); });
-            WaitUntil(() => HeadlessScreen.CurrentPage == _page && Canvas.Width > 0);
+            _page = TestPlatform.ShowMenuPage<GXPage>(MenuItemType.Measurement);
             Ui(() => _vm.OnAxisResetCmd.Execute(null));
             TestPlatform.Toasts.Clear();
         }
@@ -179,9 +176,6 @@ namespace RalroNex.Tests
             Assert.Equal(marker.Trace + 20, moved.Trace);
             Assert.Equal(marker.Sample, moved.Sample);
             Assert.Contains($"\"trace\":{moved.Trace},\"sample\":{moved.Sample},\"mrkFileId\":\"O1\"", MarkerFile());
-            using (var png = Paint())
-            using (var file = File.Create("/tmp/i5-gxpage.png"))
-                png.Encode(file, SKEncodedImageFormat.Png, 100);
         }
 
         [Fact]
@@ -439,11 +433,12 @@ namespace RalroNex.Tests
         private void Touch(long id, SKTouchAction action, float x, float y) =>
             Ui(() => Canvas.SendTouch(new SKTouchEventArgs(id, action, new SKPoint(x, y))));
 
-        private void Tap(SKPoint point)
+        /// <summary>Press and release in one pass of the main loop: a busy loop must not make it a long press.</summary>
+        private void Tap(SKPoint point) => Ui(() =>
         {
-            Touch(0, SKTouchAction.Pressed, point.X, point.Y);
-            Touch(0, SKTouchAction.Released, point.X, point.Y);
-        }
+            Canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Pressed, point));
+            Canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Released, point));
+        });
 
         private void Drag(SKPoint from, SKPoint to)
         {

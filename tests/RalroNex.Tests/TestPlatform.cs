@@ -86,6 +86,31 @@ namespace RalroNex.Tests
         }
 
         /// <summary>
+        /// The app's own page for a menu entry, opened from the menu on the start page and shown
+        /// anew, so it loads the project opened last. As in the app there is one such page: another
+        /// would take the view model's redraws on its own canvas.
+        /// </summary>
+        public static T ShowMenuPage<T>(MenuItemType id) where T : Page
+        {
+            var main = (Views.MainPage)StartPage;
+            MainLoop.Invoke(() =>
+            {
+                Application.Current.MainPage = main;
+                HeadlessScreen.Attach(Application.Current);
+                _ = main.NavigateFromMenu((int)id);
+            });
+            WaitUntil(() => HeadlessScreen.CurrentPage is T);
+            var page = (T)HeadlessScreen.CurrentPage;
+            MainLoop.Invoke(() =>
+            {
+                page.SendDisappearing();
+                page.SendAppearing();
+            });
+            WaitUntil(() => page.Width > 0);
+            return page;
+        }
+
+        /// <summary>
         /// The settings the measurement page reads, whatever an earlier test chose: no measurement
         /// running, the time trigger held by the antenna and read back by the page's service, no
         /// positioning (the stand-in has no GNSS fix, and start and stop wait for one), security
