@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -44,15 +43,7 @@ namespace RalroNex.Tests
             _projects = DependencyService.Get<IProjectService>();
             TestPlatform.MeasurementDefaults();
 
-            var name = "ann-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.True(_projects.CreateNewProject(new ProjectInfo
-            {
-                ProjectName = name,
-                ProjectType = ProjectType.Project2D.ToString(),
-                TemplateMarkerSetId = "C5F46DD1-5DAA-4EDC-95DB-6218D9C2E7B2"
-            }));
-            Assert.True(_projects.OpenProject(name));
-            _folder = _projects.GetCurrentProject().ProjectFolderPath;
+            _folder = TestPlatform.OpenNew2DProject("ann-");
             // The page comes on screen again on the project just opened, as the menu shows it.
             _page = TestPlatform.ShowMenuPage<GXPage>(MenuItemType.Measurement);
             // Nothing left open or selected by an earlier test, and the half second the page
@@ -96,7 +87,7 @@ namespace RalroNex.Tests
 
             string thumbnail = Path.Combine(_folder, "previews", file.Replace(".", "_thb."));
             string preview = Path.Combine(_folder, "previews", file.Replace(".", "_prv."));
-            WaitUntil(() => File.Exists(preview));
+            TestPlatform.WaitUntil(() => File.Exists(preview));
             using (var photo = SKBitmap.Decode(Path.Combine(_folder, file)))
                 Assert.Equal((1632, 1224), (photo.Width, photo.Height));
             using (var codec = SKCodec.Create(thumbnail))
@@ -124,7 +115,7 @@ namespace RalroNex.Tests
             var item = player.Extractor.CreateMediaItem(Path.Combine(_folder, file)).Result;
             Assert.InRange(item.Duration.TotalSeconds, 2.9, 3.6);
             Assert.Contains(file, MarkerFile());
-            WaitUntil(() => _annotations.ShowPlayButton, 10);
+            TestPlatform.WaitUntil(() => _annotations.ShowPlayButton, 10);
             Assert.StartsWith(Text("Length") + ": 00:0", _annotations.AudioLabelPosition);
 
             Ui(() => _annotations.PlayPauseAudioCmd.Execute(null));
@@ -219,7 +210,7 @@ namespace RalroNex.Tests
 
             var window = Ui(() => new AnnotationsWindow());
             Ui(() => _annotations.ShowAllAnnotationsCmd.Execute(null));
-            WaitUntil(() => _annotations.ShowAnnotationsFullView);
+            TestPlatform.WaitUntil(() => _annotations.ShowAnnotationsFullView);
             var groups = _annotations.AnnotationThumbnailGroups;
             Assert.Equal(new[] { Text("Projectannotations"), Text("Profile") + " 1", Text("Profile") + " 2" }, groups.Select(g => g.GroupLabel));
             Assert.Equal(new[] { 1, 1, 0 }, groups.Select(g => g.AnnotationThumbnailList.Count));
@@ -235,29 +226,29 @@ namespace RalroNex.Tests
 
             // The note filter: the screenshot's profile shows the filter text, the counts stay.
             Tap(window.FindByName<Frame>("FilterNote"));
-            WaitUntil(() => _annotations.FilterNoteBorderColor == Color.Black);
+            TestPlatform.WaitUntil(() => _annotations.FilterNoteBorderColor == Color.Black);
             Assert.Empty(_annotations.AnnotationThumbnailGroups[1].AnnotationThumbnailList);
             Assert.Equal("1 ", _annotations.ScreenshotCount);
             Tap(window.FindByName<Frame>("FilterNote"));
-            WaitUntil(() => _annotations.FilterNoteBorderColor == Color.Transparent);
+            TestPlatform.WaitUntil(() => _annotations.FilterNoteBorderColor == Color.Transparent);
 
             // Locate: the window closes on profile 1 with the screenshot's marker selected.
             Ui(() => _annotations.SelectAnnotationFileCmd.Execute(Thumbnail(screenshot)));
             Ui(() => _annotations.LocateAnnotationCmd.Execute(null));
-            WaitUntil(() => _vm.MarkerID == "S1");
+            TestPlatform.WaitUntil(() => _vm.MarkerID == "S1");
             Assert.Equal(1, _vm.ViewProfileNumber);
             Assert.False(_annotations.ShowAnnotationsFullView);
 
             // Delete, from the window's menu: the file and its entry in the marker file.
             Ui(() => _annotations.ShowAllAnnotationsCmd.Execute(null));
-            WaitUntil(() => _annotations.ShowAnnotationsFullView);
+            TestPlatform.WaitUntil(() => _annotations.ShowAnnotationsFullView);
             Ui(() => _annotations.SelectAnnotationFileCmd.Execute(Thumbnail(screenshot)));
             Ui(() => _annotations.RemoveAnnotationFileCmd.Execute(null));
-            WaitUntil(() => !File.Exists(Path.Combine(_folder, screenshot)));
-            WaitUntil(() => !MarkerFile().Contains(screenshot));
+            TestPlatform.WaitUntil(() => !File.Exists(Path.Combine(_folder, screenshot)));
+            TestPlatform.WaitUntil(() => !MarkerFile().Contains(screenshot));
             Assert.True(File.Exists(Path.Combine(_folder, note)));
             // The note, added after the screenshot, is still listed after the profile switch.
-            WaitUntil(() => _annotations.ShowAnnotationsFullView && (_annotations.ScreenshotCount, _annotations.NoteCount) == ("0 ", "1 "));
+            TestPlatform.WaitUntil(() => _annotations.ShowAnnotationsFullView && (_annotations.ScreenshotCount, _annotations.NoteCount) == ("0 ", "1 "));
         }
 
         [Theory]
@@ -312,7 +303,7 @@ namespace RalroNex.Tests
             Ui(() => _vm.SelectMarker(_vm.SurfaceMarkerBufferList.Single(m => m.Id == "S1"), null));
             Xamarin.Forms.Platform.Android.DialogAnswers.Enqueue(Text("OK"));
             Ui(() => _vm.DeleteMarkerCmd.Execute(null));
-            WaitUntil(() => !MarkerFile().Contains("\"S1\""));
+            TestPlatform.WaitUntil(() => !MarkerFile().Contains("\"S1\""));
             Assert.False(File.Exists(Path.Combine(_folder, screenshot)));
             Assert.Equal("0 ", _annotations.ScreenshotCount);
         }
@@ -381,10 +372,10 @@ namespace RalroNex.Tests
         private string WaitForFile(string marker, string ending)
         {
             string found = null;
-            WaitUntil(() => (found = Directory.GetFiles(_folder).Select(Path.GetFileName)
+            TestPlatform.WaitUntil(() => (found = Directory.GetFiles(_folder).Select(Path.GetFileName)
                 .FirstOrDefault(f => f.Contains(marker) && f.EndsWith(ending))) != null);
             // The annotation is done when it is shown; the next may follow half a second later.
-            WaitUntil(() => _annotations.AnnotationFileDisplayed?.Filename == found);
+            TestPlatform.WaitUntil(() => _annotations.AnnotationFileDisplayed?.Filename == found);
             Ui(() => { });
             Thread.Sleep(600);
             return found;
@@ -403,16 +394,6 @@ namespace RalroNex.Tests
         private static T Ui<T>(Func<T> func) => MainLoop.Invoke(func);
 
         private static string Text(string key) => HomeFixture.Text(key);
-
-        private static void WaitUntil(Func<bool> condition, int seconds = 20)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out; toasts: " + string.Join(" | ", TestPlatform.Toasts.Reverse().Take(4)));
-                Thread.Sleep(50);
-            }
-        }
 
         #endregion
     }

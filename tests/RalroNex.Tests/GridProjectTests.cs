@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -40,7 +38,7 @@ namespace RalroNex.Tests
 
         public GridProjectTests()
         {
-            GridApp.Start();
+            TestPlatform.StartApp();
             _vm = DependencyService.Get<IGridProjectViewModel>();
             _service = DependencyService.Get<IGridProjectPageService>();
             _antenna = DependencyService.Get<IAntennaService>();
@@ -63,7 +61,7 @@ namespace RalroNex.Tests
                 _vm.OrientationCmd.Execute(null);
 
             _page = TestPlatform.ShowMenuPage<GridProjectPage>(MenuItemType.GridMeasurement);
-            GridApp.Toasts.Clear();
+            TestPlatform.Toasts.Clear();
         }
 
         [Fact]
@@ -96,10 +94,10 @@ namespace RalroNex.Tests
         public void ChangingDirectionWhileMeasuringIsRefused()
         {
             _vm.MeasuringGridCmd.Execute(null);
-            WaitUntil(() => _service.IsMeasuring);
+            TestPlatform.WaitUntil(() => _service.IsMeasuring);
             _vm.OrientationCmd.Execute(null);
             Assert.Equal("Horizontal", _vm.OrientationProperty);
-            Assert.Contains(Text("Pleasestopmeasurementtochangedirection"), GridApp.Toasts);
+            Assert.Contains(Text("Pleasestopmeasurementtochangedirection"), TestPlatform.Toasts);
             StopLine(1);
 
             _vm.OrientationCmd.Execute(null);
@@ -116,7 +114,7 @@ namespace RalroNex.Tests
             Assert.Equal(0, _vm.HorizontalLineCountProperty);
             Assert.Empty(Directory.GetFiles(_folder, "p_h_0001*"));
             // The canvas repaints from the reloaded project; a refresh from the stop may still be on its way.
-            WaitUntil(() => LinesDrawn() == 0, 5);
+            TestPlatform.WaitUntil(() => LinesDrawn() == 0, 5);
         }
 
         [Fact]
@@ -128,7 +126,7 @@ namespace RalroNex.Tests
             Thread.Sleep(500);
 
             Assert.False(_service.IsMeasuring);
-            Assert.Contains(Text("OnlyDistanceIn3d"), GridApp.Toasts);
+            Assert.Contains(Text("OnlyDistanceIn3d"), TestPlatform.Toasts);
             Assert.Equal(0, _projects.GetLastProfileNumber(Models.Enums.ProfileDirection.Horizontal));
         }
 
@@ -171,13 +169,13 @@ namespace RalroNex.Tests
         public void UndoIsRefusedWhileMeasuringAndWithoutALineAndTheNumberIsReused()
         {
             _vm.LineUndoCmd.Execute(null);
-            Assert.Contains(Text("NoLinestoundointhisdirection"), GridApp.Toasts);
+            Assert.Contains(Text("NoLinestoundointhisdirection"), TestPlatform.Toasts);
 
             MeasureLine();
             _vm.MeasuringGridCmd.Execute(null);
-            WaitUntil(() => _service.IsMeasuring);
+            TestPlatform.WaitUntil(() => _service.IsMeasuring);
             _vm.LineUndoCmd.Execute(null);
-            Assert.Contains(Text("Pleasestopmeasurementtoundoline"), GridApp.Toasts);
+            Assert.Contains(Text("Pleasestopmeasurementtoundoline"), TestPlatform.Toasts);
             StopLine(2);
             Assert.NotEmpty(Directory.GetFiles(_folder, "p_h_0002*"));
 
@@ -195,7 +193,7 @@ namespace RalroNex.Tests
         {
             int before = CurrentCount();
             _vm.MeasuringGridCmd.Execute(null);
-            WaitUntil(() => _service.IsMeasuring);
+            TestPlatform.WaitUntil(() => _service.IsMeasuring);
             Thread.Sleep(500);
             StopLine(before + 1);
         }
@@ -203,7 +201,7 @@ namespace RalroNex.Tests
         private void StopLine(int expectedCount)
         {
             _vm.MeasuringGridCmd.Execute(null);
-            WaitUntil(() => !_service.IsMeasuring && CurrentCount() == expectedCount);
+            TestPlatform.WaitUntil(() => !_service.IsMeasuring && CurrentCount() == expectedCount);
         }
 
         private int CurrentCount() => _vm.OrientationProperty == "Horizontal"
@@ -214,7 +212,7 @@ namespace RalroNex.Tests
         {
             set();
             _antenna.GetAntennaSettings();
-            WaitUntil(() => _service.TrigType == expected);
+            TestPlatform.WaitUntil(() => _service.TrigType == expected);
         }
 
         private SKBitmap Snapshot()
@@ -252,32 +250,5 @@ namespace RalroNex.Tests
         }
 
         private static string Text(string key) => Resources.GetString(key);
-
-        private static void WaitUntil(Func<bool> condition, int seconds = 20)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
-                Thread.Sleep(50);
-            }
-        }
-
-        /// <summary>
-        /// The app's services registered as App.xaml.cs does, with the platform's services as
-        /// test doubles, and the antenna stand-in connected, once per run.
-        /// </summary>
-        private static class GridApp
-        {
-            private static readonly object Gate = new object();
-            private static bool _started;
-
-            public static ConcurrentQueue<string> Toasts => TestPlatform.Toasts;
-
-            public static void Start()
-            {
-                TestPlatform.StartApp();
-            }
-        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Resources;
@@ -54,15 +53,7 @@ namespace RalroNex.Tests
             _store = DependencyService.Get<IDataStoreService>();
             TestPlatform.MeasurementDefaults();
 
-            var name = "gx-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Assert.True(_projects.CreateNewProject(new ProjectInfo
-            {
-                ProjectName = name,
-                ProjectType = ProjectType.Project2D.ToString(),
-                TemplateMarkerSetId = "C5F46DD1-5DAA-4EDC-95DB-6218D9C2E7B2"
-            }));
-            Assert.True(_projects.OpenProject(name));
-            _folder = _projects.GetCurrentProject().ProjectFolderPath;
+            _folder = TestPlatform.OpenNew2DProject("gx-");
             // The page comes on screen, as the menu shows it, on the project just opened.
             _page = TestPlatform.ShowMenuPage<GXPage>(MenuItemType.Measurement);
             Ui(() => _vm.OnAxisResetCmd.Execute(null));
@@ -104,7 +95,7 @@ namespace RalroNex.Tests
             Ui(() => _vm.Contrast = 0.9f);
             double contrasted = Spread(Paint());
             Ui(() => _vm.AgcEnabled = false);
-            WaitUntil(() => Spread(Paint()) != contrasted);
+            TestPlatform.WaitUntil(() => Spread(Paint()) != contrasted);
 
             Assert.True(plain > 5, "the radargram has structure");
             Assert.True(contrasted > plain);
@@ -191,7 +182,7 @@ namespace RalroNex.Tests
             var popup = (SetKnownDepthPopupPage)WaitForPopup<SetKnownDepthPopupPage>();
             popup.Depth = "0,50";
             Click(popup, "TaskOkButton");
-            WaitUntil(() => Globals.Vg != vg);
+            TestPlatform.WaitUntil(() => Globals.Vg != vg);
             double expected = DepthVelocityConverter.GetVelocity(marker.Sample, 30, 10240, 0, 0.5);
             Assert.Equal(Math.Clamp(expected, 33e6, 300e6), Globals.Vg, 0);
 
@@ -200,7 +191,7 @@ namespace RalroNex.Tests
             Assert.Contains(other.Color, MarkerFile());
 
             Ui(() => _vm.DeleteMarkerCmd.Execute(null));
-            WaitUntil(() => _vm.ObjectMarkerBufferList.Count(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()) == 0);
+            TestPlatform.WaitUntil(() => _vm.ObjectMarkerBufferList.Count(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()) == 0);
             Assert.DoesNotContain("\"O1\"", MarkerFile());
         }
 
@@ -229,7 +220,7 @@ namespace RalroNex.Tests
             Ui(() => slider.Value = 150);
             Paint().Dispose();
             Tap(new SKPoint(to.X + radius, to.Y + radius));
-            WaitUntil(() => Globals.Vg != vg);
+            TestPlatform.WaitUntil(() => Globals.Vg != vg);
             Assert.Equal(150e6, Globals.Vg, 0);
             Assert.False(panel.IsVisible);
 
@@ -254,7 +245,7 @@ namespace RalroNex.Tests
             detector.ResetDetectionsByProfileId(profileId);
 
             Ui(() => _vm.AiDetectionCmd.Execute(true));
-            WaitUntil(() => detector.GetDetectionsByProfileId(profileId) != null);
+            TestPlatform.WaitUntil(() => detector.GetDetectionsByProfileId(profileId) != null);
             Thread.Sleep(500);
 
             // The model stand-in reads each window and finds nothing, so no AI marker comes.
@@ -271,13 +262,13 @@ namespace RalroNex.Tests
 
             DialogAnswers.Enqueue("Profile 1");
             Ui(() => _vm.ProfileSwitchCmd.Execute(null));
-            WaitUntil(() => _projects.CurrentProfile.Name == "p_r_0001" && _store.HighestCurrentTraceNumber == first);
+            TestPlatform.WaitUntil(() => _projects.CurrentProfile.Name == "p_r_0001" && _store.HighestCurrentTraceNumber == first);
 
             DialogAnswers.Enqueue(Text("Delete"));
             DialogAnswers.Enqueue(Text("OK"));
             Ui(() => _vm.ProfileNameCmd.Execute(null));
-            WaitUntil(() => !File.Exists(Path.Combine(_folder, "p_r_0001.rd7")));
-            WaitUntil(() => _projects.CurrentProfile?.Name == "p_r_0002");
+            TestPlatform.WaitUntil(() => !File.Exists(Path.Combine(_folder, "p_r_0001.rd7")));
+            TestPlatform.WaitUntil(() => _projects.CurrentProfile?.Name == "p_r_0002");
 
             Ui(() => _vm.ClearProjectCmd.Execute(null));
             Assert.Equal("p_r_0002", _projects.CurrentProfile.Name);
@@ -294,7 +285,7 @@ namespace RalroNex.Tests
             Preferences.Set("USERSECURITYLEVEL", 1);
             Ui(() => _vm.MeasuringCmd.Execute(null));
             Click(WaitForPopup<LineAdjustmentPopupPage>(), "ManualButton");
-            WaitUntil(() => _vm.Measuring);
+            TestPlatform.WaitUntil(() => _vm.Measuring);
             Assert.True(_vm.ShowLineAdjustment);
             int lineAdjustment = _vm.LineAdjustmentValue;
             Ui(() => _vm.LargeStepIncreaseLineAdjCmd.Execute(null));
@@ -305,7 +296,7 @@ namespace RalroNex.Tests
                 Ui(() => _vm.DoTrigCmd.Execute(null));
                 Thread.Sleep(300);
             }
-            WaitUntil(() => _store.HighestCurrentTraceNumber == 3);
+            TestPlatform.WaitUntil(() => _store.HighestCurrentTraceNumber == 3);
             StopMeasuring();
         }
 
@@ -477,7 +468,7 @@ namespace RalroNex.Tests
 
         private static Page WaitForPopup<T>()
         {
-            WaitUntil(() => PopupNavigation.Instance.PopupStack.OfType<T>().Any());
+            TestPlatform.WaitUntil(() => PopupNavigation.Instance.PopupStack.OfType<T>().Any());
             return (Page)(object)PopupNavigation.Instance.PopupStack.OfType<T>().First();
         }
 
@@ -487,16 +478,6 @@ namespace RalroNex.Tests
         private static void Ui(Action action) => MainLoop.Invoke(action);
 
         private static string Text(string key) => Resources.GetString(key);
-
-        private static void WaitUntil(Func<bool> condition, int seconds = 20)
-        {
-            var watch = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out");
-                Thread.Sleep(50);
-            }
-        }
 
         #endregion
     }

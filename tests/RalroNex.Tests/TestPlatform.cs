@@ -85,6 +85,21 @@ namespace RalroNex.Tests
             return DependencyService.Get<IActorSystemService>();
         }
 
+        /// <summary>A new 2D project with the default marker set, opened; returns its folder.</summary>
+        public static string OpenNew2DProject(string prefix)
+        {
+            var projects = DependencyService.Get<IProjectService>();
+            var name = prefix + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Xunit.Assert.True(projects.CreateNewProject(new Models.ProjectInfo
+            {
+                ProjectName = name,
+                ProjectType = ProjectType.Project2D.ToString(),
+                TemplateMarkerSetId = "C5F46DD1-5DAA-4EDC-95DB-6218D9C2E7B2"
+            }));
+            Xunit.Assert.True(projects.OpenProject(name));
+            return projects.GetCurrentProject().ProjectFolderPath;
+        }
+
         /// <summary>
         /// The app's own page for a menu entry, opened from the menu on the start page and shown
         /// anew, so it loads the project opened last. As in the app there is one such page: another
@@ -170,13 +185,13 @@ namespace RalroNex.Tests
             StopMeasuring(page);
         }
 
-        private static void WaitUntil(Func<bool> condition, int seconds = 20)
+        /// <summary>Waits for the condition; a timeout fails the test with the last toasts shown.</summary>
+        public static void WaitUntil(Func<bool> condition, int seconds = 20)
         {
             var watch = Stopwatch.StartNew();
             while (!condition())
             {
-                if (watch.Elapsed.TotalSeconds > seconds)
-                    throw new TimeoutException("timed out; toasts: " + string.Join(" | ", Toasts.Reverse().Take(4)));
+                Xunit.Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out; toasts: " + string.Join(" | ", Toasts.Reverse().Take(4)));
                 Thread.Sleep(50);
             }
         }
