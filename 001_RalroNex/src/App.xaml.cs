@@ -100,6 +100,16 @@ namespace RalroNex
 
         protected override void OnStart()
         {
+            // The home page is up: the feature tour shows, as from the About page's button, until
+            // its "Do not show again" box is ticked.
+            if (Preferences.Get(Constants.PREF_STARTUPINFO, true))
+            {
+                var viewModel = (ViewModels.AboutViewModel)DependencyService.Get<ViewModels.Interfaces.IAboutInfoViewModel>();
+                if (viewModel.ShowNewFeaturesCommand.CanExecute(null))
+                {
+                    viewModel.ShowNewFeaturesCommand.Execute(null);
+                }
+            }
         }
 
         protected override void OnSleep()

@@ -6,6 +6,8 @@
  * out traces on the set trigger (time, wheel or key). The samples are computed: a direct wave,
  * a flat layer and a few buried point objects, whose reflections form hyperbolas over the trace
  * number. Every trace of the last run stays "on the SD card" and SyncTraces replays it.
+ * InitializeWifi restarts the unit's Wi-Fi: the link drops and Connect is refused until the
+ * unit is back, WIFI_RESTART_S seconds later.
  *
  * Structs match the sequential C# structs in Cu4ComLib.cs field by field.
  *
@@ -70,6 +72,10 @@
 #define TRIG_KEY 2
 
 #define MODEL_ELCORE 17
+
+/* Seconds a unit restarting its Wi-Fi is away. The app declares the link lost only after 5 s
+   of failed pings, so the unit must still be away then for the app to see the drop. */
+#define WIFI_RESTART_S 8.0
 
 /* ---- structs shared with C# ---- */
 typedef struct {
@@ -149,6 +155,7 @@ static double g_t0;
 static char g_ip[64];
 static int g_initialised;
 static int g_connected;
+static double g_wifi_back;          /* Connect is refused until this time (Wi-Fi restart) */
 static int g_activated = 1;
 static int g_test_pattern;
 static int g_acq_filter;
@@ -568,7 +575,7 @@ API int ObnevanApiConnect(void)
     int r;
     if (!g_initialised)
         r = DATACOLLECT_ERROR_NOTINITIALIZED;
-    else if (g_off)
+    else if (g_off || now_s() < g_wifi_back)
         r = DATACOLLECT_ERROR_TIMEOUT;
     else {
         g_connected = 1;
@@ -805,13 +812,16 @@ API int ObnevanApiSetAntennaId(uint32_t id)
     return r;
 }
 
-/* The unit restarts its Wi-Fi for pairing, which drops the link until the next Connect. */
+/* The unit restarts its Wi-Fi for pairing, which drops the link; it takes a Connect again
+   once it is back. */
 API int ObnevanApiInitializeWifi(void)
 {
     LOCK();
     int r = cmd_check(18, "InitializeWifi", 1);
-    if (!r)
+    if (!r) {
         g_connected = 0;
+        g_wifi_back = now_s() + WIFI_RESTART_S;
+    }
     UNLOCK();
     return r;
 }

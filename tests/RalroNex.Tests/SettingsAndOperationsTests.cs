@@ -248,6 +248,40 @@ namespace RalroNex.Tests
             }
         }
 
+        // Job 5: Wi-Fi pairing from the operations page: the new serial goes to the antenna, which
+        // restarts its Wi-Fi; the dialog closes once the link is back, and the new id is read back.
+        [Fact]
+        public void WifiPairingClosesItsDialogAfterTheReconnectAndReadsTheNewIdBack()
+        {
+            StartApp();
+            int level = Preferences.Get("USERSECURITYLEVEL", 0);
+            Preferences.Set("USERSECURITYLEVEL", 1);
+            var page = TestPlatform.ShowMenuPage<OperationsPage>(Models.Enums.MenuItemType.Operations);
+            var vm = (OperationsViewModel)page.BindingContext;
+            var about = (AboutViewModel)DependencyService.Get<IAboutInfoViewModel>();
+            int shown = TestPlatform.LoadingDialogs.Count;
+            try
+            {
+                WaitFor(() => vm.Connected, 20000, "the antenna on the page");
+                DialogAnswers.Enqueue("12345679");
+                OnMain(() => page.FindByName<Button>("ChangeSerialButton").SendClicked());
+
+                WaitFor(() => TestPlatform.LoadingDialogs.Skip(shown).Any(d => d.StartsWith("Wifi pairing in progress")), 5000, "the pairing dialog");
+                WaitFor(() => TestPlatform.LoadingDialogs.Skip(shown).Contains("closed"), 30000, "the pairing dialog to close after the reconnect");
+                Assert.True(vm.Connected);
+                Assert.Equal(12345679u, ReadAntenna().antennaid);
+                WaitFor(() => about.AntennaSerial == "12345679" && vm.AntennaID == 12345679, 5000, "the new id on the About and operations pages");
+            }
+            finally
+            {
+                OnMain(() => page.SendDisappearing());
+                Cu4ComLib.SetAntennaId(12345678);
+                Antenna.GetAntennaSettings();
+                WaitFor(() => about.AntennaSerial == "12345678", 5000, "the id put back");
+                Preferences.Set("USERSECURITYLEVEL", level);
+            }
+        }
+
         // Limits: each numeric field refuses values outside its range with its message and
         // keeps its value.
         [Theory]

@@ -1,9 +1,12 @@
 using System.IO;
 using System.Linq;
 using RalroNex.Droid;
+using RalroNex.UserControls.PopupPages;
 using RalroNex.ViewModels.Interfaces;
 using RalroNex.Views;
 using Android.App;
+using Rg.Plugins.Popup.Services;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
@@ -32,6 +35,34 @@ namespace RalroNex.Tests
             while (statusBar.ConnectedImage != "connection.png" && watch.ElapsedMilliseconds < 10000) System.Threading.Thread.Sleep(50);
             Assert.Equal("connection.png", statusBar.ConnectedImage);
             Assert.Contains("Antenna connected", File.ReadAllText(Path.Combine(TestPlatform.StorageRoot, "OBNEVANController", "log", "log.txt")));
+        }
+
+        // The feature tour shows once the app has started (fresh storage: the preference is
+        // true); after its "Do not show again" box is ticked, a start shows none.
+        [Fact]
+        public void TheFeatureTourShowsAtStartUntilDoNotShowAgain()
+        {
+            TestPlatform.StartApp();
+            Assert.NotNull(TestPlatform.StartTour);
+
+            var app = Application.Current;
+            bool kept = Preferences.Get(Constants.PREF_STARTUPINFO, true);
+            Preferences.Set(Constants.PREF_STARTUPINFO, true);
+            try
+            {
+                MainLoop.Invoke(() => app.SendStart());
+                var tour = Assert.Single(PopupNavigation.Instance.PopupStack.OfType<StartupInfoPopupPage>());
+                MainLoop.Invoke(() => tour.FindByName<CheckBox>("SkipAlwaysCheckbox").IsChecked = true);
+                MainLoop.Invoke(() => tour.FindByName<Button>("TaskSkipButton").SendClicked());
+                TestPlatform.WaitUntil(() => !Preferences.Get(Constants.PREF_STARTUPINFO, true));
+
+                MainLoop.Invoke(() => app.SendStart());
+                Assert.Empty(PopupNavigation.Instance.PopupStack.OfType<StartupInfoPopupPage>());
+            }
+            finally
+            {
+                Preferences.Set(Constants.PREF_STARTUPINFO, kept);
+            }
         }
     }
 }

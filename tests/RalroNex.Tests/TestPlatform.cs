@@ -10,10 +10,12 @@ using RalroNex.Models.Enums;
 using RalroNex.Services;
 using RalroNex.Services.Messages;
 using RalroNex.Services.Utils;
+using RalroNex.UserControls.PopupPages;
 using RalroNex.ViewModels;
 using RalroNex.ViewModels.Interfaces;
 using Xamarin.Essentials;
 using Android.App;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Application = Xamarin.Forms.Application;
@@ -40,8 +42,14 @@ namespace RalroNex.Tests
         /// <summary>The page the start page's detail showed at start-up (the menu later changes it).</summary>
         public static Page StartDetailPage { get; private set; }
 
+        /// <summary>The feature tour the app showed once it had started, or null.</summary>
+        public static StartupInfoPopupPage StartTour { get; private set; }
+
         /// <summary>Every toast the app shows, in order.</summary>
         public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
+
+        /// <summary>Every loading dialog the app shows, in order, and "closed" as each closes.</summary>
+        public static readonly ConcurrentQueue<string> LoadingDialogs = new ConcurrentQueue<string>();
 
         public static void Start()
         {
@@ -75,6 +83,11 @@ namespace RalroNex.Tests
                     if (Application.Current?.MainPage == null) throw new TimeoutException("the app did not start");
                     StartPage = Application.Current.MainPage;
                     StartDetailPage = (((MasterDetailPage)StartPage).Detail as NavigationPage)?.CurrentPage;
+                    // App shows its feature tour once it has started; closed with its "Got it" as a
+                    // user closes it, so the tests find no popup over the app.
+                    StartTour = MainLoop.Invoke(() => PopupNavigation.Instance.PopupStack.OfType<StartupInfoPopupPage>().FirstOrDefault());
+                    if (StartTour != null)
+                        MainLoop.Invoke(() => StartTour.FindByName<Button>("TaskSkipButton").SendClicked());
                     _appStarted = true;
                 }
             }
@@ -196,7 +209,7 @@ namespace RalroNex.Tests
             }
         }
 
-        /// <summary>Passes stdout on and keeps the text of each toast the Android stand-in prints.</summary>
+        /// <summary>Passes stdout on and keeps the text of each toast and loading dialog the stand-ins print.</summary>
         private sealed class ToastWatch : TextWriter
         {
             private readonly TextWriter _out;
@@ -206,6 +219,7 @@ namespace RalroNex.Tests
             public override void WriteLine(string value)
             {
                 if (value != null && value.StartsWith("[toast] ")) Toasts.Enqueue(value.Substring(8));
+                if (value != null && value.StartsWith("[loading] ")) LoadingDialogs.Enqueue(value.Substring(10));
                 _out.WriteLine(value);
             }
         }
