@@ -186,13 +186,45 @@ namespace RalroNex.Tests
             Assert.True(File.Exists(Path.Combine(_folder, "p_h_0001.rd7")));
         }
 
+        [Fact]
+        public void EachLineIsReadBackWithItsTracesRightAfterItsStop()
+        {
+            // Eight lines, four each way: the project read back after each Stop lists the line
+            // with the traces its .rd7 holds.
+            for (int i = 0; i < 8; i++)
+            {
+                if (i == 4)
+                    Press("OrientationButton");
+                MeasureLine();
+
+                string name = (_vm.OrientationProperty == "Horizontal" ? "p_h_" : "p_v_") + CurrentCount().ToString("D4");
+                var profile = _projects.GetCurrentProject().Profiles.Single(p => p.Name == name);
+                Assert.True(profile.Traces > 0, name + " was read back with no traces");
+                Assert.Equal(new FileInfo(profile.ProfilePath).Length, (long)profile.Traces * profile.Samples * 4);
+            }
+        }
+
+        [Fact]
+        public void TheStartButtonReadsStopWhileALineIsMeasured()
+        {
+            var button = _page.FindByName<Button>("MeasureButton");
+            Assert.Equal(Text("Start"), button.Text);
+
+            Press("MeasureButton");
+            TestPlatform.WaitUntil(() => _service.IsMeasuring);
+            Assert.Equal(Text("Stopmeasurement"), button.Text);
+
+            StopLine(1);
+            Assert.Equal(Text("Start"), button.Text);
+        }
+
         /// <summary>
         /// Measures about a quarter metre in the current direction.
         /// </summary>
         private void MeasureLine()
         {
             int before = CurrentCount();
-            _vm.MeasuringGridCmd.Execute(null);
+            Press("MeasureButton");
             TestPlatform.WaitUntil(() => _service.IsMeasuring);
             Thread.Sleep(500);
             StopLine(before + 1);
@@ -200,9 +232,12 @@ namespace RalroNex.Tests
 
         private void StopLine(int expectedCount)
         {
-            _vm.MeasuringGridCmd.Execute(null);
+            Press("MeasureButton");
             TestPlatform.WaitUntil(() => !_service.IsMeasuring && CurrentCount() == expectedCount);
         }
+
+        private void Press(string button) =>
+            MainLoop.Invoke(() => ((IButtonController)_page.FindByName<Button>(button)).SendClicked());
 
         private int CurrentCount() => _vm.OrientationProperty == "Horizontal"
             ? _vm.HorizontalLineCountProperty

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using RalroNex.Interfaces;
+using RalroNex.Services.Actors;
 using RalroNex.Services.Messages;
 using Xamarin.Forms;
 using static RalroNex.Services.Cu4ComLib;
@@ -15,7 +16,7 @@ namespace RalroNex.Services
     public class GridProjectPageService : IGridProjectPageService
     {
         /// <summary>
-        /// How long StopMeasuring waits for the antenna's stopped report.
+        /// How long StopMeasuring waits for the file actor to finish the line's files.
         /// </summary>
         private const int StopTimeoutMs = 10000;
 
@@ -45,8 +46,11 @@ namespace RalroNex.Services
             _antenna.OnMeasuringStopped(() =>
             {
                 _isMeasuring = false;
-                _stopped?.TrySetResult(true);
             });
+            // The antenna reports the stop before Rd7FileActor has finished the line's .rd7 and
+            // .rad; the stop ends when it has.
+            _actorSystem.RootActor.CreateActor<BoundaryReceiverActor>(_actorSystem.Instance)
+                .OnMessage<MsgRd7Closed>(msg => _stopped?.TrySetResult(true));
         }
 
         public bool IsMeasuring => _isMeasuring;
@@ -72,7 +76,7 @@ namespace RalroNex.Services
 
         /// <summary>
         /// Stops the line with its length, the distance from the first to the last trace, and
-        /// completes when the antenna reports the stop (or after StopTimeoutMs).
+        /// completes when the line's files are written (or after StopTimeoutMs).
         /// </summary>
         public async Task StopMeasuring()
         {

@@ -167,6 +167,7 @@ namespace RalroNex.ViewModels
                 _currentLine = new GridLine { Direction = direction, Number = lineNumber, Length = 0 };
             }
             _lineInProgress = true;
+            OnPropertyChanged(nameof(MeasuringGridText));
             _projectService.AddNewProfile(profileId, direction, _antennaProp, false);
 
             if (!_antenna.StartMeasuring(direction, profileId, lineNumber, offset))
@@ -177,6 +178,7 @@ namespace RalroNex.ViewModels
                     _currentLine = null;
                 }
                 _lineInProgress = false;
+                OnPropertyChanged(nameof(MeasuringGridText));
                 Toast(AppResources.FailedToStartMeasurement);
             }
             RerenderGridCanvas = true;
@@ -192,6 +194,7 @@ namespace RalroNex.ViewModels
                 _currentLine = null;
             }
             _lineInProgress = false;
+            OnPropertyChanged(nameof(MeasuringGridText));
 
             // The files are read back so the project lists the new line.
             await _projectService.ReloadCurrentProjectAsync();
@@ -593,6 +596,11 @@ namespace RalroNex.ViewModels
         /// The direction the next line is measured in.
         /// </summary>
         public string OrientationProperty => _direction.ToString();
+
+        /// <summary>
+        /// The start/stop button shows what a press does now, as the measurement page's does.
+        /// </summary>
+        public string MeasuringGridText => _lineInProgress ? AppResources.Stopmeasurement : AppResources.Start;
 
         public string HlsLabel
         {

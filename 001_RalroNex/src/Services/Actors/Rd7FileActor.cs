@@ -144,6 +144,9 @@ namespace RalroNex.Services.Actors
                     }
 
                     _measuring = false;
+                    // The profile's files are final now: the sender of the stop is told, as a
+                    // reader of the project waits for this.
+                    m.Sender?.Tell(new MsgRd7Closed(this, (int)_numberOfTraces));
                 }
                 else if (m is MsgConnected)
                 {

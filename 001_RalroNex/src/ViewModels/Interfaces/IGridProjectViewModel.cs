@@ -23,6 +23,7 @@ namespace RalroNex.ViewModels.Interfaces
         string VerticalAxisUnits { get; }
 
         string OrientationProperty { get; }
+        string MeasuringGridText { get; }
 
         string HlsLabel { get; set; }
         float HorizontalLineSpacing { get; set; }
