@@ -1,6 +1,7 @@
 // Stand-in for the Android host (Mono.Android and AndroidX: views, widgets, text, WebKit,
 // graphics): no Android is on these machines, so nothing is drawn on a screen. Views keep the
-// values set on them; Canvas drawing is a no-op; Toast prints to stdout. Bitmaps are real:
+// values set on them; Canvas drawing is a no-op; Toast prints to stdout; a WebView finishes
+// loading an asset page and prints the scripts it is given, running none. Bitmaps are real:
 // decode, scale, create and compress hand on to SkiaSharp. The display is a 1920x1200 px
 // tablet at 240 dpi (density 1.5).
 using System;
@@ -434,9 +435,15 @@ namespace Android.Webkit
         public virtual WebResourceResponse ShouldInterceptRequest(WebView view, IWebResourceRequest request) => null;
     }
 
-    /// <summary>No browser engine: pages are remembered, not loaded; scripts do not run.</summary>
+    /// <summary>
+    /// No browser engine: a page of the app's assets loads when it is there and the client hears
+    /// that it has finished; scripts are printed ("[webview] script"), not run.
+    /// </summary>
     public class WebView : Android.Views.ViewGroup
     {
+        private const string AssetUrl = "file:///android_asset/";
+        private const string ScriptUrl = "javascript:";
+
         public WebView(Context context) : base(context)
         {
         }
@@ -461,10 +468,33 @@ namespace Android.Webkit
         {
         }
 
-        public void LoadUrl(string url) => Url = url;
+        public void LoadUrl(string url)
+        {
+            if (url.StartsWith(ScriptUrl))
+            {
+                EvaluateJavascript(url.Substring(ScriptUrl.Length), null);
+                return;
+            }
+            Url = url;
+            if (!url.StartsWith(AssetUrl))
+                return;
+            try
+            {
+                Context.Assets.Open(url.Substring(AssetUrl.Length)).Dispose();
+            }
+            catch (Java.IO.FileNotFoundException)
+            {
+                Console.WriteLine("[webview] no asset " + url);
+                return;
+            }
+            // Loading ends later, on the main thread.
+            Xamarin.Forms.Platform.Android.MainLoop.Post(() => WebViewClient?.OnPageFinished(this, url));
+        }
 
         public void EvaluateJavascript(string script, IValueCallback resultCallback)
         {
+            Console.WriteLine("[webview] " + script);
+            resultCallback?.OnReceiveValue(null);
         }
     }
 }

@@ -25,8 +25,10 @@
 //   HeadlessScreen: CurrentPage (the innermost page on screen), PageShown event (raised on the
 //       loop when it changes), Size (the screen in dp), Attach(app) (what LoadApplication does
 //       to the screen, for tests without an activity), Render(element), ShowOverlay/HideOverlay
-//       (pages shown over the current page, such as popups). Pages not on the screen hold back
-//       their DisplayAlert requests until they are rendered, as Forms does.
+//       (pages shown over the current page, such as popups). An element that comes on screen
+//       gets the renderer registered for its type ([ExportRenderer]), given the element. Pages
+//       not on the screen hold back their DisplayAlert requests until they are rendered, as
+//       Forms does.
 //   FormsAppCompatActivity.LoadApplication(app): sets Application.Current, puts app.MainPage on
 //       the headless screen and runs the app's start (OnStart).
 using System;
@@ -38,6 +40,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -344,6 +347,7 @@ namespace Xamarin.Forms.Platform.Android
         private static Page _root;
         private static List<Page> _shown = new List<Page>();
         private static bool _refreshPosted;
+        private static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> Renderers = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
 
         /// <summary>The screen in device-independent units (1920x1200 px at density 1.5).</summary>
         public static Size Size { get; } = new Size(1280, 800);
@@ -356,9 +360,23 @@ namespace Xamarin.Forms.Platform.Android
         public static void Render(Element element)
         {
             if (element is VisualElement visual)
-                ((IVisualElementController)visual).IsPlatformEnabled = true;
+                Show(visual);
             foreach (var child in ((IElementController)element).LogicalChildren.ToArray())
                 Render(child);
+        }
+
+        // An element on screen is rendered, by the renderer registered for its type
+        // ([ExportRenderer]), created once with the activity's context and given the element.
+        private static void Show(VisualElement visual)
+        {
+            ((IVisualElementController)visual).IsPlatformEnabled = true;
+            if (Renderers.TryGetValue(visual, out _))
+                return;
+            var renderer = Registrar.Registered.GetHandlerForObject<IVisualElementRenderer>(visual, Forms.Context);
+            if (renderer == null)
+                return;
+            Renderers.Add(visual, renderer);
+            renderer.SetElement(visual);
         }
 
         public static void ShowOverlay(Page page)
@@ -411,7 +429,7 @@ namespace Xamarin.Forms.Platform.Android
         private static void OnDescendantAdded(object sender, ElementEventArgs e)
         {
             if (e.Element is VisualElement visual)
-                ((IVisualElementController)visual).IsPlatformEnabled = true;
+                Show(visual);
             Changed();
         }
 

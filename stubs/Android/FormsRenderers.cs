@@ -1,12 +1,16 @@
 // Stand-in for the Android host (Xamarin.Forms.Platform.Android renderers): no Android is on
-// these machines, so no renderer draws anything. The bases keep their element, raise
-// OnElementChanged when SetElement gives them one (creating a plain native control first),
-// forward the element's property changes and do nothing else.
+// these machines, so no renderer draws anything. The headless screen creates the registered
+// renderer of an element that comes on screen (IVisualElementRenderer.SetElement). The bases keep
+// their element, raise OnElementChanged when SetElement gives them one (creating a plain native
+// control first) and forward the element's property changes. The web view renderer hands the
+// element's scripts to its WebView as javascript: urls, and FormsWebViewClient tells the element
+// when a page has loaded (Navigated), as Forms does.
 using System;
 using System.ComponentModel;
 using Android.Content;
 using Android.Widget;
 using AndroidX.AppCompat.Widget;
+using Xamarin.Forms.Internals;
 
 namespace Xamarin.Forms
 {
@@ -38,7 +42,13 @@ namespace Xamarin.Forms.Platform.Android
         public TElement NewElement { get; }
     }
 
-    public class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup where TElement : VisualElement
+    /// <summary>What the platform calls on the renderer it creates for an element.</summary>
+    public interface IVisualElementRenderer : IRegisterable
+    {
+        void SetElement(VisualElement element);
+    }
+
+    public class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer where TElement : VisualElement
     {
         public VisualElementRenderer()
         {
@@ -60,6 +70,8 @@ namespace Xamarin.Forms.Platform.Android
                 element.PropertyChanged += OnElementPropertyChanged;
             OnElementChanged(new ElementChangedEventArgs<TElement>(oldElement, element));
         }
+
+        void IVisualElementRenderer.SetElement(VisualElement element) => SetElement((TElement)element);
 
         protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
         {
@@ -179,6 +191,18 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         protected override global::Android.Webkit.WebView CreateNativeControl() => new global::Android.Webkit.WebView(Context);
+
+        protected override void OnElementChanged(ElementChangedEventArgs<WebView> e)
+        {
+            base.OnElementChanged(e);
+            if (e.OldElement != null)
+                ((IWebViewController)e.OldElement).EvalRequested -= OnEvalRequested;
+            if (e.NewElement != null)
+                ((IWebViewController)e.NewElement).EvalRequested += OnEvalRequested;
+        }
+
+        // WebView.Eval: the script runs in the page loaded, given as a javascript: url.
+        private void OnEvalRequested(object sender, EvalRequested e) => Control.LoadUrl("javascript:" + e.Script);
     }
 
     public class FormsWebViewClient : global::Android.Webkit.WebViewClient
@@ -189,6 +213,16 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         protected WebViewRenderer Renderer { get; }
+
+        /// <summary>The page has loaded: the element raises Navigated.</summary>
+        public override void OnPageFinished(global::Android.Webkit.WebView view, string url)
+        {
+            if (Renderer.Element == null)
+                return;
+            var source = new UrlWebViewSource { Url = url };
+            ((IWebViewController)Renderer.Element).SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, source, url, WebNavigationResult.Success));
+            base.OnPageFinished(view, url);
+        }
     }
 }
 

@@ -150,13 +150,13 @@ namespace RalroNex.Tests
         [Fact]
         public void ANoteWithoutAMarkerGoesInTheProjectFileAndANoteOnANewMarkerLeavesItAlone()
         {
-            Note(() => _vm.TextButtonCmd.Execute(null), "site note");
+            Note(ClickNoteButton, "site note");
             string project = WaitForFile("__", "_not.text");
             Assert.Contains(project, ProjectFile());
 
             // While measuring the note button makes a surface marker; its note is a file of its own.
             StartMeasuring();
-            Note(() => _vm.TextButtonCmd.Execute(null), "kerb");
+            Note(ClickNoteButton, "kerb");
             string onMarker = WaitForFile("_S1_", "_not.text");
             StopMeasuring();
 
@@ -205,7 +205,7 @@ namespace RalroNex.Tests
             string screenshot = WaitForFile("_S1_", "_scr.png");
             StopMeasuring();
             Measure(1500);
-            Note(() => _vm.TextButtonCmd.Execute(null), "site note");
+            Note(ClickNoteButton, "site note");
             string note = WaitForFile("__", "_not.text");
 
             var window = Ui(() => new AnnotationsWindow());
@@ -352,6 +352,9 @@ namespace RalroNex.Tests
                 canvas.SendTouch(new SKTouchEventArgs(0, SKTouchAction.Released, point));
             });
         }
+
+        /// <summary>The page's note button, beside the annotations.</summary>
+        private void ClickNoteButton() => ((IButtonController)_page.FindByName<Button>("NoteButton")).SendClicked();
 
         /// <summary>The note button, text typed in the editor, then Save.</summary>
         private void Note(Action button, string text)

@@ -17,6 +17,7 @@ using RalroNex.Utils;
 using RalroNex.ViewModels.Interfaces;
 using RalroNex.Views;
 using RalroNex.Views.Profile;
+using Newtonsoft.Json;
 using SkiaSharp;
 using SkiaSharp.Views.Forms;
 using Xamarin.Essentials;
@@ -301,6 +302,58 @@ namespace RalroNex.Tests
         }
 
         [Fact]
+        public void TheMapButtonCyclesMixedProfileAndMapAndKeepsTheSplit()
+        {
+            var button = _page.FindByName<Button>("MapButton");
+            var map = _page.FindByName<ContentView>("Mapster");
+            var splits = new List<ScreenSplit>();
+            // Three taps go round once, back to the split the page had.
+            for (int i = 0; i < 3; i++)
+            {
+                Ui(() => ((IButtonController)button).SendClicked());
+                var split = JsonConvert.DeserializeObject<ScreenSplit>(Preferences.Get(Constants.PREF_MEASUREMENT_SCREEN_MODE, ""));
+                splits.Add(split);
+                TestPlatform.WaitUntil(() => map.IsVisible == (split != ScreenSplit.Profile) && (Canvas.Width > 0) == (split != ScreenSplit.Map));
+                Assert.True(button.Width > 0 && button.Y + button.Height <= _page.Height);
+            }
+            var cycle = new[] { ScreenSplit.Mixed, ScreenSplit.Profile, ScreenSplit.Map };
+            int first = Array.IndexOf(cycle, splits[0]);
+            Assert.Equal(new[] { cycle[first], cycle[(first + 1) % 3], cycle[(first + 2) % 3] }, splits);
+        }
+
+        [Fact]
+        public void TheMapOpensWithThePageAndDrawsProfilesMarkersAndThePosition()
+        {
+            // Positions from the antenna's GNSS, chosen on the settings page.
+            Ui(() => Settings.PositioningSelectionIndex = (int)PositioningSettingType.AntennaGnss);
+            try
+            {
+                TestPlatform.Scripts.Clear();
+                TestPlatform.ShowMenuPage<GXPage>(MenuItemType.Measurement);
+                TestPlatform.WaitUntil(() => Scripts("setupMap(").Any());
+
+                for (int i = 0; i < 2; i++)
+                {
+                    StartMeasuring();
+                    Ui(() => _vm.MarkerCmd.Execute(null));
+                    Thread.Sleep(1000);
+                    StopMeasuring();
+                }
+
+                var profiles = _projects.GetCurrentProject().Profiles.Select(p => p.Id.ToString()).ToList();
+                Assert.Equal(2, profiles.Count);
+                // Both profiles, and the marker set on each, drawn after the second stop.
+                TestPlatform.WaitUntil(() => profiles.All(id => Scripts("drawProfiles(").LastOrDefault()?.Contains("\"Id\":\"" + id) == true
+                    && Scripts("drawMarkers(").LastOrDefault()?.Contains("\"ProfileId\":\"" + id) == true));
+                TestPlatform.WaitUntil(() => Scripts("drawCurrentPosition(").Any());
+            }
+            finally
+            {
+                Ui(() => Settings.PositioningSelectionIndex = (int)PositioningSettingType.None);
+            }
+        }
+
+        [Fact]
         public void TheTraceViewDrawsTheTraceItIsGiven()
         {
             var traceView = new TraceViewViewModel();
@@ -414,6 +467,9 @@ namespace RalroNex.Tests
         private void Measure(int milliseconds) => TestPlatform.Measure(_vm, milliseconds);
 
         private static IMeasurementSettingsViewModel Settings => DependencyService.Get<IMeasurementSettingsViewModel>();
+
+        /// <summary>The scripts given to the map so far that call the function.</summary>
+        private static List<string> Scripts(string call) => TestPlatform.Scripts.Where(s => s.StartsWith(call)).ToList();
 
         private static SKPoint At(float trace, float sample) => MarkerMover.ConvertTraceSampleToXYFunc(trace, sample);
 

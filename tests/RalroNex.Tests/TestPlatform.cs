@@ -43,6 +43,9 @@ namespace RalroNex.Tests
         /// <summary>Every toast the app shows, in order.</summary>
         public static readonly ConcurrentQueue<string> Toasts = new ConcurrentQueue<string>();
 
+        /// <summary>Every script the app's web views are given, in order.</summary>
+        public static readonly ConcurrentQueue<string> Scripts = new ConcurrentQueue<string>();
+
         public static void Start()
         {
             lock (Gate)
@@ -196,7 +199,7 @@ namespace RalroNex.Tests
             }
         }
 
-        /// <summary>Passes stdout on and keeps the text of each toast the Android stand-in prints.</summary>
+        /// <summary>Passes stdout on and keeps the text of each toast and script the Android stand-in prints.</summary>
         private sealed class ToastWatch : TextWriter
         {
             private readonly TextWriter _out;
@@ -206,6 +209,7 @@ namespace RalroNex.Tests
             public override void WriteLine(string value)
             {
                 if (value != null && value.StartsWith("[toast] ")) Toasts.Enqueue(value.Substring(8));
+                if (value != null && value.StartsWith("[webview] ")) Scripts.Enqueue(value.Substring(10));
                 _out.WriteLine(value);
             }
         }
