@@ -51,6 +51,9 @@ namespace RalroNex.Tests
         /// <summary>Every loading dialog the app shows, in order, and "closed" as each closes.</summary>
         public static readonly ConcurrentQueue<string> LoadingDialogs = new ConcurrentQueue<string>();
 
+        /// <summary>Every script the app's web views are given, in order.</summary>
+        public static readonly ConcurrentQueue<string> Scripts = new ConcurrentQueue<string>();
+
         public static void Start()
         {
             lock (Gate)
@@ -209,7 +212,7 @@ namespace RalroNex.Tests
             }
         }
 
-        /// <summary>Passes stdout on and keeps the text of each toast and loading dialog the stand-ins print.</summary>
+        /// <summary>Passes stdout on and keeps the text of each toast, loading dialog and script the stand-ins print.</summary>
         private sealed class ToastWatch : TextWriter
         {
             private readonly TextWriter _out;
@@ -220,6 +223,7 @@ namespace RalroNex.Tests
             {
                 if (value != null && value.StartsWith("[toast] ")) Toasts.Enqueue(value.Substring(8));
                 if (value != null && value.StartsWith("[loading] ")) LoadingDialogs.Enqueue(value.Substring(10));
+                if (value != null && value.StartsWith("[webview] ")) Scripts.Enqueue(value.Substring(10));
                 _out.WriteLine(value);
             }
         }
