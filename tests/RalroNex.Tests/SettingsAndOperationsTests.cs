@@ -11,6 +11,7 @@ using RalroNex.Interfaces;
 using RalroNex.Messages;
 using RalroNex.Models;
 using RalroNex.Services;
+using RalroNex.Services.Messages;
 using RalroNex.UserControls.PopupPages;
 using RalroNex.ViewModels;
 using RalroNex.ViewModels.Interfaces;
@@ -413,6 +414,155 @@ namespace RalroNex.Tests
             Assert.True(Globals.DevelopersMode);
             Settings.ApplyPasscode(Constants.OPERATIONS_PASSCODE);
             Assert.False(Globals.DevelopersMode);
+        }
+
+        /// <summary>The app's settings page, opened from its menu.</summary>
+        private static MeasurementSettingsPage ShowSettingsPage() => TestPlatform.ShowMenuPage<MeasurementSettingsPage>(Models.Enums.MenuItemType.Settings);
+
+        /// <summary>Puts a trigger and positioning back, in an order the page takes.</summary>
+        private static void PutBack(int trigger, int positioning)
+        {
+            Settings.PositioningSelectionIndex = 0;
+            Settings.TriggerSelectionIndex = trigger;
+            Settings.PositioningSelectionIndex = positioning;
+        }
+
+        // A choice refused in a list, picked as a user picks it: one toast, the old choice shown
+        // again, and the main loop free.
+        [Fact]
+        public void ARefusedChoiceInAListIsToastedOnceAndTheListShowsTheOldChoice()
+        {
+            StartApp();
+            var page = ShowSettingsPage();
+            var trigger = page.FindByName<Picker>("TriggerPicker");
+            int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex;
+            try
+            {
+                OnMain(() => trigger.SelectedIndex = 1);
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 2);
+                int before = Toaster.Messages.Count;
+
+                Assert.True(Task.Run(() => OnMain(() => trigger.SelectedIndex = 0)).Wait(5000), "the main loop is stuck");
+                Assert.Equal(1, OnMain(() => trigger.SelectedIndex));
+                Assert.Equal(new[] { R("ExternalGPSOnlyWheelTrigger") }, Toaster.Messages.Skip(before));
+            }
+            finally
+            {
+                PutBack(oldTrigger, oldPositioning);
+            }
+        }
+
+        // A trigger picked on the page is read back: the measurement page's copy of the antenna
+        // settings holds it.
+        [Fact]
+        public void ATriggerPickedOnThePageIsReadBack()
+        {
+            StartApp();
+            var page = ShowSettingsPage();
+            int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex;
+            try
+            {
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 0);
+                OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = oldTrigger == 2 ? 0 : 2);
+
+                var expected = oldTrigger == 2 ? TRIGTYPE.Time : TRIGTYPE.Key;
+                TestPlatform.WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == expected, 5);
+            }
+            finally
+            {
+                PutBack(oldTrigger, oldPositioning);
+            }
+        }
+
+        // Positioning None picked on the page: the status bar's GNSS state says positions are not used.
+        [Fact]
+        public void PositioningNonePickedOnThePageIsShown()
+        {
+            StartApp();
+            var page = ShowSettingsPage();
+            var positioning = page.FindByName<Picker>("PositioningPicker");
+            var status = DependencyService.Get<IAntennaStatusViewModel>();
+            int oldPositioning = Settings.PositioningSelectionIndex;
+            try
+            {
+                OnMain(() => positioning.SelectedIndex = 1);
+                TestPlatform.WaitUntil(() => status.GnssFixLevel >= (int)Models.Enums.NmeaFixLevelType.GPSFix, 30);
+
+                OnMain(() => positioning.SelectedIndex = 0);
+                TestPlatform.WaitUntil(() => status.GnssFixLevel == (int)Models.Enums.NmeaFixLevelType.NotInUse, 5);
+            }
+            finally
+            {
+                Settings.PositioningSelectionIndex = oldPositioning;
+            }
+        }
+
+        // External GPS with an emulated receiver picked on the page (developers mode): the receiver
+        // is connected, the status bar shows its fix, and a profile measured keeps its positions.
+        [Fact]
+        public void AnEmulatedReceiverPickedOnThePageGivesTheProfileItsPositions()
+        {
+            StartApp();
+            int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex, oldLevel = Preferences.Get("USERSECURITYLEVEL", 0);
+            bool oldDevelopersMode = Settings.DevelopersMode;
+            TestPlatform.MeasurementDefaults();
+            Settings.ApplyPasscode(Constants.DEVELOPERS_PASSCODE);
+            var page = ShowSettingsPage();
+            var device = page.FindByName<Picker>("ExternalDevicePicker");
+            try
+            {
+                Assert.False(OnMain(() => device.IsVisible));
+                OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = 1);
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 2);
+                Assert.True(OnMain(() => device.IsVisible));
+                OnMain(() => device.SelectedIndex = device.Items.IndexOf("Emulated GNSS"));
+
+                Assert.True(Globals.ExternalPositioningDeviceConnected);
+                TestPlatform.WaitUntil(() => DependencyService.Get<IAntennaStatusViewModel>().GnssFixLevel == (int)Models.Enums.NmeaFixLevelType.GPSFix, 5);
+
+                string folder = TestPlatform.OpenNew2DProject("external-");
+                TestPlatform.ShowMenuPage<GXPage>(Models.Enums.MenuItemType.Measurement);
+                TestPlatform.Measure((GxPageViewModel)DependencyService.Get<IGxPageViewModel>(), 2000);
+                // With an external device the profile keeps the receiver's sentences (.coa, on its
+                // track east from 55 N 13 E) and its traces' times (.cob), which give it positions.
+                Assert.Matches(@"\t\$GPGGA,[\d.]+,5500\.\d+,N,0130\d\.\d+,E,1,", File.ReadAllText(Path.Combine(folder, "p_r_0001.coa")));
+                Assert.True(Services.Utils.Helpers.OpenAndParseCobFile(folder, "p_r_0001").Count > 1);
+            }
+            finally
+            {
+                DependencyService.Get<IBluetoothService>().Disconnect();
+                Globals.ExternalPositioningDeviceConnected = false;
+                Globals.UsePositioning = false;
+                PutBack(oldTrigger, oldPositioning);
+                Preferences.Set("USERSECURITYLEVEL", oldLevel);
+                Settings.DevelopersMode = oldDevelopersMode;
+            }
+        }
+
+        // The cloud mode is offered in developers mode and kept where the home page reads it.
+        [Fact]
+        public void TheCloudModeIsPickedOnThePageInDevelopersMode()
+        {
+            StartApp();
+            var page = ShowSettingsPage();
+            var mode = page.FindByName<Picker>("PridaVexModePicker");
+            int oldLevel = Preferences.Get("USERSECURITYLEVEL", 0), oldMode = Settings.PridaVexModeSelectionIndex;
+            bool oldDevelopersMode = Settings.DevelopersMode;
+            Settings.ApplyPasscode(Constants.OPERATIONS_PASSCODE);
+            try
+            {
+                Assert.False(OnMain(() => mode.IsVisible));
+                Settings.ApplyPasscode(Constants.DEVELOPERS_PASSCODE);
+                Assert.True(OnMain(() => mode.IsVisible));
+                OnMain(() => mode.SelectedIndex = 2);
+                Assert.Equal(2, Preferences.Get(Constants.PREF_OBNEVAN_VISION_MODE, 0));
+            }
+            finally
+            {
+                Settings.PridaVexModeSelectionIndex = oldMode;
+                Preferences.Set("USERSECURITYLEVEL", oldLevel);
+                Settings.DevelopersMode = oldDevelopersMode;
+            }
         }
 
         [Fact]

@@ -50,8 +50,11 @@ namespace RalroNex.ViewModels
         private readonly IAntennaService _antenna;
         private readonly IToaster _toaster;
         private readonly IActorSystemService _actorSystem;
+        private readonly IBluetoothService _bluetooth;
         private WheelFileService _wheelFileService;
         private List<Wheel> _wheels = new List<Wheel>();
+        private List<string> _externalDevices = new List<string>();
+        private string _externalDevice;
         private AntennaProp _props;
         private bool _propsReceived;
 
@@ -77,6 +80,7 @@ namespace RalroNex.ViewModels
             _antenna = DependencyService.Get<IAntennaService>();
             _toaster = DependencyService.Get<IToaster>();
             _actorSystem = DependencyService.Get<IActorSystemService>();
+            _bluetooth = DependencyService.Get<IBluetoothService>();
 
             _antennaID = (uint)Preferences.Get(Constants.PREF_ANTENNAID, (int)Constants.DEFAULT_ANTENNAID);
             _monitorID = (uint)Preferences.Get(Constants.PREF_MONITORID, (int)Constants.DEFAULT_MONITORID);
@@ -127,6 +131,8 @@ namespace RalroNex.ViewModels
         public List<string> RepairModeChoices => new List<string> { AppResources.Off, AppResources.On, AppResources.On + " (debug)" };
         public List<string> WheelChoices => _wheels.Select(w => w.Name).ToList();
         public List<string> AutoStackChoices => new List<string> { AppResources.On, AppResources.Off };
+        public List<string> ExternalDeviceChoices => _externalDevices;
+        public List<string> PridaVexModeChoices => Enumerable.Range(0, 3).Select(i => Constants.PridaVexUrlToLabel[i]).ToList();
         public List<string> LanguageChoices => new List<string> { Constants.LANGUAGE_ENGLISH, Constants.LANGUAGE_SWEDISH, Constants.LANGUAGE_FRENCH, Constants.LANGUAGE_GERMAN };
 
         #endregion
@@ -301,8 +307,51 @@ namespace RalroNex.ViewModels
                 Preferences.Set(Constants.PREF_POSITIONING, value);
                 Globals.PositioningSetting = (PositioningSettingType)value;
                 Globals.PositionSettingUpdated = true;
+                // IoActorV2 works the GNSS state shown out anew for the new choice.
+                Globals.GnssStatus = NmeaFixLevelType.RefreshRequired;
                 OnPropertyChanged();
+                OnPropertyChanged(nameof(ExternalDeviceVisibility));
+                RefreshExternalDevices();
             }
+        }
+
+        public bool ExternalDeviceVisibility => !PositioningAllowsTrigger(PositioningSelectionIndex);
+
+        /// <summary>
+        /// The paired Bluetooth device that External GPS or the total station reads; a device
+        /// chosen is connected, and positions are read from it while it is.
+        /// </summary>
+        public string ExternalDevice
+        {
+            get => _externalDevice;
+            set
+            {
+                if (value == null || value == _externalDevice || RefusedWhileMeasuring(nameof(ExternalDevice)))
+                    return;
+                _toaster?.LongAlert(AppResources.ConnectingToBTPleaseWait);
+                Globals.ExternalPositioningDeviceConnected = _bluetooth.Connect(value);
+                _externalDevice = Globals.ExternalPositioningDeviceConnected ? value : null;
+                if (!Globals.ExternalPositioningDeviceConnected)
+                    Refuse(nameof(ExternalDevice), AppResources.BTDeviceNotConenctedx);
+                else
+                    OnPropertyChanged();
+            }
+        }
+
+        /// <summary>
+        /// Lists the paired devices anew while a Bluetooth positioning is chosen.
+        /// </summary>
+        public void RefreshExternalDevices()
+        {
+            if (!ExternalDeviceVisibility)
+                return;
+            var devices = new List<string>();
+            if (!_bluetooth.GetPairedDevices(ref devices))
+                _toaster?.LongAlert(AppResources.FailedToGetBTDevices);
+            else if (devices.Count == 0)
+                _toaster?.LongAlert(AppResources.NoPairedBTDevices);
+            _externalDevices = devices;
+            OnPropertyChanged(nameof(ExternalDeviceChoices));
         }
 
         public int WheelSelectionIndex
@@ -653,6 +702,7 @@ namespace RalroNex.ViewModels
                     _antenna.SetTrigTypeKey();
                     break;
             }
+            _antenna.GetAntennaSettings();
         }
 
         public float DistanceIntervalInMeters() =>
@@ -910,13 +960,15 @@ namespace RalroNex.ViewModels
         }
 
         /// <summary>
-        /// Shows the message and raises the property again so the field shows the kept value.
+        /// Shows the message and raises the property again so the field shows the kept value;
+        /// raised after the control's own change has finished, as a Picker raised within it sets
+        /// the value back and forth without end.
         /// </summary>
         private void Refuse(string property, string message)
         {
             if (message != null)
                 _toaster?.LongAlert(message);
-            OnPropertyChanged(property);
+            Device.BeginInvokeOnMainThread(() => OnPropertyChanged(property));
         }
 
         #endregion

@@ -21,6 +21,12 @@ namespace RalroNex.Views
             InitializeComponent();
         }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            ((MeasurementSettingsViewModel)BindingContext).RefreshExternalDevices();
+        }
+
         private void Entry_Completed(object sender, System.EventArgs e)
         {
             CommitEntry((Entry)sender);
