@@ -416,12 +416,16 @@ namespace RalroNex.Tests
             Assert.False(Globals.DevelopersMode);
         }
 
-        /// <summary>The app's settings page, opened from its menu.</summary>
-        private static MeasurementSettingsPage ShowSettingsPage() => TestPlatform.ShowMenuPage<MeasurementSettingsPage>(Models.Enums.MenuItemType.Settings);
+        /// <summary>
+        /// A settings page on the app's settings, as the menu builds it. PutBack takes it off them
+        /// again, so that it does not answer what later tests set off the main loop.
+        /// </summary>
+        private static MeasurementSettingsPage NewSettingsPage() => OnMain(() => new MeasurementSettingsPage());
 
-        /// <summary>Puts a trigger and positioning back, in an order the page takes.</summary>
-        private static void PutBack(int trigger, int positioning)
+        /// <summary>Takes the page off the settings and puts a trigger and positioning back, in an order the settings take.</summary>
+        private static void PutBack(Page page, int trigger, int positioning)
         {
+            Device.BeginInvokeOnMainThread(() => page.BindingContext = null);
             Settings.PositioningSelectionIndex = 0;
             Settings.TriggerSelectionIndex = trigger;
             Settings.PositioningSelectionIndex = positioning;
@@ -433,7 +437,7 @@ namespace RalroNex.Tests
         public void ARefusedChoiceInAListIsToastedOnceAndTheListShowsTheOldChoice()
         {
             StartApp();
-            var page = ShowSettingsPage();
+            var page = NewSettingsPage();
             var trigger = page.FindByName<Picker>("TriggerPicker");
             int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex;
             try
@@ -448,7 +452,7 @@ namespace RalroNex.Tests
             }
             finally
             {
-                PutBack(oldTrigger, oldPositioning);
+                PutBack(page, oldTrigger, oldPositioning);
             }
         }
 
@@ -458,19 +462,21 @@ namespace RalroNex.Tests
         public void ATriggerPickedOnThePageIsReadBack()
         {
             StartApp();
-            var page = ShowSettingsPage();
+            var page = NewSettingsPage();
             int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex;
             try
             {
                 OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 0);
-                OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = oldTrigger == 2 ? 0 : 2);
-
-                var expected = oldTrigger == 2 ? TRIGTYPE.Time : TRIGTYPE.Key;
-                TestPlatform.WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == expected, 5);
+                // Two picks: the second comes after anything the app's start reads back.
+                foreach (var trigger in new[] { TRIGTYPE.Key, TRIGTYPE.Time })
+                {
+                    OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = trigger == TRIGTYPE.Key ? 2 : 0);
+                    TestPlatform.WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == trigger, 5);
+                }
             }
             finally
             {
-                PutBack(oldTrigger, oldPositioning);
+                PutBack(page, oldTrigger, oldPositioning);
             }
         }
 
@@ -479,7 +485,7 @@ namespace RalroNex.Tests
         public void PositioningNonePickedOnThePageIsShown()
         {
             StartApp();
-            var page = ShowSettingsPage();
+            var page = NewSettingsPage();
             var positioning = page.FindByName<Picker>("PositioningPicker");
             var status = DependencyService.Get<IAntennaStatusViewModel>();
             int oldPositioning = Settings.PositioningSelectionIndex;
@@ -493,7 +499,7 @@ namespace RalroNex.Tests
             }
             finally
             {
-                Settings.PositioningSelectionIndex = oldPositioning;
+                PutBack(page, Settings.TriggerSelectionIndex, oldPositioning);
             }
         }
 
@@ -507,7 +513,7 @@ namespace RalroNex.Tests
             bool oldDevelopersMode = Settings.DevelopersMode;
             TestPlatform.MeasurementDefaults();
             Settings.ApplyPasscode(Constants.DEVELOPERS_PASSCODE);
-            var page = ShowSettingsPage();
+            var page = NewSettingsPage();
             var device = page.FindByName<Picker>("ExternalDevicePicker");
             try
             {
@@ -533,7 +539,7 @@ namespace RalroNex.Tests
                 DependencyService.Get<IBluetoothService>().Disconnect();
                 Globals.ExternalPositioningDeviceConnected = false;
                 Globals.UsePositioning = false;
-                PutBack(oldTrigger, oldPositioning);
+                PutBack(page, oldTrigger, oldPositioning);
                 Preferences.Set("USERSECURITYLEVEL", oldLevel);
                 Settings.DevelopersMode = oldDevelopersMode;
             }
@@ -544,7 +550,7 @@ namespace RalroNex.Tests
         public void TheCloudModeIsPickedOnThePageInDevelopersMode()
         {
             StartApp();
-            var page = ShowSettingsPage();
+            var page = NewSettingsPage();
             var mode = page.FindByName<Picker>("PridaVexModePicker");
             int oldLevel = Preferences.Get("USERSECURITYLEVEL", 0), oldMode = Settings.PridaVexModeSelectionIndex;
             bool oldDevelopersMode = Settings.DevelopersMode;
@@ -559,6 +565,7 @@ namespace RalroNex.Tests
             }
             finally
             {
+                Device.BeginInvokeOnMainThread(() => page.BindingContext = null);
                 Settings.PridaVexModeSelectionIndex = oldMode;
                 Preferences.Set("USERSECURITYLEVEL", oldLevel);
                 Settings.DevelopersMode = oldDevelopersMode;
