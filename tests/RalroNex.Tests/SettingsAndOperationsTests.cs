@@ -11,6 +11,7 @@ using RalroNex.Interfaces;
 using RalroNex.Messages;
 using RalroNex.Models;
 using RalroNex.Services;
+using RalroNex.Services.Messages;
 using RalroNex.UserControls.PopupPages;
 using RalroNex.ViewModels;
 using RalroNex.ViewModels.Interfaces;
@@ -447,6 +448,162 @@ namespace RalroNex.Tests
             Assert.True(Globals.DevelopersMode);
             Settings.ApplyPasscode(Constants.OPERATIONS_PASSCODE);
             Assert.False(Globals.DevelopersMode);
+        }
+
+        /// <summary>
+        /// A settings page on the app's settings, as the menu builds it. PutBack takes it off them
+        /// again, so that it does not answer what later tests set off the main loop.
+        /// </summary>
+        private static MeasurementSettingsPage NewSettingsPage() => OnMain(() => new MeasurementSettingsPage());
+
+        /// <summary>Takes the page off the settings and puts a trigger and positioning back, in an order the settings take.</summary>
+        private static void PutBack(Page page, int trigger, int positioning)
+        {
+            Device.BeginInvokeOnMainThread(() => page.BindingContext = null);
+            Settings.PositioningSelectionIndex = 0;
+            Settings.TriggerSelectionIndex = trigger;
+            Settings.PositioningSelectionIndex = positioning;
+        }
+
+        // A choice refused in a list, picked as a user picks it: one toast, the old choice shown
+        // again, and the main loop free.
+        [Fact]
+        public void ARefusedChoiceInAListIsToastedOnceAndTheListShowsTheOldChoice()
+        {
+            StartApp();
+            var page = NewSettingsPage();
+            var trigger = page.FindByName<Picker>("TriggerPicker");
+            int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex;
+            try
+            {
+                OnMain(() => trigger.SelectedIndex = 1);
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 2);
+                int before = Toaster.Messages.Count;
+
+                Assert.True(Task.Run(() => OnMain(() => trigger.SelectedIndex = 0)).Wait(5000), "the main loop is stuck");
+                Assert.Equal(1, OnMain(() => trigger.SelectedIndex));
+                Assert.Equal(new[] { R("ExternalGPSOnlyWheelTrigger") }, Toaster.Messages.Skip(before));
+            }
+            finally
+            {
+                PutBack(page, oldTrigger, oldPositioning);
+            }
+        }
+
+        // A trigger picked on the page is read back: the measurement page's copy of the antenna
+        // settings holds it.
+        [Fact]
+        public void ATriggerPickedOnThePageIsReadBack()
+        {
+            StartApp();
+            var page = NewSettingsPage();
+            int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex;
+            try
+            {
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 0);
+                // Two picks: the second comes after anything the app's start reads back.
+                foreach (var trigger in new[] { TRIGTYPE.Key, TRIGTYPE.Time })
+                {
+                    OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = trigger == TRIGTYPE.Key ? 2 : 0);
+                    TestPlatform.WaitUntil(() => DependencyService.Get<IGXPageService>().TrigType == trigger, 5);
+                }
+            }
+            finally
+            {
+                PutBack(page, oldTrigger, oldPositioning);
+            }
+        }
+
+        // Positioning None picked on the page: the status bar's GNSS state says positions are not used.
+        [Fact]
+        public void PositioningNonePickedOnThePageIsShown()
+        {
+            StartApp();
+            var page = NewSettingsPage();
+            var positioning = page.FindByName<Picker>("PositioningPicker");
+            var status = DependencyService.Get<IAntennaStatusViewModel>();
+            int oldPositioning = Settings.PositioningSelectionIndex;
+            try
+            {
+                OnMain(() => positioning.SelectedIndex = 1);
+                TestPlatform.WaitUntil(() => status.GnssFixLevel >= (int)Models.Enums.NmeaFixLevelType.GPSFix, 30);
+
+                OnMain(() => positioning.SelectedIndex = 0);
+                TestPlatform.WaitUntil(() => status.GnssFixLevel == (int)Models.Enums.NmeaFixLevelType.NotInUse, 5);
+            }
+            finally
+            {
+                PutBack(page, Settings.TriggerSelectionIndex, oldPositioning);
+            }
+        }
+
+        // External GPS with an emulated receiver picked on the page (developers mode): the receiver
+        // is connected, the status bar shows its fix, and a profile measured keeps its positions.
+        [Fact]
+        public void AnEmulatedReceiverPickedOnThePageGivesTheProfileItsPositions()
+        {
+            StartApp();
+            int oldTrigger = Settings.TriggerSelectionIndex, oldPositioning = Settings.PositioningSelectionIndex, oldLevel = Preferences.Get("USERSECURITYLEVEL", 0);
+            bool oldDevelopersMode = Settings.DevelopersMode;
+            TestPlatform.MeasurementDefaults();
+            Settings.ApplyPasscode(Constants.DEVELOPERS_PASSCODE);
+            var page = NewSettingsPage();
+            var device = page.FindByName<Picker>("ExternalDevicePicker");
+            try
+            {
+                Assert.False(OnMain(() => device.IsVisible));
+                OnMain(() => page.FindByName<Picker>("TriggerPicker").SelectedIndex = 1);
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 2);
+                Assert.True(OnMain(() => device.IsVisible));
+                OnMain(() => device.SelectedIndex = device.Items.IndexOf("Emulated GNSS"));
+
+                Assert.True(Globals.ExternalPositioningDeviceConnected);
+                TestPlatform.WaitUntil(() => DependencyService.Get<IAntennaStatusViewModel>().GnssFixLevel == (int)Models.Enums.NmeaFixLevelType.GPSFix, 5);
+
+                string folder = TestPlatform.OpenNew2DProject("external-");
+                TestPlatform.ShowMenuPage<GXPage>(Models.Enums.MenuItemType.Measurement);
+                TestPlatform.Measure((GxPageViewModel)DependencyService.Get<IGxPageViewModel>(), 2000);
+                // With an external device the profile keeps the receiver's sentences (.coa, on its
+                // track east from 55 N 13 E) and its traces' times (.cob), which give it positions.
+                Assert.Matches(@"\t\$GPGGA,[\d.]+,5500\.\d+,N,0130\d\.\d+,E,1,", File.ReadAllText(Path.Combine(folder, "p_r_0001.coa")));
+                Assert.True(Services.Utils.Helpers.OpenAndParseCobFile(folder, "p_r_0001").Count > 1);
+            }
+            finally
+            {
+                DependencyService.Get<IBluetoothService>().Disconnect();
+                Globals.ExternalPositioningDeviceConnected = false;
+                Globals.UsePositioning = false;
+                PutBack(page, oldTrigger, oldPositioning);
+                Preferences.Set("USERSECURITYLEVEL", oldLevel);
+                Settings.DevelopersMode = oldDevelopersMode;
+            }
+        }
+
+        // The cloud mode is offered in developers mode and kept where the home page reads it.
+        [Fact]
+        public void TheCloudModeIsPickedOnThePageInDevelopersMode()
+        {
+            StartApp();
+            var page = NewSettingsPage();
+            var mode = page.FindByName<Picker>("PridaVexModePicker");
+            int oldLevel = Preferences.Get("USERSECURITYLEVEL", 0), oldMode = Settings.PridaVexModeSelectionIndex;
+            bool oldDevelopersMode = Settings.DevelopersMode;
+            Settings.ApplyPasscode(Constants.OPERATIONS_PASSCODE);
+            try
+            {
+                Assert.False(OnMain(() => mode.IsVisible));
+                Settings.ApplyPasscode(Constants.DEVELOPERS_PASSCODE);
+                Assert.True(OnMain(() => mode.IsVisible));
+                OnMain(() => mode.SelectedIndex = 2);
+                Assert.Equal(2, Preferences.Get(Constants.PREF_OBNEVAN_VISION_MODE, 0));
+            }
+            finally
+            {
+                Device.BeginInvokeOnMainThread(() => page.BindingContext = null);
+                Settings.PridaVexModeSelectionIndex = oldMode;
+                Preferences.Set("USERSECURITYLEVEL", oldLevel);
+                Settings.DevelopersMode = oldDevelopersMode;
+            }
         }
 
         [Fact]
