@@ -115,7 +115,8 @@ namespace RalroNex.Tests
             var item = player.Extractor.CreateMediaItem(Path.Combine(_folder, file)).Result;
             Assert.InRange(item.Duration.TotalSeconds, 2.9, 3.6);
             Assert.Contains(file, MarkerFile());
-            TestPlatform.WaitUntil(() => _annotations.ShowPlayButton, 10);
+            // The Play button comes back before the file's length replaces the recording time.
+            TestPlatform.WaitUntil(() => _annotations.ShowPlayButton && _annotations.AudioLabelPosition.StartsWith(Text("Length")), 10);
             Assert.StartsWith(Text("Length") + ": 00:0", _annotations.AudioLabelPosition);
 
             Ui(() => _annotations.PlayPauseAudioCmd.Execute(null));
