@@ -538,7 +538,8 @@ namespace RalroNex.Tests
         }
 
         // External GPS with an emulated receiver picked on the page (developers mode): the receiver
-        // is connected, the status bar shows its fix, and a profile measured keeps its positions.
+        // is connected, the status bar shows its fix, a profile measured keeps its positions, and
+        // the receiver is let go when Internal GPS is picked.
         [Fact]
         public void AnEmulatedReceiverPickedOnThePageGivesTheProfileItsPositions()
         {
@@ -567,11 +568,14 @@ namespace RalroNex.Tests
                 // track east from 55 N 13 E) and its traces' times (.cob), which give it positions.
                 Assert.Matches(@"\t\$GPGGA,[\d.]+,5500\.\d+,N,0130\d\.\d+,E,1,", File.ReadAllText(Path.Combine(folder, "p_r_0001.coa")));
                 Assert.True(Services.Utils.Helpers.OpenAndParseCobFile(folder, "p_r_0001").Count > 1);
+
+                // Internal GPS reads no receiver: the page lets it go.
+                OnMain(() => page.FindByName<Picker>("PositioningPicker").SelectedIndex = 1);
+                Assert.False(Globals.ExternalPositioningDeviceConnected);
+                Assert.False(DependencyService.Get<IBluetoothService>().IsConnected());
             }
             finally
             {
-                DependencyService.Get<IBluetoothService>().Disconnect();
-                Globals.ExternalPositioningDeviceConnected = false;
                 Globals.UsePositioning = false;
                 PutBack(page, oldTrigger, oldPositioning);
                 Preferences.Set("USERSECURITYLEVEL", oldLevel);

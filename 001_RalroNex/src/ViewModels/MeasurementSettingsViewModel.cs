@@ -309,6 +309,14 @@ namespace RalroNex.ViewModels
                 Globals.PositionSettingUpdated = true;
                 // IoActorV2 works the GNSS state shown out anew for the new choice.
                 Globals.GnssStatus = NmeaFixLevelType.RefreshRequired;
+                // A receiver picked before is no longer read once the choice needs none.
+                if (!ExternalDeviceVisibility && Globals.ExternalPositioningDeviceConnected)
+                {
+                    _bluetooth.Disconnect();
+                    Globals.ExternalPositioningDeviceConnected = false;
+                    _externalDevice = null;
+                    OnPropertyChanged(nameof(ExternalDevice));
+                }
                 OnPropertyChanged();
                 OnPropertyChanged(nameof(ExternalDeviceVisibility));
                 RefreshExternalDevices();
