@@ -247,6 +247,7 @@ namespace RalroNex.Models
         public static AnnotationFile CopyAnnotationFile(AnnotationFile marker, bool UpdateModified = false)
         {
             AnnotationFile newMarker = new AnnotationFile();
+            newMarker.TraceNumber = marker.TraceNumber;
             newMarker.MarkerId = marker.MarkerId;
             newMarker.ProfileName = marker.ProfileName;
 
