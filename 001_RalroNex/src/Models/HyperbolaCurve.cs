@@ -24,7 +24,7 @@ namespace RalroNex.Models
             var actualNumberOfPoints = (numberOfPoints % 2) == 0 ? numberOfPoints + 1 : numberOfPoints; //ensure it is odd
 
             IEnumerable<int> traceRange = Enumerable.Repeat(midTrace, actualNumberOfPoints).Select(
-                (item, index) => item - (actualNumberOfPoints / 2) + 1 + index);
+                (item, index) => item - (actualNumberOfPoints / 2) + index);
 
             // Example: traceInterval 0.1, frequency 1, velocity 0.1 give (2)² = 4. Velocity zero
             // makes this infinite.
