@@ -190,7 +190,7 @@ namespace RalroNex.Models
                 case GpsTimeShift.None:
                     return;
                 case GpsTimeShift.BufferStart:
-                    if (_traces.Count < 1) return;
+                    if (_traces.Count < 1 || _positionListRaw.Count < 1) return;
                     long firstTraceTime = _traces[0].Timestamp;
                     long startTime;
                     double scale;
