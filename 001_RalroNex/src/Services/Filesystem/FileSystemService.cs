@@ -599,7 +599,7 @@ namespace RalroNex.Services.Filesystem
                     // Builds the .rd7 name from direction and index. Index 3 horizontal gives
                     // "p_h_0003.rd7", and the overload below then removes every file with that
                     // base name.
-                    filename = Path.Combine(directoryPath, "p_" + (direction == ProfileDirection.Horizontal ? "h" : "v") + "_" + string.Format("{0:D4}", profileIndex)) + ".rd7";
+                    filename = Path.Combine(directoryPath, "p_" + (GetProjectType() == ProjectType.Project2D ? "r" : direction == ProfileDirection.Horizontal ? "h" : "v") + "_" + string.Format("{0:D4}", profileIndex)) + ".rd7";
                     status = DeleteProfile(filename);
 
                 }
@@ -950,8 +950,8 @@ namespace RalroNex.Services.Filesystem
                             }
                             // MrkFileId and Id both take the fourth field, so a marker's Id starts
                             // out equal to its file id.
-                            marker.MrkFileId = string.Format("{0}", splitMarker[3]);
-                            marker.Id = string.Format("{0}", splitMarker[3]);
+                            marker.MrkFileId = string.Format("{0}", splitMarker.Count() > 3 ? splitMarker[3] : "");
+                            marker.Id = string.Format("{0}", splitMarker.Count() > 3 ? splitMarker[3] : "");
                             marker.MarkerShape = MarkerShapeType.SQUARE.ToString();
                             // Markers from a text file carry no template data, so they take the
                             // current set's "UNDEFINED" template. They also get a fresh ObjectId
