@@ -27,9 +27,9 @@ namespace RalroNex.Services.Filters
             int offset = (int)samples.Skip(samples.Length - averageOver).Take(averageOver).Average();
             for (int ii = 0; ii < samples.Length; ii++)
             {
-                // The offset is added to every sample in long arithmetic, then clamped back to
+                // The offset is subtracted from every sample in long arithmetic, then clamped back to
                 // int.
-                long x = (long)samples[ii] + offset;
+                long x = (long)samples[ii] - offset;
                 samples[ii] = (int)(x > int.MaxValue ? int.MaxValue : (x < int.MinValue ? int.MinValue : x));
             }
         }
