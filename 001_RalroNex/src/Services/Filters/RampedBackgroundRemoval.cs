@@ -48,9 +48,9 @@ namespace RalroNex.Services.Filters
                     if ((i >= _backgroundRemovalSampleStart) && (i <= _backgroundRemovalSampleEnd))
                     {
                         // Linear ramp from 0 at start to 1 at end. For example, with start 10 and
-                        // end 20, sample 15 gets 0.5. Start equal to end divides by zero, which
-                        // gives NaN at that sample.
-                        _backgroundRampFactors[i] = ((double)(i - _backgroundRemovalSampleStart) / (_backgroundRemovalSampleEnd - _backgroundRemovalSampleStart));
+                        // end 20, sample 15 gets 0.5. Start equal to end gives a step, with
+                        // 1 at that sample.
+                        _backgroundRampFactors[i] = _backgroundRemovalSampleEnd == _backgroundRemovalSampleStart ? 1 : ((double)(i - _backgroundRemovalSampleStart) / (_backgroundRemovalSampleEnd - _backgroundRemovalSampleStart));
                     }
 
                     if (i > _backgroundRemovalSampleEnd)
