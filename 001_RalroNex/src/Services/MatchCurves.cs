@@ -49,7 +49,7 @@ namespace RalroNex.Services
 
             // Example: yLen=100, xLen=20, topCenter=50, spanLen=10 gives topStart=min(45,88)=45
             // and topEnd=min(55,90)=55.
-            _topStart = Math.Min(topCenter - spanLen / 2, _yLen - _xLen / 2 - 2);
+            _topStart = Math.Max(0, Math.Min(topCenter - spanLen / 2, _yLen - _xLen / 2 - 2));
             _topEnd = Math.Min(topCenter + spanLen / 2, _yLen - _xLen / 2);
 
             _bestStart = topCenter;
@@ -161,8 +161,8 @@ namespace RalroNex.Services
         {
             (int jStart, int jEnd) = GetJRangeBot();
 
-            // One base path per integer end offset bj in [jStart, jEnd). jEnd itself is excluded.
-            for (int bj = jStart; bj < jEnd; ++bj)
+            // One base path per integer end offset bj in [jStart, jEnd]. jEnd itself is included.
+            for (int bj = jStart; bj <= jEnd; ++bj)
             {
                 List<Tuple<int, int>> path = GetLinePath(0, 0, _xLen - 1, bj);
                 IEnumerable<Tuple<int, int>> filteredPath = ommitZeroXVals
@@ -344,9 +344,9 @@ namespace RalroNex.Services
 
                     foreach (double ratio in ratios)
                     {
-                        // The offset uses the column within the band (yOff), not the absolute y
-                        // index.
-                        double offset = x - ratio * yOff;
+                        // The offset uses the absolute y index, not the column within the band
+                        // (yOff).
+                        double offset = x - ratio * y;
                         distanceOffsetsAndRatios[lineCount++] = new ValueTuple<double, double, double>(dist, ratio, offset);
                     }
                 }
