@@ -590,15 +590,15 @@ namespace RalroNex.UserControls
 		}
 
 		/// <summary>
-		/// Swipes set IsVisible directly rather than calling ToggleMenu.
+		/// Swipes open or close the menu through ToggleMenu.
 		/// </summary>
 		async void SwipeGestureRecognizer_Swiped(object sender, SwipedEventArgs e)
 		{
-			if (e.Direction == SwipeDirection.Left && !IsVisible)
-				IsVisible = true;
+			if (e.Direction == SwipeDirection.Left && !IsShown)
+				await ToggleMenu();
 
-			if (e.Direction == SwipeDirection.Right && IsVisible)
-				IsVisible = false;
+			if (e.Direction == SwipeDirection.Right && IsShown)
+				await ToggleMenu();
 		}
 
 		async void PhotoMenuButton_OnTapped(object sender, EventArgs e)
