@@ -221,6 +221,7 @@ namespace RalroNex.UserControls.PopupPages
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            this.AbortAnimation("loadingIndicatorPulseAnimation");
             // SetResult throws if called twice on the same source, so this relies on OnAppearing
             // having created a fresh one.
             taskCompletionSource.SetResult(this._result);
