@@ -47,7 +47,7 @@ namespace RalroNex.Utils
         /// </summary>
         public static string UpdateNmea(string nmeaString, PositionData p1, PositionData p2, Geometry gpsOffset)
         {
-            var bearingDeg = BearingInDegrees(p1.Latitude, p1.Longitude, p2.Latitude, p2.Longitude);
+            var bearingDeg = BearingInDegrees(Extensions.ToRadians(p1.Latitude), Extensions.ToRadians(p1.Longitude), Extensions.ToRadians(p2.Latitude), Extensions.ToRadians(p2.Longitude));
 
             var res = new Tuple<double, double>(p2.Latitude, p2.Longitude);
             if (Math.Abs(gpsOffset.XPos) > 0.01)
