@@ -225,6 +225,11 @@ namespace RalroNex.ViewModels
                             break;
                         }
 
+                        if (_loadingDialogCancelled && !syncCompleted)
+                        {
+                            break;
+                        }
+
                         syncRetryCnt = 0;
                         _startAtBatch++;
                         syncedBatches++;
