@@ -439,13 +439,13 @@ namespace RalroNex.ViewModels
                                 ShowMarkerMenuSlideout(false);
                                 _traceStore.Clear();
                                 // The setting is in hundredths, for example 5 becomes 0.05. For
-                                // non-metric units that value is then multiplied by 3.2808.
+                                // non-metric units (inches) that value is then multiplied by 2.54.
                                 Globals.DistanceInterval =
                                     Convert.ToDouble(_measurementSettings.DistanceInterval) / 100;
                                 if (_measurementSettings.MeasurementUnitsSelectionIndex != 0)
                                 {
-                                    //Convert from feet to meters
-                                    Globals.DistanceInterval *= 3.2808f;
+                                    //Convert from inches to meters
+                                    Globals.DistanceInterval *= 2.54f;
                                 }
 
                                 // MaxValue marks that no trace has been received yet for the new
