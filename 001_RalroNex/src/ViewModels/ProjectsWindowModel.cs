@@ -582,9 +582,10 @@ namespace RalroNex.ViewModels
 
 						foreach (ProjectInfo pInfo in list)
 						{
-							// If GetProjectInfoThumbnail returned null, this line throws, which
-							// abandons the entire refresh rather than just skipping the one card.
+							// If GetProjectInfoThumbnail returned null, only that one card is
+							// skipped and the rest of the refresh continues.
 							ProjectInfoThumbnail card = GetProjectInfoThumbnail(pInfo);
+							if (card == null) continue;
 							card.Option1Label = AppResources.CreatedColon;
 							card.Option1 = card.Created;
 							// The second card line shows whichever value the list is sorted by.
@@ -878,7 +879,7 @@ namespace RalroNex.ViewModels
 
 				if (_projectService.ParseProjectInfo(_selectedProjectInfoThumbnail.ProjectFolderPath, true, out var pInfo))
 				{
-					t = GetProjectInfoThumbnail (pInfo);
+					t = GetProjectInfoThumbnail (pInfo) ?? t;
 				}
 
 				ProjectName = t.ProjectName;
