@@ -367,7 +367,7 @@ namespace RalroNex.Tests
                 {
                     Assert.Equal(SKColors.Red, image.GetPixel(75, 20));
                     Assert.Equal(SKColors.Red, image.GetPixel(50, 80));
-                    Assert.Equal(SKColors.White, image.GetPixel(25, 50));
+                    Assert.Equal(SKColors.WhiteSmoke, image.GetPixel(25, 50));
                 }
             }
         }

@@ -146,9 +146,10 @@ namespace RalroNex.ViewModels
         public void RefreshCanvas(SKPaintGLSurfaceEventArgs e)
         {
             var canvas = e.Surface.Canvas;
-            // The size is read only on the first paint, while the width is still 0, so a later
-            // canvas resize keeps the old scale.
-            if (_canvasWidth == 0)
+            canvas.Clear(SKColors.WhiteSmoke);
+            // The size is read again whenever the canvas width or height changes, so a later
+            // canvas resize updates the scale.
+            if (_canvasWidth != canvas.LocalClipBounds.Width || _canvasHeight != canvas.LocalClipBounds.Height)
             {
                 _canvasWidth = canvas.LocalClipBounds.Width;
                 _canvasHeight = canvas.LocalClipBounds.Height;
