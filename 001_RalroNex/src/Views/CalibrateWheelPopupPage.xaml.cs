@@ -88,8 +88,8 @@ namespace RalroNex.Views
                 finished: () => Dot3.FadeTo(1,
                         length: 250)));
 
-            // Cycles every 1100 ms and repeats for as long as repeat returns true, which is
-            // always. Each dot fades out over one third of the cycle, then fades back in over 250
+            // Cycles every 1100 ms and repeats until the page disappears, where it is aborted.
+            // Each dot fades out over one third of the cycle, then fades back in over 250
             // ms.
             animation.Commit(
                 owner: this,
@@ -267,6 +267,7 @@ namespace RalroNex.Views
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            this.AbortAnimation("loadingIndicatorPulseAnimation");
             // Completes the task returned by PopupClosedTask with _result, so an awaiting caller
             // resumes only once the page has left the screen. Every exit path must set _result
             // before popping, because this is where it gets read.
