@@ -131,7 +131,7 @@ namespace RalroNex.Views
                 {
                     await Task.Delay(200);
 
-                    IsPresented = false;
+                    Device.BeginInvokeOnMainThread(() => IsPresented = false);
                     // The page-changed message is sent before Detail is replaced, and both run on
                     // the main thread, so subscribers see the target type before the new page is
                     // shown.
