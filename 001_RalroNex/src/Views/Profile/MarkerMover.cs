@@ -158,7 +158,7 @@ namespace RalroNex.Views.Profile
             // vertical.
             if ((xOffsetAbs <= Radius) && (xOffsetAbs > (Radius / 2)) && (yOffsetAbs <= Radius / 2))
             {
-                direction = xOffset > 0 ? MarkerMoverDirection.Right : MarkerMoverDirection.Left;
+                direction = xOffset > 0 ? MarkerMoverDirection.Left : MarkerMoverDirection.Right;
                 // A press on a disabled arrow still sets no direction and falls through to the
                 // button check.
                 directionalArrowPressed = allowHorizontalMovement;
