@@ -78,7 +78,8 @@ namespace RalroNex.Droid
             AppDomain.CurrentDomain.UnhandledException += CurrentDomainOnUnhandledException;
             TaskScheduler.UnobservedTaskException += TaskSchedulerOnUnobservedTaskException;
             Instance = this;
-            WebView.SetWebContentsDebuggingEnabled(true);
+            if ((ApplicationInfo.Flags & ApplicationInfoFlags.Debuggable) != 0)
+                WebView.SetWebContentsDebuggingEnabled(true);
             LoadApplication(new App());
             CrossMediaManager.Current.Init(this);
 

@@ -304,6 +304,8 @@ namespace Android.Content
 
         public string PackageName => PackageManager.AppPackageName;
 
+        public ApplicationInfo ApplicationInfo => PackageManager.AppInfo;
+
         public Java.IO.File CacheDir => AppDirectory("cache");
 
         public Java.IO.File FilesDir => AppDirectory("files");
@@ -382,6 +384,17 @@ namespace Android.Content.PM
         MetaData = 128,
     }
 
+    [Flags]
+    public enum ApplicationInfoFlags
+    {
+        Debuggable = 2,
+    }
+
+    public class ApplicationInfo : Java.Lang.Object
+    {
+        public ApplicationInfoFlags Flags { get; set; }
+    }
+
     public class PackageInfo : Java.Lang.Object
     {
         public string PackageName { get; set; }
@@ -397,6 +410,12 @@ namespace Android.Content.PM
         internal static Assembly AppAssembly => ActivityThread.AppAssembly ?? Assembly.GetEntryAssembly();
 
         internal static string AppPackageName => AppAssembly?.GetName().Name ?? "app";
+
+        // A Debug build of the app is debuggable, as Android's build tools mark its manifest.
+        internal static ApplicationInfo AppInfo => new ApplicationInfo
+        {
+            Flags = AppAssembly?.GetCustomAttribute<System.Diagnostics.DebuggableAttribute>()?.IsJITTrackingEnabled == true ? ApplicationInfoFlags.Debuggable : 0,
+        };
 
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
