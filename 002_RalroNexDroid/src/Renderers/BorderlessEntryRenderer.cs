@@ -32,7 +32,7 @@ namespace RalroNex.Droid.Renderers
             if (Control is EditText editText)
             {
                 editText.KeyListener = DigitsKeyListener.GetInstance(true, true);
-                editText.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal;   
+                editText.InputType = Android.Text.InputTypes.ClassNumber | Android.Text.InputTypes.NumberFlagDecimal | Android.Text.InputTypes.NumberFlagSigned;   
             }
         }
     }
