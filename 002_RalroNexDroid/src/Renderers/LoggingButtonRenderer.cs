@@ -9,6 +9,7 @@ namespace RalroNex.Droid.Renderers
 	public class LoggingButtonRenderer : ButtonRenderer
 	{
 		private string _automationId;
+		private EventHandler _clickHandler;
 		private readonly global::NLog.Logger _logger = LogManager.GetCurrentClassLogger();
 
 		protected override void OnElementChanged(Xamarin.Forms.Platform.Android.ElementChangedEventArgs<Xamarin.Forms.Button> e)
@@ -21,9 +22,10 @@ namespace RalroNex.Droid.Renderers
 			// The old element's AutomationId is preferred when there is one.
 			_automationId = e.OldElement == null ? e.NewElement?.AutomationId : e.OldElement?.AutomationId;
 
-			// A new handler is attached on each element change, each bound to the NewElement of
+			// A new handler replaces the previous one on each element change, bound to the NewElement of
 			// its own call. Exceptions, including a null element, are swallowed.
-			Control.Click += (sender, args) =>
+			if (_clickHandler != null) { Control.Click -= _clickHandler; }
+			_clickHandler = (sender, args) =>
 			{
 				try
 				{
@@ -37,6 +39,7 @@ namespace RalroNex.Droid.Renderers
 					//this is just a button click, don't crash the app because of logging failure
 				}
 			};
+			Control.Click += _clickHandler;
 		}
 	}
 }
