@@ -54,6 +54,8 @@ namespace RalroNex.Droid.Renderers.Map
                 return new WebResourceResponse("image/png", "binary", fileInputStream);
             } catch (IOException) {
                 return null;
+            } catch (UnauthorizedAccessException) {
+                return null;
             }
         }
     }
