@@ -1222,11 +1222,10 @@ namespace RalroNex.Services
 
             public void DeleteProfile(Models.Enums.ProfileDirection direction, int profileIndex)
             {
-                // Always uses the "p_h_"/"p_v_" prefixes. A 2D "p_r_" profile is never matched,
-                // and the call does nothing in that case.
+                // A 2D project's profiles use the "p_r_" prefix, a 3D project's "p_h_" or "p_v_".
                 string projectFolderName = Path.Combine(GetPublicExternalFolder(), "OBNEVANController", "projects", _currentProjectInfo.ProjectName);
                 string profileFile = Path.Combine(projectFolderName,
-                    (direction == ProfileDirection.Horizontal ? "p_h_" : "p_v_") + string.Format("{0:D4}", profileIndex)) + ".rd7";
+                    (GetProjectType() == ProjectType.Project2D ? "p_r_" : direction == ProfileDirection.Horizontal ? "p_h_" : "p_v_") + string.Format("{0:D4}", profileIndex)) + ".rd7";
 
                 DeleteProfile(profileFile);
             }
@@ -1500,8 +1499,8 @@ namespace RalroNex.Services
                                 marker.MarkerOrigin = RalroNex.Models.Enums.MarkerOriginType.MARKERFILE_USER_OBJECT.ToString();
                             else
                                 marker.MarkerOrigin = RalroNex.Models.Enums.MarkerOriginType.SURFACE.ToString();
-                            marker.MrkFileId = markerValues[3];
-                            marker.Id = markerValues[3];
+                            marker.MrkFileId = markerValues.Count() > 3 ? markerValues[3] : "";
+                            marker.Id = markerValues.Count() > 3 ? markerValues[3] : "";
                             marker.MarkerShape = RalroNex.Models.Enums.MarkerShapeType.SQUARE.ToString();
                             marker.TemplateMarkerName = templateMarkerType.Name;
                             marker.Color = templateMarkerType.Color;
