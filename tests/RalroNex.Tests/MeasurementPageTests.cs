@@ -151,10 +151,22 @@ namespace RalroNex.Tests
             Assert.InRange(marker.Trace, 19, 21);
             Assert.Contains("\"O1\"", MarkerFile());
 
-            // Tapping it selects it; Move, a drag, then OK puts it 20 traces further on.
+            // Tapping it selects it; the menu's tab closes it with a swipe right and opens it
+            // again with a swipe left.
             Tap(At(marker.Trace, marker.Sample));
             Assert.True(_vm.MarkerMenuSlideOutVisible);
             Assert.Equal("O1", _vm.MarkerID);
+            var menu = _page.FindByName<GXPageMarkerMenu>("MarkerMenu");
+            var tab = ServiceAndHelpTests.Descendants(menu).OfType<View>().First(v => v.GestureRecognizers.OfType<SwipeGestureRecognizer>().Any());
+            foreach (var direction in new[] { SwipeDirection.Right, SwipeDirection.Left })
+            {
+                Ui(() => tab.GestureRecognizers.OfType<SwipeGestureRecognizer>().First(r => r.Direction == direction).SendSwiped(tab, direction));
+                Assert.True(menu.IsVisible);
+                Assert.Equal(direction == SwipeDirection.Left, menu.IsShown);
+            }
+
+            // Move, a drag 20 traces on, a press on the left arrow, then OK puts it 19 traces
+            // further on.
             Ui(() => _vm.MarkerMoveCmd.Execute(null));
             Paint().Dispose();
             var from = At(marker.Trace, marker.Sample);
@@ -162,10 +174,13 @@ namespace RalroNex.Tests
             Drag(from, to);
             Paint().Dispose();
             float radius = 80 * 1.5f;
+            Tap(new SKPoint(to.X - radius * 0.75f, to.Y));
+            Paint().Dispose();
+            to = At(marker.Trace + 19, marker.Sample);
             Tap(new SKPoint(to.X + radius, to.Y + radius));
 
             var moved = Assert.Single(_vm.ObjectMarkerBufferList.Where(m => m.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString()));
-            Assert.Equal(marker.Trace + 20, moved.Trace);
+            Assert.Equal(marker.Trace + 19, moved.Trace);
             Assert.Equal(marker.Sample, moved.Sample);
             Assert.Contains($"\"trace\":{moved.Trace},\"sample\":{moved.Sample},\"mrkFileId\":\"O1\"", MarkerFile());
         }

@@ -420,7 +420,7 @@ namespace RalroNex.Tests
 
         private static string Html(ILogWindowViewModel vm) => MainLoop.Invoke(() => vm.HtmlViewSource.Html);
 
-        private static IEnumerable<Element> Descendants(Element element)
+        internal static IEnumerable<Element> Descendants(Element element)
         {
             yield return element;
             foreach (Element child in ((IElementController)element).LogicalChildren.ToList())
