@@ -324,6 +324,18 @@ namespace RalroNex.Tests
             Assert.DoesNotContain(twin.Id, MarkerFile());
         }
 
+        [Fact]
+        public void ATabSeparatedMarkerFileLineWithoutAnIdIsRead()
+        {
+            Measure(1500);
+            File.Delete(Path.Combine(_folder, "p_r_0001.mrkj"));
+            File.WriteAllLines(Path.Combine(_folder, "p_r_0001.mrk"), new[] { Constants.MARKERFILEHEADER, "12\t45\t104" });
+
+            var marker = Assert.Single(_projects.GetMarkers(1));
+            Assert.Equal(12, marker.Trace);
+            Assert.Equal(MarkerOriginType.SURFACE.ToString(), marker.MarkerOrigin);
+        }
+
         #region Working the page
 
         private void StartMeasuring() => TestPlatform.StartMeasuring(_vm);

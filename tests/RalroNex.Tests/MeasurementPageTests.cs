@@ -385,6 +385,13 @@ namespace RalroNex.Tests
                     Assert.Equal(SKColors.WhiteSmoke, image.GetPixel(25, 50));
                 }
             }
+            // A wider canvas widens the scale with it.
+            using (var surface = SKSurface.Create(new SKImageInfo(200, 100)))
+            {
+                traceView.PaintCanvasCommand.Execute(new SKPaintGLSurfaceEventArgs(surface));
+                using (var image = SKBitmap.FromImage(surface.Snapshot()))
+                    Assert.Equal(SKColors.Red, image.GetPixel(150, 20));
+            }
         }
 
         #region BitmapUpdateService: conversions and filters
