@@ -19,7 +19,7 @@ namespace RalroNex.UserControls
         public AnnotationsWindow()
         {
             InitializeComponent();
-            // One group view per profile, built in AnnotationsWindow.2.xaml.cs.
+            // One group view per profile, built in AnnotationsWindow.Templates.cs.
             AnnotationGroups.ItemTemplate = new DataTemplate(CreateAnnotationGroupView);
             // Every cast of BindingContext below to AnnotationService assumes the registered
             // IAnnotationService is that class; any other implementation makes these handlers

@@ -25,8 +25,8 @@ public partial class GXPage : ContentPage {
         BindingContext = _viewModel;
         this.SetBinding(StatusProperty, nameof(GxPageViewModel.Status));
 
-        MarkerTypeCollection.ItemTemplate = new DataTemplate(() => new u { parentValues = new object[] { this }, root = this }.LoadDataTemplate());
-        MarkerColorCollection.ItemTemplate = new DataTemplate(() => new z { parentValues = new object[] { this }, root = this }.LoadDataTemplate());
+        MarkerTypeCollection.ItemTemplate = new DataTemplate(() => new MarkerTypeItemTemplate { parentValues = new object[] { this }, root = this }.LoadDataTemplate());
+        MarkerColorCollection.ItemTemplate = new DataTemplate(() => new MarkerColorItemTemplate { parentValues = new object[] { this }, root = this }.LoadDataTemplate());
 
         _touchHandler = new TouchHandler(ui => _viewModel.UpdatedUserInteractionCmd.Execute(ui));
         Canvas.Touch += _touchHandler.OnTouchEffectAction;

@@ -3,7 +3,7 @@ namespace RalroNex.Views {
     using Xamarin.Forms.Internals;
 
     public partial class GXPage : ContentPage {
-        private sealed partial class z {
+        private sealed partial class MarkerColorItemTemplate {
             /// <summary>
             /// Builds one list entry as a two-row grid: caption on top, glyph image below, with a
             /// Selected state that reveals the caption and swaps the glyph.

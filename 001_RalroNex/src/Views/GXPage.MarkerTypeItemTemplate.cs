@@ -5,7 +5,7 @@ namespace RalroNex.Views
 {
     public partial class GXPage : ContentPage
     {
-        private sealed partial class u
+        private sealed partial class MarkerTypeItemTemplate
         {
             internal object LoadDataTemplate()
             {
@@ -114,13 +114,13 @@ namespace RalroNex.Views
             }
         }
 
-        private sealed partial class u
+        private sealed partial class MarkerTypeItemTemplate
         {
             internal object[] parentValues;
             internal GXPage root;
         }
 
-        private sealed partial class z
+        private sealed partial class MarkerColorItemTemplate
         {
             internal object[] parentValues;
             internal GXPage root;
