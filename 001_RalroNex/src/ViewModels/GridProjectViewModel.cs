@@ -24,7 +24,7 @@ namespace RalroNex.ViewModels
     /// </summary>
     public class GridProjectViewModel : BaseViewModel, IGridProjectViewModel
     {
-        private const double FeetPerMetre = 3.2808001041412354;
+        private const double FeetPerMetre = Constants.METRICTOIMPERIAL_FACTOR;
         /// <summary>
         /// The axes show at least this many metres.
         /// </summary>

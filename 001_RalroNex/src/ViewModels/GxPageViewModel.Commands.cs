@@ -830,7 +830,7 @@ namespace RalroNex.ViewModels
             {
                 if (_measurementSettings.MeasurementUnitsSelectionIndex == 1)
                 {
-                    _axisScaleFactor = 3.2808001041412354;
+                    _axisScaleFactor = Constants.METRICTOIMPERIAL_FACTOR;
                 }
             }
         }

@@ -465,7 +465,7 @@ namespace RalroNex.ViewModels
                 {
                     // In feet mode the velocity is divided by 3.2808 and cut to an int. A velocity
                     // of zero falls back to 100.
-                    float speedValue = _measurementSettings.MeasurementUnitsSelectionIndex == 0 ? SliderVelocity : (int)(SliderVelocity / 3.2808f); // line position is independent of unit
+                    float speedValue = _measurementSettings.MeasurementUnitsSelectionIndex == 0 ? SliderVelocity : (int)(SliderVelocity / Constants.METRICTOIMPERIAL_FACTOR); // line position is independent of unit
                     float grVelocity = SliderVelocity == 0 ? 100 : speedValue;
 
                     _hyperbolaFitter.Draw(canvas, LinearGain, ZeroLevel, TraceInterval, CurrentProfileSamplingFrequency, grVelocity);
@@ -543,7 +543,7 @@ namespace RalroNex.ViewModels
 
         private double GetDepthInCurrentUnit(int sample)
         {
-            var conversionValue = _measurementSettings.MeasurementUnitsSelectionIndex == 0 ? 1f : 3.2808f;
+            var conversionValue = _measurementSettings.MeasurementUnitsSelectionIndex == 0 ? 1f : Constants.METRICTOIMPERIAL_FACTOR;
             return DepthVelocityConverter.GetDepth(sample, ZeroLevel, GetSamplingFrequency(), 0, Globals.Vg) * conversionValue;
         }
 
@@ -678,7 +678,7 @@ namespace RalroNex.ViewModels
                     {
                         VerticalAxisUnits = "[ft]";
                         // This factor converts metres to feet. Time mode never applies it.
-                        timeOrDepth = timeOrDepth * 3.2808001041412354;
+                        timeOrDepth = timeOrDepth * Constants.METRICTOIMPERIAL_FACTOR;
                     }
                 }
 

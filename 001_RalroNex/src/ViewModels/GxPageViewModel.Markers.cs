@@ -687,7 +687,7 @@ namespace RalroNex.ViewModels
                 var unit = ((_measurementSettings.MeasurementUnitsSelectionIndex == 1) ? "feet" : "m");
                 // Index 0 means metres and the factor is 1. Any other index uses 3.2808 feet per
                 // metre. The unit label above checks index 1 instead.
-                var conversion = (_measurementSettings.MeasurementUnitsSelectionIndex == 0) ? 1.0f : 3.2808f; // from metric (default to meter)
+                var conversion = (_measurementSettings.MeasurementUnitsSelectionIndex == 0) ? 1.0f : Constants.METRICTOIMPERIAL_FACTOR; // from metric (default to meter)
                 uint samplingFq = GetSamplingFrequency();
                 var depth = DepthVelocityConverter.GetDepth(sampleNr, (int)ZeroLevel, samplingFq, 0, Globals.Vg) * conversion;
 
@@ -742,7 +742,7 @@ namespace RalroNex.ViewModels
             try
             {
                 // depthAtSample is in display units !!!! 
-                var conversion = (_measurementSettings.MeasurementUnitsSelectionIndex == 0) ? 1.0f : 3.2808f; // from metric (default to meter)
+                var conversion = (_measurementSettings.MeasurementUnitsSelectionIndex == 0) ? 1.0f : Constants.METRICTOIMPERIAL_FACTOR; // from metric (default to meter)
                 var mstring = (_measurementSettings.MeasurementUnitsSelectionIndex == 0) ? " m/µs" : " ft/µs";
 
                 // The entered depth is in display units. It is converted back to metres before the
