@@ -89,7 +89,7 @@ namespace RalroNex.ViewModels
             _projectService = DependencyService.Get<IProjectService>();
             _measurementSettings = DependencyService.Get<IMeasurementSettingsViewModel>();
 
-            _contrast = Preferences.Get("CONTRAST", 0.31f);
+            _contrast = Preferences.Get("CONTRAST", Constants.DEFAULT_CONTRAST);
             UpdateUnits();
 
             _antenna.OnAntennaSettings(props =>

@@ -170,8 +170,8 @@ namespace RalroNex.ViewModels
             {
                 // While measuring, a text note is always tied to a marker, which is created at the
                 // surface if none is selected.
-                var marker = AddSurfaceMarkerForAnnotation();
-                _annotationsService.TextAnnotationMarker(marker);
+                var markerId = AddSurfaceMarkerForAnnotation();
+                _annotationsService.TextAnnotationMarker(markerId);
             }
             else
                 _annotationsService.TextAnnotation();
@@ -321,14 +321,14 @@ namespace RalroNex.ViewModels
         {
             // An empty string means no marker is selected; callers pass this id on, so outside a
             // measurement the annotation may have no marker.
-            var marker = _selectedMarker == null ? string.Empty : _selectedMarker.Id;
-            ActorSystem.Log(SEVERITY.Debug, $"AddSurfaceMarkerForAnnotation(): markerId=" + marker);
+            var markerId = _selectedMarker == null ? string.Empty : _selectedMarker.Id;
+            ActorSystem.Log(SEVERITY.Debug, $"AddSurfaceMarkerForAnnotation(): markerId=" + markerId);
             // A surface marker is added only while measuring and only when nothing is selected.
-            if (Measuring && marker == string.Empty)
+            if (Measuring && markerId == string.Empty)
             {
-                marker = AddSurfaceMarker(null, true).Id;
+                markerId = AddSurfaceMarker(null, true).Id;
             }
-            return marker;
+            return markerId;
         }
 
         public async Task Screenshot()
@@ -344,10 +344,10 @@ namespace RalroNex.ViewModels
 
                 // The capture task is started before the vibration and fade and awaited after
                 // them, so the fade effect does not delay the capture call.
-                Task Screenshot = _annotationsService.Screenshot(id);
+                Task screenshotTask = _annotationsService.Screenshot(id);
                 Vibration.Vibrate(250);
                 _mediaService.FadeView();
-                await Screenshot;
+                await screenshotTask;
             }
             catch (Exception e)
             {
@@ -439,14 +439,14 @@ namespace RalroNex.ViewModels
 
                     // The last vertical window is pulled up so it ends at maxDepth, but never
                     // starts above ZeroLevel.
-                    long val_1 = maxDepth - maxTracesWidth + ZeroLevel >= 0 ?
+                    long lastWindowTop = maxDepth - maxTracesWidth + ZeroLevel >= 0 ?
                         maxDepth - maxTracesWidth + ZeroLevel :
                         ZeroLevel;
-                    long topSamp = topOffset + maxTracesWidth > maxDepth ? val_1 : topOffset;
-                    int topSamp_1 = (int)topSamp;
+                    long topSamp = topOffset + maxTracesWidth > maxDepth ? lastWindowTop : topOffset;
+                    int topSample = (int)topSamp;
                     // Detection runs off the UI thread; the bottom search limit is capped at the
                     // sample count.
-                    await Task.Run(() => _hyperbolaDetectionService.Detect(currentTraces, (int)lowestCurrentTrace, topSamp_1, profileId, maxTrace, Math.Min((int)Samples, (int)AISearchBottomLevel)));
+                    await Task.Run(() => _hyperbolaDetectionService.Detect(currentTraces, (int)lowestCurrentTrace, topSample, profileId, maxTrace, Math.Min((int)Samples, (int)AISearchBottomLevel)));
                     topOffset += maxTracesWidth - overlapCount;
                 }
 
@@ -604,9 +604,9 @@ namespace RalroNex.ViewModels
             }
             else
             {
-                var canvasXSample = _bitmapService.ConvertToSampleNTraceNo(_hyperbolaFitter.Location.X,
+                var traceSamplePoint = _bitmapService.ConvertToSampleNTraceNo(_hyperbolaFitter.Location.X,
                     _hyperbolaFitter.Location.Y);
-                int? startPointSample = (int?)canvasXSample.Y;
+                int? startPointSample = (int?)traceSamplePoint.Y;
                 // When the fitter is kept in place but sits above ZeroLevel, fitting is turned off
                 // again.
                 if(startPointSample < ZeroLevel && showHyperbolaFittingTool)

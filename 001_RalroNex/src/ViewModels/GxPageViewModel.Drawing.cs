@@ -51,9 +51,9 @@ namespace RalroNex.ViewModels
                 // the triangle and circle with the fill paint, so the fill sits over the outline.
                 var PathWithAnnotation = new SKPath();// This Type of Marker has annotations
                 PathWithAnnotation.MoveTo(scaledPoint.X, 0);
-                PathWithAnnotation.LineTo(scaledPoint.X + surfaceMarkerSize * (float)(1.8), surfaceMarkerSize * 3);  //points to move to
+                PathWithAnnotation.LineTo(scaledPoint.X + surfaceMarkerSize * 1.8f, surfaceMarkerSize * 3);  //points to move to
                 PathWithAnnotation.MoveTo(scaledPoint.X, 0);
-                PathWithAnnotation.LineTo(scaledPoint.X - (surfaceMarkerSize * (float)(1.8)), surfaceMarkerSize * 3);
+                PathWithAnnotation.LineTo(scaledPoint.X - (surfaceMarkerSize * 1.8f), surfaceMarkerSize * 3);
                 // The circle sits under the triangle: its centre is at 4 times the size and its
                 // radius is 2 times the size. Example: at size 7.5 the centre is at y=30 with
                 // radius 15.
@@ -63,8 +63,8 @@ namespace RalroNex.ViewModels
 
                 PathWithAnnotation = new SKPath();// This Type of Marker has annotations   
                 PathWithAnnotation.MoveTo(scaledPoint.X, 0);
-                PathWithAnnotation.LineTo(scaledPoint.X + surfaceMarkerSize * (float)(1.8), surfaceMarkerSize * 3);  //points to move to
-                PathWithAnnotation.LineTo(scaledPoint.X - (surfaceMarkerSize * (float)(1.8)), surfaceMarkerSize * 3);
+                PathWithAnnotation.LineTo(scaledPoint.X + surfaceMarkerSize * 1.8f, surfaceMarkerSize * 3);  //points to move to
+                PathWithAnnotation.LineTo(scaledPoint.X - (surfaceMarkerSize * 1.8f), surfaceMarkerSize * 3);
                 PathWithAnnotation.AddCircle(scaledPoint.X, surfaceMarkerSize * 4, surfaceMarkerSize * 2, SKPathDirection.Clockwise);
 
                 PathWithAnnotation.LineTo(scaledPoint.X,0);
@@ -74,8 +74,8 @@ namespace RalroNex.ViewModels
             {
                 var PathWithOutAnnotation = new SKPath();
                 PathWithOutAnnotation.MoveTo(scaledPoint.X, 0);
-                PathWithOutAnnotation.LineTo(scaledPoint.X + surfaceMarkerSize * (float)(1.8), surfaceMarkerSize * 3);
-                PathWithOutAnnotation.LineTo(scaledPoint.X - (surfaceMarkerSize * (float)(1.8)), surfaceMarkerSize * 3);
+                PathWithOutAnnotation.LineTo(scaledPoint.X + surfaceMarkerSize * 1.8f, surfaceMarkerSize * 3);
+                PathWithOutAnnotation.LineTo(scaledPoint.X - (surfaceMarkerSize * 1.8f), surfaceMarkerSize * 3);
                 localCanvas.DrawPath(PathWithOutAnnotation, Paints.SurfaceMarkerPaint);
             } 
 
@@ -364,7 +364,7 @@ namespace RalroNex.ViewModels
             // Samples is cast to uint before ZeroLevel is subtracted, so the value per sample
             // covers only the samples below the zero level. Example: depth 5.0 over 512 samples
             // with ZeroLevel 12 gives 5.0 / 500 = 0.01 per sample.
-            var scaleValue = (double)(fullDepth / (numberSamples - ZeroLevel));
+            var scaleValue = fullDepth / (numberSamples - ZeroLevel);
             return (sampleNr * scaleValue);
         }
 
@@ -396,7 +396,7 @@ namespace RalroNex.ViewModels
 
                 if (Globals.ShowCursorLine && drawCusorLine)
                 {
-                    SKPoint triggerMarkerPixelXY = _bitmapService.ConvertToCanvasSurfaceXY((float)_wheelTracePos, 0f);
+                    SKPoint triggerMarkerPixelXY = _bitmapService.ConvertToCanvasSurfaceXY(_wheelTracePos, 0f);
                     canvas.DrawLine(triggerMarkerPixelXY.X, 0, triggerMarkerPixelXY.X, canvas.LocalClipBounds.Height, Paints.CursorPaint);
                 }
                 else if (!Globals.ShowCursorLine)
@@ -426,7 +426,7 @@ namespace RalroNex.ViewModels
                 {
                     // This depends on _moveMarker being set whenever a marker is selected and the
                     // slide-out menu is open.
-                    var sampleVar = GetTimeOrDepthInCurrentUnit(_moveMarker.Sample);
+                    var markerTimeOrDepth = GetTimeOrDepthInCurrentUnit(_moveMarker.Sample);
 
                     Marker mrkr = _combinedMarkerBufferList.FirstOrDefault(x => x.Id == SelectedMarkerId);
                     if (mrkr == null)
@@ -450,7 +450,7 @@ namespace RalroNex.ViewModels
                         else
                         {
                             _markerLocationIndicator.Draw(canvas, _selectedMarkerLocation, string.Format("{0:N2} {1}", (float)_moveMarker.Trace * HorizontalTickInterval * _axisScaleFactor, HorizontalAxisUnits),
-                            String.Format("{0:N2} {1}", sampleVar, VerticalAxisUnits), drawLeaderLine, 0, 0);
+                            String.Format("{0:N2} {1}", markerTimeOrDepth, VerticalAxisUnits), drawLeaderLine, 0, 0);
 
                         }
 
@@ -473,16 +473,16 @@ namespace RalroNex.ViewModels
 
                 if (_moveMarkerStatus)
                 {
-                    var sampleVar = GetTimeOrDepthInCurrentUnit(_moveMarker.Sample);
-                    // Despite its name, this is true for markers that are not surface markers (the
+                    var markerTimeOrDepth = GetTimeOrDepthInCurrentUnit(_moveMarker.Sample);
+                    // This is true for markers that are not surface markers (the
                     // mover's allowVerticalMovement); the indicator lines take its negation. A
                     // selected id missing from the list throws here, and the outer catch then
                     // drops the rest of the frame.
-                    var moveMarkerIsSurfaceMarker = !_combinedMarkerBufferList.FirstOrDefault(x => x.Id == SelectedMarkerId).IsSurfaceMarker();
+                    var allowVerticalMovement = !_combinedMarkerBufferList.FirstOrDefault(x => x.Id == SelectedMarkerId).IsSurfaceMarker();
                     SKPoint imageXY = _bitmapService.ConvertToSampleNTraceNo(_markerMover.Location.X, _markerMover.Location.Y);
                     _markerLocationIndicator.Draw(canvas, _markerMover.Location, string.Format("{0:N2} {1}", imageXY.X * HorizontalTickInterval * _axisScaleFactor, HorizontalAxisUnits),
-                        String.Format("{0:N2} {1}", sampleVar, VerticalAxisUnits), !moveMarkerIsSurfaceMarker, 25, 75);
-                    _markerMover.Draw(canvas, LinearGain, moveMarkerIsSurfaceMarker);
+                        String.Format("{0:N2} {1}", markerTimeOrDepth, VerticalAxisUnits), !allowVerticalMovement, 25, 75);
+                    _markerMover.Draw(canvas, LinearGain, allowVerticalMovement);
                 }
 
                 // This runs after the markers are drawn and on every frame, so the axes follow any
@@ -522,7 +522,7 @@ namespace RalroNex.ViewModels
             ////In gprMax antennas trig_dir is 1 always. We are basically detrreming the sign bit when wheel direction is 1, in this case we are afffectively "offsetting" the value of position. The effect of reinterpret casting is to 
             //obtain a normalised "cumulative" value that is monotonic. This normalisation makes use of the overflow to signed int when wheel direction is reverse. 
             uint wPos = (WheelDirection == 1) ? _wheelPos : uint.MaxValue - _wheelPos;
-            var trigCondition = (int) _antennaProp.trigCondition;
+            var trigCondition = _antennaProp.trigCondition;
             // One trace per trigCondition wheel counts, plus one so the first trace is number 1.
             // Example: wPos 250 and trigCondition 50 give trace 6. A trigCondition of zero makes
             // the cast divisor zero and the division throws.
@@ -572,12 +572,12 @@ namespace RalroNex.ViewModels
                 _antennaProp = props;
                 Samples = props.filesamples;
                 // Only the low 16 bits of the mcu value hold the firmware number.
-                AntennaFirmware = (uint)(props.mcu & 0xffff);
+                AntennaFirmware = props.mcu & 0xffff;
                 AntennaModelCode = props.model;
                 AntennaType = props.type;
                 AntennaSeparation = props.antennaSeparation;
                 // The ADC frequency is multiplied by the run count and divided by 1000.
-                SamplingFrequency = (uint)(props.adc_freq * props.runs / 1000);
+                SamplingFrequency = props.adc_freq * props.runs / 1000;
                 WheelDirection = props.trig_dir;
                 TrigButtonEnabled = props.trigType == (uint)TRIGTYPE.Key;
                 LineAdjustmentValue = (int)props.delayAdjValue;
@@ -745,13 +745,13 @@ namespace RalroNex.ViewModels
             // left as they are. Stored values are applied only when AGC is off.
             if (_agcEnabled)
             {
-                LinearGain = 0f;
-                Contrast = 0.41f;
+                LinearGain = Constants.DEFAULT_LINEARGAIN_AGC;
+                Contrast = Constants.DEFAULT_CONTRAST_AGC;
             }
             else
             {
-                LinearGain = Preferences.Get("LINEARGAIN", 0.21f);
-                Contrast = Preferences.Get("CONTRAST", 0.31f);
+                LinearGain = Preferences.Get("LINEARGAIN", Constants.DEFAULT_LINEARGAIN);
+                Contrast = Preferences.Get("CONTRAST", Constants.DEFAULT_CONTRAST);
             }
             LinearGainEnabled = true;
             LinearGainThumbColor = _agcEnabled ? (Color)Application.Current.Resources["SliderThumbColorDisabled"] : (Color)Application.Current.Resources["SliderThumbColorEnabled"];
@@ -767,7 +767,7 @@ namespace RalroNex.ViewModels
                 // never overwrites the user's setting.
                 Preferences.Set("CONTRAST", _contrastSliderValue);
             }
-            float cenCSV = _contrastSliderValue;//cenCSV = contrast entry normalised contrast slider Value
+            float contrastSliderValue = _contrastSliderValue;//contrastSliderValue = contrast entry normalised contrast slider Value
 
             float linearMax = 5f;
             float quadraticStart = 0.6f;
@@ -778,17 +778,17 @@ namespace RalroNex.ViewModels
                 linearMax = 3.3f;
                 quadraticStart = 0.7f;
             }
-            float linearPart = linearMax * cenCSV;
+            float linearPart = linearMax * contrastSliderValue;
             float quadraticPart;
 
-            if (cenCSV <= quadraticStart)
+            if (contrastSliderValue <= quadraticStart)
                 quadraticPart = 0.0f;
             else
             {
                 // Above the start point, a term of (35 × excess)^1.6 is added on top of the linear
                 // part. Example without AGC: a slider value of 0.8 gives 4.0 + 7^1.6, about 4.0 +
                 // 22.5 = 26.5.
-                double fraction = (double)quadraticWeight * (double)(cenCSV - quadraticStart);
+                double fraction = (double)quadraticWeight * (double)(contrastSliderValue - quadraticStart);
                 quadraticPart = (float)Math.Pow(fraction, 1.6);
             }
 
@@ -803,7 +803,7 @@ namespace RalroNex.ViewModels
                 Preferences.Set("LINEARGAIN", _linearGainSliderValue);
             }
 
-            float gainSlpos = _linearGainSliderValue;//gainSlpos = gain Slider position. Is the normalized Gain Slider slider  position (from 0-1)
+            float gainSliderPosition = _linearGainSliderValue;//gainSliderPosition = gain Slider position. Is the normalized Gain Slider slider  position (from 0-1)
 
 
             float slope = 249;
@@ -813,15 +813,15 @@ namespace RalroNex.ViewModels
 
             // Gain rises from 1 at slider 0 to 250 at slider 1. Above 0.75, the term (340 ×
             // excess)² is added. Example: at 1.0 that term is 85² = 7225, so the total is 7475.
-            float linearStart = slope * gainSlpos + yIntercept;
-            float quadStart2 = 0;
+            float linearPart = slope * gainSliderPosition + yIntercept;
+            float quadraticPart = 0;
 
-            if (gainSlpos > quadStart)
+            if (gainSliderPosition > quadStart)
             {
-                float quadraticX = xScale * (gainSlpos - quadStart);
-                quadStart2 = quadraticX * quadraticX;
+                float quadraticX = xScale * (gainSliderPosition - quadStart);
+                quadraticPart = quadraticX * quadraticX;
             }
-            _bitmapService.LinearGain = linearStart + quadStart2;
+            _bitmapService.LinearGain = linearPart + quadraticPart;
             this.RefreshCanvasAfterUserInteraction(true);
         }
         private float CheckForGainUpdate(float value)

@@ -206,7 +206,7 @@ namespace RalroNex.ViewModels
 
                 var displayWidth = DisplayWidth;
                 var displayHeight = DisplayHeight;
-                float menuWidth = (float)(580 * DisplayDensity);
+                float menuWidth = 580 * DisplayDensity;
 
                 // This flag is to identify in MakerSetSelect Function the position of marker if its ture marker is from overview screen marker touch and it false if marker coming from SetSelection page.
                 bool markerSelFromOverview = false;
@@ -314,11 +314,11 @@ namespace RalroNex.ViewModels
                 List<Marker> markers = new List<Marker>();
                 foreach (Marker m in _surfaceMarkerBufferList)
                 {
-                    var cnvsSrufaceMrkrPoint = _bitmapService.ConvertToCanvasSurfaceXY(m.Trace, m.Sample);
+                    var surfaceMarkerCanvasPoint = _bitmapService.ConvertToCanvasSurfaceXY(m.Trace, m.Sample);
                     // Surface markers are hit-tested only along a 100-pixel band in X and only
                     // when the press lies within the top 60 pixels, where the surface markers are
                     // drawn.
-                    if (((int)spa.StartXPosOfUserAction >= cnvsSrufaceMrkrPoint.X - 50) && ((int)spa.StartXPosOfUserAction <= cnvsSrufaceMrkrPoint.X + 50) && ((int)spa.StartYPosOfUserAction <= (60)))
+                    if (((int)spa.StartXPosOfUserAction >= surfaceMarkerCanvasPoint.X - Constants.MARKER_TAPPING_RADIUS) && ((int)spa.StartXPosOfUserAction <= surfaceMarkerCanvasPoint.X + Constants.MARKER_TAPPING_RADIUS) && ((int)spa.StartYPosOfUserAction <= (60)))
                     {
                         markers.Add(m);
                        
@@ -330,12 +330,12 @@ namespace RalroNex.ViewModels
                 {
                     foreach (Marker m in _objectMarkerBufferList)
                     {
-                        var cnvsObjMrkrPoint = _bitmapService.ConvertToCanvasSurfaceXY(m.Trace, m.Sample);
+                        var objectMarkerCanvasPoint = _bitmapService.ConvertToCanvasSurfaceXY(m.Trace, m.Sample);
                        
                         // Object markers use a 100 by 100 pixel box centred on the marker.
-                        if (((int)spa.StartXPosOfUserAction >= cnvsObjMrkrPoint.X - 50) && ((int)spa.StartXPosOfUserAction <= cnvsObjMrkrPoint.X + 50)
+                        if (((int)spa.StartXPosOfUserAction >= objectMarkerCanvasPoint.X - Constants.MARKER_TAPPING_RADIUS) && ((int)spa.StartXPosOfUserAction <= objectMarkerCanvasPoint.X + Constants.MARKER_TAPPING_RADIUS)
                             &&
-                            ((int)spa.StartYPosOfUserAction >= (cnvsObjMrkrPoint.Y - 50)) && ((int)spa.StartYPosOfUserAction <= (cnvsObjMrkrPoint.Y + 50))
+                            ((int)spa.StartYPosOfUserAction >= (objectMarkerCanvasPoint.Y - Constants.MARKER_TAPPING_RADIUS)) && ((int)spa.StartYPosOfUserAction <= (objectMarkerCanvasPoint.Y + Constants.MARKER_TAPPING_RADIUS))
                             )
                         {
                             markers.Add(m);
@@ -358,7 +358,7 @@ namespace RalroNex.ViewModels
                     // When several markers lie within the hit box, pick the one nearest the press
                     // in trace/sample space, not in screen pixels, so two markers at one screen
                     // spot resolve by data distance.
-                    foundMarker = markers.OrderBy(s => Math.Sqrt(Math.Pow(s.Trace - mrkrPoint.X, 2) + Math.Pow(s.Sample - mrkrPoint.Y, 2))).Select(s => s).FirstOrDefault();
+                    foundMarker = markers.OrderBy(s => Math.Sqrt(Math.Pow(s.Trace - mrkrPoint.X, 2) + Math.Pow(s.Sample - mrkrPoint.Y, 2))).FirstOrDefault();
                 }
 
                 Geometry markerMenuPosition = new Geometry { XPos = (float)spa.StartXPosOfUserAction, YPos = (float)spa.StartYPosOfUserAction };  // Cast to float since in Windows XAML setter you can ONLY cast to float
@@ -689,7 +689,7 @@ namespace RalroNex.ViewModels
                 // metre. The unit label above checks index 1 instead.
                 var conversion = (_measurementSettings.MeasurementUnitsSelectionIndex == 0) ? 1.0f : Constants.METRICTOIMPERIAL_FACTOR; // from metric (default to meter)
                 uint samplingFq = GetSamplingFrequency();
-                var depth = DepthVelocityConverter.GetDepth(sampleNr, (int)ZeroLevel, samplingFq, 0, Globals.Vg) * conversion;
+                var depth = DepthVelocityConverter.GetDepth(sampleNr, ZeroLevel, samplingFq, 0, Globals.Vg) * conversion;
 
                 // Globals.Vg is stored in m/s. Dividing by 1e6 gives m/µs; for example, 1e8 m/s
                 // becomes 100.0 m/µs, or 328.1 ft/µs after conversion.
@@ -751,19 +751,19 @@ namespace RalroNex.ViewModels
 
                 uint samplingFq = GetSamplingFrequency();
 
-                double velocity = DepthVelocityConverter.GetVelocity(sampleNr, (int)ZeroLevel, samplingFq, 0, depthAtSample);
+                double velocity = DepthVelocityConverter.GetVelocity(sampleNr, ZeroLevel, samplingFq, 0, depthAtSample);
                 velocity /= 1e+06;
                 // The result is clamped to 33 through 300 m/µs. The toast shows the clamped value
                 // in display units, truncated to an integer.
-                if (velocity > 300)
+                if (velocity > Constants.MAX_VELOCITY)
                 {
-                    velocity = 300;
+                    velocity = Constants.MAX_VELOCITY;
                     int val = (int)(velocity * conversion);
                     _toaster.LongAlert("Ground velocity maximum limit exceeded. Set to  " + val.ToString() + mstring);
                 }
-                else if (velocity < 33)
+                else if (velocity < Constants.MIN_VELOCITY)
                 {
-                    velocity = 33;
+                    velocity = Constants.MIN_VELOCITY;
                     int val = (int)(velocity * conversion);
                     _toaster.LongAlert("Ground velocity minimum limit exceeded. Set to " + val.ToString() + mstring);
                 }

@@ -30,7 +30,7 @@ namespace RalroNex.ViewModels
         /// refreshes the canvas, but Measuring keeps whatever value it had when the exception was
         /// thrown.
         /// </summary>
-        private async Task StartMeasurment()
+        private async Task StartOrStopMeasurement()
         {
             try
             {
@@ -98,15 +98,15 @@ namespace RalroNex.ViewModels
                     {
                         if (Recording)
                         {
-                            var config1 = new ConfirmConfig
+                            var stopVoiceConfig = new ConfirmConfig
                             {
                                 Title = AppResources.StartMeasurementQuestion,
                                 OkText = AppResources.OK,
                                 CancelText = AppResources.Cancel
                             };
-                            config1.Message = AppResources.StopVoiceToStartMeasurement;
-                            var answer0 = await UserDialogs.Instance.ConfirmAsync(config1);
-                            if (answer0 == false)
+                            stopVoiceConfig.Message = AppResources.StopVoiceToStartMeasurement;
+                            var stopVoiceConfirmed = await UserDialogs.Instance.ConfirmAsync(stopVoiceConfig);
+                            if (stopVoiceConfirmed == false)
                             {
                                 UpdateStatus(false);
                                 RefreshCanvasAfterUserInteraction(true);
@@ -528,15 +528,15 @@ namespace RalroNex.ViewModels
                     {
                         if (Recording)
                         {
-                            var config1 = new ConfirmConfig
+                            var stopVoiceConfig = new ConfirmConfig
                             {
                                 Title = AppResources.Stopmeasurement,
                                 OkText = AppResources.OK,
                                 CancelText = AppResources.Cancel
                             };
-                            config1.Message = AppResources.StopMeasurementAndVoice;
-                            var answer2 = await UserDialogs.Instance.ConfirmAsync(config1);
-                            if (answer2 == false)
+                            stopVoiceConfig.Message = AppResources.StopMeasurementAndVoice;
+                            var stopVoiceConfirmed = await UserDialogs.Instance.ConfirmAsync(stopVoiceConfig);
+                            if (stopVoiceConfirmed == false)
                             {
                                 UpdateStatus(false);
                                 _stopInProgress = false;
@@ -784,13 +784,13 @@ namespace RalroNex.ViewModels
                     // first value passed differs per model: 200 for one, 50 for the others.
                     if (AntennaModels.IsAntennaModel(AntennaModel, (uint) AntennaModels.AntennaModelType.GD, (uint) AntennaModels.GdType.GD600))
                     {
-                        await ProgressiveBackgroundRemoval(200, Constants.GD600_RAMPFILTER);
+                        await ProgressiveBackgroundRemoval(Constants.GD600_BG_FILTERLENGTH, Constants.GD600_RAMPFILTER);
                         RefreshCanvasAfterUserInteraction(true);
                     }
 
                     if (AntennaModels.IsAntennaModel(AntennaModel, (uint) AntennaModels.AntennaModelType.GD, (uint) AntennaModels.GdType.GD80))
                     {
-                        await ProgressiveBackgroundRemoval(50, Constants.GD80_RAMPFILTER);
+                        await ProgressiveBackgroundRemoval(Constants.GD80_BG_FILTERLENGTH, Constants.GD80_RAMPFILTER);
                         RefreshCanvasAfterUserInteraction(true);
                     }
 
@@ -798,7 +798,7 @@ namespace RalroNex.ViewModels
                     {
                         if (AntennaModels.IsAntennaModel(AntennaModel, (uint)AntennaModels.AntennaModelType.EasyLocatorCore, (uint)AntennaModels.ElCoreType.ElCore450))
                         {
-                            await ProgressiveBackgroundRemoval(50, Constants.ELCORE450_RAMPFILTER);
+                            await ProgressiveBackgroundRemoval(Constants.ELCORE450_BG_FILTERLENGTH, Constants.ELCORE450_RAMPFILTER);
                         }
                     }
                     await Task.Delay(100);

@@ -378,22 +378,22 @@ namespace RalroNex.ViewModels
                 string profileName = project.Profiles.Count > 0 ? project.Profiles.Last().Name : "";
                 SwitchProfile(profileName, false);
             }
-            ProfileInfo copProfile = _projectService.CurrentProfile;
-            if (copProfile == null)
+            ProfileInfo currentProfile = _projectService.CurrentProfile;
+            if (currentProfile == null)
             {
                 _toaster.LongAlert(AppResources.NoProfileForProj);
                 return;
             }
 
-            string info = "Antenna: " + (string.IsNullOrEmpty(copProfile.radFile.ANTENNAS) ? "?" : copProfile.radFile.ANTENNAS);
+            string info = "Antenna: " + (string.IsNullOrEmpty(currentProfile.radFile.ANTENNAS) ? "?" : currentProfile.radFile.ANTENNAS);
             string trigType = "Trig Type: ";
             string trigInt = "Trig Interval: ";
             string length = "";
-            string traces = "Samples: " + copProfile.Samples.ToString() + Environment.NewLine;
-            string measured = "Measured: " + (copProfile.MeasuredDate != new DateTime(0) ? DateTimeUtilities.ToLocalTimeString(copProfile.MeasuredDate) : "---") + Environment.NewLine;
+            string samplesLine = "Samples: " + currentProfile.Samples.ToString() + Environment.NewLine;
+            string measured = "Measured: " + (currentProfile.MeasuredDate != new DateTime(0) ? DateTimeUtilities.ToLocalTimeString(currentProfile.MeasuredDate) : "---") + Environment.NewLine;
 
-            double interval = copProfile.GetTriggerInterval();
-            switch (copProfile.GetTriggerSetting())
+            double interval = currentProfile.GetTriggerInterval();
+            switch (currentProfile.GetTriggerSetting())
             {
                 case TriggerSetting.Time:
                     trigType += "Time";
@@ -422,7 +422,7 @@ namespace RalroNex.ViewModels
             trigInt += Environment.NewLine;
             length += Environment.NewLine;
 
-            string message = info + trigType + trigInt + traces + length + measured;
+            string message = info + trigType + trigInt + samplesLine + length + measured;
 
             string title = "Delete profile  - Profile " + _projectService.CurrentProfile.Name + "?";
 
@@ -627,13 +627,13 @@ namespace RalroNex.ViewModels
             // (108..984); the two ranges differ by about the factor between metres and feet.
             if (_measurementSettings.MeasurementUnitsSelectionIndex == 0)
             {
-                SliderMinVelocity = 33f;
-                SliderMaxVelocity = 300f;
+                SliderMinVelocity = Constants.MIN_VELOCITY_METRIC;
+                SliderMaxVelocity = Constants.MAX_VELOCITY_METRIC;
             }
             else
             {
-                SliderMinVelocity = 108f;
-                SliderMaxVelocity = 984f;
+                SliderMinVelocity = Constants.MIN_VELOCITY_IMPERIAL;
+                SliderMaxVelocity = Constants.MAX_VELOCITY_IMPERIAL;
             }
         }
 
@@ -654,16 +654,16 @@ namespace RalroNex.ViewModels
 
         private void LoadMarkersForProfile()
         {
-            List<Marker> tempSMarkerList = _projectService.GetMarkers(_viewProfileNumber);
-            if (tempSMarkerList == null)
+            List<Marker> profileMarkers = _projectService.GetMarkers(_viewProfileNumber);
+            if (profileMarkers == null)
             {
-                tempSMarkerList = new List<Marker>();
+                profileMarkers = new List<Marker>();
             }
             _objectMarkerBufferList.Clear();
             _surfaceMarkerBufferList.Clear();
             _combinedMarkerBufferList.Clear();
             _isMarkerAtPos.Clear();
-            foreach (Marker marker in tempSMarkerList)
+            foreach (Marker marker in profileMarkers)
             {
                 if (marker.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString())
                 {

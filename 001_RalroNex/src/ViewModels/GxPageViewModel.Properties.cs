@@ -214,10 +214,10 @@ namespace RalroNex.ViewModels
             set
             {
                 _markerSize = value;
-                if (_markerSize < 10)
-                    _markerSize = 10;
-                if (_markerSize > 50)
-                    _markerSize = 50;
+                if (_markerSize < Constants.MIN_MARKERSIZE)
+                    _markerSize = Constants.MIN_MARKERSIZE;
+                if (_markerSize > Constants.MAX_MARKERSIZE)
+                    _markerSize = Constants.MAX_MARKERSIZE;
                 OnPropertyChanged();
             }
         }
@@ -907,7 +907,7 @@ namespace RalroNex.ViewModels
             set
             {
                 _lineAdjustmentValue = value;
-                if (DateTime.UtcNow < _lineAdjTriggerWatcg.AddSeconds(0.5)) return;
+                if (DateTime.UtcNow < _lastLineAdjustmentChange.AddSeconds(0.5)) return;
                 // The delay adjustment goes to the antenna only while measuring and when the
                 // stored user security level is exactly 1; otherwise the value stays local. The
                 // cast to uint wraps a negative value to a large unsigned number.
@@ -916,7 +916,7 @@ namespace RalroNex.ViewModels
                 OnPropertyChanged(); 
                 // The timestamp is taken after the send, so the 0.5 s window counts from the last
                 // accepted change, not from the first attempt.
-                _lineAdjTriggerWatcg = DateTime.UtcNow;
+                _lastLineAdjustmentChange = DateTime.UtcNow;
             }
         }
 

@@ -269,7 +269,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
     private int _lineAdjustmentEndValue;
     private int _lineAdjustmentStepValue;
     private int _lineAdjustmenTraceIntervalValue;
-    private DateTime _lineAdjTriggerWatcg = DateTime.MinValue;
+    private DateTime _lastLineAdjustmentChange = DateTime.MinValue;
     private bool _rerenderCanvas;
     private List<Models.Marker> _objectMarkerBufferList;
     private List<Models.Marker> _surfaceMarkerBufferList;
@@ -317,7 +317,7 @@ public partial class GxPageViewModel : BaseViewModel, IGxPageViewModel, INotifyP
 
         MarkerMoveCmd = new Command(MarkerMoveCommand);
 
-        MeasuringCmd = new Command(async () => await StartMeasurment());
+        MeasuringCmd = new Command(async () => await StartOrStopMeasurement());
         
         OnAxisCompleteResetCmd = new Command(OnAxisCompleteReset);
 

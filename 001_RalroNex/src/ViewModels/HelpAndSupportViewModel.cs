@@ -72,7 +72,7 @@ namespace RalroNex.ViewModels
             UpdateAttachedFiles();
 
             GetProjectNameCmd = new Command(async () => await GetProjectName());
-            SendMailCmd = new Command(async () => await SendMail());
+            SendMailCmd = new Command(async () => await SendSupportRequest());
             CleanupForResendCmd = new Command(CleanupForResend);
             ProductPageCmd = new Command(async () => await ProductPage());
             QuickGuideCmd = new Command(QuickGuide);
@@ -365,7 +365,7 @@ namespace RalroNex.ViewModels
             return !(ShowNameTextNull || ShowEmailTextNull || ShowEmailInvalid || ShowSupportTextNull);
         }
 
-        private async Task SendMail()
+        private async Task SendSupportRequest()
         {
             if (_sending || !Validate())
             {

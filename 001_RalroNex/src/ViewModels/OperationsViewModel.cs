@@ -332,7 +332,7 @@ namespace RalroNex.ViewModels
                 SettingsCorrectAndConnected = true;
                 _multiplier=1;
                 _traceDataRecord = new TraceDataRecord();
-                _traceData = new int[4000];
+                _traceData = new int[Constants.MAX_SAMPLES];
                 _antennaSettingsReceived = false;
                 AntennaModel = "--";
                 AntennaFirmwareFullVersion = "--";
@@ -843,17 +843,17 @@ namespace RalroNex.ViewModels
             /// </summary>
             private void SetSignalPosition(int offset)
             {
-                bool direction = false;
+                bool increaseClipped = false;
                 if(offset < 0)
                 {
-                    direction = !direction;
+                    increaseClipped = !increaseClipped;
                     offset = -1 * offset;
                 }
                 // The backing fields are changed directly so that validation and notification do
                 // not run on every step. The change notifications are raised once after the loop.
                 for (int index = 0; index < offset; index++)
                 {
-                 if (direction)
+                 if (increaseClipped)
                  {
                     _clippedSamples++;
                     if (_clippedSamples % _numberOfRuns == 0)
@@ -868,7 +868,7 @@ namespace RalroNex.ViewModels
                     if (_clippedSamples % _numberOfRuns == 0)
                     {
                             _signalPosition--;
-                            _clippedSamples = (int)(_numberOfRuns - 1);
+                            _clippedSamples = _numberOfRuns - 1;
                     }
                  }
                 }
@@ -897,9 +897,9 @@ namespace RalroNex.ViewModels
         /// </summary>
         public void FindTrace()
         {
-            var tracetmp = new int[4000];
+            var tracetmp = new int[Constants.MAX_SAMPLES];
 
-            Array.Copy(_traceData, tracetmp, 4000);
+            Array.Copy(_traceData, tracetmp, Constants.MAX_SAMPLES);
             if (tracetmp.Length == 0)
             {
                 return;
@@ -917,11 +917,11 @@ namespace RalroNex.ViewModels
             peaks = IntPeakDet(tracetmp.Select(val => (int)(val * ((double)(0x7fffffff) / absMax))).ToList(), ZERO_LEVEL_THRESHOLD);
             if (peaks.Count > 0)
             {
-                var indexOfSmalestPeak = peaks.OrderBy(x => x.Item1).First().Item1;
+                var indexOfEarliestPeak = peaks.OrderBy(x => x.Item1).First().Item1;
                 // This is the offset from the earliest peak to one sample above ZeroLevel. For
                 // example, ZeroLevel 30 with a peak at index 40 gives -11, which means eleven
                 // decreasing steps in SetSignalPosition.
-                var value = ZeroLevel - indexOfSmalestPeak - 1;
+                var value = ZeroLevel - indexOfEarliestPeak - 1;
                 SetSignalPosition(value);
             }
 

@@ -378,10 +378,10 @@ namespace RalroNex.ViewModels
 				{
 					// The fixed culture keeps the decimal point as '.' whatever the device locale
 					// is. For example, spacings 0.5 and 0.25 display as "3D [0.50 / 0.25 m]".
-					var invC = new System.Globalization.CultureInfo("en-us");
+					var enUsCulture = new System.Globalization.CultureInfo("en-us");
 					var projectType = projectInfo.GetProjectType() == RalroNex.Models.Enums.ProjectType.Project3D
-						? $"3D [{projectInfo.HorizontalLinespacing.ToString("F2", invC)} / " +
-						  $"{ projectInfo.VerticalLinespacing.ToString("F2", invC)} m]"
+						? $"3D [{projectInfo.HorizontalLinespacing.ToString("F2", enUsCulture)} / " +
+						  $"{ projectInfo.VerticalLinespacing.ToString("F2", enUsCulture)} m]"
 						: "2D";
 
 					float totalProjectSize = 0;
@@ -469,8 +469,8 @@ namespace RalroNex.ViewModels
 						ProjectType = projectType,
 						ProjectId = projectInfo.ProjectId,
 						TemplateMarkerSet = "",
-						HorizontalLineSpacing =  projectInfo.ProjectType == RalroNex.Models.Enums.ProjectType.Project3D.ToString() ? projectInfo.HorizontalLinespacing.ToString("F2", invC): "--",
-						VerticalLineSpacing =  projectInfo.ProjectType == RalroNex.Models.Enums.ProjectType.Project3D.ToString() ? projectInfo.VerticalLinespacing.ToString("F2", invC) : "--",
+						HorizontalLineSpacing =  projectInfo.ProjectType == RalroNex.Models.Enums.ProjectType.Project3D.ToString() ? projectInfo.HorizontalLinespacing.ToString("F2", enUsCulture): "--",
+						VerticalLineSpacing =  projectInfo.ProjectType == RalroNex.Models.Enums.ProjectType.Project3D.ToString() ? projectInfo.VerticalLinespacing.ToString("F2", enUsCulture) : "--",
 						Geocode = string.IsNullOrEmpty(projectInfo.Geocode) ? "N/A" : projectInfo.Geocode,
 						Size = projectInfo.Size,
 						Created = DateTimeUtilities.ToDisplayFormat(DateTimeUtilities.FromUtcString(createdUtc)),

@@ -71,27 +71,27 @@ namespace RalroNex.ViewModels
                 // A null or empty trace draws nothing, which also keeps Trace[0] from being read.
                 if (_trace is null || _trace.Length == 0)
                     return;
-                using (SKPaint tquadpaint = new SKPaint())
+                using (SKPaint tracePaint = new SKPaint())
                 {
-                    tquadpaint.Color = SKColors.Red;
-                    tquadpaint.StrokeWidth = 3;
+                    tracePaint.Color = SKColors.Red;
+                    tracePaint.StrokeWidth = 3;
 
                     var oldPoint = new SKPoint(CalculateX(Trace[0]), CalculateY(0));
                     for (int i=1;i< Trace.Length;i++)
                     {
-                        tquadpaint.Color = SKColors.Red;
+                        tracePaint.Color = SKColors.Red;
                         var newPoint = new SKPoint(CalculateX(Trace[i]), CalculateY(i));
-                        canvas.DrawLine(oldPoint, newPoint, tquadpaint);
+                        canvas.DrawLine(oldPoint, newPoint, tracePaint);
                         oldPoint = newPoint;
                         //drawing of zeroline
                         if (i == ZeroLevel - 1)
                         {
-                            tquadpaint.Color = SKColors.Black;
+                            tracePaint.Color = SKColors.Black;
                             // Extreme sample values give a line across the whole width at this
                             // row.
                             var startPoint = new SKPoint(CalculateX(Int32.MinValue), CalculateY(i));
                             var endPoint = new SKPoint(CalculateX(Int32.MaxValue), CalculateY(i));
-                            canvas.DrawLine(startPoint, endPoint, tquadpaint);
+                            canvas.DrawLine(startPoint, endPoint, tracePaint);
                         }
 
                         
