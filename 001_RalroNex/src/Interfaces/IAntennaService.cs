@@ -86,6 +86,6 @@ namespace RalroNex.Interfaces
         /// The position is in encoder ticks.
         /// </summary>
         void OnWheelPosition(Action<UInt32> action);
-        void SetDelayAdjValue(uint action);
+        void SetDelayAdjValue(uint value);
     }
 }

@@ -36,8 +36,8 @@ namespace RalroNex.Services
             Parent = null;
             System = null;
 
-            var test = DependencyService.Get<ICu4ComConnector>();
-            var test2 = DependencyService.Get<IDataStoreService>();
+            DependencyService.Get<ICu4ComConnector>();
+            DependencyService.Get<IDataStoreService>();
 
             //it is always better to initiailize this in the system context
             _cts = new CancellationTokenSource();
@@ -120,7 +120,7 @@ namespace RalroNex.Services
         public void Schedule(Actor receiver, Message message, int millis)
         {
 
-            global::System.Threading.Tasks.Task delayt = global::System.Threading.Tasks.Task.Delay(millis, _cts.Token).ContinueWith(
+            global::System.Threading.Tasks.Task.Delay(millis, _cts.Token).ContinueWith(
                 (x) =>
                 {
                         // The continuation runs even when the delay was cancelled, so this check

@@ -139,8 +139,8 @@ namespace RalroNex.Services
             rowHeight = 56;
             thumbnailsPerRow = 8;
             previewDisplayCount = 0;
-            audioObjectID = String.Empty;
-            textObjectID = String.Empty;
+            audioMarkerId = String.Empty;
+            textMarkerId = String.Empty;
         }
 
         public List<AnnotationFile> ProjectAnnotationFiles { get; set; }
@@ -296,8 +296,8 @@ namespace RalroNex.Services
                         // the duration in ticks, so this value is in ticks, not milliseconds.
                         // Example: 50 on a 60 s clip (600000000 ticks) gives 300000000 ticks, a
                         // seek to 30 s.
-                        long seekToMs = (long)(value / 100.0 * audioSliderMaximum);
-                        TimeSpan timeSpan = new TimeSpan(seekToMs);
+                        long seekToTicks = (long)(value / 100.0 * audioSliderMaximum);
+                        TimeSpan timeSpan = new TimeSpan(seekToTicks);
                         CrossMediaManager.Current.SeekTo(timeSpan);
                         audioSliderPosition = value;
                     }
@@ -1125,7 +1125,7 @@ namespace RalroNex.Services
         }
         bool DeleteProjectGlobalAnnotation(AnnotationFile annotationFile)
         {
-            bool folderFileDeleting = false;
+            bool deleted = false;
             try
             {
                 string filenameWithPath = GetAnnotationFileWithPath(annotationFile.Filename);
@@ -1137,18 +1137,18 @@ namespace RalroNex.Services
                     return false;
                 }
                 File.Delete(filenameWithPath);
-                folderFileDeleting = true;
+                deleted = true;
             }
             catch (Exception ex)
             {
                 ActorSystem.Log(SEVERITY.Error, "DeleteProjectGlobalAnnotation:  Unexpected exception: " + ex.ToString());
             }
-            return folderFileDeleting;
+            return deleted;
         }
 
         bool DeleteMarkerAnnotation(AnnotationFile annotationFile)
         {
-            bool folderFileDeleting = false;
+            bool deleted = false;
             try
             {
                 // Marker lookup uses the buffer of the viewed profile, so switch to the
@@ -1198,7 +1198,7 @@ namespace RalroNex.Services
                     {
                         marker.HasAnnotation = false;
                     }
-                    folderFileDeleting = true;
+                    deleted = true;
                 }
                 else
                 {
@@ -1209,7 +1209,7 @@ namespace RalroNex.Services
             {
                 ActorSystem.Log(SEVERITY.Error, "DeleteMarkerAnnotation:  Unexpected exception: " + ex.ToString());
             }
-            return folderFileDeleting;
+            return deleted;
         }
 
         public void SetPreviewState(bool visible)
@@ -1567,7 +1567,7 @@ namespace RalroNex.Services
         }
         public async Task Screenshot(string markerId)
         {
-            Task<byte[]> screenVuTask = mediaService.CaptureScreenshotAsync();
+            Task<byte[]> screenshotTask = mediaService.CaptureScreenshotAsync();
 
             string annotationFilepath = GetAnnotationFilepath(markerId, AnnotationFileType.SCREENSHOT);
             string filename = Path.GetFileName(annotationFilepath);
@@ -1577,9 +1577,7 @@ namespace RalroNex.Services
             GetGxPageViewModel().AnnotationsMenuVisiblity = false;
             AnnotationPreviewImage = "";
             this.ShowAnnotationsPreviewAWhile();
-            byte[] screenshotData;
-            byte[] bytes = await screenVuTask;
-            screenshotData = bytes;
+            byte[] screenshotData = await screenshotTask;
             GetGxPageViewModel().AnnotationsMenuVisiblity = annotationMenuVisibility;
             GetGxPageViewModel().RefreshCanvasAfterUserInteraction(true);
 
@@ -1640,7 +1638,7 @@ namespace RalroNex.Services
             ShowInFullView = false;
         }
 
-        async Task ShowAllAnnotationsFunc(bool value)
+        async Task ShowAllAnnotationsFunc(bool withAutoPlay)
         {
             ShowListView = true;
             ShowInFullView = false;
@@ -1672,7 +1670,7 @@ namespace RalroNex.Services
 
             }
             UpdateAudioInformation();
-            if (autoPlayAnnotations && AudioAnnotation & value)
+            if (autoPlayAnnotations && AudioAnnotation & withAutoPlay)
             {
                 DelayAndPlayAudio();
             }
@@ -1703,7 +1701,7 @@ namespace RalroNex.Services
             }
             SaveAnnotationAndShowPreview(filename, image, markerId, annotationFilepath);
             // The full image is saved after the preview and annotation entry are created.
-            var path = projectService.SaveAsBinaryFile(filename, image);
+            projectService.SaveAsBinaryFile(filename, image);
         }
 
         public async Task LongPressPhoto(string markerId)
@@ -1749,7 +1747,7 @@ namespace RalroNex.Services
             this.ShowAnnotationsPreviewAWhile();
         }
 
-        string audioObjectID;
+        string audioMarkerId;
         public async Task RecordAudio(string markerId)
         {
             try
@@ -1763,7 +1761,7 @@ namespace RalroNex.Services
                     AudioAnnotation = true;
                     // The marker id is kept for the stop call, since the file is named and
                     // attached when recording ends.
-                    audioObjectID = markerId;
+                    audioMarkerId = markerId;
                     AudioLabelPosition = "00:00";
 
                     SetMediaButtonState(MediaButtonState.Stop, AppResources.Recording);
@@ -1775,16 +1773,16 @@ namespace RalroNex.Services
                     return;
                 }
                 // The target path is built from the id saved at start, not the current selection.
-                string filepath = GetAnnotationFilepath(audioObjectID, AnnotationFileType.AUDIO);
+                string filepath = GetAnnotationFilepath(audioMarkerId, AnnotationFileType.AUDIO);
                 await recorder.StopRecording(true);
                 stopAudioRecordTimer = true;
                 SetMediaButtonState(MediaButtonState.None, AppResources.Recordingstopped);
 
                 File.Copy(recorder.FilePath, filepath);
-                AddAnnotationFile(audioObjectID, filepath);
+                AddAnnotationFile(audioMarkerId, filepath);
                 string filename = Path.GetFileName(filepath);
                 UpdateAnnotationFileDisplayed(filename);
-                audioObjectID = string.Empty;
+                audioMarkerId = string.Empty;
                 // The preview stays on screen 3.5 s after saving before normal visibility and the
                 // Play button return.
                 await Task.Delay(3500);
@@ -1978,7 +1976,7 @@ namespace RalroNex.Services
                 // Outside full view the note is found by marker id (the one the editor was opened
                 // for, else the selected marker's), type NOTE and the viewed profile; an empty id
                 // matches project notes.
-                string selectedMarkerId = (textAnnotationOrigin == TextAnnotationOrigin.Marker ? textObjectID : null) ?? SelectedMarker?.Id ?? "";
+                string selectedMarkerId = (textAnnotationOrigin == TextAnnotationOrigin.Marker ? textMarkerId : null) ?? SelectedMarker?.Id ?? "";
                 selectedAnnotationFile = ProjectAnnotationFiles.FirstOrDefault(m => (m.MarkerId == selectedMarkerId)
                                                                     && (m.Filetype == AnnotationFileType.NOTE.ToString())
                                                                     && (m.ProfileName == GetCurrentViewedProfileName(false)));
@@ -2015,9 +2013,9 @@ namespace RalroNex.Services
             }
             else if (textAnnotationOrigin == TextAnnotationOrigin.Marker)
             {
-                // textObjectID is null only when TextAnnotationMarker was called without an id;
+                // textMarkerId is null only when TextAnnotationMarker was called without an id;
                 // then the selected marker is used.
-                selectedMarkerId = textObjectID ?? SelectedMarker.Id;
+                selectedMarkerId = textMarkerId ?? SelectedMarker.Id;
             }
             else
             {
@@ -2029,8 +2027,8 @@ namespace RalroNex.Services
             if (selectedAnnotationFile == null)
             {
                 var filename = Path.GetFileName(GetAnnotationFilepath(selectedMarkerId, AnnotationFileType.NOTE));
-                var image = Encoding.UTF8.GetBytes(AnnotationTextEntry);
-                var path = projectService.SaveAsBinaryFile(filename, image);
+                var noteBytes = Encoding.UTF8.GetBytes(AnnotationTextEntry);
+                var path = projectService.SaveAsBinaryFile(filename, noteBytes);
                 AddAnnotationFile(selectedMarkerId, path);
                 UpdateAnnotationFileDisplayed(filename);
                 return;
@@ -2054,7 +2052,7 @@ namespace RalroNex.Services
             OpenTextEditor();
         }
 
-        string textObjectID;
+        string textMarkerId;
         AnnotationService.TextAnnotationOrigin textAnnotationOrigin;
         public void TextAnnotationMarker(string markerId = null)
         {
@@ -2063,7 +2061,7 @@ namespace RalroNex.Services
                 toaster.LongAlert(AppResources.Selectmarkertoeditnoteannotation);
                 return;
             }
-            textObjectID = markerId;
+            textMarkerId = markerId;
             textAnnotationOrigin = TextAnnotationOrigin.Marker;
             OpenTextEditor();
         }
@@ -2105,8 +2103,8 @@ namespace RalroNex.Services
             }
             var selectedFile = annotationThumbnail.Filename;
             // Only the file name part is compared with ProjectAnnotationFiles entries.
-            var selectedFile_ = Path.GetFileName(selectedFile);
-            AnnotationFile annotationFile = ProjectAnnotationFiles.FirstOrDefault(p => p.Filename == selectedFile_);
+            var selectedFileName = Path.GetFileName(selectedFile);
+            AnnotationFile annotationFile = ProjectAnnotationFiles.FirstOrDefault(p => p.Filename == selectedFileName);
             if (annotationFile == null)
             {
                 ActorSystem.Log(SEVERITY.Error, "SelectAnnotationFile: urlImage: " + selectedFile + " not found in ProjectAnnotationFiles");
@@ -2206,7 +2204,7 @@ namespace RalroNex.Services
 
         async Task RemoveAnnotationFile()
         {
-            bool folderFileDeletion = false;
+            bool deleted = false;
             Helpers.ShowGenericDialog(AppResources.Deletingannotation);
             await Task.Delay(100);
             try
@@ -2223,16 +2221,16 @@ namespace RalroNex.Services
                 //Part A: Delete file from relevant storage
                 if (annotationFile.MarkerId == string.Empty)
                 {//Global annotation
-                    folderFileDeletion = DeleteProjectGlobalAnnotation(annotationFile);
+                    deleted = DeleteProjectGlobalAnnotation(annotationFile);
                 }
                 else
                 {//Marker annotation
-                    folderFileDeletion = DeleteMarkerAnnotation(annotationFile);
+                    deleted = DeleteMarkerAnnotation(annotationFile);
                 }
 
                 // Memory and thumbnails are updated only once the stored file was deleted, so a
                 // failure leaves the list unchanged.
-                if (!folderFileDeletion)
+                if (!deleted)
                 {
                     Helpers.HideGenericDialog();
                     toaster.LongAlert(AppResources.Unexpectederrorfailedtodeletemarkerannotationfile);

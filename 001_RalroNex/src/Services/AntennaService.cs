@@ -177,9 +177,9 @@ namespace RalroNex.Services
             _instance.SetTestPattern(enable);
         }
 
-        public void SetDelayAdjValue(uint action)
+        public void SetDelayAdjValue(uint value)
         {
-            _instance.SetDelayAdjValue(action);
+            _instance.SetDelayAdjValue(value);
         }
 
         public void SetComlibDebug(bool enable)

@@ -255,10 +255,9 @@ namespace RalroNex.Services
 
                     // Each base path is shifted down by aTopIndex. Its mean distance is the cost
                     // of that line.
-                    foreach ((int fromX, int toY) in bp)
+                    foreach ((int x, int y) in bp)
                     {
-                        int toX = fromX;
-                        int realY = toY + aTopIndex;
+                        int realY = y + aTopIndex;
 
                         // rIdx is incremented before the bounds check, so the point that breaks
                         // the loop still counts in the divisor.
@@ -269,10 +268,10 @@ namespace RalroNex.Services
                             break;
                         }
 
-                        int startIdx = GetStart(toX);
+                        int startIdx = GetStart(x);
                         // Converts the absolute y index into the stored band column. This relies
                         // on realY lying inside that row's band.
-                        ratioDist += _distances[toX][realY - startIdx];
+                        ratioDist += _distances[x][realY - startIdx];
                     }
 
                     ratioDist /= rIdx;
@@ -281,16 +280,16 @@ namespace RalroNex.Services
                     {
                         minDist = ratioDist;
 
-                        (int startIdx, int endIdx) = bp[0];
-                        _bestStart = endIdx + aTopIndex;
+                        (int startX, int startY) = bp[0];
+                        _bestStart = startY + aTopIndex;
 
-                        (int startIdxY, int startIdxX) = bp[0];
+                        (int firstX, int firstY) = bp[0];
 
-                        (int toIndexY, int toIndexX) = bp[bp.Length - 1];
+                        (int lastX, int lastY) = bp[bp.Length - 1];
 
                         // Slope in y per x, taken from the first and last points of the path. The
-                        // names are swapped relative to the tuple order (x,y).
-                        double ratio = (toIndexX - startIdxX) / (double)(toIndexY - startIdxY);
+                        // names follow the tuple order (x,y).
+                        double ratio = (lastY - firstY) / (double)(lastX - firstX);
 
                         _bestRatio = ratio;
                         _bestPath = bp;

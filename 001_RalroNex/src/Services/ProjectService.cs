@@ -204,15 +204,15 @@ namespace RalroNex.Services
             {
                 try
                 {
-                    int newProfileNumber = 0;
+                    int lastProfileNumber = 0;
                     var lastProfile = _currentProjectInfo.Profiles
                         .Where(p => p.Direction == profileDirection)
                         .OrderBy(n => n.ProfileNumber).LastOrDefault();
                     if (lastProfile != null)
                     {
-                        newProfileNumber = lastProfile.ProfileNumber;
+                        lastProfileNumber = lastProfile.ProfileNumber;
                     }
-                    return newProfileNumber;
+                    return lastProfileNumber;
 
                 }
                 catch (Exception ex)
@@ -428,8 +428,8 @@ namespace RalroNex.Services
                         _currentProjectInfo.Created = DateTimeUtilities.ToUtcString(dt);
                     _currentProjectInfo.Modified = DateTimeUtilities.ToUtcString(dt);
 
-                    string sajson = JsonSerializer.Serialize(_currentProjectInfo);
-                    File.WriteAllText(projProjFile, sajson);
+                    string projectJson = JsonSerializer.Serialize(_currentProjectInfo);
+                    File.WriteAllText(projProjFile, projectJson);
 
                     success = true;
                 }
@@ -609,8 +609,8 @@ namespace RalroNex.Services
                     string projProjFile = Path.Combine(_currentProjectFolderName, _currentProjectInfo.ProjectName + ".proj");
                     if (File.Exists(projProjFile))
                     {
-                        string sajson = JsonSerializer.Serialize<ProjectInfo>(projectInfo);
-                        File.WriteAllText(projProjFile, sajson);
+                        string projectJson = JsonSerializer.Serialize<ProjectInfo>(projectInfo);
+                        File.WriteAllText(projProjFile, projectJson);
                         success = true;
                     }
                 }
@@ -688,8 +688,8 @@ namespace RalroNex.Services
                         ActorSystem.Log(Messages.SEVERITY.Error, string.Format("ProjectService.GetProjectInfo Found {0} project files for {1}", projFiles.Count, projectFolderName));
                         return success; // error not found / too many !        
                     }
-                    string projectName = projFiles[0];
-                    var jsonString = File.ReadAllText(projectName);
+                    string projectFilePath = projFiles[0];
+                    var jsonString = File.ReadAllText(projectFilePath);
                     projectInfo = JsonSerializer.Deserialize<ProjectInfo>(jsonString);
 
                     // new DateTime(0) is the placeholder shown when no real date can be worked
@@ -710,7 +710,7 @@ namespace RalroNex.Services
                         }
                         else
                         {
-                            FileInfo fileInfo = new FileInfo(projectName);
+                            FileInfo fileInfo = new FileInfo(projectFilePath);
                             DateTime dt = fileInfo.CreationTime;
                             projectInfo.Created = DateTimeUtilities.ToDisplayFormat(dt);
                             projectInfo.Modified = DateTimeUtilities.ToDisplayFormat(dt);
@@ -739,8 +739,8 @@ namespace RalroNex.Services
                         projectInfo.LastObjectMarkerId = 0;
                         projectInfo.AnnotationFiles = new AnnotationFile[] { };
 
-                        string sajson = JsonSerializer.Serialize<ProjectInfo>(projectInfo);
-                        File.WriteAllText(projectName, sajson);
+                        string projectJson = JsonSerializer.Serialize<ProjectInfo>(projectInfo);
+                        File.WriteAllText(projectFilePath, projectJson);
                     }
 
                     if (projectInfo.AnnotationFiles == null)
@@ -997,8 +997,7 @@ namespace RalroNex.Services
             {
                 try
                 {
-                    string[] projectPath = Directory.GetDirectories(GetProjectPath()).ToArray();
-                    return projectPath;
+                    return Directory.GetDirectories(GetProjectPath());
                 }
                 catch (Exception ex)
                 {
@@ -1088,7 +1087,7 @@ namespace RalroNex.Services
                     // Throws when TemplateMarkerSetId is null or not a GUID. The exception is
                     // caught, logged, and OpenProject returns false with _currentProjectInfo
                     // already replaced.
-                    var setTemplateMarkerSet = SetTemplateMarkerSet(new Guid(_currentProjectInfo.TemplateMarkerSetId));
+                    SetTemplateMarkerSet(new Guid(_currentProjectInfo.TemplateMarkerSetId));
 
                     _currentProjectFolderName = projectFolderName;
 
@@ -1232,11 +1231,6 @@ namespace RalroNex.Services
 
             private void DeleteFilesInFolder(DirectoryInfo directory, string searchPattern, string excludeIfContains)
             {
-                IEnumerable<FileInfo> files = directory.EnumerateFiles();
-                IEnumerable<FileInfo> searchFiles = directory.EnumerateFiles(searchPattern);
-                FileInfo[] afiles = directory.GetFiles();
-                FileInfo[] asearchFiles = directory.GetFiles(searchPattern);
-
                 // Each file is deleted on its own, so one locked file does not stop the rest.
                 foreach (var file in directory.EnumerateFiles(searchPattern))
                 {
@@ -1589,11 +1583,11 @@ namespace RalroNex.Services
                     list.Add("HEADER VERSION:101\r");
                     for (int i = 0; i < markers.Count; i++)
                     {
-                        Marker newMarker = markers[i];
+                        Marker marker = markers[i];
                         // User objects are written as 200 and everything else as 104, which
                         // matches how the reader classifies codes.
-                        string surfaceType = newMarker.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString() ? 200.ToString() : 104.ToString();
-                        string data = newMarker.Trace.ToString() + "\t" + newMarker.Sample.ToString() + "\t" + surfaceType + "\t" + newMarker.MrkFileId + "\r";
+                        string tag = marker.MarkerOrigin == MarkerOriginType.MARKERFILE_USER_OBJECT.ToString() ? 200.ToString() : 104.ToString();
+                        string data = marker.Trace.ToString() + "\t" + marker.Sample.ToString() + "\t" + tag + "\t" + marker.MrkFileId + "\r";
                         list.Add(data);
                     }
                     // Delete does nothing when the file is missing. It avoids leftover content if

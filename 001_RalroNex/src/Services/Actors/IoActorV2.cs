@@ -46,7 +46,7 @@ namespace RalroNex.Services.Actors
         private Queue<Message> _pendingMessages = new();
 
         [JsonIgnore]
-        private const int POLL_INTERVAL_MS = 50;
+        private const int IDLE_GGA_QUEUE_LENGTH = 50;
         [JsonIgnore]
         private const int CONNECTIONLOST_TIMEOUT_MS = 3000;
         [JsonIgnore]
@@ -927,7 +927,7 @@ namespace RalroNex.Services.Actors
                 // Set default timeInterval if needed
                 if (antennaProp.timeInterval == 0)
                 {
-                    float defaultTI = Preferences.Get("TIMEINTERVAL", 0.05f);
+                    float defaultTI = Preferences.Get("TIMEINTERVAL", Constants.DEFAULT_TIME_INTERVAL_SEC);
                     for (int i = 0; i < 5; i++)
                     {
                         result = _cu4ComConnector.SetTrigTypeTime(defaultTI);
@@ -1031,7 +1031,7 @@ namespace RalroNex.Services.Actors
                     // 10 s without data marks the link lost, except during sync search or sync,
                     // when the antenna may stay silent. The address list is cleared so it is
                     // rebuilt before reconnecting.
-                    if (_antennaStatus.Connected && _lastReceived.AddMilliseconds(10000) < DateTime.UtcNow && Globals.SyncState != SyncStates.SEARCH && Globals.SyncState != SyncStates.SYNC)
+                    if (_antennaStatus.Connected && _lastReceived.AddMilliseconds(Constants.MEASUREMENT_CONNECTLOST_TIMEMILLISEC) < DateTime.UtcNow && Globals.SyncState != SyncStates.SEARCH && Globals.SyncState != SyncStates.SYNC)
                     {
                         System.LogDebug(SEVERITY.Info, null, "HandleMsgPoll: Set connected=false", this);
                         _antennaStatus.Connected = false;
@@ -1254,7 +1254,7 @@ namespace RalroNex.Services.Actors
         private int CalculatePercentLeft(float batteryVoltage)
         {
             int percentLeft = -1;
-            AntennaModels.GetAntennaVoltageLevels(out float fullVoltage, out float emptyVoltage, _antennaProp.model, (uint)_antennaProp.type);
+            AntennaModels.GetAntennaVoltageLevels(out float fullVoltage, out float emptyVoltage, _antennaProp.model, _antennaProp.type);
 
             // Below the empty level, the result is 0. Equal empty and full levels would divide by
             // zero here.
@@ -1292,9 +1292,9 @@ namespace RalroNex.Services.Actors
                                 {
                                     // A failed ping marks the link lost only after 5 s without a
                                     // good ping, so single misses are tolerated.
-                                    if (_lastPing.AddMilliseconds(5000) < DateTime.UtcNow)
+                                    if (_lastPing.AddMilliseconds(Constants.PINGCONNECTION_TIMEOUT_MILLISEC) < DateTime.UtcNow)
                                     {
-                                        System.Log(SEVERITY.Info, $"HandlePingConnection: Set connected=false, since lastPing {_lastPing.ToString("hh:mm:ss.fff")} added {5000} < {DateTime.UtcNow.ToString("hh:mm:ss.fff")} ", this);
+                                        System.Log(SEVERITY.Info, $"HandlePingConnection: Set connected=false, since lastPing {_lastPing.ToString("hh:mm:ss.fff")} added {Constants.PINGCONNECTION_TIMEOUT_MILLISEC} < {DateTime.UtcNow.ToString("hh:mm:ss.fff")} ", this);
                                         _antennaStatus.Connected = false;
                                         System.Tell(new MsgDisconnected(this));
                                     }
@@ -1322,7 +1322,7 @@ namespace RalroNex.Services.Actors
                 // The ping repeats every 500 ms while not measuring. During a measurement, this
                 // message only reschedules itself.
                 if (!IsQueued(msg))
-                    System.Schedule(this, msg, 500);
+                    System.Schedule(this, msg, Constants.PINGCONNECTION_POLLINTERVAL_MILLISEC);
             }
             catch (Exception ex)
             {
@@ -1436,11 +1436,11 @@ namespace RalroNex.Services.Actors
             // This limits battery polling to once a second. The timestamp is static, so the limit
             // applies to all instances together. An early call is rescheduled in 1 s unless one is
             // already queued.
-            if (DateTime.UtcNow < _lastGetBatteryCall.AddMilliseconds(1000))
+            if (DateTime.UtcNow < _lastGetBatteryCall.AddMilliseconds(Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC))
             {
                 if (!_queue.Any(m => m.GetType() == typeof(MsgGetBatteryVoltage)))
                 {
-                    System.Schedule(this, msg, 1000);
+                    System.Schedule(this, msg, Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC);
                 }
                 return Done;
             }
@@ -1457,7 +1457,7 @@ namespace RalroNex.Services.Actors
                     if (!Globals.IsUpgradingFirmware)
                     {
                         Globals.BatteryPollInProgress = true;
-                        if (!AntennaModels.HasSmartBattery(_antennaProp.model, (uint)_antennaProp.type))
+                        if (!AntennaModels.HasSmartBattery(_antennaProp.model, _antennaProp.type))
                         {
                             result = _cu4ComConnector.GetBatteryVoltage(ref batteryVoltage);
                             if (result != 0)
@@ -1488,7 +1488,7 @@ namespace RalroNex.Services.Actors
 
                                 if (!_queue.Any(m => m.GetType() == typeof(MsgGetBatteryVoltage)))
                                 {
-                                    System.Schedule(this, msg, 1000);
+                                    System.Schedule(this, msg, Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC);
                                 }
                             }
                             else
@@ -1531,7 +1531,7 @@ namespace RalroNex.Services.Actors
                                         _previousVoltages[i] = volts;
                                         if (!_queue.Any(m => m.GetType() == typeof(MsgGetBatteryVoltage)))
                                         {
-                                            System.Schedule(this, msg, 1000);
+                                            System.Schedule(this, msg, Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC);
                                         }
                                         ReadBatteryStatusAdditionalInfo(i, bank);
                                     }
@@ -1545,7 +1545,7 @@ namespace RalroNex.Services.Actors
                                         _previousVoltages[i] = -1;
                                         if (!_queue.Any(m => m.GetType() == typeof(MsgGetBatteryVoltage)))
                                         {
-                                            System.Schedule(this, msg, 1000);
+                                            System.Schedule(this, msg, Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC);
                                         }
                                     }
                                 }
@@ -1594,19 +1594,19 @@ namespace RalroNex.Services.Actors
                             }
                         }
 
-                        if (AntennaModels.HasPpsTraceSupport(_antennaProp.model, (uint)_antennaProp.type))
+                        if (AntennaModels.HasPpsTraceSupport(_antennaProp.model, _antennaProp.type))
                         {
                             if (Globals.PositioningSetting == PositioningSettingType.AntennaGnss || Globals.PositioningSetting == PositioningSettingType.ExernalGnss)
                             {
-                                uint oldIntLockStatus = 0;
-                                result = _cu4ComConnector.GetPPSLocked(ref oldIntLockStatus);
+                                uint lockStatus = 0;
+                                result = _cu4ComConnector.GetPPSLocked(ref lockStatus);
                                 if (result == (int)CU4ComStatus.DATACOLLECT_OK)
                                 {
-                                    if (Globals.InternalGnssLockStatus != oldIntLockStatus)
+                                    if (Globals.InternalGnssLockStatus != lockStatus)
                                     {
-                                        string message = $"Internal GPS lock status change to {(oldIntLockStatus == 1 ? "LOCK" : "NO LOCK")}";
+                                        string message = $"Internal GPS lock status change to {(lockStatus == 1 ? "LOCK" : "NO LOCK")}";
                                         System.Log(SEVERITY.Info, msg, message, this);
-                                        Globals.InternalGnssLockStatus = oldIntLockStatus;
+                                        Globals.InternalGnssLockStatus = lockStatus;
                                     }
                                 }
                                 else
@@ -1628,7 +1628,7 @@ namespace RalroNex.Services.Actors
                         // link.
                         if (!_queue.Any(m => m.GetType() == typeof(MsgGetBatteryVoltage)))
                         {
-                            System.Schedule(this, msg, 1000);
+                            System.Schedule(this, msg, Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC);
                         }
                         return Done;
                     }
@@ -1642,7 +1642,7 @@ namespace RalroNex.Services.Actors
 
             if (!_queue.Any(m => m.GetType() == typeof(MsgGetBatteryVoltage)))
             {
-                System.Schedule(this, msg, 1000);
+                System.Schedule(this, msg, Constants.BATTERYVOLTAGE_POLLINTERVAL_MILLISEC);
             }
 
             return Done;
@@ -1660,7 +1660,7 @@ namespace RalroNex.Services.Actors
                     bool usePPSMode = Globals.PPSMode;
                     // For some model, type and MCU combinations, PPS output is forced regardless
                     // of the user setting.
-                    if (AntennaModels.EnablePpsMode(_antennaProp.model, (uint)_antennaProp.type, (uint)_antennaProp.mcu))
+                    if (AntennaModels.EnablePpsMode(_antennaProp.model, _antennaProp.type, _antennaProp.mcu))
                     {
                         usePPSMode = true;
                     }
@@ -1705,7 +1705,7 @@ namespace RalroNex.Services.Actors
             return Final;
         }
 
-        private int HandleMsgStopTrafficData(MsgStopTrafficData a)
+        private int HandleMsgStopTrafficData(MsgStopTrafficData msg)
         {
             _trafficDataInterval = -1;
 
@@ -1947,7 +1947,7 @@ namespace RalroNex.Services.Actors
                 // We don't get any ACK back when we stop a measurement(that's why next call is before StopMeasurement(..))
                 // so just assume it worked and tell GUI actor that measurement is stopped
                 System.Tell(new MsgMeasuringStopped(this));
-                int response = _cu4ComConnector.StopMeasurement();
+                _cu4ComConnector.StopMeasurement();
                 System.Log(SEVERITY.Info, "Measuring stopped (antenna not connected)", this);
                 _dataStore.IsMeasuring = false;
             }
@@ -2019,7 +2019,7 @@ namespace RalroNex.Services.Actors
 
                             response = _cu4ComConnector.StopMeasurement();
                             System.Log(SEVERITY.Warn, $"Measuring stop returned {response}, try{i + 1} of {iMax}", this);
-                            Task.Delay(i * 300).Wait();
+                            Task.Delay(i * Constants.STARTMEASUREMENT_DELAYFAILINTERVAL_MILLISEC).Wait();
                         }
                     }
 
@@ -2247,9 +2247,9 @@ namespace RalroNex.Services.Actors
                             positionData = PositionData.CopyPosition(_positionData)
                         });
                         // While idle, the queue keeps only the newest 50 fixed positions
-                        // (POLL_INTERVAL_MS doubles as the cap). The oldest entry is dropped
+                        // (IDLE_GGA_QUEUE_LENGTH is the cap). The oldest entry is dropped
                         // first.
-                        if (_ggaQueue.Count > POLL_INTERVAL_MS)
+                        if (_ggaQueue.Count > IDLE_GGA_QUEUE_LENGTH)
                         {
                             _ggaQueue.Dequeue();
                         }
@@ -2270,12 +2270,12 @@ namespace RalroNex.Services.Actors
         {
             if (_ggaQueue.Count > 0)
             {
-                // POLL_INTERVAL_MS (50) is used here as a count, not as milliseconds. Only the
+                // IDLE_GGA_QUEUE_LENGTH (50) is used here as a count. Only the
                 // first dequeued item gets padding, because the inner loop leaves padding at -1.
                 // Example: with 10 queued items, 40 copies of the first GGA string are generated,
                 // spaced 200 ms apart and reaching back 8 s before its timestamp. The 9 remaining
                 // items follow unpadded.
-                int padding = POLL_INTERVAL_MS - _ggaQueue.Count;
+                int padding = IDLE_GGA_QUEUE_LENGTH - _ggaQueue.Count;
 
                 while (_ggaQueue.Count > 0)
                 {
@@ -2470,7 +2470,7 @@ namespace RalroNex.Services.Actors
                     {
                         long value = (long)(_backgroundRemovalSampleAverage[sample] * _backgroundRampFactors[sample]);
 
-                        long sampleValue = (long)(newTrace.Samples[sample] - value);
+                        long sampleValue = newTrace.Samples[sample] - value;
                         // This clamps to int so the subtraction cannot wrap.
                         newTrace.Samples[sample] = (int)(sampleValue > Int32.MaxValue ? Int32.MaxValue : sampleValue < Int32.MinValue ? Int32.MinValue : sampleValue);
                     }
@@ -2487,18 +2487,18 @@ namespace RalroNex.Services.Actors
             bool applyBgRemoval =
                 !Globals.DevelopersMode || Globals.ProgressiveBackgroundRemoval;
 
-            if (applyBgRemoval && AntennaModels.IsAntennaModel(_antennaStatus.AntennaType, 16, 52))
+            if (applyBgRemoval && AntennaModels.IsAntennaModel(_antennaStatus.AntennaType, (uint)AntennaModels.AntennaModelType.GD, (uint)AntennaModels.GdType.GD600))
             {
                 ApplyRampedBgRemoval(ref trace, 200, Constants.GD600_RAMPFILTER);
             }
 
-            if (applyBgRemoval && AntennaModels.IsAntennaModel(_antennaStatus.AntennaType, 16, 50))
+            if (applyBgRemoval && AntennaModels.IsAntennaModel(_antennaStatus.AntennaType, (uint)AntennaModels.AntennaModelType.GD, (uint)AntennaModels.GdType.GD80))
             {
                 ApplyRampedBgRemoval(ref trace, 50, Constants.GD80_RAMPFILTER);
             }
 
             // This model pair gets removal only in developer mode with progressive removal.
-            if (Globals.DevelopersMode && Globals.ProgressiveBackgroundRemoval && AntennaModels.IsAntennaModel(_antennaStatus.AntennaType, 17, 53))
+            if (Globals.DevelopersMode && Globals.ProgressiveBackgroundRemoval && AntennaModels.IsAntennaModel(_antennaStatus.AntennaType, (uint)AntennaModels.AntennaModelType.EasyLocatorCore, (uint)AntennaModels.ElCoreType.ElCore450))
             {
                 ApplyRampedBgRemoval(ref trace, 50, Constants.ELCORE450_RAMPFILTER);
             }
@@ -2569,10 +2569,9 @@ namespace RalroNex.Services.Actors
                     }
 
                     // Update now incomplete measurement - if lastTraceNr < lastReceivedTraceNr
-                    uint lastReceivedTrace = _lastTraceNr < _traceDataRecord.traceNr ? _traceDataRecord.traceNr : _lastTraceNr;
                     // This keeps the highest trace number seen, so a late or repeated trace cannot
                     // move it back.
-                    _lastTraceNr = lastReceivedTrace;
+                    _lastTraceNr = _lastTraceNr < _traceDataRecord.traceNr ? _traceDataRecord.traceNr : _lastTraceNr;
                 }
                 else
                 {
@@ -2642,8 +2641,7 @@ namespace RalroNex.Services.Actors
                 }
 
                 // Update now incomplete measurement - if lastTraceNr < lastReceivedTraceNr
-                uint lastReceivedTrace = _lastTraceNr < _traceDataRecord.traceNr ? _traceDataRecord.traceNr : _lastTraceNr;
-                _lastTraceNr = lastReceivedTrace;
+                _lastTraceNr = _lastTraceNr < _traceDataRecord.traceNr ? _traceDataRecord.traceNr : _lastTraceNr;
             }
         }
 
@@ -2664,13 +2662,13 @@ namespace RalroNex.Services.Actors
             if (_timeForPing < DateTime.UtcNow)
             {
                 _cu4ComConnector.Ping(false);
-                _timeForPing = DateTime.UtcNow.AddMilliseconds(5000);
+                _timeForPing = DateTime.UtcNow.AddMilliseconds(Constants.PING_COMMAND_MS_INTERVAL_DURING_MEASUREMENT);
             }
 
             if (_timeForGnssStatus < DateTime.UtcNow)
             {
                 CheckGnssStatus();
-                _timeForGnssStatus = DateTime.UtcNow.AddMilliseconds(500);
+                _timeForGnssStatus = DateTime.UtcNow.AddMilliseconds(Constants.GNSS_STATUS_CHECK_MS_INTERVAL_DURING_MEASUREMENT);
             }
 
             int result = _cu4ComConnector.Poll();
@@ -2748,17 +2746,17 @@ namespace RalroNex.Services.Actors
 
         private DateTime GetFromGps(uint weeknumber, uint seconds, uint secTicks, uint leapSeconds)
         {
-            var gpsNow = new DateTime(1980, 01, 06, 0, 0, 0);
-            DateTime weeks = gpsNow.AddDays(weeknumber * 7);
+            var gpsEpoch = new DateTime(1980, 01, 06, 0, 0, 0);
+            DateTime weeks = gpsEpoch.AddDays(weeknumber * 7);
             DateTime secs = weeks.AddSeconds(seconds);
             // Each sub-second tick is 3.2 microseconds. Example: secTicks = 312500 adds 1.0 s.
             double calculatedSecsTicks = ((double)secTicks) * 0.0000032;//calc ticks in seconds
-            DateTime ticks = secs.AddSeconds(calculatedSecsTicks);
+            DateTime timestamp = secs.AddSeconds(calculatedSecsTicks);
             // Leap seconds are subtracted to turn GPS time into UTC. Example: week 2000, 100 s,
             // 312500 ticks and 18 leap seconds give 1980-01-06 plus 14000 days, plus 100 s, plus 1
             // s, minus 18 s.
-            ticks = ticks.AddSeconds(-1 * leapSeconds);
-            return ticks;
+            timestamp = timestamp.AddSeconds(-1 * leapSeconds);
+            return timestamp;
         }
 
         private void HandleAdditionalData()
@@ -2766,7 +2764,7 @@ namespace RalroNex.Services.Actors
             switch (_addDataRecord.elemId)
             {
                 case (int)Cu4ComLib.V2AdditionalDataId.ELEM_V2_ID_INDEX_DISTANCE_METER:
-                    uint distance = (uint)_addData[0];
+                    uint distance = _addData[0];
                     if (distance != _previousWheelPosition)
                     {
                         _previousWheelPosition = distance;
@@ -2775,8 +2773,8 @@ namespace RalroNex.Services.Actors
                     break;
                 case (int)Cu4ComLib.V2AdditionalDataId.ELEM_V2_ID_INDEX_TICS_1MS:
 
-                    uint traceNo = (uint)_addData[0];
-                    uint antennaTimeOffset = (uint)_addData[1];
+                    uint traceNo = _addData[0];
+                    uint antennaTimeOffset = _addData[1];
                     if (Globals.ExternalPositioningDeviceConnected)
                     {
                         DateTime itemTimeStamp = new DateTime(0);
@@ -2797,7 +2795,7 @@ namespace RalroNex.Services.Actors
                             uint timeOffsetDiff = antennaTimeOffset - _cuTimeOffset;
 
                             itemTimeStamp = _traceTimeStart.AddMilliseconds(timeOffsetDiff);                            
-                            if (_antennaTraceTimeOffset == (long)Int64.MaxValue)
+                            if (_antennaTraceTimeOffset == Int64.MaxValue)
                             {
                                 _antennaTraceTimeOffset -= DateTime.UtcNow.Ticks;
                             }
@@ -2843,7 +2841,7 @@ namespace RalroNex.Services.Actors
                 case (int)Cu4ComLib.V2AdditionalDataId.ELEM_V2_ID_INDEX_LONGPOS:
                     {
                         // No battery voltage is derived from this record for model 17.
-                        if (_antennaProp.model == 17 /* ELCORE450 */)
+                        if (_antennaProp.model == (uint)AntennaModels.AntennaModelType.EasyLocatorCore /* ELCORE450 */)
                         {
                             break;
                         }
@@ -2961,7 +2959,7 @@ namespace RalroNex.Services.Actors
                         short batteryCapacity = (short)(_addData[1] & 0xFFFF);
                         try
                         {
-                            this._batteryStatus[newSlot].RemainingCapacity = (float)(batteryCapacity / 1000.0f);
+                            this._batteryStatus[newSlot].RemainingCapacity = batteryCapacity / 1000.0f;
                             this._batteryStatus[newSlot].LastUpdated = DateTime.UtcNow;
                         }
                         catch (Exception e)
@@ -3146,7 +3144,7 @@ namespace RalroNex.Services.Actors
                     // A DNS exception is retried up to 5 times. After that, the hotspot is
                     // reported inactive.
                     loop ++;
-                    if (loop < 5)
+                    if (loop < Constants.MAX_HOTSPOTCHECK_RETRIES)
                     {
                         continue;
                     }
@@ -3159,7 +3157,7 @@ namespace RalroNex.Services.Actors
         private bool IsHotspotActiveAndroid11OrHigher()
         {
             int loop = 0;
-            while (loop < 5)
+            while (loop < Constants.MAX_HOTSPOTCHECK_RETRIES)
             {
                 try
                 {

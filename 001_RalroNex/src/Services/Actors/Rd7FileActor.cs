@@ -60,10 +60,10 @@ namespace RalroNex.Services.Actors
             _radFileLock = new object();
         }
 
-        public Rd7FileActor(IProjectService fs, IDataStoreService ds)
+        public Rd7FileActor(IProjectService projectService, IDataStoreService dataStoreService)
         {
-            _projectService = fs;
-            _dataStoreService = ds;
+            _projectService = projectService;
+            _dataStoreService = dataStoreService;
             _measuring = false;
             _radFileLock = new object();
         }
@@ -223,7 +223,6 @@ namespace RalroNex.Services.Actors
 
                 if (_lastReceivedTraceData == null)
                 {
-                    _lastReceivedTraceData = new int[numberOfSamples];
                     _lastReceivedTraceData = trace;
                 }
 
@@ -399,7 +398,7 @@ namespace RalroNex.Services.Actors
                 rad.SAMPLES = props.filesamples;
                 // adc_freq is divided by 1000 and multiplied by runs; for example 2000 with 4 runs
                 // gives 8.
-                rad.FREQUENCY = (double)((double)props.adc_freq / 1000) * props.runs;
+                rad.FREQUENCY = ((double)props.adc_freq / 1000) * props.runs;
                 rad.FREQUENCY_STEPS = 1;
 
                 rad.SIGNAL_POSITION = props.signalPosition;
@@ -407,8 +406,8 @@ namespace RalroNex.Services.Actors
                 if (trigType == TRIGTYPE.Time)
                 {
                     rad.TIME_FLAG = true;
-                    rad.TIME_INTERVAL = (float)props.timeInterval;
-                    rad.STOP_POSITION = (float)lastTrace * (float)props.timeInterval;
+                    rad.TIME_INTERVAL = props.timeInterval;
+                    rad.STOP_POSITION = lastTrace * props.timeInterval;
                 }
                 else if (trigType == TRIGTYPE.Wheel)
                 {
@@ -419,7 +418,7 @@ namespace RalroNex.Services.Actors
                 else if (trigType == TRIGTYPE.Key)
                 {
                     rad.PROGRAM_FLAG = true;
-                    rad.STOP_POSITION = (uint)lastTrace;
+                    rad.STOP_POSITION = lastTrace;
                 }
 
                 rad.ANTENNAS = antennaType + " " + props.antennaid.ToString() + " " + (props.mcu & 0xFFFF).ToString("X");
@@ -679,8 +678,7 @@ namespace RalroNex.Services.Actors
 
         private BinaryWriter GetBinaryWriter(string filename)
         {
-            BinaryWriter writer = new BinaryWriter(File.Open(filename, FileMode.Create));
-            return writer;
+            return new BinaryWriter(File.Open(filename, FileMode.Create));
         }
     }
 }

@@ -180,14 +180,14 @@ namespace RalroNex.Services.Actors
          
             try
             {
-                string str = File.ReadAllText(getWheelFilePath());
+                string json = File.ReadAllText(getWheelFilePath());
                 // A null result or a null wheels array throws inside the try and yields an empty
                 // list.
-                WheelArray wheels = JsonConvert.DeserializeObject<WheelArray>(str);
+                WheelArray wheels = JsonConvert.DeserializeObject<WheelArray>(json);
             
-                foreach (Wheel wArray in wheels.wheels)
+                foreach (Wheel wheel in wheels.wheels)
                 {
-                    customWheels.Add(wArray);
+                    customWheels.Add(wheel);
                 }
             }
             catch (Exception)
@@ -242,11 +242,11 @@ namespace RalroNex.Services.Actors
         /// <summary>
         /// Tell whether a wheel exist - used from SettingPage
         /// </summary>
-        public bool DoesWheelExist(string s)
+        public bool DoesWheelExist(string wheelName)
         {
             // A probe wheel with zero values, which works only because equality ignores the
             // numeric fields.
-            Wheel tempWheel = new Wheel(s, 0, 0, 0);
+            Wheel tempWheel = new Wheel(wheelName, 0, 0, 0);
             bool retVal = false;
             if (_customWheels.Contains(tempWheel))
             {

@@ -290,8 +290,7 @@ namespace RalroNex.Services.Filesystem
                         string newProjectString = System.Text.Json.JsonSerializer.Serialize(_projectInfo);
                         File.WriteAllText(filePath, newProjectString);
                     }
-                    Enum.TryParse(_projectInfo.ProjectType, out ProjectType projectType1);
-                    projectType = projectType1;
+                    Enum.TryParse(_projectInfo.ProjectType, out projectType);
                     // Marker JSON files stamp Globals.ProjectID, so it has to follow the project
                     // just read.
                     Globals.ProjectID = _projectInfo.ProjectId;
@@ -918,25 +917,25 @@ namespace RalroNex.Services.Filesystem
 
                     var undefinedTemplateMarker = _currentTemplateMarkerSet.TemplateMarkerTypes.Where(s => s.Name.ToUpper() == "UNDEFINED").FirstOrDefault();
 
-                    string[] words = File.ReadAllLines(markerFilename);
+                    string[] lines = File.ReadAllLines(markerFilename);
 
                     // Line 0 is the header ("HEADER VERSION:101" when written here) and is
                     // skipped. Each later line is tab-separated as trace, sample, tag, id, and
                     // lines with fewer than three fields are ignored.
-                    for (int i = 1; i < words.Length; ++i)
+                    for (int i = 1; i < lines.Length; ++i)
                     {
-                        var splitMarker = words[i].Split("\t".ToCharArray());
+                        var splitMarker = lines[i].Split("\t".ToCharArray());
 
                         if (splitMarker.Count() > 2)
                         {
                             Marker marker = new Marker();
                             marker.Trace = Convert.ToInt32(splitMarker[0]);
                             marker.Sample = Convert.ToInt32(splitMarker[1]);
-                            var markerId = Convert.ToInt32(splitMarker[2]);
+                            var tag = Convert.ToInt32(splitMarker[2]);
 
                             // Tag 104 becomes a surface marker, and any other tag becomes a
                             // marker-file user object.
-                            switch (markerId)
+                            switch (tag)
                             {
                                 case 200:
                                 default:
@@ -983,10 +982,10 @@ namespace RalroNex.Services.Filesystem
                 try
                 {
                     string jsonString = File.ReadAllText(markerFilename);
-                    MarkerArray marker = System.Text.Json.JsonSerializer.Deserialize<MarkerArray>(jsonString);
+                    MarkerArray markerArray = System.Text.Json.JsonSerializer.Deserialize<MarkerArray>(jsonString);
                     // Reading has a side effect: the current template marker set switches to the
                     // one named in the file, and later writes stamp that set into every .mrkj.
-                    switch (marker.version)
+                    switch (markerArray.version)
                     {
                         // A 1.0.0 file is upgraded only in memory, and each marker is copied with
                         // the set's first template type. It is saved as 1.1.0 the next time
@@ -1008,17 +1007,17 @@ namespace RalroNex.Services.Filesystem
                             }
                             break;
                         case "1.1.0":
-                            Guid markerSetId = new Guid(marker.templateMarkerSetId);
+                            Guid markerSetId = new Guid(markerArray.templateMarkerSetId);
                             if (markerSetId != _currentTemplateMarkerSet.ObjectID)
                             {
                                 _currentTemplateMarkerSet = TemplateMarkerSet.GetTemplateMarkerSet(markerSetId);
                             }
-                            markers = marker.markers.ToList();
+                            markers = markerArray.markers.ToList();
                             break;
                         // An unknown version makes this method return null rather than an empty
                         // list.
                         default:
-                            throw new Exception("Unsupported mrkj version: " + marker.version);
+                            throw new Exception("Unsupported mrkj version: " + markerArray.version);
                     }
                 }
                 catch (Exception ex)
@@ -1067,12 +1066,12 @@ namespace RalroNex.Services.Filesystem
                         var marker = markers[i];
                         // Only the USER_OBJECT origin is written as tag 200. Every other origin,
                         // including MARKERFILE_USER_OBJECT, is written as tag 104.
-                        var markerId = marker.MarkerOrigin == MarkerOriginType.USER_OBJECT.ToString() ? 200.ToString() : 104.ToString();
+                        var tag = marker.MarkerOrigin == MarkerOriginType.USER_OBJECT.ToString() ? 200.ToString() : 104.ToString();
                         // Each line ends in "\r" before WriteAllLines adds the platform newline,
                         // so a "\n" platform writes CRLF lines. For example, trace 120, sample 45,
                         // surface, id S1 gives "120\t45\t104\tS1\r\n". Trace and sample are cast
                         // to int before formatting.
-                        var line = ((int)marker.Trace).ToString() + "\t" + ((int)marker.Sample).ToString() + "\t" + markerId + "\t" + marker.MrkFileId + "\r";
+                        var line = ((int)marker.Trace).ToString() + "\t" + ((int)marker.Sample).ToString() + "\t" + tag + "\t" + marker.MrkFileId + "\r";
                         lines.Add(line);
                     }
 

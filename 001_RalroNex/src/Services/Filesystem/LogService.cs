@@ -29,7 +29,7 @@ namespace RalroNex.Services.Filesystem
                 //make sure the dir exists
                 Directory.CreateDirectory(Path.Combine(GetPublicExternalFolder(), "OBNEVANController"));
 
-                var logFilePath = Path.Combine(GetPublicExternalFolder(), $"OBNEVANController", "log");
+                var logFilePath = Path.Combine(GetPublicExternalFolder(), "OBNEVANController", "log");
                 Directory.CreateDirectory(logFilePath);
 
                 var logfile = new FileTarget("logfile")
@@ -41,7 +41,7 @@ namespace RalroNex.Services.Filesystem
                 };
                 var uxLogFile = new FileTarget("uxLogfile")
                 {
-                    FileName = Path.Combine(logFilePath, $"uxlog.txt"),
+                    FileName = Path.Combine(logFilePath, "uxlog.txt"),
                     ArchiveAboveSize = 10000000, // in bytes 
                     MaxArchiveFiles = 10,
                     ArchiveNumbering = ArchiveNumberingMode.DateAndSequence,

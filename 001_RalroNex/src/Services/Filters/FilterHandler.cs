@@ -337,7 +337,7 @@ namespace RalroNex.Services.Filters
                 for (var i = -(_agcVerticalWinLen / 2); i < (_agcVerticalWinLen / 2); i++)
                 {
                     if (_movingAvg.Length > j)
-                        _movingAvg[j] += (long)_absAvg[j + i] / _agcVerticalWinLen;
+                        _movingAvg[j] += _absAvg[j + i] / _agcVerticalWinLen;
                 }
             }
             // The top edge copies the first fully averaged value, at index 10.
@@ -374,16 +374,16 @@ namespace RalroNex.Services.Filters
             // AGC does nothing until its vectors have been computed once, so early traces pass
             // through without AGC.
             if (!_haveCalcedAgcVectors) return;
-            var d = ZeroLevelOffset ?? 0;
+            var zeroLevel = ZeroLevelOffset ?? 0;
             // The taper is at most 10 samples long and sits just before the zero level.
-            var taper = Math.Min(d, 10);
+            var taper = Math.Min(zeroLevel, 10);
 
-            for (var i = 0; i < d; i++)
+            for (var i = 0; i < zeroLevel; i++)
             {
                 // Samples more than the taper length above ZeroLevelOffset are zeroed. Those
-                // inside the taper ramp from 0 up to full gain. For example, with d = 30: i < 20
+                // inside the taper ramp from 0 up to full gain. For example, with zeroLevel = 30: i < 20
                 // gives 0, and i = 25 gets a weight of (10 - 5) / 10 = 0.5.
-                if (d - i - taper > 0)
+                if (zeroLevel - i - taper > 0)
                 {
                     filteredTraceBuffer[i] = 0;
                 }
@@ -391,13 +391,13 @@ namespace RalroNex.Services.Filters
                 {
                     //Inside Delay
                     var v1 = 0.5 * filteredTraceBuffer[i] * (_movingAvgMax / (_movingAvg[i] + 1E-15)) *
-                                        ((taper - (d - i)) / (double)taper);
+                                        ((taper - (zeroLevel - i)) / (double)taper);
                     filteredTraceBuffer[i] = (int)(v1 > Int32.MaxValue ? Int32.MaxValue :
                                              v1 < Int32.MinValue ? Int32.MinValue : v1);
                 }
             }
 
-            for (var i = d; i < _sampleCount; i++)
+            for (var i = zeroLevel; i < _sampleCount; i++)
             {
                 //Outside Delay
                 var v1 = 0.5 * filteredTraceBuffer[i] * (_movingAvgMax / (_movingAvg[i] + 1E-15));

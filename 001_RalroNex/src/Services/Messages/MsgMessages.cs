@@ -95,7 +95,7 @@ namespace RalroNex.Services.Messages
         /// <summary>
         /// The parameter is the sender actor, passed on to the base constructor.
         /// </summary>
-        public MsgIsMobileHotspotActivated(Actor msg) : base(msg)
+        public MsgIsMobileHotspotActivated(Actor sender) : base(sender)
         {
 
         }

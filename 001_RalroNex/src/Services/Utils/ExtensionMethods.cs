@@ -63,10 +63,10 @@ namespace RalroNex.Services.Utils
                 if (e.MoveNext())
                 {
                     var list = new List<T> { e.Current };
-                    var pred = e.Current;
+                    var previous = e.Current;
                     while (e.MoveNext())
                     {
-                        if (predicate(pred, e.Current))
+                        if (predicate(previous, e.Current))
                             list.Add(e.Current);
                         else
                         {
@@ -75,7 +75,7 @@ namespace RalroNex.Services.Utils
                             yield return list;
                             list = new List<T> { e.Current };
                         }
-                        pred = e.Current;
+                        previous = e.Current;
                     }
                     yield return list;
                 }
@@ -83,11 +83,11 @@ namespace RalroNex.Services.Utils
         /// <summary>
         /// Records index and value at each point where the slope switches between rising and not
         /// rising. This covers both turning directions, plus the first index if the data starts
-        /// rising (max starts false). A list with fewer than 2 items returns empty.
+        /// rising (rising starts false). A list with fewer than 2 items returns empty.
         /// </summary>
         public static IList<(int position, int level)> IntPeakDet(this IList<int> vector, int triggerDelta)
         {
-            var max = false;
+            var rising = false;
             List<(int, int)> maximums = new List<(int, int)>();
 
             var length = vector.Count - 1;
@@ -95,9 +95,9 @@ namespace RalroNex.Services.Utils
             {
                 var a = vector[i];
                 var b = vector[i + 1];
-                var prev_max = max;
-                max = a < b;
-                if (max != prev_max)
+                var wasRising = rising;
+                rising = a < b;
+                if (rising != wasRising)
                 {
                     // Math.Abs(int.MinValue) would throw OverflowException, so that value is
                     // nudged by one first. The level must strictly exceed triggerDelta in
