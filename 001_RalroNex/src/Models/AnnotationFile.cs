@@ -244,28 +244,28 @@ namespace RalroNex.Models
         /// Returns a new instance. Modified is either kept from the source or reset to the current
         /// UTC time in UTC string form.
         /// </summary>
-        public static AnnotationFile CopyAnnotationFile(AnnotationFile marker, bool UpdateModified = false)
+        public static AnnotationFile CopyAnnotationFile(AnnotationFile source, bool UpdateModified = false)
         {
-            AnnotationFile newMarker = new AnnotationFile();
-            newMarker.TraceNumber = marker.TraceNumber;
-            newMarker.MarkerId = marker.MarkerId;
-            newMarker.ProfileName = marker.ProfileName;
+            AnnotationFile copy = new AnnotationFile();
+            copy.TraceNumber = source.TraceNumber;
+            copy.MarkerId = source.MarkerId;
+            copy.ProfileName = source.ProfileName;
 
-            newMarker.Filename = marker.Filename;
-            newMarker.Filetype = marker.Filetype;
+            copy.Filename = source.Filename;
+            copy.Filetype = source.Filetype;
             if (UpdateModified)
             {
                 // Both fields take the current UTC time, but from two separate reads of the clock.
-                newMarker.ModifiedDate = DateTime.UtcNow;
-                newMarker.Modified = DateTimeUtilities.ToUtcString(DateTime.UtcNow);
+                copy.ModifiedDate = DateTime.UtcNow;
+                copy.Modified = DateTimeUtilities.ToUtcString(DateTime.UtcNow);
             }
             else
             {
-                newMarker.ModifiedDate = marker.ModifiedDate;
-                newMarker.Modified = marker.Modified;
+                copy.ModifiedDate = source.ModifiedDate;
+                copy.Modified = source.Modified;
             }
 
-            return newMarker;
+            return copy;
         }
     }
 }

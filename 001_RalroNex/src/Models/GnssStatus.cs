@@ -13,14 +13,14 @@ namespace RalroNex.Models
         public override string ToString()
         {
             string ret = "";
-            // Despite its name, this is just a line feed.
-            string CRLF = "\n";
+            // This is just a line feed.
+            string lineFeed = "\n";
             string CommaSep = ", ";
             ret += "Latitude: " + PositionDataValue.Latitude.ToString("0.0000000") + CommaSep;
-            ret += "Longitude: " + PositionDataValue.Longitude.ToString("0.0000000") + CRLF;
-            ret += "Fix Level: " + PositionDataValue.Fix + CRLF;
-            ret += "Timestamp: " + PositionDataValue.Timestamp + CRLF;
-            ret += "LastUpdated: " + LastUpdated + CRLF;
+            ret += "Longitude: " + PositionDataValue.Longitude.ToString("0.0000000") + lineFeed;
+            ret += "Fix Level: " + PositionDataValue.Fix + lineFeed;
+            ret += "Timestamp: " + PositionDataValue.Timestamp + lineFeed;
+            ret += "LastUpdated: " + LastUpdated + lineFeed;
             return ret;
         }
     }

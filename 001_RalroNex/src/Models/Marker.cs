@@ -75,8 +75,8 @@ namespace RalroNex.Models
             set
             {
                 // Clamps to [10, 50]. For example, 5 becomes 10, 30 stays 30 and 80 becomes 50.
-                if (value <= 10) _size = 10;
-                else if (value >= 50) _size = 50;
+                if (value <= Constants.MIN_MARKERSIZE) _size = Constants.MIN_MARKERSIZE;
+                else if (value >= Constants.MAX_MARKERSIZE) _size = Constants.MAX_MARKERSIZE;
                 else _size = value;
             }
         }
@@ -192,7 +192,7 @@ namespace RalroNex.Models
                     break;
                 case MarkerOriginTypeV1.ObjectMarker:
                     newMarker.MarkerOrigin = MarkerOriginType.MARKERFILE_USER_OBJECT.ToString();
-                    //task confirmed users should be allowed to edit default marker types.
+                    // Users may edit the default marker types.
                     //if template markerType is not specified (or incorrectly, default marker type in the set is used)
                     if (marker.TemplateMarkerTypeId != null && marker.Color != null && marker.TemplateMarkerName != null)
                     {
@@ -252,21 +252,21 @@ namespace RalroNex.Models
         {
             List<Marker> result = new List<Marker>();
             // A first pass reads only the version, to choose the schema for the second pass.
-            MarkerArray marker = JsonSerializer.Deserialize<MarkerArray>( jsonString );
-            switch ( marker.version )
+            MarkerArray markerArray = JsonSerializer.Deserialize<MarkerArray>( jsonString );
+            switch ( markerArray.version )
             {
                 // Version 1.0.0 files use the V1 layout, with a "markerset" id and lower-case
                 // keys, so they are deserialized again as MarkerArrayV1.
                 case "1.0.0":
-                    MarkerArrayV1 markerV1 = JsonSerializer.Deserialize<MarkerArrayV1>( jsonString ); //deserialized as a V1 markerset!
+                    MarkerArrayV1 markerArrayV1 = JsonSerializer.Deserialize<MarkerArrayV1>( jsonString ); //deserialized as a V1 markerset!
                     // Throws if the set id is missing or is not a GUID.
-                    var inputMarkerSetId = new Guid( markerV1.markerset );
+                    var inputMarkerSetId = new Guid( markerArrayV1.markerset );
                     // The ref parameter is replaced when the file uses a different template set,
                     // so the caller sees the set the markers belong to.
                     if ( inputMarkerSetId != currentTemplateMarkerSet.ObjectID ) //templateMarkerSet differ
                         currentTemplateMarkerSet = TemplateMarkerSet.GetTemplateMarkerSet( inputMarkerSetId );
 
-                    foreach ( var m in markerV1.markers )
+                    foreach ( var m in markerArrayV1.markers )
                     {
                         // The first type in the set is the fallback for V1 markers without a valid
                         // template.
@@ -277,13 +277,13 @@ namespace RalroNex.Models
 
                 case JSON_MARKER_FILE_VERSION_V1:
                 case CURRENT_JSON_MARKER_FILE_VERSION:
-                    var inputMarkerSetId2 = new Guid( marker.templateMarkerSetId );
+                    var inputMarkerSetId2 = new Guid( markerArray.templateMarkerSetId );
                     if ( inputMarkerSetId2 != currentTemplateMarkerSet.ObjectID ) //templateMarkerSet differ
                         currentTemplateMarkerSet = TemplateMarkerSet.GetTemplateMarkerSet( inputMarkerSetId2 );
 
                     // Versions 1.1.0 and 1.2.0 share a layout and are returned as stored, with no
                     // migration.
-                    result = marker.markers.ToList();
+                    result = markerArray.markers.ToList();
                     break;
 
                 default:

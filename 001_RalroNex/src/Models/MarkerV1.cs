@@ -73,8 +73,8 @@ namespace RalroNex.Models
             }
             set {
                 // Clamped to [10, 50] in the same way as Marker.Size.
-                if (value <= 10) _size = 10;
-                else if (value >= 50) _size = 50;
+                if (value <= Constants.MIN_MARKERSIZE) _size = Constants.MIN_MARKERSIZE;
+                else if (value >= Constants.MAX_MARKERSIZE) _size = Constants.MAX_MARKERSIZE;
                 else _size = value;
             }
         }

@@ -66,7 +66,7 @@ namespace RalroNex.Models
             // see: http://www.movable-type.co.uk/scripts/latlong.html
             const int EARTH_RADIUS = 6371000; //Mean radius
 
-            var distanceOverEarthRadius = distance / (double)EARTH_RADIUS;
+            var distanceOverEarthRadius = distance / EARTH_RADIUS;
             double latitudeRads = DegToRad(positionData.Latitude);
             double longitudeRads = DegToRad(positionData.Longitude);
 
@@ -99,11 +99,11 @@ namespace RalroNex.Models
 
         public static double DegToRad(double degValue)
         {
-            return (degValue / 360) * 2 * (double)Math.PI;
+            return (degValue / 360) * 2 * Math.PI;
         }
         public static double RadToDeg(double radValue)
         {
-            return (radValue * 360) / (2 * (double)Math.PI);
+            return (radValue * 360) / (2 * Math.PI);
         }
         private static double BearingLatLong(PositionData positionData, PositionData nextPositionData)
         {
@@ -131,9 +131,7 @@ namespace RalroNex.Models
                     if (bearing < 0) bearing += 2 * Math.PI; // Bearing in Unity: Z=0(North), 5/4PI=90° (West), PI=180(South), 3/4 PI=-90(East) -> counterclockwise
                     return bearing;
                 }
-#pragma warning disable CS0168 // Variable is declared but never used
-                catch (Exception error)
-#pragma warning restore CS0168 // Variable is declared but never used
+                catch (Exception)
                 {
 
                     return 0;

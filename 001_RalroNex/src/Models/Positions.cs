@@ -24,7 +24,7 @@ namespace RalroNex.Models
         /// <summary>
         /// Name of the property that both sorting and insertion use as the key.
         /// </summary>
-        protected readonly string arv = "Timestamp";
+        protected readonly string sortKeyPropertyName = "Timestamp";
         public Positions()
         {
             _positionList = new List<PositionWithTime>();
@@ -34,7 +34,7 @@ namespace RalroNex.Models
         }
         public Positions(List<PositionWithTime> posList) 
         {
-            List<PositionWithTime> tempList = posList.OrderBy(p => p.GetPropertyValue<IComparable>(arv)).ToList();
+            List<PositionWithTime> tempList = posList.OrderBy(p => p.GetPropertyValue<IComparable>(sortKeyPropertyName)).ToList();
             _positionListRaw = tempList;
             // Corrected entries are copies, so offsetting never changes the raw data.
             _positionList = GetCopiedPosList(tempList);
@@ -45,7 +45,7 @@ namespace RalroNex.Models
         /// </summary>
         public virtual PositionWithTime AddPos(PositionWithTime pos)
         {
-            int insertedIdx = _positionListRaw.InsertSorted(pos, arv);
+            int insertedIdx = _positionListRaw.InsertSorted(pos, sortKeyPropertyName);
             var processedPos = pos.Copy();
             ProcessNewPos(processedPos);
             // The corrected list gets the same index as the raw list, so the two stay aligned.

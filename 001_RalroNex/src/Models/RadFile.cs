@@ -576,7 +576,7 @@ namespace RalroNex.Models
                 // idx is always 0 here, so STOP_POSITION is always written as 0 whichever trigger
                 // type is used.
                 int idx = 0;
-                rad.SAMPLES = (uint)props.filesamples;
+                rad.SAMPLES = props.filesamples;
                 // The unit of FREQUENCY follows from adc_freq divided by 1000 and multiplied by
                 // runs. For example, adc_freq 4000 with runs 5 gives 20.0.
                 rad.FREQUENCY = props.adc_freq / 1000.0 * props.runs;

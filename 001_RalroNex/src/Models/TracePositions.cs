@@ -40,7 +40,7 @@ namespace RalroNex.Models
             _timeShift = timeShift;
             if (timeShift == GpsTimeShift.OneSecondFix)
             {
-                _timeOffset = 10000000; // 1 second
+                _timeOffset = Constants.PPS_GPS_TO_ANTENNA_TICK_OFFSET; // 1 second
             }
         }
 
@@ -216,7 +216,7 @@ namespace RalroNex.Models
                     _positionList.ForEach(p => p.Timestamp = (long)((p.Timestamp - firstTraceTime) * _timeScale) + firstTraceTime);
                     break;
                 case GpsTimeShift.OneSecondFix:
-                    _timeOffset = 10000000;
+                    _timeOffset = Constants.PPS_GPS_TO_ANTENNA_TICK_OFFSET;
 
                     ResetTimeStamps();
                     _positionList.ForEach(p => p.Timestamp -= _timeOffset); // shift all
@@ -319,9 +319,9 @@ namespace RalroNex.Models
             double topCent = resampleScale * topCenter;
             double topSpan = resampleScale * spanLen;
             var gridMatcher = new MatchCurves(curve1, curve2, (int)topCent, (int)topSpan, midRatio, deltaRatio / resampleScale, true);
-            var (total, value) = gridMatcher.GetCheapestLine();
+            var (bestStart, bestRatio) = gridMatcher.GetCheapestLine();
 
-            return (total / resampleScale, value);
+            return (bestStart / resampleScale, bestRatio);
         }
 
         private static int GetFirstVelocityChange(int startSearch, double[] gpsVel)

@@ -72,8 +72,8 @@ namespace RalroNex.Utils
 
             // The last comma field is dropped, so whatever it carried, including any old "*hh"
             // checksum, is replaced. The new checksum is computed over the rejoined text.
-            var cs = string.Join(",", nmeaParts.Take(nmeaParts.Length - 1));
-            return cs + '*' + CalculateNmeaChecksum(cs);
+            var sentenceBody = string.Join(",", nmeaParts.Take(nmeaParts.Length - 1));
+            return sentenceBody + '*' + CalculateNmeaChecksum(sentenceBody);
         }
 
         /// <summary>
