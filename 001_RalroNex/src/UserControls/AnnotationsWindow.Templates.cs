@@ -57,7 +57,7 @@ namespace RalroNex.UserControls
       annotationThumbnailListCollectionView.ItemsLayout = new GridItemsLayout(ItemsLayoutOrientation.Vertical)
       {
         HorizontalItemSpacing = 0,
-        Span = 8,
+        Span = Constants.NUMBER_PREVIEWS_PER_ROW,
         VerticalItemSpacing = 0
       };
       annotationThumbnailListCollectionView.ItemTemplate = new DataTemplate(CreateAnnotationThumbnailView);

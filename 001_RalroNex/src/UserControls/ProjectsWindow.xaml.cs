@@ -35,9 +35,8 @@ namespace RalroNex.UserControls
                 BindingContext = DependencyService.Get<IProjectsWindowModel>();
                 InitializeComponent();               
             }
-            catch (Xamarin.Forms.Xaml.XamlParseException xex)
+            catch (Xamarin.Forms.Xaml.XamlParseException)
             {
-                var test = xex.Message;
             }
         }
 

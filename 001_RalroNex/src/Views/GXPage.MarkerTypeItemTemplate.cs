@@ -26,34 +26,34 @@ namespace RalroNex.Views
 
                 VisualStateGroup visualStateGroup = new VisualStateGroup { Name = "CommonStates" };
 
-                FontImageSource fontImageSource = new FontImageSource();
-                fontImageSource.FontFamily = (string)this.FindResource("CustomFontFamily");
-                fontImageSource.SetBinding(FontImageSource.GlyphProperty, "MarkerIcon");
-                fontImageSource.Color = Color.White;
-                VisualState visualState = new VisualState { Name = "Normal" };
+                FontImageSource normalGlyph = new FontImageSource();
+                normalGlyph.FontFamily = (string)this.FindResource("CustomFontFamily");
+                normalGlyph.SetBinding(FontImageSource.GlyphProperty, "MarkerIcon");
+                normalGlyph.Color = Color.White;
+                VisualState normalState = new VisualState { Name = "Normal" };
                 // The icon is applied as a state setter rather than set directly; a state that
                 // sets no source leaves whatever the last state applied.
-                visualState.Setters.Add(new Setter { TargetName = "BaseImage", Property = Image.SourceProperty, Value = fontImageSource });
-                visualStateGroup.States.Add(visualState);
+                normalState.Setters.Add(new Setter { TargetName = "BaseImage", Property = Image.SourceProperty, Value = normalGlyph });
+                visualStateGroup.States.Add(normalState);
 
                 // Focused has no setters; entering it leaves the previous state's image source and
                 // background in place.
-                VisualState visualState1 = new VisualState { Name = "Focused" };
-                visualStateGroup.States.Add(visualState1);
+                VisualState focusedState = new VisualState { Name = "Focused" };
+                visualStateGroup.States.Add(focusedState);
 
-                FontImageSource fontImageSource1 = new FontImageSource();
-                fontImageSource1.FontFamily = (string)this.FindResource("CustomFontFamily");
-                fontImageSource1.SetBinding(FontImageSource.GlyphProperty, "MarkerIcon");
+                FontImageSource selectedGlyph = new FontImageSource();
+                selectedGlyph.FontFamily = (string)this.FindResource("CustomFontFamily");
+                selectedGlyph.SetBinding(FontImageSource.GlyphProperty, "MarkerIcon");
                 // Selected colour follows the page view model's MarkerColor.Color through the
                 // nearest ContentPage ancestor, so changing the chosen colour recolours the picked
                 // entry without rebuilding the template.
-                fontImageSource1.SetBinding(FontImageSource.ColorProperty, new Binding("BindingContext.MarkerColor.Color", source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentPage))));
-                VisualState visualState2 = new VisualState { Name = "Selected" };
-                visualState2.Setters.Add(new Setter { TargetName = "BaseImage", Property = Image.SourceProperty, Value = fontImageSource1 });
+                selectedGlyph.SetBinding(FontImageSource.ColorProperty, new Binding("BindingContext.MarkerColor.Color", source: new RelativeBindingSource(RelativeBindingSourceMode.FindAncestor, typeof(ContentPage))));
+                VisualState selectedState = new VisualState { Name = "Selected" };
+                selectedState.Setters.Add(new Setter { TargetName = "BaseImage", Property = Image.SourceProperty, Value = selectedGlyph });
                 // No TargetName, so the dark grey background lands on the grid that owns the state
                 // group, not on the image.
-                visualState2.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromHex("#555555") });
-                visualStateGroup.States.Add(visualState2);
+                selectedState.Setters.Add(new Setter { Property = VisualElement.BackgroundColorProperty, Value = Color.FromHex("#555555") });
+                visualStateGroup.States.Add(selectedState);
 
                 VisualStateManager.GetVisualStateGroups(grid).Add(visualStateGroup);
 

@@ -17,7 +17,7 @@ namespace RalroNex.Views
         private HelpAndSupportPage HelpAndSupport;
         private BorderlessPicker SubjectSelection;
         private Entry NameEntry;
-        private Entry EmailLabel;
+        private Entry EmailEntry;
         private Editor SupportTextEditor;
         private Switch DataFilesSwitch;
         private Switch CoordinatesFilesSwitch;
@@ -25,8 +25,8 @@ namespace RalroNex.Views
         private Switch AnnotationsFilesSwitch;
         private Label AttachedFilesLabel;
         private StackLayout HelpForm;
-        private Button ProductPageLabel;
-        private Button QuickGuideLabel;
+        private Button ProductPageButton;
+        private Button QuickGuideButton;
 
         public HelpAndSupportPage()
         {
@@ -143,7 +143,7 @@ namespace RalroNex.Views
             NameEntry.Completed += Entry_OnCompleted;
             NameEntry.SetBinding(Entry.TextProperty, "Name", BindingMode.TwoWay);
 
-            EmailLabel = new Entry
+            EmailEntry = new Entry
             {
                 AutomationId = "HelpAndSupportEmailEntry",
                 BackgroundColor = Color.White,
@@ -152,8 +152,8 @@ namespace RalroNex.Views
                 Placeholder = AppResources.Email,
                 WidthRequest = 500
             };
-            EmailLabel.Completed += Entry_OnCompleted;
-            EmailLabel.SetBinding(Entry.TextProperty, "Email", BindingMode.TwoWay);
+            EmailEntry.Completed += Entry_OnCompleted;
+            EmailEntry.SetBinding(Entry.TextProperty, "Email", BindingMode.TwoWay);
 
             SupportTextEditor = new Editor
             {
@@ -266,7 +266,7 @@ namespace RalroNex.Views
                                 Orientation = StackOrientation.Vertical,
                                 Children =
                                 {
-                                    EmailLabel,
+                                    EmailEntry,
                                     ValidationLabel(AppResources.EnterEmail, "ShowEmailTextNull"),
                                     ValidationLabel(AppResources.InvalidEmail, "ShowEmailInvalid")
                                 }
@@ -371,11 +371,11 @@ namespace RalroNex.Views
             };
 
             // Product support
-            ProductPageLabel = new Button { AutomationId = "ProductPageButton", Text = AppResources.Productpage };
-            ProductPageLabel.SetBinding(Button.CommandProperty, "ProductPageCmd");
+            ProductPageButton = new Button { AutomationId = "ProductPageButton", Text = AppResources.Productpage };
+            ProductPageButton.SetBinding(Button.CommandProperty, "ProductPageCmd");
 
-            QuickGuideLabel = new Button { AutomationId = "QuickGuideButton", Text = AppResources.Quickguide };
-            QuickGuideLabel.SetBinding(Button.CommandProperty, "QuickGuideCmd");
+            QuickGuideButton = new Button { AutomationId = "QuickGuideButton", Text = AppResources.Quickguide };
+            QuickGuideButton.SetBinding(Button.CommandProperty, "QuickGuideCmd");
 
             var connectivityTroubleshootingButton = new Button
             {
@@ -397,8 +397,8 @@ namespace RalroNex.Views
                         Text = AppResources.PRODUCTSUPPORT,
                         TextColor = headingColor
                     },
-                    ProductPageLabel,
-                    QuickGuideLabel,
+                    ProductPageButton,
+                    QuickGuideButton,
                     connectivityTroubleshootingButton
                 }
             };

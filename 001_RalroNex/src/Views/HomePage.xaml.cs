@@ -83,9 +83,9 @@ namespace RalroNex.Views
         {
             try
             {
-                var ae = ((Entry)sender).AutomationId;
+                var automationId = ((Entry)sender).AutomationId;
                 var value = ((Entry)sender).Text;
-                _logger.Info("{AutomationId},{Value}", ae, value);
+                _logger.Info("{AutomationId},{Value}", automationId, value);
             }
             catch (Exception)
             {

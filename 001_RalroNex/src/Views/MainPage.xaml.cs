@@ -65,7 +65,7 @@ namespace RalroNex.Views
 
                 // An id with no case below adds no entry, so the MenuPages[id] lookup throws and
                 // the catch logs it.
-                if (!MenuPages.ContainsKey((int)(MenuItemType)id))
+                if (!MenuPages.ContainsKey(id))
                 {
                     switch (id)
                     {

@@ -35,7 +35,7 @@ namespace RalroNex.Views
             _projectService = DependencyService.Get<IProjectService>();
             _toaster = DependencyService.Get<IToaster>();
 
-            createHomeMenuPage();
+            CreateMenuItems();
 
             ListViewMenu.ItemsSource = menuItems;
 
@@ -49,7 +49,7 @@ namespace RalroNex.Views
         public void UpdateMenu()
         {
 
-            createHomeMenuPage();
+            CreateMenuItems();
 
             Device.BeginInvokeOnMainThread(() =>
             {
@@ -64,7 +64,7 @@ namespace RalroNex.Views
             });
         }
 
-        private void createHomeMenuPage()
+        private void CreateMenuItems()
         {
 
             menuItems = new List<HomeMenuItem>
@@ -79,12 +79,12 @@ namespace RalroNex.Views
 
             // With no stored level the default 0 applies and neither extra entry is added. Level 2
             // gets Logs and, through the next check, Operations as well.
-            if (Preferences.Get("USERSECURITYLEVEL", (int)0) == 2)
+            if (Preferences.Get("USERSECURITYLEVEL", 0) == 2)
             {
                 menuItems.Add(new HomeMenuItem { Id = MenuItemType.Logs, Title = "Logs", GlyphIcon = "\uf573" });
             }
 
-            if (Preferences.Get("USERSECURITYLEVEL", (int)0) >= 1)
+            if (Preferences.Get("USERSECURITYLEVEL", 0) >= 1)
             {
                 menuItems.Add(new HomeMenuItem { Id = MenuItemType.Operations, Title = "Operations", GlyphIcon = "\uf0ad" });
             }

@@ -81,7 +81,7 @@ namespace RalroNex.Views.Profile
                         var isFirst = true;
                         foreach (var hyperbolaPoint in hyperbolaPoints)
                         {
-                            var nextPoint = ConvertTraceSampleToXYFunc((float)hyperbolaPoint.Trace, (float)hyperbolaPoint.Sample);
+                            var nextPoint = ConvertTraceSampleToXYFunc(hyperbolaPoint.Trace, hyperbolaPoint.Sample);
                             // The first point starts the path with MoveTo; without it the path
                             // would begin with a line from the origin.
                             if (isFirst)

@@ -311,8 +311,8 @@ namespace RalroNex.Views.Profile
                     {
                         // Higher gain darkens the backdrop less: gain 0 gives 68, gain 1 gives 0;
                         // gain outside 0..1 makes Convert.ToByte or the subtraction overflow.
-                        var colorComponentOffsetByMarkerHeight = (byte)(_backdropColorRGBComponentsValue - (Convert.ToByte(_backdropColorRGBComponentsValue * normalizedGain)));
-                        _backdropPaint.Color = _backdropPaint.Color.WithRed(colorComponentOffsetByMarkerHeight).WithGreen(colorComponentOffsetByMarkerHeight).WithBlue(colorComponentOffsetByMarkerHeight);
+                        var backdropGrayLevel = (byte)(_backdropColorRGBComponentsValue - (Convert.ToByte(_backdropColorRGBComponentsValue * normalizedGain)));
+                        _backdropPaint.Color = _backdropPaint.Color.WithRed(backdropGrayLevel).WithGreen(backdropGrayLevel).WithBlue(backdropGrayLevel);
                         _buttonsBackdropPaint.Color = _backdropPaint.Color;
 
                         pictureCanvas.DrawPath(CreateDonut(), _backdropPaint);
