@@ -13,7 +13,7 @@ namespace RalroNex.Droid
         public const string DOMAIN = "login.identity.example";
         public const string LOGIN_CALLBACK_PATH = "/android/ralronex.android/callback";
         private Auth0Client _auth0Client;
-        private string _bToken = "";
+        private string _accessToken = "";
 
         /// <summary>
         /// Signs in through the system browser and returns the access token. On an error result or
@@ -40,15 +40,15 @@ namespace RalroNex.Droid
 
                 if (!result.IsError)
                 {
-                    _bToken = result.AccessToken;
+                    _accessToken = result.AccessToken;
                 }
             }
             catch
             {
-                return _bToken;
+                return _accessToken;
             }
 
-            return _bToken;
+            return _accessToken;
         }       
     }
 }

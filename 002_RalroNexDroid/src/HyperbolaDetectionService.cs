@@ -91,7 +91,7 @@ namespace RalroNex.Droid
 
             // isColor is a constant false, so only the monochrome branch runs.
             const bool isColor = false;
-            var minValue = 1;
+            var maxAbsValue = 1;
             if (isColor)
             {
                 for (var i = topOffset; i < _inputHeight + topOffset; i++)
@@ -105,13 +105,13 @@ namespace RalroNex.Droid
                         }
                         catch (OverflowException)
                         {
-                            minValue = int.MaxValue;
+                            maxAbsValue = int.MaxValue;
                             break;
                         }
 
-                        if (value > minValue)
+                        if (value > maxAbsValue)
                         {
-                            minValue = value;
+                            maxAbsValue = value;
                         }
                     }
                 }
@@ -125,7 +125,7 @@ namespace RalroNex.Droid
                     if (isColor)
                     {
                         var value = (j < traces.Count && i < nSamples) ? traces[j].FilteredSamples[i] : 0;
-                        pixel = (value + 0.5f) / (2f * minValue);
+                        pixel = (value + 0.5f) / (2f * maxAbsValue);
                     }
                     else
                     {
@@ -185,9 +185,9 @@ namespace RalroNex.Droid
                 return;
             }
             
-            var out2 = new byte[outModelSize];
-            System.Runtime.InteropServices.Marshal.Copy(outBuffer.GetDirectBufferAddress(), out2, 0, outModelSize);
-            var detectedHyperbolas = OutBufferToDetectedHyperbolaModel(out2, _inputWidth, _inputHeight, leftOffset, topOffset);
+            var outputBytes = new byte[outModelSize];
+            System.Runtime.InteropServices.Marshal.Copy(outBuffer.GetDirectBufferAddress(), outputBytes, 0, outModelSize);
+            var detectedHyperbolas = OutBufferToDetectedHyperbolaModel(outputBytes, _inputWidth, _inputHeight, leftOffset, topOffset);
             var hyperbolas = _allDetections.ContainsKey(profileId) ? _allDetections[profileId] : new List<DetectedHyperbola>();
             hyperbolas.AddRange(detectedHyperbolas);
             // Old and new detections are filtered and deduplicated together, so repeated windows
@@ -230,7 +230,7 @@ namespace RalroNex.Droid
             for (var i = 0; i < dets.Count; i++)
             {
                 var det1 = dets[i];
-                var isProcessed = false;
+                var overlapsKeptDetection = false;
                 for (var j = 0; j < processedDets.Count; j++)
                 {
                     if (det1.DistanceTo(processedDets[j]) >= 10)
@@ -238,11 +238,11 @@ namespace RalroNex.Droid
                         continue;
                     }
                     
-                    isProcessed = true;
+                    overlapsKeptDetection = true;
                     break;
                 }
                 
-                if (!isProcessed)
+                if (!overlapsKeptDetection)
                 {
                     processedDets.Add(det1);
                 }

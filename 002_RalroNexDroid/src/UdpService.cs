@@ -96,7 +96,6 @@ namespace RalroNex.Droid
                 if (!isStarted)
                 {
                     _cts = new CancellationTokenSource();
-                    var token = _cts.Token;
                     RegisterForegroundService();
                     isStarted = true;
                 }
@@ -145,7 +144,7 @@ namespace RalroNex.Droid
             NotificationManager manager = (NotificationManager)GetSystemService(Context.NotificationService);
             // The id must match the one given to StartForeground, or the ongoing notification
             // would stay visible.
-            manager.Cancel(10000);
+            manager.Cancel(Constants.UDP_SERVICE_RUNNING_NOTIFICATION_ID);
             isStarted = false;
 
             if ((int)Build.VERSION.SdkInt >= 24)
@@ -182,7 +181,7 @@ namespace RalroNex.Droid
                                     .Build();
 
             // Enlist this instance of the service as a foreground service
-            StartForeground(10000, notification);
+            StartForeground(Constants.UDP_SERVICE_RUNNING_NOTIFICATION_ID, notification);
 
             // Another part of the app can end the service through this message, which runs the
             // same two-subsystem shutdown.

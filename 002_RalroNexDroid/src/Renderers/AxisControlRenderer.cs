@@ -158,16 +158,12 @@ namespace RalroNex.Droid.Renderers
         /// </summary>
         public double RenderedWidth()
         {
-            var width = _density * ((VisualElement) (AxisControl) Element).Width;
-
-            return (width);
+            return _density * ((AxisControl)Element).Width;
         }
 
         public double RenderedHeight()
         {
-            var height = _density * ((VisualElement) (AxisControl) Element).Height;
-            
-            return (height);
+            return _density * ((AxisControl)Element).Height;
         }
 
         private void RenderHorizontalTickBar(Canvas canvas)
@@ -226,13 +222,13 @@ namespace RalroNex.Droid.Renderers
 
             
             
-            var (item1, item2, item3) = GetScaleDetails(_vMinimumValue, _vMaximumValue, _vstepCount);
+            var (tickStart, tickEnd, tickStep) = GetScaleDetails(_vMinimumValue, _vMaximumValue, _vstepCount);
             _vTickScale = _size.Height / (_vMaximum - _vMinimum);
             _vOffSet = _vMinimum * _vTickScale * -1;
 
-            _vTickStart = item1;
-            _vTickEnd = item2;
-            _vTickStep = item3;
+            _vTickStart = tickStart;
+            _vTickEnd = tickEnd;
+            _vTickStep = tickStep;
 
             // The start is a multiple of the step at or below the padded minimum.
             _vTickValue = _vTickStart;
@@ -246,23 +242,23 @@ namespace RalroNex.Droid.Renderers
                     continue;
                 }
 
-                var iYV = (double) _vTickValue * _vTickScale + _vOffSet;
+                var tickY = (double) _vTickValue * _vTickScale + _vOffSet;
 
                 //keep away from Edges
-                if (iYV < 0 || iYV > _size.Height - 10)
+                if (tickY < 0 || tickY > _size.Height - 10)
                 {
                     _vTickValue += _vTickStep;
                     continue;
                 }
 
-                iYV = iYV < 0 ? 0 : iYV;
+                tickY = tickY < 0 ? 0 : tickY;
 
                 _vText =  _vTickValue.ToString("0.00", CultureInfo.InvariantCulture);
 
                 // Tick bar
-                canvas.DrawLine((float) _size.Width, (float) iYV, (float) (_size.Width - _textMargin - _vTickLength), (float) iYV, _paint);
+                canvas.DrawLine((float) _size.Width, (float) tickY, (float) (_size.Width - _textMargin - _vTickLength), (float) tickY, _paint);
 
-                canvas.DrawText(_vText, _textMargin, (float) (iYV + _textMargin + 2), _paint);
+                canvas.DrawText(_vText, _textMargin, (float) (tickY + _textMargin + 2), _paint);
 
                 _vTickValue += _vTickStep;
             }
@@ -274,7 +270,7 @@ namespace RalroNex.Droid.Renderers
         /// <summary>
         /// Chooses a step from the 1, 1.5, 2, 2.5, 5, 7.5, 10 series scaled by a power of ten.
         /// stepCount must be at least 2. Example: min 0, max 100 and 5 steps give a rough step of
-        /// 25.00005, normalized 2.500005, so a step of 5 * 10 = 50. Despite the local names, the
+        /// 25.00005, normalized 2.500005, so a step of 5 * 10 = 50. The
         /// tuple is (lower start, upper end, step), here (-50, 150, 50).
         /// </summary>
         private static (decimal, decimal, decimal) GetScaleDetails(decimal min, decimal max, int stepCount)
@@ -319,10 +315,10 @@ namespace RalroNex.Droid.Renderers
             decimal stepSize = goodNormalizedStep / stepPower;
 
             // Work out the min and max
-            decimal minNew = Math.Ceiling(max / stepSize) * stepSize;
-            decimal maxNew = Math.Floor(min / stepSize) * stepSize;
+            decimal scaledMax = Math.Ceiling(max / stepSize) * stepSize;
+            decimal scaledMin = Math.Floor(min / stepSize) * stepSize;
 
-            return (maxNew, minNew, stepSize);
+            return (scaledMin, scaledMax, stepSize);
         }
     }
 
