@@ -374,9 +374,9 @@ namespace RalroNex.Services
             /// Takes the connector and project service directly instead of resolving them from
             /// DependencyService. The datastore argument is not kept.
             /// </summary>
-            public AntennaServiceInstance(ICu4ComConnector comconnector, IDataStoreService datastore, IProjectService fs)
+            public AntennaServiceInstance(ICu4ComConnector comconnector, IDataStoreService datastore, IProjectService projectService)
             {
-                _projectService = fs;
+                _projectService = projectService;
                 _cu4ComConnector = comconnector;
                 Initialize();
             }
@@ -978,8 +978,7 @@ namespace RalroNex.Services
             /// </summary>
             public int UpgradeStatus(ref int progress, ref int error)
             {
-                int res = _cu4ComConnector.UpgradeStatus(ref progress, ref error);
-                return res;
+                return _cu4ComConnector.UpgradeStatus(ref progress, ref error);
             }
 
             public void UpgradeAbort()
@@ -1258,7 +1257,7 @@ namespace RalroNex.Services
             /// Fills _onLineAdj, whose listeners receive delay-adjust replies. AntennaService has
             /// no wrapper for this method.
             /// </summary>
-            public void OnSetDelayAdjPattern(Action<uint> action)
+            public void OnSetDelayAdjValue(Action<uint> action)
             {
                 lock (_onLineAdj)
                 {
