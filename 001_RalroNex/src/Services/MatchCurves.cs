@@ -49,7 +49,7 @@ namespace RalroNex.Services
 
             // Example: yLen=100, xLen=20, topCenter=50, spanLen=10 gives topStart=min(45,88)=45
             // and topEnd=min(55,90)=55.
-            _topStart = Math.Min(topCenter - spanLen / 2, _yLen - _xLen / 2 - 2);
+            _topStart = Math.Max(0, Math.Min(topCenter - spanLen / 2, _yLen - _xLen / 2 - 2));
             _topEnd = Math.Min(topCenter + spanLen / 2, _yLen - _xLen / 2);
 
             _bestStart = topCenter;
@@ -161,8 +161,8 @@ namespace RalroNex.Services
         {
             (int jStart, int jEnd) = GetJRangeBot();
 
-            // One base path per integer end offset bj in [jStart, jEnd). jEnd itself is excluded.
-            for (int bj = jStart; bj < jEnd; ++bj)
+            // One base path per integer end offset bj in [jStart, jEnd]. jEnd itself is included.
+            for (int bj = jStart; bj <= jEnd; ++bj)
             {
                 List<Tuple<int, int>> path = GetLinePath(0, 0, _xLen - 1, bj);
                 IEnumerable<Tuple<int, int>> filteredPath = ommitZeroXVals
@@ -255,10 +255,9 @@ namespace RalroNex.Services
 
                     // Each base path is shifted down by aTopIndex. Its mean distance is the cost
                     // of that line.
-                    foreach ((int fromX, int toY) in bp)
+                    foreach ((int x, int y) in bp)
                     {
-                        int toX = fromX;
-                        int realY = toY + aTopIndex;
+                        int realY = y + aTopIndex;
 
                         // rIdx is incremented before the bounds check, so the point that breaks
                         // the loop still counts in the divisor.
@@ -269,10 +268,10 @@ namespace RalroNex.Services
                             break;
                         }
 
-                        int startIdx = GetStart(toX);
+                        int startIdx = GetStart(x);
                         // Converts the absolute y index into the stored band column. This relies
                         // on realY lying inside that row's band.
-                        ratioDist += _distances[toX][realY - startIdx];
+                        ratioDist += _distances[x][realY - startIdx];
                     }
 
                     ratioDist /= rIdx;
@@ -281,16 +280,16 @@ namespace RalroNex.Services
                     {
                         minDist = ratioDist;
 
-                        (int startIdx, int endIdx) = bp[0];
-                        _bestStart = endIdx + aTopIndex;
+                        (int startX, int startY) = bp[0];
+                        _bestStart = startY + aTopIndex;
 
-                        (int startIdxY, int startIdxX) = bp[0];
+                        (int firstX, int firstY) = bp[0];
 
-                        (int toIndexY, int toIndexX) = bp[bp.Length - 1];
+                        (int lastX, int lastY) = bp[bp.Length - 1];
 
                         // Slope in y per x, taken from the first and last points of the path. The
-                        // names are swapped relative to the tuple order (x,y).
-                        double ratio = (toIndexX - startIdxX) / (double)(toIndexY - startIdxY);
+                        // names follow the tuple order (x,y).
+                        double ratio = (lastY - firstY) / (double)(lastX - firstX);
 
                         _bestRatio = ratio;
                         _bestPath = bp;
@@ -344,9 +343,9 @@ namespace RalroNex.Services
 
                     foreach (double ratio in ratios)
                     {
-                        // The offset uses the column within the band (yOff), not the absolute y
-                        // index.
-                        double offset = x - ratio * yOff;
+                        // The offset uses the absolute y index, not the column within the band
+                        // (yOff).
+                        double offset = x - ratio * y;
                         distanceOffsetsAndRatios[lineCount++] = new ValueTuple<double, double, double>(dist, ratio, offset);
                     }
                 }

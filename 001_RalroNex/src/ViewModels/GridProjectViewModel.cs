@@ -24,7 +24,7 @@ namespace RalroNex.ViewModels
     /// </summary>
     public class GridProjectViewModel : BaseViewModel, IGridProjectViewModel
     {
-        private const double FeetPerMetre = 3.2808001041412354;
+        private const double FeetPerMetre = Constants.METRICTOIMPERIAL_FACTOR;
         /// <summary>
         /// The axes show at least this many metres.
         /// </summary>
@@ -89,7 +89,7 @@ namespace RalroNex.ViewModels
             _projectService = DependencyService.Get<IProjectService>();
             _measurementSettings = DependencyService.Get<IMeasurementSettingsViewModel>();
 
-            _contrast = Preferences.Get("CONTRAST", 0.31f);
+            _contrast = Preferences.Get("CONTRAST", Constants.DEFAULT_CONTRAST);
             UpdateUnits();
 
             _antenna.OnAntennaSettings(props =>
