@@ -1494,7 +1494,7 @@ namespace RalroNex.Services
                             else
                                 marker.MarkerOrigin = RalroNex.Models.Enums.MarkerOriginType.SURFACE.ToString();
                             marker.MrkFileId = markerValues.Count() > 3 ? markerValues[3] : "";
-                            marker.Id = markerValues.Count() > 3 ? markerValues[3] : "";
+                            marker.Id = marker.MrkFileId;
                             marker.MarkerShape = RalroNex.Models.Enums.MarkerShapeType.SQUARE.ToString();
                             marker.TemplateMarkerName = templateMarkerType.Name;
                             marker.Color = templateMarkerType.Color;

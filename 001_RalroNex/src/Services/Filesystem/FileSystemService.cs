@@ -947,10 +947,10 @@ namespace RalroNex.Services.Filesystem
                                     marker.MarkerOrigin = MarkerOriginType.SURFACE.ToString();
                                     break;
                             }
-                            // MrkFileId and Id both take the fourth field, so a marker's Id starts
-                            // out equal to its file id.
+                            // MrkFileId takes the fourth field (empty when a line has three), and a
+                            // marker's Id starts out equal to its file id.
                             marker.MrkFileId = string.Format("{0}", splitMarker.Count() > 3 ? splitMarker[3] : "");
-                            marker.Id = string.Format("{0}", splitMarker.Count() > 3 ? splitMarker[3] : "");
+                            marker.Id = marker.MrkFileId;
                             marker.MarkerShape = MarkerShapeType.SQUARE.ToString();
                             // Markers from a text file carry no template data, so they take the
                             // current set's "UNDEFINED" template. They also get a fresh ObjectId
