@@ -43,7 +43,7 @@ namespace RalroNex
         /// <summary>
         /// Undefined
         /// </summary>
-        Undefined = -1,
+        Undefined = -4,
         /// <summary>
         /// Measurement is completed
         /// </summary>

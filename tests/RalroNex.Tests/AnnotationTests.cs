@@ -62,11 +62,22 @@ namespace RalroNex.Tests
         [Fact]
         public void AScreenshotGoesOnANewSurfaceMarkerAsAJpegOfTheScreen()
         {
+            // The shown annotation's description is bound: it must change on the UI thread.
+            var threads = new System.Collections.Concurrent.ConcurrentQueue<bool>();
+            System.ComponentModel.PropertyChangedEventHandler changed = (s, e) =>
+            {
+                if (e.PropertyName == nameof(AnnotationService.AnnotationsImageDescription))
+                    threads.Enqueue(MainLoop.IsMainThread);
+            };
+            _annotations.PropertyChanged += changed;
             StartMeasuring();
             Ui(() => _vm.ScreenshotCmd.Execute(null));
             string file = WaitForFile("_S1_", "_scr.png");
+            TestPlatform.WaitUntil(() => _annotations.AnnotationsImageDescription == "S1");
             StopMeasuring();
+            _annotations.PropertyChanged -= changed;
 
+            Assert.All(threads, Assert.True);
             Assert.Matches(@"^p_r_0001_\d{10}_S1_\d{8}_\d{6}_scr\.png$", file);
             byte[] jpeg = File.ReadAllBytes(Path.Combine(_folder, file));
             // The whole JPEG and nothing after its end marker.
@@ -318,6 +329,14 @@ namespace RalroNex.Tests
             twin.Id = marker.MrkFileId + " NEW0";
             twin.Trace = marker.Trace + 5;
             Assert.True(_projects.AddMarker(twin, 1));
+
+            // A marker file that cannot be written fails the delete, and the marker stays saved.
+            string mrk = Path.Combine(_folder, "p_r_0001.mrk");
+            File.Delete(mrk);
+            Directory.CreateDirectory(mrk);
+            Assert.False(_projects.DeleteMarker(twin.Id, 1));
+            Assert.Contains(twin.Id, MarkerFile());
+            Directory.Delete(mrk);
 
             Assert.True(_projects.DeleteMarker(twin.Id, 1));
             Assert.Contains("\"" + marker.Id + "\"", MarkerFile());

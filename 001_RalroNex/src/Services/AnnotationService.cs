@@ -1581,13 +1581,11 @@ namespace RalroNex.Services
             GetGxPageViewModel().AnnotationsMenuVisiblity = annotationMenuVisibility;
             GetGxPageViewModel().RefreshCanvasAfterUserInteraction(true);
 
-            // Saving and attaching run off the UI thread.
-            await Task.Run(() =>
-            {
-                string path = projectService.SaveAsBinaryFile(filename, screenshotData);
-                AddAnnotationFile(markerId, path);
-                UpdateAnnotationFileDisplayed(filename);
-            });
+            // Saving runs off the UI thread; the file is attached back on the caller's thread,
+            // where the annotation lists, marker buffers and bound properties are used.
+            string path = await Task.Run(() => projectService.SaveAsBinaryFile(filename, screenshotData));
+            AddAnnotationFile(markerId, path);
+            UpdateAnnotationFileDisplayed(filename);
         }
         void ShowAnnotationsPreviewAWhile()
         {

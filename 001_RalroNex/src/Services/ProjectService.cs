@@ -1560,8 +1560,8 @@ namespace RalroNex.Services
                 {
                     string markerFilename = Path.Combine(_currentProjectFolderName, "p_r_" + string.Format("{0:D4}", profileIndex) + ".mrk");
                     string markerJsonFilename = Path.Combine(_currentProjectFolderName, "p_r_" + string.Format("{0:D4}", profileIndex) + ".mrkj");
-                    // Both formats are rewritten on every change. Each writer catches and logs its
-                    // own errors, so success here does not prove that either file was written.
+                    // Both formats are rewritten on every change. Each writer logs its own error
+                    // and passes it on, so a failed write returns false here.
                     WriteMarkersToMRKFile(markers, markerFilename);
                     WriteMarkersToJsonMRKFile(markers, markerJsonFilename);
                     success = true;
@@ -1598,6 +1598,7 @@ namespace RalroNex.Services
                 catch (Exception ex)
                 {
                     ActorSystem.Log(SEVERITY.Error, "ProjectService.WriteMarkersToMRKFile Exception: " + ex.ToString());
+                    throw;
                 }
             }
 
@@ -1621,6 +1622,7 @@ namespace RalroNex.Services
                 catch (Exception ex)
                 {
                     ActorSystem.Log(SEVERITY.Error, "ProjectService.WriteMarkersToJsonMRKFile Exception: " + ex.ToString());
+                    throw;
                 }
             }
 

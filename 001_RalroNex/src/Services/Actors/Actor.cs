@@ -31,6 +31,11 @@ namespace RalroNex.Services.Actors
 
         private readonly SemaphoreSlim _signal = new SemaphoreSlim(0);
         private readonly object _mailboxLock = new object();
+
+        /// <summary>
+        /// Held while a message is handled, so work done outside the mailbox can keep clear of it.
+        /// </summary>
+        protected readonly object _receiveLock = new object();
         private readonly List<Actor> _children = new List<Actor>();
         private readonly HashSet<Type> _subscriptions = new HashSet<Type>();
         private readonly int _actorId;
@@ -185,7 +190,8 @@ namespace RalroNex.Services.Actors
             int result;
             try
             {
-                result = OnReceived(message);
+                lock (_receiveLock)
+                    result = OnReceived(message);
             }
             catch (Exception e)
             {

@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using System.Threading;
 using static RalroNex.Services.Cu4ComLib;
 using Xamarin.Forms;
 using RalroNex.Interfaces;
@@ -226,8 +227,8 @@ namespace RalroNex.Services.Actors
             bool antennaGnss = Globals.PositioningSetting == PositioningSettingType.AntennaGnss;
             _gpsPollTimer.Interval = antennaGnss ? 49 : 200;
             // The timer is static and each instance adds a handler. Elapsed fires on a thread-pool
-            // thread, so PollGps runs alongside the actor's message handling and touches the same
-            // fields.
+            // thread, so PollGps runs alongside the actor's message handling; it polls the antenna
+            // only when no message is being handled.
             _gpsPollTimer.Elapsed += PollGps;
             _gpsPollTimer.AutoReset = true;
             _gpsPollTimer.Start();
@@ -2132,7 +2133,18 @@ namespace RalroNex.Services.Actors
             // records arrive through the measuring Poll as additional data.
             if (antennaGnss && _antennaStatus.Connected && !_measuring)
             {
-                GetInternalGps();
+                // A tick that finds a message in hand is skipped, so the connector and the
+                // additional-data buffers are never used from two threads at once.
+                if (!Monitor.TryEnter(_receiveLock))
+                    return;
+                try
+                {
+                    GetInternalGps();
+                }
+                finally
+                {
+                    Monitor.Exit(_receiveLock);
+                }
             }
             else
             {

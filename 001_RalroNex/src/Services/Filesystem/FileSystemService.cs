@@ -651,8 +651,7 @@ namespace RalroNex.Services.Filesystem
 
                     List<Marker> markers = new List<Marker>();
 
-                    WriteMarkersToJsonMRKFile(markers, markerJsonFilename);
-                    status = true;
+                    status = WriteMarkersToJsonMRKFile(markers, markerJsonFilename);
                 }
                 catch (Exception ex)
                 {
@@ -716,8 +715,7 @@ namespace RalroNex.Services.Filesystem
                         File.Delete(backupfile);
                     File.Move(markerFilename, backupfile);
 
-                    WriteMarkersToJsonMRKFile(markers, newMarkerFilename);
-                    status = true;
+                    status = WriteMarkersToJsonMRKFile(markers, newMarkerFilename);
                 }
                 catch (Exception) { }
 
@@ -1040,10 +1038,10 @@ namespace RalroNex.Services.Filesystem
                     // The text .mrk is rewritten only when it already exists, so a line that has
                     // been converted or never had one is kept in JSON only. The .mrkj is always
                     // written.
+                    bool mrkWritten = true;
                     if (File.Exists(markerFilename))
-                        WriteMarkersToMRKFile(markers, markerFilename);
-                    WriteMarkersToJsonMRKFile(markers, markerJsonFilename);
-                    status = true;
+                        mrkWritten = WriteMarkersToMRKFile(markers, markerFilename);
+                    status = WriteMarkersToJsonMRKFile(markers, markerJsonFilename) && mrkWritten;
                 }
                 catch (Exception ex)
                 {

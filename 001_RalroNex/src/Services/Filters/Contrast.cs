@@ -14,9 +14,9 @@ namespace RalroNex.Services.Filters
         /// <param name="contrast">The contrast factor (1-500).</param>
         public void Filter(ref int[] samples, double contrast)
         {
-            // The percentage is turned into a multiplier with 0 meaning unchanged. For example, 1
-            // gives 1.01, 100 gives 2.0 and 500 gives 6.0.
-            contrast = (100.0 + contrast) / 100.0;
+            // The percentage is turned into a multiplier with 100 meaning unchanged. For example,
+            // 1 gives 0.01, 100 gives 1.0 and 500 gives 5.0.
+            contrast = contrast / 100.0;
             for (int ii = 0; ii < samples.Length; ii++)
             {
                 double x = (double)samples[ii];
